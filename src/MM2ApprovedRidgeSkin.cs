@@ -460,7 +460,7 @@ namespace Moonmail2
                     float height = 0.05f + 0.08f * MM2TerrNoise.Hash(cell, slot, 9209);
                     bool smallAiming = MM2TerrNoise.Hash(cell, slot, 9211) > 0.78f;
                     Fragment(chunk, x, top, r, height, presence > 0.3f ? 5 : 4, MM2TerrNoise.Hash(cell, slot, 9213) * Mathf.PI * 2,
-                             smallAiming ? MM2ApprovedRidge.Donor.SmallChip : MM2ApprovedRidge.Donor.Rubble,
+                             smallAiming ? MM2ApprovedRidge.Donor.Stone : MM2ApprovedRidge.Donor.Rubble,
                              smallAiming ? 1f : 0.95f, Dust(x, removal) * 0.5f, cell, slot);
                 }
             // Copper stubs appear where a scanned pipe column meets a disturbed column.

@@ -251,7 +251,7 @@ namespace Moonmail2
             TrackSkip();
             MM2Menu menu = MenuOf();
             // Once the menu leaves Main, the opening ends at once and hands over input.
-            if (menu != null && menu.Current != MM2Menu.Phase.Main)
+            if (menu != null && menu.Current != MM2Menu.Page.Main)
             {
                 Finish("menu left Main (invite or lobby)");
                 return;

@@ -840,7 +840,7 @@ namespace Moonmail2
                 Vector2 away = new Vector2(body.center.x - body.height * 3f, body.center.y + body.height);
                 Require(act(Moonmail2.Original.DragPointerEdge.Move, away) != Moonmail2.Original.DragAimStep.Began && !g.Held && !g.Armed,
                     at + " dragging off an arrow never arms");
-                Require(act(Moonmail2.Original.DragPointerEdge.LeftUp, away) == Moonmail2.Original.DragAimStep.Off && g.Fires == 0,
+                Require(act(Moonmail2.Original.DragPointerEdge.LeftUp, away) == Moonmail2.Original.DragAimStep.None && g.Fires == 0,
                     at + " release after arrow drag never fires");
                 // The wide-area pullback over the body still works.
                 Require(act(Moonmail2.Original.DragPointerEdge.LeftDown, body.center) == Moonmail2.Original.DragAimStep.Began && g.Held,

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.Text;
 using UnityEngine;
+using Debug=UnityEngine.Debug;
 
 namespace Moonmail2
 {

@@ -141,7 +141,7 @@ namespace Moonmail2 {
     void Step(int id,DragPointerEvent edge,bool synthetic){
       // Press and release edges first apply any coalesced move, so they act on the latest pulled
       // aim.
-      if(edge.Edge!=DragPointerEdge.Moved) FlushLive();
+      if(edge.Edge!=DragPointerEdge.Move) FlushLive();
       // A left press while the right button is held never starts a mouse pull.
       if(id==-1 && edge.Edge==DragPointerEdge.LeftDown && !Gesture.Held && timeline.Right) { BeginRejection="right-held"; return; }
       var frame=Frame();
@@ -292,7 +292,7 @@ namespace Moonmail2 {
         if(Gesture.Held && Gesture.Pointer==touch.fingerId) {
           releaseSeen=true;
           if(touch.phase==UnityEngine.TouchPhase.Canceled) Cancel("touch-cancel");
-          else Step(touch.fingerId,new DragPointerEvent{Edge=touch.phase==UnityEngine.TouchPhase.Ended?DragPointerEdge.LeftUp:DragPointerEdge.Moved,Position=touch.position},false);
+          else Step(touch.fingerId,new DragPointerEvent{Edge=touch.phase==UnityEngine.TouchPhase.Ended?DragPointerEdge.LeftUp:DragPointerEdge.Move,Position=touch.position},false);
         }
       }
       // If the holding finger is missing from this frame's touches, the pull is cancelled.
@@ -303,7 +303,7 @@ namespace Moonmail2 {
       // Phase 3 cancels, 0 presses, 2 releases, and any other phase moves.
       if(phase==3) { Cancel("probe"); return; }
       if(phase==0) probeHeld=true;
-      Step(finger,new DragPointerEvent{Edge=phase==0?DragPointerEdge.LeftDown:(phase==2?DragPointerEdge.LeftUp:DragPointerEdge.Moved),Position=p},true); FlushLive(); if(!Gesture.Held) probeHeld=false; if(Gesture.Held) feedback.Render(Gesture.Original); if(duel!=null) duel.RefreshAimGuide();
+      Step(finger,new DragPointerEvent{Edge=phase==0?DragPointerEdge.LeftDown:(phase==2?DragPointerEdge.LeftUp:DragPointerEdge.Move),Position=p},true); FlushLive(); if(!Gesture.Held) probeHeld=false; if(Gesture.Held) feedback.Render(Gesture.Original); if(duel!=null) duel.RefreshAimGuide();
     }
     // Second touch during a pull; returns whether it hit the cancel button.
     internal bool ProbeSecondFinger(int finger,Vector2 pixel){ bool shot=TouchCancelsShot(finger,pixel,true); if(!Gesture.Held) probeHeld=false; return shot; }
@@ -314,7 +314,7 @@ namespace Moonmail2 {
       // Phase 4 is ignored.
       if(phase==4) return;
       if(phase==0) probeHeld=true;
-      Step(-1,new DragPointerEvent{Edge=phase==0?DragPointerEdge.LeftDown:(phase==2?DragPointerEdge.LeftUp:DragPointerEdge.Moved),Position=p,Reconciled=phase==2 && !validPosition},true); FlushLive(); if(!Gesture.Held) probeHeld=false; if(Gesture.Held) feedback.Render(Gesture.Original); if(duel!=null) duel.RefreshAimGuide();
+      Step(-1,new DragPointerEvent{Edge=phase==0?DragPointerEdge.LeftDown:(phase==2?DragPointerEdge.LeftUp:DragPointerEdge.Move),Position=p,Reconciled=phase==2 && !validPosition},true); FlushLive(); if(!Gesture.Held) probeHeld=false; if(Gesture.Held) feedback.Render(Gesture.Original); if(duel!=null) duel.RefreshAimGuide();
     }
   }
 }

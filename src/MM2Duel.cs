@@ -855,11 +855,11 @@ namespace Moonmail2 {
             if (!MM2Roster.Available(left) || !MM2Roster.Available(right))
                 throw new ArgumentOutOfRangeException("Unavailable carrier leader.");
             // Default pairs: the left leader with Tuck, or Cargo when the leader is Tuck; the
-            // right leader with Zip, or Dart when the leader is Zip.
+            // right leader with Zip, or Relay when the leader is Zip.
             CarrierKind[] crewA = selectedCrews == null
                 ? new[] { left, left == CarrierKind.Tuck ? CarrierKind.Cargo : CarrierKind.Tuck } : selectedCrews[0];
             CarrierKind[] crewB = selectedCrews == null
-                ? new[] { right, right == CarrierKind.Zip ? CarrierKind.Dart : CarrierKind.Zip } : selectedCrews[1];
+                ? new[] { right, right == CarrierKind.Zip ? CarrierKind.Relay : CarrierKind.Zip } : selectedCrews[1];
             ValidateCrew(crewA, "teamA"); ValidateCrew(crewB, "teamB");
             return new[] { crewA[0], crewA[1], crewB[0], crewB[1] };
         }
@@ -1284,7 +1284,7 @@ namespace Moonmail2 {
             get {
                 Vector2 dir = MM2Ballistics.Direction(AimDegrees, Facing(ActivePlayer));
                 Vector3 nominal = CarrierPosition(ActivePlayer) +
-                    MM2BodyGeometry.MuzzleOffset(Facing(ActivePlayer), dir);
+                    (Vector3)MM2BodyGeometry.MuzzleOffset(Facing(ActivePlayer), dir);
                 return ClampLayeredMuzzle(CarrierPosition(ActivePlayer), nominal);
             }
         }

@@ -172,7 +172,7 @@ namespace Moonmail2
             // Stored before the early return so the measured rect is available even when the bar
             // is hidden.
             PowerMeterRect = r;
-            if (m.Mode == MM2PowerMeter.Mode.Off || r.width < 48f) return;
+            if (m.Mode == MM2PowerMeter.Mode.Hidden || r.width < 48f) return;
             Fill(r, MeterTrack);
             if (m.Fill > 0f) Fill(new Rect(r.x, r.y, r.width * m.Fill, r.height),
                 m.Mode == MM2PowerMeter.Mode.Rest ? Orange : MeterIdle);

@@ -60,7 +60,7 @@ namespace Moonmail2
                 // island never holds a carrier.
                 MM2Island line = Islands[i == 0 ? 0 : 2];
                 Vector3 p = line.Center; p.y = line.SurfaceY(p.x, p.z);
-                CarrierObjects[i] = MakeCarrier(i == 0 ? CarrierKind.HippoBird : CarrierKind.Cargo, p, i == 0);
+                CarrierObjects[i] = MakeCarrier(i == 0 ? CarrierKind.Post : CarrierKind.Cargo, p, i == 0);
                 launchers[i] = MakeLauncher();
             }
         }
@@ -75,7 +75,7 @@ namespace Moonmail2
             // The model needs at least one Renderer, because bounds start from the first one.
             var renderers = visual.GetComponentsInChildren<Renderer>(); var bounds = renderers[0].bounds; foreach (var r in renderers) bounds.Encapsulate(r.bounds);
             // Scales the model so its height becomes 3.7 for Cargo or 2.85 otherwise. For example,
-            // a 1.9-tall HippoBird model is scaled by 1.5. The .01 floor stops a flat model from
+            // a 1.9-tall Post model is scaled by 1.5. The .01 floor stops a flat model from
             // dividing by zero.
             visual.transform.localScale *= (kind == CarrierKind.Cargo ? 3.7f : 2.85f) / Mathf.Max(.01f, bounds.size.y);
             // Bounds must be measured again after scaling, then the model is shifted so its lowest

@@ -23,7 +23,7 @@ namespace Moonmail2
         public static MM2LayeredTerrain Build(MM2LayeredPreset preset)
         {
             // Original has no layered layout; undefined enum casts are rejected the same way.
-            if (preset == MM2LayeredPreset.Original ||
+            if (preset == MM2LayeredPreset.None ||
                 !Enum.IsDefined(typeof(MM2LayeredPreset), preset))
             {
                 throw new ArgumentOutOfRangeException("preset");

@@ -879,7 +879,7 @@ namespace Moonmail2
                 r.playedCell = scene.Suite.CellId;
                 Need(r.playedCell == cell, "played " + r.playedCell);
                 r.registrationSha256 = RegistrationHash(scene.Suite.Data);
-                if (o == MM2LabOption.Original)
+                if (o == MM2LabOption.Baseline61)
                     Need(r.registrationSha256 == baselineHashes[cell],
                         "Original registration differs from non-lab build61 Uniform30 control");
                 Need(Api.Active && Api.Current.Equals(o)

@@ -48,7 +48,7 @@ namespace Moonmail2 {
             if (!finished) return r;
             // Any winner other than 0 or 1 (for example -1 or 2) is treated as a draw.
             r.WinningSide = (winner == 0 || winner == 1) ? winner : -1;
-            r.Rematch = online ? MM2RematchMode.Online : MM2RematchMode.Solo;
+            r.Rematch = online ? MM2RematchMode.NewOnlineRoom : MM2RematchMode.SameArena;
             // The offline label is empty, which is why the offline draw line below is built
             // without the trailing space.
             string labels = online ? "Any player can start a rematch." : "";

@@ -2018,6 +2018,37 @@ namespace Moonmail2
             rematchChainMatch = sameMatch ? before + 1 : duel.MatchId;
             error = "";
         }
+        // Rematch with the same crews on another offered arena and terrain. False when there is
+        // no local crew match to follow or no other cell starts, so the caller replays the same arena.
+        public bool RematchNewArena()
+        {
+            if (!CrewMatchActive || lastCrewA == null || onlineMatch || duel == null) return false;
+            // A rematch of the match this chain started keeps its history; any other match begins a new chain.
+            if (duel.MatchId != rematchChainMatch && duel.MatchId != rematchPendingMatch) rematchRecent.Clear();
+            string fromArena = lastCrewArena;
+            MM2TerrainKind fromTerrain = lastCrewTerrain;
+            LastRematchFrom = MM2RematchRotation.Key(fromArena, fromTerrain);
+            MM2RematchRotation.Remember(rematchRecent, fromArena, fromTerrain);
+            var offered = RematchCells();
+            LastRematchOffered = offered.Count;
+            int before = duel.MatchId, attempts = 0;
+            while (attempts < MaxRematchAttempts && MM2RematchRotation.Pick(offered, fromArena, fromTerrain,
+                rematchRecent, menuRandom.Next, out var arena, out var terrain))
+            {
+                int tier = MM2RematchRotation.Tier(arena, terrain, fromArena, fromTerrain);
+                if (tier == MM2RematchRotation.SameCell) break;
+                attempts++;
+                if (StartCrewMatch(lastCrewA, lastCrewB, arena, terrain))
+                {
+                    RematchRotations++;
+                    RematchStarted(before, attempts, tier);
+                    return true;
+                }
+                offered.RemoveAll(c => c.Key == arena && c.Value == terrain);
+            }
+            LastRematchAttempts = attempts;
+            return false;
+        }
 
         public void RematchOnline()
         {

@@ -100,8 +100,8 @@ namespace Moonmail2
                 menu.SetJoinCode(File.ReadAllText(codeFile)); menu.JoinOnline();
             }
             yield return Wait(() => menu.Current == MM2Menu.Page.Crew, 45f, "pairing failed");
-            Require(menu.ToggleCrewPick(host ? CarrierKind.Post : CarrierKind.Balloon), "first carrier");
-            Require(menu.ToggleCrewPick(host ? CarrierKind.Cargo : CarrierKind.Boot), "second carrier");
+            Require(menu.ToggleCrewPick(host ? CarrierKind.Post : CarrierKind.Relay), "first carrier");
+            Require(menu.ToggleCrewPick(host ? CarrierKind.Cargo : CarrierKind.Zip), "second carrier");
             yield return Capture("02-online-crew");
             Require(menu.ConfirmCrew(), "submit crew");
             yield return Wait(() => menu.Current == MM2Menu.Page.Playing, 45f, "match did not start");

@@ -625,7 +625,7 @@ namespace Moonmail2
         {
             // With no menu, Back always leaves the app.
             bool platform = menu == null ||
-                menu.Current == MM2Menu.Page.Home && !menu.SettingsOpen && !menu.RemoteKeyboardOpen;
+                menu.Current == MM2Menu.Page.Main && !menu.SettingsOpen && !menu.RemoteKeyboardOpen;
             if (!force && platform == ExitToHome) return;
             // Turning the exit on waits until Back is released, so a Back still held from
             // returning to Home does not also leave; turning it off applies at once.
@@ -704,7 +704,7 @@ namespace Moonmail2
             bool max = fill >= 1f;
             reading = new MM2PowerMeter.Reading
             {
-                Mode = max ? MM2PowerMeter.Mode.AimMax : MM2PowerMeter.Mode.AimCharge,
+                Mode = max ? MM2PowerMeter.Mode.Max : MM2PowerMeter.Mode.Pulling,
                 Fill = fill,
                 Live = true,
                 Caption = max ? "MAX" : "CHARGE"

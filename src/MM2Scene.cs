@@ -140,7 +140,7 @@ public sealed class MM2Scene : MonoBehaviour {
             // The world edge is attached only to a plain heightfield: no approved layout, no
             // layered preset, no boulder and no approved ridge.
             if (!approvedLayout
-                && SelectedLayeredPreset == MM2LayeredPreset.NoPreset
+                && SelectedLayeredPreset == MM2LayeredPreset.None
                 && !SelectedBoulder
                 && !candidateTerrain.ApprovedRidge) {
                 MM2WorldEdge.Attach(candidateTerrain);
@@ -148,7 +148,7 @@ public sealed class MM2Scene : MonoBehaviour {
             // Only the field is set here; the public Destruction property is updated after the
             // swap, and the catch below clears the field again.
             destruction = !approvedLayout
-                && SelectedLayeredPreset == MM2LayeredPreset.NoPreset
+                && SelectedLayeredPreset == MM2LayeredPreset.None
                 && !SelectedBoulder
                 && MM2TurquoiseDestruction.AttachFor(bundle.id)
                 ? MM2TurquoiseDestruction.Attach(candidateTerrain)
@@ -156,7 +156,7 @@ public sealed class MM2Scene : MonoBehaviour {
             // When another arena component takes over, the heightfield stays initialized and
             // becomes Terrain, but its renderers and colliders are switched off.
             if (approvedLayout
-                    || SelectedLayeredPreset != MM2LayeredPreset.NoPreset
+                    || SelectedLayeredPreset != MM2LayeredPreset.None
                     || SelectedBoulder) {
                 foreach (var renderer in candidateTerrain.GetComponentsInChildren<Renderer>()) {
                     renderer.enabled = false;

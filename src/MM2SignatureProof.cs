@@ -485,8 +485,8 @@ namespace Moonmail2
                 "via URP SingleCameraRequest.";
             float opened = Time.realtimeSinceStartup;
             // Waits up to 60 s of real time for the menu and duel components on this object, a
-            // started turn, and the menu page Close.
-            while (menu == null || duel == null || duel.TurnNumber == 0 || menu.Current != MM2Menu.Page.Close)
+            // started turn, and the menu closed (page Playing).
+            while (menu == null || duel == null || duel.TurnNumber == 0 || menu.Current != MM2Menu.Page.Playing)
             {
                 Require(Time.realtimeSinceStartup - opened < 60f, "menu/duel never became ready");
                 menu = GetComponent<MM2Menu>();

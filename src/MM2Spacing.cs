@@ -84,9 +84,9 @@ namespace Moonmail2
 
         static readonly string[] SameWorldOrder =
         {
-            MM2TerrainKind.Medium.ToString(),
-            MM2TerrainKind.Deep.ToString(),
-            MM2TerrainKind.Empty.ToString()
+            "Medium",
+            "Deep",
+            "Empty"
         };
 
         public static readonly string[] Rejected25 =
@@ -425,11 +425,21 @@ namespace Moonmail2
                 : o == MM2SpacingOption.Platform30 ? 0.3f : 0f;
         }
 
-        public static readonly MM2ArenaSuiteData.SpawnFitTable Fits30;
-        public static readonly MM2ArenaSuiteData.SpawnFitTable Fits25;
-        static readonly Dictionary<MM2SpacingOption, string[]> BankTable;
-        static readonly Dictionary<string, string> Excluded;
-        public static readonly MM2ArenaSuiteData.SpawnFitTable Fits15;
+        public static readonly MM2ArenaSuiteData.SpawnFitTable Fits30 = new MM2ArenaSuiteData.SpawnFitTable();
+        public static readonly MM2ArenaSuiteData.SpawnFitTable Fits25 = new MM2ArenaSuiteData.SpawnFitTable();
+        static readonly Dictionary<MM2SpacingOption, string[]> BankTable = new Dictionary<MM2SpacingOption, string[]>
+        {
+            { MM2SpacingOption.Uniform30, new[] {
+                "lunar-bauhaus-v2--standard", "lunar-bauhaus-v2--ridge", "lunar-bauhaus-v2--twin-bulwarks",
+                "lunar-brutalist-v2--standard", "lunar-brutalist-v2--ridge", "lunar-turquoise--standard",
+                "lunar-turquoise--ridge", "lunar-purple--standard", "lunar-purple--ridge",
+                "lunar-purple--matched-two-levels", "lunar-polar--standard", "lunar-polar--ridge",
+                "lunar-glass--barricades", "lunar-turquoise--bowl", "lunar-polar--twin-peaks",
+                "lunar-purple--staggered-terraces", "lunar-turquoise--rolling-hills", "lunar-bauhaus-v2--quarry",
+                "lunar-brutalist-v2--broken-causeway", "lunar-purple--open-courtyard" } }
+        };
+        static readonly Dictionary<string, string> Excluded = new Dictionary<string, string>();
+        public static readonly MM2ArenaSuiteData.SpawnFitTable Fits15 = new MM2ArenaSuiteData.SpawnFitTable();
 
         public static string Short(MM2SpacingOption o)
         {

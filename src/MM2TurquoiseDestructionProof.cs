@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Collections.Generic;
 using UnityEngine;
+using Debug=UnityEngine.Debug;
 
 namespace Moonmail2
 {

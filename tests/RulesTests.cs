@@ -1,0 +1,82 @@
+using Moonmail2;
+using Moonmail2.Original;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Moonmail2.Tests
+{
+    // The game's pure rules, called as the duel calls them.
+    public class RulesTests
+    {
+        [Fact]
+        public void TurnsAlternateSidesAndEndWithAWinner()
+        {
+            var t = new MM2Teams(2, 2);
+            var order = new System.Collections.Generic.List<int> { t.ActiveUnit };
+            for (int i = 0; i < 4; i++) { Assert.True(t.Advance()); order.Add(t.ActiveUnit); }
+            Assert.Equal(new[] { 0, 2, 1, 3, 0 }, order);
+            Assert.False(t.CommitShot(1));
+            Assert.True(t.CommitShot(0));
+            Assert.False(t.CommitShot(0));
+            t.KnockOut(2); t.KnockOut(3);
+            Assert.Equal(0, t.Winner);
+            Assert.False(t.Advance());
+        }
+
+        [Fact]
+        public void WindIsGentleOnTheFirstTurnAndDescribed()
+        {
+            for (int seed = 0; seed < 50; seed++)
+            {
+                Assert.InRange(MM2SolarWind.LevelForTurn(seed, 1), -1, 1);
+                Assert.InRange(MM2SolarWind.LevelForTurn(seed, 7), -4, 4);
+            }
+            Assert.Equal("Calm", MM2SolarWind.Describe(0));
+            Assert.Equal("Strength 2 of 4, blowing left", MM2SolarWind.Describe(-2));
+        }
+
+        [Fact]
+        public void JoinCodesCarryACheckCharacter()
+        {
+            string body = "7K3MQ2XRT";
+            string code = body + MM2OnlineCode.Check(body);
+            Assert.Equal(code, MM2OnlineCode.Normalize(MM2OnlineCode.Format(code).ToLowerInvariant()));
+            // One wrong character is caught.
+            Assert.Null(MM2OnlineCode.Normalize("8" + code.Substring(1)));
+            // O and I read as 0 and 1.
+            Assert.Equal("001000000" + MM2OnlineCode.Check("001000000"), MM2OnlineCode.Normalize("OOI000000" + MM2OnlineCode.Check("001000000")));
+            Assert.Null(MM2OnlineCode.Normalize(body));
+        }
+
+        [Fact]
+        public void DragBackFromTheCarrierAimsAndFires()
+        {
+            var session = new DragAimSession();
+            var frame = new DragAimFrame { AnchorAvailable = true, Anchor = new Vector2(500, 500), BodyPixels = 60, Facing = 1,
+                StartAngle = 45, StartPower = 50, Window = new Rect(0, 0, 1920, 1080) };
+            Assert.Equal(DragAimStep.Began, session.Apply(new DragPointerEvent { Edge = DragPointerEdge.LeftDown, Position = new Vector2(505, 500) }, frame, null));
+            Assert.Equal(DragAimStep.Tracked, session.Apply(new DragPointerEvent { Edge = DragPointerEdge.Move, Position = new Vector2(425, 420) }, frame, null));
+            Assert.True(session.Gesture.Armed);
+            Assert.Equal(45f, session.Gesture.Angle);
+            Assert.True(session.Gesture.Power > 20f);
+            Assert.Equal(DragAimStep.Fired, session.Apply(new DragPointerEvent { Edge = DragPointerEdge.LeftUp, Position = new Vector2(425, 420) }, frame, null));
+        }
+
+        [Fact]
+        public void RightClickCancelsAPullAndRestoresTheAim()
+        {
+            var session = new DragAimSession();
+            var frame = new DragAimFrame { AnchorAvailable = true, Anchor = new Vector2(500, 500), BodyPixels = 60, Facing = -1,
+                StartAngle = 30, StartPower = 70, Window = new Rect(0, 0, 1920, 1080) };
+            Assert.Equal(DragAimStep.Rejected, session.Apply(new DragPointerEvent { Edge = DragPointerEdge.LeftDown, Position = new Vector2(900, 900) }, frame, null));
+            session.Apply(new DragPointerEvent { Edge = DragPointerEdge.LeftDown, Position = new Vector2(500, 500) }, frame, null);
+            session.Apply(new DragPointerEvent { Edge = DragPointerEdge.Move, Position = new Vector2(600, 450) }, frame, null);
+            Assert.Equal(DragAimStep.Cancelled, session.Apply(new DragPointerEvent { Edge = DragPointerEdge.RightDown, Position = new Vector2(600, 450) }, frame, null));
+            Assert.Equal(30f, session.Gesture.Angle);
+            Assert.Equal(70f, session.Gesture.Power);
+            Assert.Equal("right-click", session.Gesture.LastCancel);
+        }
+    }
+}
