@@ -181,7 +181,7 @@ namespace Moonmail2
                 Require(unit.Y<=oldY+1e-3f && oldY-unit.Y<.3f,"continuous grounded drop; no teleport");
                 traversed |= unit.Y<4f; oldY=unit.Y;
             }
-            float releaseY; bool overlap;
+            float releaseY, overlap;
             Require(traversed && unit.Grounded && unit.Y<4f && frame.SettledChunks>0 && frame.FallingCount==0 && frame.FootContacts(unit.X,unit.Y,MM2LayeredBody.HalfWidth,out releaseY,out overlap),"actual support collapse/landing");
             Require(frame.CellCount+frame.RemovedCells==words,"collapse conserves surviving cells");
             foreach(var rc in frame.RenderCells()) Require(seenSources.Contains(rc.Source),"settled rubble original UV ownership"); n+=4;

@@ -133,13 +133,15 @@ namespace Moonmail2
             // rows down. Art over an air gap, or higher up, has no owner.
             var visuals = new List<int>();
             var owned = new List<int>();
+            var runBase = new int[columns];   // per column: row under the current art run
             for (int i = 0; i < count; i++)
             {
                 owner[i] = -1;
                 if (!visualOnly[i]) continue;
                 visuals.Add(i);
-                int c = i % columns, r = i / columns, s = r - 1;
-                while (s >= 0 && visualOnly[c + columns * s]) s--;
+                int c = i % columns, r = i / columns;
+                if (r == 0 || !visualOnly[i - columns]) runBase[c] = r - 1;
+                int s = runBase[c];
                 if (s >= 0 && original[c + columns * s] && r - s <= maxRun)
                 {
                     owner[i] = c + columns * s;

@@ -14,6 +14,7 @@ namespace Moonmail2
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
         private static void Boot()
         {
+            if (MM2LaunchArgs.Has(Flag)) new GameObject("Camera36 opt-in proof").AddComponent<MM2Camera36Proof>();
         }
 
         [Serializable] public sealed class Frame

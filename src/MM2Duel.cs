@@ -126,7 +126,7 @@ namespace Moonmail2 {
                     spawn.X < 0f || spawn.X > LayeredModel.WorldWidth)
                     throw new InvalidOperationException("Suite " + cell + " spawn " + unit + " is outside the arena");
                 bool hasFloor = false;
-                float[] floors = LayeredModel.Floors(spawn.X, MM2LayeredBody.HalfWidth, MM2LayeredBody.Clearance);
+                float[] floors = LayeredModel.Floors(spawn.X, MM2LayeredBody.HalfWidth, MM2LayeredBody.Clearance).ToArray();
                 for (int floor = 0; floor < floors.Length; floor++) hasFloor |= Mathf.Abs(floors[floor] - spawn.Y) <= .001f;
                 if (!hasFloor) throw new InvalidOperationException("Suite " + cell + " spawn " + unit + " has no supporting floor");
                 sideCounts[spawn.Side]++;

@@ -13,7 +13,7 @@ namespace Moonmail2 {
 /// </summary>
 [DefaultExecutionOrder(1300)] public sealed class MM2GameplayRepairProof : MonoBehaviour {
     public const string Flag = "--mm2-gameplay-repair-proof";
-    public static bool Requested => false;
+    public static bool Requested => MM2LaunchArgs.Has(Flag);
     [Serializable] public sealed class CheckRecord { public string name; public bool passed = true; }
     [Serializable] public sealed class Frame {
         public string file, arena, layout, stage;

@@ -386,7 +386,9 @@ namespace Moonmail2 {
         int oldRate;
 
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
-        static void Boot() {}
+        static void Boot() {
+            if (MM2LaunchArgs.Has("--mm2-menu37-out")) new GameObject("Menu37 opt-in proof").AddComponent<MM2Menu37Proof>();
+        }
 
         IEnumerator Start() {
             string[] args = System.Environment.GetCommandLineArgs();

@@ -32,7 +32,7 @@ namespace Moonmail2
         /// </summary>
         private const int EndingFrames = 8 * Rate; // extra capture / stability window
 
-        public static bool Requested => false;
+        public static bool Requested => MM2LaunchArgs.Has(Flag);
         private MM2Scene scene;
         private MM2Duel duel;
         private MM2Menu menu;

@@ -220,7 +220,7 @@ namespace Moonmail2
         /// Guarded by writeLock; holds the first PNG write failure.
         /// </summary>
         private string writeError;
-        public static bool Requested { get { return false; } }
+        public static bool Requested { get { return MM2LaunchArgs.Has(Flag); } }
         /// <summary>
         /// Stills and clip frames keep the 2688:6336 (14:33) shape. For example, 3840 columns give
         /// 1629 rows and 2560 give 1086. The smallest width that reaches 1080 rows is 2545.

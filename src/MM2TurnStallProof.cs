@@ -32,7 +32,7 @@ namespace Moonmail2
         private MM2Scene scene; private MM2Duel duel; private MM2Menu menu; private MM2SoloOpponent bot;
         private string output; private bool done, hadArena, hadTerrain; private string arenaPref;
         private int terrainPref, captureRate; private readonly Report report = new Report();
-        public static bool Requested { get { return false; } }
+        public static bool Requested { get { return MM2LaunchArgs.Has(Flag); } }
         /// <summary>
         /// Reads the folder named after --mm2-turn-stall-out and refuses one that already has
         /// entries, so the report and screenshots never mix with files from an earlier run.

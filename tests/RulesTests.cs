@@ -11,6 +11,31 @@ namespace Moonmail2.Tests
     public class RulesTests
     {
         [Fact]
+        public void ShotFliesAndLandsOnFlatGround()
+        {
+            Vector2 v = MM2Ballistics.Launch(45f, 55f, 1);
+            var r = MM2Ballistics.Fly(new Vector2(5f, 1f), v, 0f, x => 0f, null, MM2Ballistics.ProjectileRadius);
+            Assert.True(r.landed);
+            Assert.True(r.contact.x > 5f && Mathf.Abs(r.contact.y) < 0.3f);
+            // A tail wind carries the same shot further.
+            var windy = MM2Ballistics.Fly(new Vector2(5f, 1f), v, MM2SolarWind.Acceleration(4), x => 0f, null, MM2Ballistics.ProjectileRadius);
+            Assert.True(windy.contact.x > r.contact.x);
+            // A carrier standing where the shot lands takes the hit instead of the ground.
+            var hit = MM2Ballistics.Fly(new Vector2(5f, 1f), v, 0f, x => 0f, new[] { MM2BodyGeometry.Center(new Vector2(r.contact.x, 0f)) }, MM2Duel.HitRadius + MM2Ballistics.ProjectileRadius);
+            Assert.Equal(0, hit.hitBody);
+            Assert.True(hit.contact.y > 0.3f);
+        }
+
+        [Fact]
+        public void SplashFallsOffWithDistance()
+        {
+            Assert.Equal(MM2Ballistics.DirectDamage, MM2Ballistics.SplashDamage(9f, true));
+            Assert.Equal(22f, MM2Ballistics.SplashDamage(0.5f, false));
+            Assert.Equal(11f, MM2Ballistics.SplashDamage(2.6f, false), 3);
+            Assert.Equal(0f, MM2Ballistics.SplashDamage(5f, false));
+        }
+
+        [Fact]
         public void TurnsAlternateSidesAndEndWithAWinner()
         {
             var t = new MM2Teams(2, 2);

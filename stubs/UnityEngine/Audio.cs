@@ -39,7 +39,6 @@ namespace UnityEngine
         public int priority { get; set; } = 128;
         public float spatialBlend { get; set; }
 
-        public void PlayOneShot(AudioClip clip) { }
         public void PlayOneShot(AudioClip clip, float volumeScale) { }
         public void Stop() { }
     }

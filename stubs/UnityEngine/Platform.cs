@@ -8,28 +8,19 @@ namespace UnityEngine
 {
     public enum FullScreenMode
     {
-        ExclusiveFullScreen = 0,
         FullScreenWindow = 1,
-        MaximizedWindow = 2,
         Windowed = 3
     }
 
     public enum RuntimePlatform
     {
-        OSXEditor = 0,
-        OSXPlayer = 1,
-        WindowsPlayer = 2,
-        WindowsEditor = 7,
         IPhonePlayer = 8,
-        Android = 11,
         LinuxPlayer = 13,
-        LinuxEditor = 16,
         tvOS = 31
     }
 
     public enum ColorSpace
     {
-        Uninitialized = -1,
         Gamma = 0,
         Linear = 1
     }
@@ -196,7 +187,6 @@ namespace UnityEngine
 
     public enum TouchScreenKeyboardType
     {
-        Default = 0,
         ASCIICapable = 1
     }
 

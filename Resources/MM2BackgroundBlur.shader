@@ -1,0 +1,1 @@
+Shader "Moonmail2/Background Blur" { }

@@ -1,0 +1,1 @@
+Shader "Moonmail2/Island Surface" { }

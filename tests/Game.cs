@@ -1,0 +1,65 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using UnityEngine;
+
+namespace Moonmail2.Tests
+{
+    // Starts the game as the start program does: the engine stand-in's player loop with the first scene.
+    public static class Game
+    {
+        public static readonly string Root = FindRoot();
+
+        static string FindRoot()
+        {
+            for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
+                if (File.Exists(Path.Combine(dir.FullName, "Moonmail2.csproj"))) return dir.FullName;
+            throw new DirectoryNotFoundException("repository root");
+        }
+
+        public static string FreshFolder()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "mm2-tests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+
+        // A fresh engine and persistent data folder, then the scene (MM2Scene unless given).
+        public static GameObject Start(Type scene = null)
+        {
+            scene = scene ?? typeof(MM2Scene);
+            Environment.SetEnvironmentVariable("MM2_UNPACED", "1");
+            Environment.SetEnvironmentVariable("MM2_PERSISTENT_DATA_PATH", FreshFolder());
+            EngineHost.ResourcesRoot = Path.Combine(Root, "Resources");
+            GameObject root = null;
+            EngineHost.Start(scene.Assembly, () => { root = new GameObject(scene.Name); root.AddComponent(scene); return root; });
+            return root;
+        }
+
+        public static void Frames(int n) { for (int i = 0; i < n; i++) EngineHost.Frame(); }
+
+        // Runs frames until the condition holds; false when it never did within the limit.
+        public static bool Until(Func<bool> done, int maxFrames = 3600)
+        {
+            for (int i = 0; i < maxFrames; i++) { if (done()) return true; EngineHost.Frame(); }
+            return done();
+        }
+
+        // Runs the start program in its own process (flags are read from the command line, as in a player).
+        public static int RunPlayer(out string output, int timeoutSeconds, params string[] args)
+        {
+            var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = Root };
+            info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Player.dll"));
+            foreach (var a in args) info.ArgumentList.Add(a);
+            info.Environment["MM2_UNPACED"] = "1";
+            info.Environment["MM2_PERSISTENT_DATA_PATH"] = FreshFolder();
+            using var p = Process.Start(info);
+            var err = p.StandardError.ReadToEndAsync();
+            var outText = p.StandardOutput.ReadToEndAsync();
+            bool ended = p.WaitForExit(timeoutSeconds * 1000);
+            if (!ended) { p.Kill(true); p.WaitForExit(); }
+            output = outText.Result + err.Result;
+            return ended ? p.ExitCode : -1;
+        }
+    }
+}
