@@ -189,7 +189,26 @@ namespace Moonmail2 {
             // Binding only succeeds on the Main page after the first turn has started.
             return menu && duel && scene && scene.Terrain && menu.Current == MM2Menu.Page.Main && duel.TurnNumber > 0;
         }
+        // Opt-in: either flag puts the proof on the scene object; the compact flag picks the
+        // eight-Standard mode.
+        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
+        static void Attach() {
+            MM2Scene host = MM2LaunchArgs.Has(Flag) || MM2LaunchArgs.Has(CompactFlag) ? FindFirstObjectByType<MM2Scene>() : null;
+            if (host != null) host.gameObject.AddComponent<MM2ApprovedRidgeProof>().compact = MM2LaunchArgs.Has(CompactFlag);
+        }
+        // Begins once on the ordinary cold Main with an accepted fresh output; the wall limit
+        // then bounds the whole run.
         void Update() {
+            float limit = compact ? CompactMaxSeconds : MaxSeconds;
+            if (running && Time.realtimeSinceStartup - started > limit) Finish(limit + " s limit");
+            if (attempted || !Bind()) return;
+            attempted = true;
+            string error;
+            capture = compact ? TryCompactOutput(MM2LaunchArgs.All, true, out output, out error)
+                : TryOutput(MM2LaunchArgs.All, true, out output, out error);
+            if (!capture) { Debug.LogError((compact ? "MM2_COMPACT_STANDARD_PROOF" : "MM2_APPROVED_RIDGE_PROOF") + " FAIL refused: " + error); return; }
+            Directory.CreateDirectory(output);
+            Begin();
         }
         void Begin() {
             // HasKey tells an absent key apart from a stored empty string, so Finish can restore

@@ -282,9 +282,32 @@ namespace Moonmail2
         int firstTarget = -1;
         int chosenTarget = -1;
 
+        /// <summary>
+        /// Before the scene loads: plans the run from the launch, snapshots the preferences the
+        /// run changes and persists the first runnable cell with the run spacing, so the cold boot
+        /// already stands in a suite world. Only the suite flag does anything.
+        /// </summary>
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
         static void PrepareBoot()
         {
+            string[] args = MM2LaunchArgs.All;
+            if (Array.IndexOf(args, Flag) < 0) return;
+            var plan = PlanBootFromArgs(args, Application.dataPath, Preflight, PersistentDefaultOutput());
+            bootDone = true; bootOptions = plan.options; bootError = plan.error;
+            boot.skipped.AddRange(plan.skipped);
+            BootReceipt("prepare", args, plan.error, plan);
+            if (bootError != null) { boot.failure = bootError; return; }
+            Application.logMessageReceived += CaptureStartupError;
+            if (plan.chosenCell == null) { boot.failure = "no requested cell passed preflight"; return; }
+            Snapshot(original);
+            TrySplit(plan.chosenCell, out string world, out _, out MM2TerrainKind kind);
+            PlayerPrefs.SetString("Moonmail2.Arena.v1", world);
+            PlayerPrefs.SetInt("mm2.terrain.approved.v1", (int)kind);
+            PlayerPrefs.Save();
+            MM2Spacing.Selected = RunSpacing;
+            MM2Spacing.AutomationLock = true;
+            boot.chosenCell = plan.chosenCell; boot.persistedArena = world; boot.persistedTerrain = kind.ToString();
+            boot.persistedSpacing = MM2Spacing.Selected.ToString(); boot.prepared = true;
         }
 
         /// <summary>
@@ -461,13 +484,29 @@ namespace Moonmail2
                 boot.startupErrors.Add(type + ": " + message + (string.IsNullOrEmpty(stack) ? "" : " @ " + stack.Split('\n')[0]));
         }
 
+        /// <summary>
+        /// After the scene loads: a planned run goes onto the scene object; invalid arguments are
+        /// only reported, and quit with 1 when the exit flag asked for a code.
+        /// </summary>
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
         static void Bootstrap()
         {
+            if (!bootDone) return;
+            if (bootError != null)
+            {
+                Debug.LogError("MM2_SUITE_PROOF FAIL boot: " + bootError);
+                if (bootOptions.exit) Application.Quit(1);
+                return;
+            }
+            var scene = FindFirstObjectByType<MM2Scene>();
+            if (scene != null) Install(scene.gameObject);
         }
 
+        // Puts the proof beside the host's menu and duel with the options planned at boot.
         public static void Install(GameObject host)
         {
+            if (host.GetComponent<MM2ArenaSuiteProof>() == null)
+                host.AddComponent<MM2ArenaSuiteProof>().options = bootOptions;
         }
 
         /// <summary>
@@ -490,7 +529,45 @@ namespace Moonmail2
             if (instance == this) RestorePreferences();
         }
 
-        void Update() { }
+        /// <summary>
+        /// Waits up to StartupBudget for the ordinary Main, then saves what Finish restores, pins
+        /// one simulated step per frame and starts All; the total budget bounds the whole run.
+        /// </summary>
+        void Update()
+        {
+            if (running && Time.realtimeSinceStartup - started > totalBudget)
+                Finish(totalBudget.ToString("0") + " s total wall budget exhausted");
+            if (attempted) return;
+            menu = GetComponent<MM2Menu>(); duel = GetComponent<MM2Duel>(); scene = GetComponent<MM2Scene>();
+            if (menu == null || duel == null || scene == null || menu.Current != MM2Menu.Page.Main || duel.TurnNumber == 0)
+            {
+                if (Time.realtimeSinceStartup > StartupBudget) { attempted = true; StartupFailure(); }
+                return;
+            }
+            attempted = true;
+            Application.logMessageReceived -= CaptureStartupError;
+            savedArena = menu.SelectedArenaId; savedTerrain = menu.SelectedTerrain; savedPeople = menu.People;
+            savedCaptureFramerate = Time.captureFramerate;
+            Time.captureFramerate = SimFps;
+            Directory.CreateDirectory(options.output);
+            cellBudget = CellBudgetFor(options.width, HeightFor(options.width, SuiteColumns, SuiteRows),
+                options.clipWidth, HeightFor(options.clipWidth, SuiteColumns, SuiteRows));
+            totalBudget = StartupBudget + cellBudget * options.cells.Count + TotalBudgetMargin;
+            manifest.boot = boot; manifest.originalPreferences = original;
+            manifest.requested = options.cells; manifest.requestedCells = options.cells.Count;
+            manifest.commandLine = string.Join(" ", MM2LaunchArgs.All);
+            manifest.unityVersion = Application.unityVersion; manifest.platform = Application.platform.ToString();
+            manifest.gpu = SystemInfo.graphicsDeviceName; manifest.cameraMode = options.camera.ToString();
+            manifest.screenWidth = Screen.width; manifest.screenHeight = Screen.height;
+            manifest.stillWidth = options.width; manifest.clipWidth = options.clipWidth;
+            manifest.clipFps = ClipPlan.Fps; manifest.simFps = SimFps; manifest.clipsRendered = !NoClips;
+            manifest.cellBudgetSeconds = cellBudget; manifest.totalBudgetSeconds = totalBudget;
+            manifest.timeSemantics = "Time.captureFramerate = " + SimFps + ": one frame is one simulated step; clip times are simulated, budgets are wall seconds";
+            manifest.method = "Public MM2Menu arena/terrain selection + StartPair (2v2, 2 people) per approved suite cell; "
+                + "real SetAim + Fire shots resolved by ordinary frames; rematch and replay; stills and 30 fps clips from the production camera";
+            running = true; started = Time.realtimeSinceStartup;
+            StartCoroutine(All());
+        }
 
         static void Require(bool ok, string why)
         {

@@ -743,9 +743,15 @@ namespace Moonmail2
             return fail == 0 ? 0 : 1;
         }
 
+        // Opt-in: only the flag puts the proof on the scene object, beside the menu and duel.
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
         static void Boot()
         {
+            MM2Scene host = MM2LaunchArgs.Has(Flag) ? FindFirstObjectByType<MM2Scene>() : null;
+            if (host != null && instance == null)
+            {
+                instance = host.gameObject.AddComponent<MM2AspectRatioProof>();
+            }
         }
 
         static MM2AspectRatioProof instance;
@@ -808,8 +814,50 @@ namespace Moonmail2
         readonly Dictionary<string, PendingClip> sequences = new Dictionary<string, PendingClip>();
         readonly List<string> concatLines = new List<string>();
 
+        // Waits for the ordinary Main (menu, duel, first turn), saves exactly what Finish
+        // restores, then parses the launch, runs the pure checks and starts Drive.
         void Update()
         {
+            if (attempted)
+            {
+                return;
+            }
+            menu = GetComponent<MM2Menu>();
+            duel = GetComponent<MM2Duel>();
+            scene = GetComponent<MM2Scene>();
+            if (menu == null || duel == null || scene == null || menu.Current != MM2Menu.Page.Main || duel.TurnNumber == 0)
+            {
+                return;
+            }
+            attempted = true;
+            savedArena = menu.SelectedArenaId;
+            savedTerrain = menu.SelectedTerrain;
+            savedSize = menu.TeamSize;
+            savedPeople = menu.People;
+            hadArenaPref = PlayerPrefs.HasKey("Moonmail2.Arena.v1");
+            arenaPref = PlayerPrefs.GetString("Moonmail2.Arena.v1", "");
+            hadTerrainPref = PlayerPrefs.HasKey("mm2.terrain.approved.v1");
+            terrainPref = PlayerPrefs.GetInt("mm2.terrain.approved.v1", 0);
+            savedCaptureFramerate = Time.captureFramerate;
+            started = Time.realtimeSinceStartup;
+            string error;
+            if (!TryParse(MM2LaunchArgs.All, Application.dataPath, out options, out error))
+            {
+                Finish(error);
+                return;
+            }
+            assetsDir = Path.Combine(options.output, "assets");
+            Directory.CreateDirectory(assetsDir);
+            manifest.unityVersion = Application.unityVersion;
+            manifest.gpu = SystemInfo.graphicsDeviceName;
+            manifest.commandLine = string.Join(" ", MM2LaunchArgs.All);
+            manifest.windowWidth = Screen.width;
+            manifest.windowHeight = Screen.height;
+            Check(RunChecks(line => Debug.Log(Log + " " + line)) == 0, "MM2_ASPECT_CHECKS pure camera checks");
+            // Every frame is one simulated step, so frame counts since Fire are simulated time.
+            Time.captureFramerate = SimFps;
+            running = true;
+            StartCoroutine(Drive());
         }
 
         CamPhase phase;

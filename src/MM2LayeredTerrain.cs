@@ -138,8 +138,8 @@ namespace Moonmail2
         const float Gravity = 9.8f;
         /// <summary>
         /// The crater is a half-ellipse reaching CraterHalfWidth along the surface and CraterDepth
-        /// into it. CraterDepth = 1.25·√.67 and the half-width is twice that, so its area is 67%
-        /// of a 1.25 m disc.
+        /// into it. CraterDepth is about 1.25·√.67 and the half-width is twice it, so the area is
+        /// about 67% of a 1.25 m disc.
         /// </summary>
         const float CraterHalfWidth = 2.0463383f;
         const float CraterDepth = 1.0231692f;
@@ -258,7 +258,8 @@ namespace Moonmail2
         public int RemovedCells => removedCells;
         public int CrumbledCells => crumbledCells;
         /// <summary>
-        /// Falling cells shattered over a body or dropped below the grid.
+        /// Falling cells shattered over a body, dropped below the grid, or left without room where
+        /// their chunk came to rest.
         /// </summary>
         public int LostCells => lostCells;
         public int FallingCount => falling.Count;
@@ -282,8 +283,8 @@ namespace Moonmail2
         }
 
         /// <summary>
-        /// Makes solid every cell whose centre lies in [x0, x1) × [y0, y1), clamped to the grid.
-        /// New cells take their own index as Source. Nothing is detached here, even material that
+        /// Makes solid the cells between the grid lines nearest to the box edges, clamped to the
+        /// grid. New cells take their own index as Source. Nothing is detached here, even material that
         /// floats; DetachUnsupported or a nearby carve does that.
         /// </summary>
         public void Fill(float x0, float y0, float x1, float y1)
@@ -520,9 +521,9 @@ namespace Moonmail2
 
         /// <summary>
         /// Predicts Carve(hit) for a footprint of halfWidth around x at feet height, without
-        /// changing the terrain. Before and After are the highest tops at or below the feet
-        /// (BottomY where there is none), After with the crater, crumbled and detached cells gone.
-        /// FootprintRemoved counts those gone cells in the footprint's columns at or below the
+        /// changing the terrain. Before and After are the highest tops no more than .001 above the
+        /// feet (BottomY where there is none), After with the crater, crumbled and detached cells
+        /// gone. FootprintRemoved counts those gone cells in the footprint's columns at or below the
         /// feet; Detached is set when a detached cell was one of the tops giving Before.
         /// </summary>
         public SupportPreview PreviewSupportLoss(Hit hit, float x, float feet, float halfWidth)

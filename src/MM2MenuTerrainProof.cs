@@ -179,10 +179,29 @@ namespace Moonmail2
             return menu != null && menu.Current == MM2Menu.Page.Main && duel != null && duel.MenuOpen &&
                 duel.TurnNumber > 0 && scene != null && scene.Terrain != null && duel.ArenaCamera != null;
         }
-        private bool Begin() {
-            return false;
+        // Opt-in: only the startup flag puts the proof on the scene object, and only the flag
+        // sets startupRequested.
+        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
+        private static void Attach() {
+            MM2Scene host = MM2LaunchArgs.Has(StartupFlag) ? FindFirstObjectByType<MM2Scene>() : null;
+            if (host != null) host.gameObject.AddComponent<MM2MenuTerrainProof>().startupRequested = true;
         }
-        private void Update() { }
+        // Saves what Finish restores, claims the fresh output and starts the run and the marker
+        // observer. A refused output ends the attempt without touching the game.
+        private bool Begin() {
+            string error;
+            if (!TryOutput(MM2LaunchArgs.All, true, out outputDirectory, out error)) {
+                Debug.LogError("MM2_MENU_TERRAIN_PROOF completed=False refused: " + error); return false;
+            }
+            Directory.CreateDirectory(outputDirectory);
+            saved = menu.SelectedTerrain; size = menu.TeamSize; people = menu.People; arena = menu.SelectedArenaId;
+            started = Time.realtimeSinceStartup; running = true;
+            StartCoroutine(Guard()); StartCoroutine(ObserveRenderedTurns());
+            return true;
+        }
+        private void Update() {
+            if (startup.Take(true, startupRequested, MainReady())) Begin();
+        }
         private void LateUpdate() {
             if (!running || duel==null) return;
             int unit=duel.ActionableUnit;

@@ -22,7 +22,7 @@ namespace Moonmail2
         public const string MigrationKey = "mm2.spacing65.original.v1";
         static bool migrationChecked;
 
-        static string pendingReason, pendingChip;
+        static string pendingReason = "", pendingChip = "";
 
         public static bool IsBuild57(MM2SpacingOption o)
         {
@@ -98,7 +98,7 @@ namespace Moonmail2
 
         public static string AppliedCell { get; private set; }
 
-        public static string AppliedReason { get; private set; }
+        public static string AppliedReason { get; private set; } = "";
 
         public static string AppliedChip { get; private set; }
 

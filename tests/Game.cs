@@ -45,6 +45,37 @@ namespace Moonmail2.Tests
             return done();
         }
 
+        public static T Find<T>() where T : UnityEngine.Object => UnityEngine.Object.FindFirstObjectByType<T>();
+
+        // A key pressed for one frame, then released.
+        public static void Tap(UnityEngine.InputSystem.Key key, int holdFrames = 1)
+        {
+            UnityEngine.InputSystem.InputSystem.QueueStateEvent(UnityEngine.InputSystem.Keyboard.current, new UnityEngine.InputSystem.LowLevel.KeyboardState(key));
+            Frames(holdFrames);
+            UnityEngine.InputSystem.InputSystem.QueueStateEvent(UnityEngine.InputSystem.Keyboard.current, new UnityEngine.InputSystem.LowLevel.KeyboardState());
+            Frames(1);
+        }
+
+        // The mouse at a screen point (y up from the bottom, as the device reports it), with its buttons.
+        public static void Mouse(Vector2 screen, bool left = false, bool right = false)
+        {
+            var state = new UnityEngine.InputSystem.LowLevel.MouseState { position = screen };
+            if (left) state = state.WithButton(UnityEngine.InputSystem.LowLevel.MouseButton.Left);
+            if (right) state = state.WithButton(UnityEngine.InputSystem.LowLevel.MouseButton.Right);
+            UnityEngine.InputSystem.InputSystem.QueueStateEvent(UnityEngine.InputSystem.Mouse.current, state);
+            Frames(1);
+        }
+
+        // A left click at a GUI point (y down from the top of the screen).
+        public static void Click(Vector2 gui)
+        {
+            var screen = new Vector2(gui.x, Screen.height - gui.y);
+            Mouse(screen); Mouse(screen, true); Mouse(screen);
+        }
+
+        // Holds a key for some frames, then releases it.
+        public static void Hold(UnityEngine.InputSystem.Key key, int frames) { Tap(key, frames); }
+
         // Runs the start program in its own process (flags are read from the command line, as in a player).
         public static int RunPlayer(out string output, int timeoutSeconds, params string[] args)
         {

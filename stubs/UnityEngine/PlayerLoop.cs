@@ -147,6 +147,7 @@ namespace UnityEngine
             if (s_Stopped) return;
             if (s_MainThread < 0) s_MainThread = Thread.CurrentThread.ManagedThreadId;
             if (!s_Wall.IsRunning) s_Wall.Start();
+            ProcessDestroys();   // what the host destroyed between frames goes first, as if at the end of the last frame
             Time.Advance();
             if (!s_Unpaced)
             {
