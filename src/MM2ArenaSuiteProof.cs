@@ -298,8 +298,8 @@ namespace Moonmail2
             BootReceipt("prepare", args, plan.error, plan);
             if (bootError != null) { boot.failure = bootError; return; }
             Application.logMessageReceived += CaptureStartupError;
-            if (plan.chosenCell == null) { boot.failure = "no requested cell passed preflight"; return; }
             Snapshot(original);
+            if (plan.chosenCell == null) { boot.failure = "no requested cell passed preflight"; return; }
             TrySplit(plan.chosenCell, out string world, out _, out MM2TerrainKind kind);
             PlayerPrefs.SetString("Moonmail2.Arena.v1", world);
             PlayerPrefs.SetInt("mm2.terrain.approved.v1", (int)kind);

@@ -14,8 +14,11 @@ namespace Moonmail2.Tests
         {
             for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
                 if (File.Exists(Path.Combine(dir.FullName, "Moonmail2.csproj"))) return dir.FullName;
-            throw new DirectoryNotFoundException("repository root");
+            // Built elsewhere (an artifacts folder): the repository is where this file was compiled from.
+            return Path.GetDirectoryName(SourceFolder());
         }
+
+        static string SourceFolder([System.Runtime.CompilerServices.CallerFilePath] string file = "") => Path.GetDirectoryName(file);
 
         public static string FreshFolder()
         {
@@ -25,11 +28,14 @@ namespace Moonmail2.Tests
         }
 
         // A fresh engine and persistent data folder, then the scene (MM2Scene unless given).
-        public static GameObject Start(Type scene = null)
+        // keepData: the same persistent data folder as the last start (a relaunch).
+        // paced: 60 frames a second of real time, as a player runs (for play against another process).
+        public static GameObject Start(Type scene = null, bool keepData = false, bool paced = false)
         {
             scene = scene ?? typeof(MM2Scene);
-            Environment.SetEnvironmentVariable("MM2_UNPACED", "1");
-            Environment.SetEnvironmentVariable("MM2_PERSISTENT_DATA_PATH", FreshFolder());
+            Environment.SetEnvironmentVariable("MM2_UNPACED", paced ? null : "1");
+            if (!keepData || Environment.GetEnvironmentVariable("MM2_PERSISTENT_DATA_PATH") == null)
+                Environment.SetEnvironmentVariable("MM2_PERSISTENT_DATA_PATH", FreshFolder());
             EngineHost.ResourcesRoot = Path.Combine(Root, "Resources");
             GameObject root = null;
             EngineHost.Start(scene.Assembly, () => { root = new GameObject(scene.Name); root.AddComponent(scene); return root; });
@@ -91,6 +97,46 @@ namespace Moonmail2.Tests
             if (!ended) { p.Kill(true); p.WaitForExit(); }
             output = outText.Result + err.Result;
             return ended ? p.ExitCode : -1;
+        }
+
+        // The start program left running, paced at 60 fps as a player is: two processes playing together
+        // over a real network need the pacing. Dispose kills it if it is still running.
+        public static RunningPlayer StartPlayer(params string[] args) => new RunningPlayer(args);
+
+        public sealed class RunningPlayer : IDisposable
+        {
+            readonly Process process;
+            readonly System.Text.StringBuilder text = new System.Text.StringBuilder();
+
+            public RunningPlayer(string[] args)
+            {
+                var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = Root };
+                info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Player.dll"));
+                foreach (var a in args) info.ArgumentList.Add(a);
+                info.Environment.Remove("MM2_UNPACED");
+                info.Environment["MM2_PERSISTENT_DATA_PATH"] = FreshFolder();
+                process = new Process { StartInfo = info };
+                process.OutputDataReceived += (_, e) => { if (e.Data != null) lock (text) text.AppendLine(e.Data); };
+                process.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (text) text.AppendLine(e.Data); };
+                process.Start();
+                process.BeginOutputReadLine();
+                process.BeginErrorReadLine();
+            }
+
+            public string Output { get { lock (text) return text.ToString(); } }
+
+            // The exit code, or -1 (and the process killed) when it did not end in time.
+            public int Wait(int timeoutSeconds)
+            {
+                if (!process.WaitForExit(timeoutSeconds * 1000)) { Dispose(); return -1; }
+                process.WaitForExit();
+                return process.ExitCode;
+            }
+
+            public void Dispose()
+            {
+                try { if (!process.HasExited) { process.Kill(true); process.WaitForExit(); } } catch (InvalidOperationException) { }
+            }
         }
     }
 }

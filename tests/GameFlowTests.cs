@@ -30,9 +30,9 @@ namespace Moonmail2.Tests
             Assert.Equal(MM2Menu.Page.Main, menu.Current);
         }
 
-        static MM2Menu ToMainMenu()
+        static MM2Menu ToMainMenu(bool keepData = false)
         {
-            Game.Start();
+            Game.Start(keepData: keepData);
             Game.Frames(3);
             Game.Tap(Key.Space);
             var menu = Game.Find<MM2Menu>();
@@ -96,6 +96,11 @@ namespace Moonmail2.Tests
         static MM2Duel LocalMatch(out MM2Menu menu)
         {
             menu = ToMainMenu();
+            return LocalMatchFromMenu(menu);
+        }
+
+        static MM2Duel LocalMatchFromMenu(MM2Menu menu)
+        {
             menu.OpenLocal();
             Assert.True(menu.StartCrewMatch(new[] { CarrierKind.Post, CarrierKind.Relay }, new[] { CarrierKind.Cargo, CarrierKind.Zip }));
             var duel = Game.Find<MM2Duel>();
@@ -162,6 +167,119 @@ namespace Moonmail2.Tests
             Assert.Equal(angle, duel.AimDegrees);
             Assert.Equal(0, duel.ShotsFired);
             Assert.StartsWith("reason=right-click", drag.LastCancellation);
+        }
+
+        // Plays every turn with the computer's own planner until the match ends.
+        static void PlayToTheEnd(MM2Duel duel, int maxShots = 80)
+        {
+            var scene = Game.Find<MM2Scene>();
+            for (int shot = 0; shot < maxShots && !duel.IsFinished; shot++)
+            {
+                Assert.True(Game.Until(() => duel.CanAct || duel.IsFinished, 3600), duel.Status);
+                if (duel.IsFinished) break;
+                var plan = new MM2SoloOpponent.Planner(duel, scene.Terrain, duel.ActivePlayer);
+                while (!plan.Done) plan.WorkOne();
+                duel.SetAim(plan.Angle, plan.Power);
+                Assert.True(duel.Fire());
+            }
+            Assert.True(Game.Until(() => duel.IsFinished, 3600), duel.Status);
+        }
+
+        static void ClickResultButton(MM2Hud hud, Rect logical) { Game.Click(logical.center * hud.LastScale); }
+
+        [Fact]
+        public void AFinishedMatchShowsTheResultAndRematchMovesTheCrewsToAnotherCell()
+        {
+            var duel = LocalMatch(out var menu);
+            var hud = Game.Find<MM2Hud>();
+            string arena = menu.LastRandomArena; var terrain = menu.LastRandomTerrain;
+            int match = duel.MatchId;
+            PlayToTheEnd(duel);
+            Assert.True(Game.Until(() => hud.ResultShown, 600));
+            // The card's buttons stay disabled until its gate arms: a click then is ignored.
+            ClickResultButton(hud, hud.ResultLayout.Rematch);
+            Assert.Equal(0, hud.ResultButtonRematchClicks);
+            Assert.True(Game.Until(() => hud.ResultArmed, 600));
+            Assert.Equal(duel.Winner, hud.Result.WinningSide);
+            Assert.Equal(duel.Winner < 0 ? MM2ResultKind.Draw : MM2ResultKind.PlayerWins, hud.Result.Kind);
+            ClickResultButton(hud, hud.ResultLayout.Rematch);
+            Assert.Equal(1, hud.ResultButtonRematchClicks);
+            Assert.Equal(match + 1, duel.MatchId);
+            Assert.False(duel.IsFinished);
+            Assert.Equal(0, duel.ShotsFired);
+            Assert.True(menu.LastRandomArena != arena || menu.LastRandomTerrain != terrain);
+            Assert.Equal(new[] { CarrierKind.Post, CarrierKind.Relay, CarrierKind.Cargo, CarrierKind.Zip }, Enumerable.Range(0, 4).Select(duel.KindOf));
+        }
+
+        [Fact]
+        public void AClickOnAMainMenuModeCardOpensThatMode()
+        {
+            var menu = ToMainMenu();
+            // The menu's canvas is 1600x900 on a 1920x1080 screen; the second mode card (Pass and Play)
+            // sits at x 84..644, y 414..526 on it.
+            Game.Click(new Vector2(364f, 470f) * 1.2f);
+            Assert.Equal(MM2Menu.Page.Crew, menu.Current);
+            Assert.Equal(MM2Menu.PlayMode37.Local, menu.Mode37);
+        }
+
+        [Fact]
+        public void RKeyRestartsAndEscapeLeavesAndResumesTheMatch()
+        {
+            var duel = LocalMatch(out var menu);
+            int match = duel.MatchId;
+            Game.Tap(Key.Space);
+            Assert.True(Game.Until(() => duel.CanAct, 1800));
+            Game.Tap(Key.R);
+            Assert.Equal(match + 1, duel.MatchId);
+            Assert.Equal(0, duel.ShotsFired);
+            Game.Tap(Key.Escape);
+            Assert.Equal(MM2Menu.Page.Main, menu.Current);
+            Game.Tap(Key.Escape);
+            Assert.Equal(MM2Menu.Page.Playing, menu.Current);
+            Assert.True(Game.Until(() => duel.CanAct, 600));
+        }
+
+        [Fact]
+        public void SettingsAreSavedAppliedAndQuitEndsWithCodeZero()
+        {
+            var menu = ToMainMenu();
+            menu.ToggleSettings();
+            Game.Tap(Key.Space);
+            Assert.False(menu.SoundOn);
+            Assert.Equal(0f, AudioListener.volume);
+            menu.SetRightHanded(true);
+            // A relaunch reads both back from the saved preferences.
+            menu = ToMainMenu(keepData: true);
+            Assert.False(menu.SoundOn);
+            Assert.True(menu.RightHanded);
+            menu.OpenOnePlayer();
+            Assert.True(menu.StartCrewMatch(new[] { CarrierKind.Post, CarrierKind.Relay }, new[] { CarrierKind.Cargo, CarrierKind.Zip }));
+            var duel = Game.Find<MM2Duel>();
+            Assert.True(duel.HumanOnRight);
+            menu.QuitGame();
+            Game.Frames(1);
+            Assert.True(UnityEngine.EngineHost.QuitRequested);
+            Assert.Equal(0, UnityEngine.EngineHost.ExitCode);
+        }
+
+        [Fact]
+        public void RightHandedPassAndPlayMirrorsTheViewOnSideZerosTurnsOnly()
+        {
+            var menu = ToMainMenu();
+            menu.SetRightHanded(true);
+            var duel = LocalMatchFromMenu(menu);
+            for (int turn = 0; turn < 2; turn++)
+            {
+                Game.Frames(2);
+                Assert.Equal(duel.ActiveSide == 0, duel.ViewMirrored);
+                Game.Tap(Key.Escape);
+                Assert.False(duel.ViewMirrored);
+                Game.Tap(Key.Escape);
+                Assert.True(Game.Until(() => duel.CanAct, 600));
+                int next = duel.TurnNumber + 1;
+                Game.Tap(Key.Space);
+                Assert.True(Game.Until(() => duel.TurnNumber == next && duel.CanAct, 1800), duel.Status);
+            }
         }
     }
 }

@@ -1,0 +1,138 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text.Json;
+using System.Text.RegularExpressions;
+using Moonmail2;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using Xunit;
+using Xunit.Abstractions;
+
+namespace Moonmail2.Tests
+{
+    // The room service stand-in (stubs/RoomService) on a free port of 127.0.0.1, for the tests of one class.
+    public sealed class RoomService : IDisposable
+    {
+        readonly Process process;
+        readonly System.Text.StringBuilder log = new System.Text.StringBuilder();
+        public readonly string Url;
+
+        public RoomService()
+        {
+            var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+            info.ArgumentList.Add(Dll());
+            info.ArgumentList.Add("0");
+            process = new Process { StartInfo = info };
+            var listening = new System.Threading.ManualResetEventSlim();
+            string port = null;
+            process.OutputDataReceived += (_, e) =>
+            {
+                if (e.Data == null) return;
+                lock (log) log.AppendLine(e.Data);
+                var m = Regex.Match(e.Data, @"^RoomService listening on http://127\.0\.0\.1:(\d+)");
+                if (m.Success) { port = m.Groups[1].Value; listening.Set(); }
+            };
+            process.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (log) log.AppendLine(e.Data); };
+            process.Start();
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+            if (!listening.Wait(30000)) { Dispose(); throw new InvalidOperationException("RoomService did not start: " + Log); }
+            Url = "ws://127.0.0.1:" + port;
+            Environment.SetEnvironmentVariable(MM2OnlineConfig.EnvironmentVariable, Url);
+        }
+
+        public string Log { get { lock (log) return log.ToString(); } }
+
+        // Built through the tests' project reference: next to the projects' own outputs.
+        static string Dll()
+        {
+            string here = AppContext.BaseDirectory.TrimEnd('/', '\\'), leaf = Path.GetFileName(here), up = Path.GetDirectoryName(here);
+            foreach (var dll in new[] {
+                Path.Combine(up, "..", "RoomService", leaf, "RoomService.dll"),                                      // artifacts: bin/<project>/<config>
+                Path.Combine(Game.Root, "stubs", "RoomService", "bin", Path.GetFileName(up), leaf, "RoomService.dll") }) // bin/<Config>/<tfm>
+                if (File.Exists(dll)) return Path.GetFullPath(dll);
+            throw new FileNotFoundException("RoomService.dll (build tests/Moonmail2.Tests.csproj)");
+        }
+
+        public void Dispose()
+        {
+            try { if (!process.HasExited) { process.Kill(true); process.WaitForExit(); } } catch (InvalidOperationException) { }
+            process.Dispose();
+        }
+    }
+
+    // Online play against the room service stand-in: two game processes, or the game in this process with
+    // other clients (MM2OnlineSession components in the same engine, or a Player process).
+    public class OnlineTests : IClassFixture<RoomService>
+    {
+        readonly RoomService service;
+        readonly ITestOutputHelper output;
+        public OnlineTests(RoomService service, ITestOutputHelper output) { this.service = service; this.output = output; }
+
+        // Frames (paced, real time) until the condition holds or the seconds have passed.
+        static bool Until(Func<bool> done, double seconds)
+        {
+            var clock = Stopwatch.StartNew();
+            while (!done()) { if (clock.Elapsed.TotalSeconds > seconds) return false; EngineHost.Frame(); }
+            return true;
+        }
+
+        static MM2Menu ToMainMenu()
+        {
+            Game.Start(paced: true);
+            Game.Frames(3);
+            Game.Tap(Key.Space);
+            var menu = Game.Find<MM2Menu>();
+            Assert.True(Game.Until(() => MM2Boot76.Instance.Current == MM2Boot76.Phase.Done && menu.Current == MM2Menu.Page.Main, 120));
+            return menu;
+        }
+
+        static MM2OnlineSession OtherPlayer(string name) => new GameObject(name).AddComponent<MM2OnlineSession>();
+
+        static string Code(string text) => MM2OnlineCode.Normalize(text);
+
+        static JsonElement Report(string folder) =>
+            JsonDocument.Parse(File.ReadAllText(Path.Combine(folder, "online-proof65", "RESULT-ONLINE65.json"))).RootElement;
+
+        static (int unit, int owner, int side, int windLevel)[] Turns(JsonElement report) =>
+            report.GetProperty("turns").EnumerateArray().Select(t => (t.GetProperty("unit").GetInt32(), t.GetProperty("owner").GetInt32(),
+                t.GetProperty("side").GetInt32(), t.GetProperty("windLevel").GetInt32())).ToArray();
+
+        // The Online65 proof as host and guest processes: a manual start, both sides' aims and shots played
+        // and acknowledged, non-owners refused, turns alternating, and both games agreeing on every turn.
+        [Fact]
+        public void Online65ProofPassesAsHostAndGuest()
+        {
+            string hostDir = Game.FreshFolder(), guestDir = Game.FreshFolder(), url = "--moonmail-online-url=" + service.Url;
+            using var host = Game.StartPlayer(MM2Online65Proof.Flag, "--mm2-online-role", "host", "--mm2-capture-output", hostDir, "--mm2-proof65-exit", url);
+            string code = null;
+            var clock = Stopwatch.StartNew();
+            while (code == null && clock.Elapsed.TotalSeconds < 60)
+            {
+                System.Threading.Thread.Sleep(250);
+                try { code = Report(hostDir).GetProperty("code").GetString(); } catch (Exception) { }
+                if (string.IsNullOrEmpty(code)) code = null;
+            }
+            Assert.True(code != null, "host opened no room\n" + host.Output + service.Log);
+            using var guest = Game.StartPlayer(MM2Online65Proof.Flag, "--mm2-online-role", "guest", "--mm2-online-code", code, "--mm2-capture-output", guestDir, "--mm2-proof65-exit", url);
+            int guestExit = guest.Wait(150), hostExit = host.Wait(30);
+            output.WriteLine("proof pair took " + clock.Elapsed.TotalSeconds.ToString("F0") + " s\n" + service.Log);
+            JsonElement h = Report(hostDir), g = Report(guestDir);
+            output.WriteLine(h.ToString());
+            Assert.True(hostExit == 0 && guestExit == 0, "exits " + hostExit + "/" + guestExit + "\n" + h + "\n" + g + "\n" + host.Output + guest.Output);
+            Assert.True(h.GetProperty("passed").GetBoolean() && g.GetProperty("passed").GetBoolean());
+            Assert.True(h.GetProperty("manualStart").GetBoolean());
+            Assert.Equal(code, g.GetProperty("code").GetString());
+            Assert.Equal(h.GetProperty("seed").GetInt32(), g.GetProperty("seed").GetInt32());
+            // Both games saw the same turns: unit, owner, side and wind, with the sides alternating.
+            var hostTurns = Turns(h);
+            Assert.Equal(hostTurns, Turns(g));
+            for (int i = 1; i < hostTurns.Length; i++) Assert.NotEqual(hostTurns[i - 1].side, hostTurns[i].side);
+            Assert.Equal(0, h.GetProperty("corrections").GetInt32());
+            Assert.Equal(0, g.GetProperty("corrections").GetInt32());
+        }
+    }
+}
