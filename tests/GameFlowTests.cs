@@ -86,9 +86,11 @@ namespace Moonmail2.Tests
             var duel = Game.Find<MM2Duel>();
             Assert.True(Game.Until(() => duel.CanAct, 600), duel.Status);
             int first = duel.ActiveSide;
+            Assert.Equal(MM2SolarWind.LevelForTurn(duel.Seed, 1), duel.WindLevel);
             Game.Tap(Key.Space);
             Assert.True(Game.Until(() => duel.TurnNumber == 2 && duel.CanAct, 1800), duel.Status);
             Assert.Equal(1 - first, duel.ActiveSide);
+            Assert.Equal(MM2SolarWind.LevelForTurn(duel.Seed, 2), duel.WindLevel);
             Assert.False(duel.IsComputerTurn);
         }
 
@@ -121,6 +123,17 @@ namespace Moonmail2.Tests
             Game.Hold(Key.D, 30);
             Assert.True(duel.MovesRemaining < moves);
             Assert.NotEqual(x, duel.CarrierPosition(duel.ActivePlayer).x);
+            // The on-screen arrow beside the carrier walks it, toward that side of the screen, while it is held.
+            var hud = Game.Find<MM2Hud>();
+            Assert.True(hud.ArrowsShown);
+            float left = duel.MovesRemaining, before = duel.CarrierPosition(duel.ActivePlayer).x;
+            var arrow = new Vector2(hud.LeftArrowHit.center.x, hud.LeftArrowHit.center.y) * hud.LastScale;
+            var screen = new Vector2(arrow.x, Screen.height - arrow.y);
+            Game.Mouse(screen); Game.Mouse(screen, true);
+            Game.Frames(20);
+            Game.Mouse(screen);
+            Assert.True(duel.MovesRemaining < left);
+            Assert.Equal(duel.ViewDirection(-1f), Mathf.Sign(duel.CarrierPosition(duel.ActivePlayer).x - before));
             // Walking never goes further than the moves a turn allows.
             Game.Hold(Key.D, 600);
             float stopped = duel.CarrierPosition(duel.ActivePlayer).x;
@@ -202,6 +215,8 @@ namespace Moonmail2.Tests
             Assert.True(Game.Until(() => hud.ResultArmed, 600));
             Assert.Equal(duel.Winner, hud.Result.WinningSide);
             Assert.Equal(duel.Winner < 0 ? MM2ResultKind.Draw : MM2ResultKind.PlayerWins, hud.Result.Kind);
+            if (duel.Winner >= 0) Assert.Equal(0, duel.LivingOnSide(1 - duel.Winner));
+            Assert.True(duel.LayeredModel.RemovedCells > 0);
             ClickResultButton(hud, hud.ResultLayout.Rematch);
             Assert.Equal(1, hud.ResultButtonRematchClicks);
             Assert.Equal(match + 1, duel.MatchId);
@@ -280,6 +295,44 @@ namespace Moonmail2.Tests
                 Game.Tap(Key.Space);
                 Assert.True(Game.Until(() => duel.TurnNumber == next && duel.CanAct, 1800), duel.Status);
             }
+        }
+
+        [Fact]
+        public void TheLayoutLabStartsALabMatchItsOptionsSwitchItAndSpacingReplays()
+        {
+            System.Environment.SetEnvironmentVariable("MM2_LAYOUT_PROOF", "1");
+            try
+            {
+                Game.Start();
+                // The same switch opts in the lab's own proof; this test drives the lab itself.
+                UnityEngine.Object.DestroyImmediate(Game.Find<MM2LayoutProof62>().gameObject);
+                Game.Frames(3);
+                Game.Tap(Key.Space);
+                var menu = Game.Find<MM2Menu>();
+                var duel = Game.Find<MM2Duel>();
+                var hud = Game.Find<MM2Hud>();
+                Assert.True(MM2LayoutLab.DiagnosticsAvailable);
+                menu.OpenLayoutTest();
+                Assert.True(menu.OnLayoutTestPage);
+                Assert.True(menu.StartLayoutTest(), menu.Current.ToString());
+                Assert.True(Game.Until(() => duel.CanAct, 600), duel.Status);
+                Assert.True(MM2LayoutLab.ActiveForMatch);
+                var option = MM2LayoutLab.Options.First(o => o != MM2LayoutLab.Option);
+                Assert.True(menu.SwitchLayoutTest(option), duel.LastLayoutTestError);
+                Assert.True(Game.Until(() => duel.CanAct, 600), duel.Status);
+                Assert.Equal(option, MM2LayoutLab.Option);
+                // Back on an ordinary crew match, the spacing sheet compares and replays another spacing.
+                menu.OpenMain(); menu.CloseLayoutTest();
+                LocalMatchFromMenu(menu);
+                Assert.False(MM2LayoutLab.ActiveForMatch);
+                int match = duel.MatchId;
+                hud.OpenSpacingSheet();
+                Assert.True(hud.SpacingSheetOpen);
+                Assert.True(hud.ReplaySpacing(MM2SpacingOption.Closer20));
+                Assert.Equal(MM2SpacingOption.Closer20, MM2Spacing.Active);
+                Assert.Equal(match + 1, duel.MatchId);
+            }
+            finally { System.Environment.SetEnvironmentVariable("MM2_LAYOUT_PROOF", null); }
         }
     }
 }

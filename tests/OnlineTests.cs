@@ -134,5 +134,98 @@ namespace Moonmail2.Tests
             Assert.Equal(0, h.GetProperty("corrections").GetInt32());
             Assert.Equal(0, g.GetProperty("corrections").GetInt32());
         }
+
+        // This game hosts a listed room and plays a whole match against a guest process (the Online65 proof as
+        // guest, playing on to the end): the room is in the open-rooms list, the guest joins by its code, the
+        // host starts, both sides' acts reach the other and are acknowledged, turns alternate, both games
+        // agree at every end of turn and on the winner, a rematch starts match 2 in the same room, and the
+        // guest leaving then closes the room here.
+        [Fact]
+        public void HostedMatchPlaysToOneWinnerRematchesAndClosesWhenTheGuestLeaves()
+        {
+            var menu = ToMainMenu();
+            var duel = menu.GetComponent<MM2Duel>();
+            var scene = menu.GetComponent<MM2Scene>();
+            menu.OpenOnline();
+            var online = menu.Online;
+            Assert.True(Until(() => online.Connected && online.IsHost, 20), online.Status + online.Error);
+            string code = Code(online.YourCode);
+            Assert.True(online.OwnRoomListed);
+            Assert.True(Until(() => menu.RoomDirectory.Rooms.Any(r => Code(r.code) == code), 30), "not in the open-rooms list");
+
+            string guestDir = Game.FreshFolder();
+            using var guest = Game.StartPlayer(MM2Online65Proof.Flag, "--mm2-online-role", "guest", "--mm2-online-code", code,
+                "--mm2-online-shots", "999", "--mm2-capture-output", guestDir, "--mm2-proof65-exit", "--moonmail-online-url=" + service.Url);
+            Assert.True(Until(() => online.Players == 2 && online.CanStart, 60), online.Status + "\n" + guest.Output);
+            Assert.Equal(1, online.Participants.Single(p => p.seat != 0).seat);
+            // The guest holds 3 s in the lobby to see that joining did not start the match.
+            var held = Stopwatch.StartNew();
+            Until(() => held.Elapsed.TotalSeconds > 5, 10);
+            Assert.False(online.MatchReady);
+            Assert.True(online.StartMatch());
+            Assert.True(Until(() => menu.Current == MM2Menu.Page.Playing, 20), online.Error);
+            int seed = duel.Seed;
+
+            // Our turns: a short walk, an aim, then the computer player's planned shot.
+            var turns = new List<(int unit, int owner, int side, int windLevel)>();
+            int step = 0, aimedAt = 0, moves = 0, fires = 0;
+            var clock = Stopwatch.StartNew();
+            while (!duel.IsFinished)
+            {
+                Assert.True(clock.Elapsed.TotalSeconds < 150, "match did not end; turn " + duel.TurnNumber);
+                Assert.True(duel.NetworkEndReason == "" && !online.Ended, duel.NetworkEndReason + online.Error);
+                if (duel.Phase == "Ready" && turns.Count < duel.TurnNumber)
+                {
+                    turns.Add((duel.ActivePlayer, online.OwnerOfUnit(duel.ActivePlayer), duel.ActiveSide, duel.WindLevel));
+                    step = 0;
+                }
+                if (duel.NetworkLocalTurn && duel.CanAct)
+                {
+                    if (step == 0) { for (int i = 0; i < 4; i++) duel.MoveActive(turns.Count % 4 < 2 ? .1f : -.1f); moves++; step = 1; }
+                    else if (step == 1)
+                    {
+                        var plan = new MM2SoloOpponent.Planner(duel, scene.Terrain, duel.ActivePlayer);
+                        while (!plan.Done) plan.WorkOne();
+                        duel.SetAim(plan.Angle, plan.Power);
+                        aimedAt = Time.frameCount; step = 2;
+                    }
+                    else if (step == 2 && Time.frameCount > aimedAt + 10) { Assert.True(duel.Fire()); fires++; step = 3; }
+                }
+                EngineHost.Frame();
+            }
+            output.WriteLine("match 1 over after " + clock.Elapsed.TotalSeconds.ToString("F0") + " s, " + turns.Count + " turns, winner " + duel.Winner + "; " + duel.Status);
+            Assert.InRange(duel.Winner, 0, 1);
+            Assert.True(moves > 0 && fires > 0 && online.LastAckedSeq > 0);
+            for (int i = 1; i < turns.Count; i++) Assert.NotEqual(turns[i - 1].side, turns[i].side);
+            Assert.Contains(turns, t => t.owner == 0);
+            Assert.Contains(turns, t => t.owner == 1);
+
+            // The rematch: match 2 in the same room. It starts only when both games have reported the match
+            // done, which each does only after checking the other's final snapshot, the winner included.
+            Assert.True(Until(() => online.CanRematchInRoom, 20), online.Error);
+            int before = duel.MatchId;
+            menu.RematchOnline();
+            Assert.True(Until(() => online.MatchNumber == 2 && duel.MatchId != before && !duel.IsFinished, 20), online.Error + duel.NetworkEndReason);
+            Assert.Equal(code, Code(online.YourCode));
+            Assert.Equal(1, duel.TurnNumber);
+
+            // The guest's proof leaves 10 s after its match ended: the room closes for us.
+            Assert.True(Until(() => online.Ended, 40), "room still open");
+            output.WriteLine(online.Error + "\n" + service.Log);
+            Assert.Equal("The room closed (player_left).", online.Error);
+            Assert.Equal(online.Error, duel.NetworkEndReason);
+            guest.Wait(30);
+
+            // The guest's view of match 1: the same setup and turns, its acts acknowledged, our shots and moves
+            // replayed with no correction, and no failure.
+            JsonElement g = Report(guestDir);
+            output.WriteLine(g.ToString());
+            Assert.Equal("", g.GetProperty("error").GetString());
+            Assert.Equal(seed, g.GetProperty("seed").GetInt32());
+            Assert.Equal(online.ArenaId, g.GetProperty("arena").GetString());
+            Assert.True(g.GetProperty("acks").GetInt32() > 0 && g.GetProperty("localShots").GetInt32() > 0 && g.GetProperty("remoteShots").GetInt32() >= fires);
+            Assert.Equal(0, g.GetProperty("corrections").GetInt32());
+            Assert.Equal(turns.ToArray(), Turns(g));
+        }
     }
 }

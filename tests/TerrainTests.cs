@@ -29,8 +29,7 @@ namespace Moonmail2.Tests
         public void LayeredCheckSuiteReportsNoFailure(string suite)
         {
             var log = new List<string>();
-            var sw = System.Diagnostics.Stopwatch.StartNew();
-            Action<string> add = l => log.Add(sw.ElapsedMilliseconds + " " + l);
+            Action<string> add = log.Add;
             int result = suite switch
             {
                 "Layered" => MM2LayeredChecks.Run(add) > 0 ? 0 : 1,
@@ -39,7 +38,7 @@ namespace Moonmail2.Tests
                 "ComputerTurnStall" => MM2ComputerTurnStallChecks.Run(add),
                 _ => MM2LandingContactChecks.Run(add), // 0 pass, 1 fail, "FAIL ..." lines
             };
-            foreach (var l in log) output.WriteLine(l);
+            output.WriteLine(log.LastOrDefault());
             Assert.Empty(log.Where(l => l.Contains("FAIL")));
             Assert.Equal(0, result);
         }
@@ -63,9 +62,97 @@ namespace Moonmail2.Tests
                 "SuiteRender" => MM2ArenaSuiteRenderChecks.Run(log.Add),
                 _ => MM2ArenaSuiteRubbleChecks.Run(log.Add),
             };
-            foreach (var line in log.Where(l => l.Contains("FAIL") || l.Contains("_OK") || l.StartsWith("facade"))) output.WriteLine(line);
+            foreach (var line in log.Where(l => l.Contains("FAIL") || l.Contains("CHECKS"))) output.WriteLine(line);
             Assert.Empty(log.Where(l => l.Contains("FAIL")));
             Assert.True(ok);
+        }
+
+        // A crew match on an offered layered suite cell (Two levels in the purple arena: an upper
+        // floor over a lower one), the first mover's aim set and fired; returns at the impact frame.
+        static readonly CarrierKind[] CrewA = { CarrierKind.Post, CarrierKind.Relay }, CrewB = { CarrierKind.Cargo, CarrierKind.Zip };
+        static (MM2Menu menu, MM2Duel duel, MM2Scene scene) StartMatch()
+        {
+            Game.Start();
+            Game.Frames(3);
+            var menu = Game.Find<MM2Menu>();
+            Assert.Contains(new KeyValuePair<string, MM2TerrainKind>("lunar-purple", MM2TerrainKind.TwoLevels), MM2CrewSelection.OfferedCells());
+            var duel = Game.Find<MM2Duel>();
+            Rematch(menu, duel);
+            return (menu, duel, Game.Find<MM2Scene>());
+        }
+        static void Rematch(MM2Menu menu, MM2Duel duel)
+        {
+            Assert.True(menu.StartCrewMatch(CrewA, CrewB, "lunar-purple", MM2TerrainKind.TwoLevels));
+            Assert.True(Game.Until(() => duel.CanAct, 600), duel.Status);
+        }
+        // Low and soft: the parcel meets the rock under the opposing upper floor, which breaks away.
+        static void FireIntoTheGround(MM2Duel duel)
+        {
+            duel.SetAim(20f, 39f);
+            Assert.True(duel.Fire());
+            Assert.True(Game.Until(() => duel.ImpactsResolved == 1, 600), duel.Status);
+        }
+
+        [Fact]
+        public void ShotCarvesTheLayeredGroundAndAUnitFallsWithASettlingChunk()
+        {
+            var (_, duel, _) = StartMatch();
+            var model = duel.LayeredModel;
+            int cells = model.CellCount, revision = model.Revision;
+            var y0 = Enumerable.Range(0, duel.UnitCount).Select(u => duel.CarrierPosition(u).y).ToArray();
+            Assert.All(Enumerable.Range(0, duel.UnitCount), u => Assert.True(duel.UnitGrounded(u)));
+
+            FireIntoTheGround(duel);
+            output.WriteLine($"impact {duel.LastImpact} removed {model.RemovedCells} falling {model.FallingCount} {duel.Status}");
+            Assert.True(model.RemovedCells > 0 && model.CellCount < cells && model.Revision > revision);
+            Assert.False(model.Contains(duel.LastImpact.x, duel.LastImpact.y)); // the crater is where the sweep met rock
+
+            int maxFalling = 0;
+            var lost = new bool[duel.UnitCount];
+            var lowest = y0.ToArray();
+            Assert.True(Game.Until(() =>
+            {
+                maxFalling = Math.Max(maxFalling, model.FallingCount);
+                for (int u = 0; u < duel.UnitCount; u++)
+                {
+                    lost[u] |= !duel.UnitGrounded(u);
+                    lowest[u] = Math.Min(lowest[u], duel.CarrierPosition(u).y);
+                }
+                return duel.Phase != "Settling";
+            }, 1200), duel.Status);
+            output.WriteLine($"falling max {maxFalling} settled {model.SettledChunks} lost {model.LostCells} y {string.Join(",", y0)} -> {string.Join(",", Enumerable.Range(0, duel.UnitCount).Select(u => duel.CarrierPosition(u).y))}");
+            Assert.True(maxFalling > 0 && model.FallingCount == 0 && model.SettledChunks > 0);
+            int faller = Array.FindIndex(lost, l => l);
+            Assert.True(faller >= 0);
+            Assert.True(duel.CarrierPosition(faller).y < y0[faller] - 1f && duel.UnitGrounded(faller) && duel.Living(faller));
+        }
+
+        [Fact]
+        public void SuiteArenaMirrorsTheCraterAndARematchRepeatsTheImpactSeed()
+        {
+            var (menu, duel, scene) = StartMatch();
+            var d = scene.Suite.Destruction;
+            Assert.True(d.RemovedCount == 0 && d.Destroyed.Count == 0 && d.Contour.Count == 0);
+            int fieldVersion = d.FieldVersion;
+
+            FireIntoTheGround(duel);
+            int removed = duel.LayeredModel.RemovedCells, seed = d.ImpactSeed;
+            output.WriteLine($"impact {duel.LastImpact} destroyed {d.Destroyed.Count}/{removed} field {fieldVersion}->{d.FieldVersion} contour {d.Contour.Count / 6} seed {seed}");
+            Assert.True(removed > 0 && d.Destroyed.Count == removed && d.RemovedCount == removed);
+            Assert.All(d.Destroyed, s => Assert.True(d.Original(s) && !d.InPlace(s)));
+            Assert.True(d.FieldChanged && d.FieldVersion > fieldVersion);
+            Assert.True(d.Contour.Count > 0 && d.Contour.Count % 6 == 0);
+            float nearest = Enumerable.Range(0, d.Contour.Count / 6)
+                .Min(k => Vector2.Distance(duel.LastImpact, new Vector2(d.Contour[6 * k], d.Contour[6 * k + 1])));
+            Assert.True(nearest < 2f, "crater contour nearest " + nearest);
+            Assert.NotEqual(0, seed);
+
+            Rematch(menu, duel);
+            d = scene.Suite.Destruction;
+            Assert.Equal(0, d.RemovedCount);
+            FireIntoTheGround(duel);
+            Assert.Equal(removed, d.Destroyed.Count);
+            Assert.Equal(seed, d.ImpactSeed);
         }
     }
 }
