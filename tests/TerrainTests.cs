@@ -29,17 +29,19 @@ namespace Moonmail2.Tests
         public void LayeredCheckSuiteReportsNoFailure(string suite)
         {
             var log = new List<string>();
-            Action<string> add = log.Add;
+            // The grounding suite replays shots on the registration at its native scale, as a fresh
+            // start has it; an earlier match in this process may have left another spacing active.
+            MM2Spacing.SetActiveForTest(MM2SpacingOption.Original);
             int result = suite switch
             {
-                "Layered" => MM2LayeredChecks.Run(add) > 0 ? 0 : 1,
-                "Grounding" => MM2GroundingChecks.Run(add) == 8 ? 0 : 1,
-                "TeamInteraction" => MM2TeamInteractionChecks.Run(add),
-                "ComputerTurnStall" => MM2ComputerTurnStallChecks.Run(add),
-                _ => MM2LandingContactChecks.Run(add), // 0 pass, 1 fail, "FAIL ..." lines
+                "Layered" => MM2LayeredChecks.Run(log.Add) > 0 ? 0 : 1,
+                "Grounding" => MM2GroundingChecks.Run(log.Add) == 8 ? 0 : 1,
+                "TeamInteraction" => MM2TeamInteractionChecks.Run(log.Add),
+                "ComputerTurnStall" => MM2ComputerTurnStallChecks.Run(log.Add),
+                _ => MM2LandingContactChecks.Run(log.Add), // 0 pass, 1 fail, "FAIL ..." lines
             };
             output.WriteLine(log.LastOrDefault());
-            Assert.Empty(log.Where(l => l.Contains("FAIL")));
+            Assert.DoesNotContain(log, l => l.Contains("FAIL"));
             Assert.Equal(0, result);
         }
 
@@ -63,7 +65,7 @@ namespace Moonmail2.Tests
                 _ => MM2ArenaSuiteRubbleChecks.Run(log.Add),
             };
             foreach (var line in log.Where(l => l.Contains("FAIL") || l.Contains("CHECKS"))) output.WriteLine(line);
-            Assert.Empty(log.Where(l => l.Contains("FAIL")));
+            Assert.DoesNotContain(log, l => l.Contains("FAIL"));
             Assert.True(ok);
         }
 
@@ -109,15 +111,10 @@ namespace Moonmail2.Tests
 
             int maxFalling = 0;
             var lost = new bool[duel.UnitCount];
-            var lowest = y0.ToArray();
             Assert.True(Game.Until(() =>
             {
                 maxFalling = Math.Max(maxFalling, model.FallingCount);
-                for (int u = 0; u < duel.UnitCount; u++)
-                {
-                    lost[u] |= !duel.UnitGrounded(u);
-                    lowest[u] = Math.Min(lowest[u], duel.CarrierPosition(u).y);
-                }
+                for (int u = 0; u < duel.UnitCount; u++) lost[u] |= !duel.UnitGrounded(u);
                 return duel.Phase != "Settling";
             }, 1200), duel.Status);
             output.WriteLine($"falling max {maxFalling} settled {model.SettledChunks} lost {model.LostCells} y {string.Join(",", y0)} -> {string.Join(",", Enumerable.Range(0, duel.UnitCount).Select(u => duel.CarrierPosition(u).y))}");
@@ -141,7 +138,7 @@ namespace Moonmail2.Tests
             Assert.True(removed > 0 && d.Destroyed.Count == removed && d.RemovedCount == removed);
             Assert.All(d.Destroyed, s => Assert.True(d.Original(s) && !d.InPlace(s)));
             Assert.True(d.FieldChanged && d.FieldVersion > fieldVersion);
-            Assert.True(d.Contour.Count > 0 && d.Contour.Count % 6 == 0);
+            Assert.True(d.Contour.Count > 0 && d.Contour.Count % 6 == 0); // faces: ax, ay, bx, by, nx, ny
             float nearest = Enumerable.Range(0, d.Contour.Count / 6)
                 .Min(k => Vector2.Distance(duel.LastImpact, new Vector2(d.Contour[6 * k], d.Contour[6 * k + 1])));
             Assert.True(nearest < 2f, "crater contour nearest " + nearest);
