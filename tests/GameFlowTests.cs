@@ -145,7 +145,10 @@ namespace Moonmail2.Tests
         [Fact]
         public void DraggingBackFromTheCarrierAimsAndReleaseFires()
         {
-            var duel = LocalMatch(out _);
+            // Right-handed, so side 0's view is mirrored and the pull goes the other way on screen.
+            var menu = ToMainMenu();
+            menu.SetRightHanded(true);
+            var duel = LocalMatchFromMenu(menu);
             var drag = Game.Find<MM2DragLaunch>();
             Assert.True(duel.TryDragAnchor(out Vector2 anchor, out float body, out int facing));
             Game.Mouse(anchor);
@@ -154,6 +157,9 @@ namespace Moonmail2.Tests
             Assert.True(drag.PullArmed);
             Assert.Equal(45f, duel.AimDegrees, 0);
             Assert.True(drag.PowerReading.Fill > 0f);
+            // The shot leaves toward the other crew, whichever way the view is mirrored.
+            float toward = Mathf.Sign(duel.CarrierPosition(duel.NearestOpponent(duel.ActivePlayer)).x - duel.CarrierPosition(duel.ActivePlayer).x);
+            Assert.Equal(toward, Mathf.Sign(duel.LaunchVelocity.x));
             Game.Mouse(anchor + new Vector2(-facing * 120f, -120f));
             Assert.Equal(1, duel.ShotsFired);
         }
@@ -323,7 +329,9 @@ namespace Moonmail2.Tests
                 Assert.Equal(option, MM2LayoutLab.Option);
                 // Back on an ordinary crew match, the spacing sheet compares and replays another spacing.
                 menu.OpenMain(); menu.CloseLayoutTest();
-                LocalMatchFromMenu(menu);
+                menu.OpenLocal();
+                Assert.True(menu.StartCrewMatch(new[] { CarrierKind.Post, CarrierKind.Relay }, new[] { CarrierKind.Cargo, CarrierKind.Zip }, "lunar-turquoise", MM2TerrainKind.Bowl));
+                Assert.True(Game.Until(() => duel.CanAct, 600), duel.Status);
                 Assert.False(MM2LayoutLab.ActiveForMatch);
                 int match = duel.MatchId;
                 hud.OpenSpacingSheet();
