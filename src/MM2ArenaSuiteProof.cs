@@ -549,7 +549,7 @@ namespace Moonmail2
             savedArena = menu.SelectedArenaId; savedTerrain = menu.SelectedTerrain; savedPeople = menu.People;
             savedCaptureFramerate = Time.captureFramerate;
             Time.captureFramerate = SimFps;
-            Directory.CreateDirectory(options.output);
+            Directory.CreateDirectory(Path.Combine(options.output, "clip"));
             cellBudget = CellBudgetFor(options.width, HeightFor(options.width, SuiteColumns, SuiteRows),
                 options.clipWidth, HeightFor(options.clipWidth, SuiteColumns, SuiteRows));
             totalBudget = StartupBudget + cellBudget * options.cells.Count + TotalBudgetMargin;
@@ -1208,7 +1208,10 @@ namespace Moonmail2
         {
             var terrain = duel.LayeredModel;
             int shooter = duel.ActivePlayer;
+            // The anchor's facing is a screen direction; ViewDirection turns it back into the
+            // world direction the flight uses when the pass-and-play view is mirrored.
             duel.TryDragAnchor(out _, out _, out int variant);
+            variant = duel.ViewDirection(variant);
             var origins = new Vector2[duel.UnitCount];
             for (int i = 0; i < origins.Length; i++)
                 origins[i] = duel.Living(i) ? (Vector2)duel.CarrierPosition(i) : new Vector2(-10000, -10000);

@@ -1225,10 +1225,11 @@ namespace Moonmail2
             Vector2 anchor;
             float power;
             // A drag anchor, when present, overrides the side-based facing. Side 0 otherwise fires
-            // toward +x.
+            // toward +x. The anchor's facing is a screen direction, so ViewDirection turns it back
+            // into the world direction when the pass-and-play view is mirrored.
             if (duel.TryDragAnchor(out anchor, out power, out leftFacing))
             {
-                facing = leftFacing;
+                facing = duel.ViewDirection(leftFacing);
             }
             Vector2[] positions = new Vector2[duel.UnitCount];
             for (int i = 0; i < positions.Length; i++)

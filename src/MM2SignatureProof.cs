@@ -485,8 +485,9 @@ namespace Moonmail2
                 "via URP SingleCameraRequest.";
             float opened = Time.realtimeSinceStartup;
             // Waits up to 60 s of real time for the menu and duel components on this object, a
-            // started turn, and the menu closed (page Playing).
-            while (menu == null || duel == null || duel.TurnNumber == 0 || menu.Current != MM2Menu.Page.Playing)
+            // started turn, and the ordinary Main page that Finish returns to (nothing but the
+            // proof itself starts a match, so waiting for page Playing could never end).
+            while (menu == null || duel == null || duel.TurnNumber == 0 || menu.Current != MM2Menu.Page.Main)
             {
                 Require(Time.realtimeSinceStartup - opened < 60f, "menu/duel never became ready");
                 menu = GetComponent<MM2Menu>();
