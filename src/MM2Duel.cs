@@ -480,6 +480,8 @@ namespace Moonmail2 {
             if (network == null) return false;
             if (networkFrozen) return true;
             if (!network.MatchLive) {
+                // A closing link may still hold the room's last message: the session ends the match with its reason.
+                if (!network.Ended) return true;
                 NetworkConnectionLost(string.IsNullOrEmpty(network.Error)
                     ? "Connection lost. The match can't continue." : network.Error);
                 return true;
@@ -620,13 +622,14 @@ namespace Moonmail2 {
                 }
                 return 1;
             }
-            // A peer command must come from the seat owning its unit, and never from this seat.
-            if (w.from != network.OwnerOfUnit(w.unit) || w.from == network.LocalSeat) {
-                NetworkDesync("command from the wrong seat"); return -1;
-            }
+            // A desync names the unit active on the sender's side, which need not be the sender's own.
             if (w.k == "desync") {
                 NetworkConnectionLost("Match stopped: the other player's game disagreed with this one. No result was recorded.");
                 return -1;
+            }
+            // A peer command must come from the seat owning its unit, and never from this seat.
+            if (w.from != network.OwnerOfUnit(w.unit) || w.from == network.LocalSeat) {
+                NetworkDesync("command from the wrong seat"); return -1;
             }
             // Missing arrays become empty, so the length checks below reject them.
             int[] f = w.f ?? new int[0], i = w.i ?? new int[0];

@@ -37,7 +37,7 @@ public static class MM2OnlineConfig {
 		// A bare origin parses with AbsolutePath "/", so any path, query, fragment or user info is
 		// rejected.
 		if(!string.IsNullOrEmpty(parsed.UserInfo)||!string.IsNullOrEmpty(parsed.Query)||!string.IsNullOrEmpty(parsed.Fragment)||parsed.AbsolutePath!="/"){error="The online service address must be a bare origin with no credentials, path or query.";return false;}
-		if(parsed.Host.Contains("REPLACE-WITH")){error="Online play isn't set up in this build (placeholder service address).";return false;}
+		if(parsed.Host.Contains("REPLACE-WITH",StringComparison.OrdinalIgnoreCase)){error="Online play isn't set up in this build (placeholder service address).";return false;}
 		uri=parsed;return true;
 	}
 	public static Uri Rooms(Uri service,string code) => Rooms(service, code, true);

@@ -99,6 +99,38 @@ namespace Moonmail2.Tests
             return ended ? p.ExitCode : -1;
         }
 
+        // Runs a program of the test output folder (the start, or this assembly's option probe) as RunPlayer does, with
+        // the extra environment, until it quits or writes a line containing `until` (then it is stopped): the exit
+        // code, or -1 when it was stopped or killed at the timeout.
+        public static int RunUntil(out string output, string dll, string until, int timeoutSeconds,
+            System.Collections.Generic.IDictionary<string, string> env, params string[] args)
+        {
+            var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = Root };
+            info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, dll));
+            foreach (var a in args) info.ArgumentList.Add(a);
+            info.Environment["MM2_UNPACED"] = "1";
+            info.Environment["MM2_PERSISTENT_DATA_PATH"] = FreshFolder();
+            if (env != null) foreach (var pair in env) info.Environment[pair.Key] = pair.Value;
+            var text = new System.Text.StringBuilder();
+            var seen = new System.Threading.ManualResetEventSlim();   // not disposed: a late Exited may still set it
+            using var p = new Process { StartInfo = info };
+            DataReceivedEventHandler read = (_, e) =>
+            {
+                if (e.Data == null) return;
+                lock (text) text.AppendLine(e.Data);
+                if (until != null && e.Data.Contains(until)) seen.Set();
+            };
+            p.OutputDataReceived += read; p.ErrorDataReceived += read;
+            p.EnableRaisingEvents = true; p.Exited += (_, _) => seen.Set();
+            p.Start(); p.BeginOutputReadLine(); p.BeginErrorReadLine();
+            seen.Wait(timeoutSeconds * 1000);
+            bool quit = p.HasExited;
+            if (!quit) { p.Kill(true); }
+            p.WaitForExit();
+            lock (text) output = text.ToString();
+            return quit ? p.ExitCode : -1;
+        }
+
         // The start program left running, paced at 60 fps as a player is: two processes playing together
         // over a real network need the pacing. Dispose kills it if it is still running.
         public static RunningPlayer StartPlayer(params string[] args) => new RunningPlayer(args);

@@ -14,13 +14,13 @@ using Xunit.Abstractions;
 namespace Moonmail2.Tests
 {
     // The room service stand-in (stubs/RoomService) on a free port of 127.0.0.1, for the tests of one class.
-    public sealed class RoomService : IDisposable
+    public sealed class RoomServiceProcess : IDisposable
     {
         readonly Process process;
         readonly System.Text.StringBuilder log = new System.Text.StringBuilder();
         public readonly string Url;
 
-        public RoomService()
+        public RoomServiceProcess()
         {
             var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
             info.ArgumentList.Add(Dll());
@@ -59,6 +59,7 @@ namespace Moonmail2.Tests
 
         public void Dispose()
         {
+            Environment.SetEnvironmentVariable(MM2OnlineConfig.EnvironmentVariable, null);
             try { if (!process.HasExited) { process.Kill(true); process.WaitForExit(); } } catch (InvalidOperationException) { }
             process.Dispose();
         }
@@ -66,11 +67,11 @@ namespace Moonmail2.Tests
 
     // Online play against the room service stand-in: two game processes, or the game in this process with
     // other clients (MM2OnlineSession components in the same engine, or a Player process).
-    public class OnlineTests : IClassFixture<RoomService>
+    public class OnlineTests : IClassFixture<RoomServiceProcess>
     {
-        readonly RoomService service;
+        readonly RoomServiceProcess service;
         readonly ITestOutputHelper output;
-        public OnlineTests(RoomService service, ITestOutputHelper output) { this.service = service; this.output = output; }
+        public OnlineTests(RoomServiceProcess service, ITestOutputHelper output) { this.service = service; this.output = output; }
 
         // Frames (paced, real time) until the condition holds or the seconds have passed.
         static bool Until(Func<bool> done, double seconds)
@@ -121,7 +122,6 @@ namespace Moonmail2.Tests
             int guestExit = guest.Wait(150), hostExit = host.Wait(30);
             output.WriteLine("proof pair took " + clock.Elapsed.TotalSeconds.ToString("F0") + " s\n" + service.Log);
             JsonElement h = Report(hostDir), g = Report(guestDir);
-            output.WriteLine(h.ToString());
             Assert.True(hostExit == 0 && guestExit == 0, "exits " + hostExit + "/" + guestExit + "\n" + h + "\n" + g + "\n" + host.Output + guest.Output);
             Assert.True(h.GetProperty("passed").GetBoolean() && g.GetProperty("passed").GetBoolean());
             Assert.True(h.GetProperty("manualStart").GetBoolean());
@@ -165,6 +165,7 @@ namespace Moonmail2.Tests
             Assert.True(online.StartMatch());
             Assert.True(Until(() => menu.Current == MM2Menu.Page.Playing, 20), online.Error);
             int seed = duel.Seed;
+            string arena = online.ArenaId;
 
             // Our turns: a short walk, an aim, then the computer player's planned shot.
             var turns = new List<(int unit, int owner, int side, int windLevel)>();
@@ -194,7 +195,7 @@ namespace Moonmail2.Tests
                 EngineHost.Frame();
             }
             output.WriteLine("match 1 over after " + clock.Elapsed.TotalSeconds.ToString("F0") + " s, " + turns.Count + " turns, winner " + duel.Winner + "; " + duel.Status);
-            Assert.InRange(duel.Winner, 0, 1);
+            Assert.InRange(duel.Winner, -1, 1);   // -1: a draw
             Assert.True(moves > 0 && fires > 0 && online.LastAckedSeq > 0);
             for (int i = 1; i < turns.Count; i++) Assert.NotEqual(turns[i - 1].side, turns[i].side);
             Assert.Contains(turns, t => t.owner == 0);
@@ -222,10 +223,163 @@ namespace Moonmail2.Tests
             output.WriteLine(g.ToString());
             Assert.Equal("", g.GetProperty("error").GetString());
             Assert.Equal(seed, g.GetProperty("seed").GetInt32());
-            Assert.Equal(online.ArenaId, g.GetProperty("arena").GetString());
+            Assert.Equal(arena, g.GetProperty("arena").GetString());
             Assert.True(g.GetProperty("acks").GetInt32() > 0 && g.GetProperty("localShots").GetInt32() > 0 && g.GetProperty("remoteShots").GetInt32() >= fires);
             Assert.Equal(0, g.GetProperty("corrections").GetInt32());
             Assert.Equal(turns.ToArray(), Turns(g));
+        }
+
+        // Another player's listed room (a second session in this engine): this game finds it in the open-rooms
+        // list and joins it from there, by its typed code and by an invite link; an unknown code gets a message.
+        [Fact]
+        public void GuestJoinsFromTheListByCodeAndByInviteLinkAndUnknownCodesAreExplained()
+        {
+            var menu = ToMainMenu();
+            var other = OtherPlayer("Other player");
+            other.CreateRoom(true);
+            Assert.True(Until(() => other.Connected, 20), other.Error);
+            string code = Code(other.YourCode);
+            menu.OpenOnline();
+            var online = menu.Online;
+            Assert.True(Until(() => online.Connected && online.IsHost, 20), online.Error);
+            Func<bool> joined = () => Code(online.YourCode) == code && online.LocalSeat == 1 && online.Players == 2 && other.Players == 2;
+
+            string unknown = "00000000" + "0" + MM2OnlineCode.Check("000000000");
+            menu.SetJoinCode(unknown);
+            menu.JoinOnline();
+            Assert.True(Until(() => online.Error != "" && !online.Busy, 20));
+            Assert.Equal("That room is no longer available.", online.Error);
+            Assert.True(online.Connected && online.IsHost);
+            // A build still holding the placeholder service address says so.
+            Assert.False(MM2OnlineConfig.Validate("wss://REPLACE-WITH-moonmail-service.example", out _, out string why));
+            Assert.Contains("placeholder", why);
+
+            Assert.True(Until(() => menu.LobbyRooms().Any(r => Code(r.code) == code), 30), "not in the open-rooms list");
+            menu.JoinListedRoom(code);
+            Assert.True(Until(joined, 20), online.Status + online.Error);
+            menu.OpenMain();
+            Assert.True(Until(() => other.Players == 1, 20));
+
+            menu.OpenOnline();
+            Assert.True(Until(() => online.Connected && online.IsHost, 20), online.Error);
+            menu.SetJoinCode(other.YourCode);
+            menu.JoinOnline();
+            Assert.True(Until(joined, 20), online.Status + online.Error);
+            menu.OpenMain();
+            Assert.True(Until(() => other.Players == 1, 20));
+
+            EngineHost.OpenDeepLink(MM2InviteRouting.PublicLink(code));
+            Assert.True(Until(joined, 20), online.Status + online.Error);
+            Assert.Equal(MM2Menu.Page.Online, menu.Current);
+            Assert.False(other.MatchReady || online.MatchReady);
+        }
+
+        // Four players in one room: the host moves a player to its own team, and every client sees the new teams.
+        [Fact]
+        public void FourPlayerRoomRearrangesTeams()
+        {
+            var menu = ToMainMenu();
+            menu.OpenOnline();
+            var online = menu.Online;
+            Assert.True(Until(() => online.Connected && online.IsHost, 20), online.Error);
+            var guests = Enumerable.Range(1, 3).Select(n => OtherPlayer("Guest " + n)).ToArray();
+            foreach (var g in guests) g.JoinRoom(online.YourCode);
+            Assert.True(Until(() => online.Players == 4 && online.CanStart && guests.All(g => g.Connected && g.Players == 4), 30), online.Status);
+            Assert.Equal(new[] { 1, 2, 3 }, guests.Select(g => g.LocalSeat).OrderBy(n => n));
+            Assert.Equal(0, online.Owners[0]);
+
+            // As the lobby's "Team 1 +" button does: the player on unit 2 swaps with unit 1, onto the host's team.
+            var teams = (int[])online.Owners.Clone();
+            (teams[1], teams[2]) = (teams[2], teams[1]);
+            int revision = online.LobbyRevision;
+            Assert.True(online.SetTeams(teams));
+            Assert.True(Until(() => online.LobbyRevision > revision && guests.All(g => g.LobbyRevision == online.LobbyRevision), 20));
+            foreach (var session in guests.Append(online))
+            {
+                Assert.Equal(teams, session.Owners);
+                foreach (var p in session.Participants) Assert.Equal(Array.IndexOf(teams, p.seat) / 2, p.team);
+                Assert.Equal(Array.IndexOf(teams, session.LocalSeat) / 2, session.LocalSide);
+            }
+            Assert.True(online.CanStart && !online.Ended && guests.All(g => !g.Ended));
+        }
+
+        // The other side driven directly through a transport, as its game would send: its aim, move and shot are
+        // acknowledged by the service and applied here as acted, and a desync it reports while our carrier
+        // is active stops the match as the other player's disagreement.
+        [Fact]
+        public void PeerAimMoveAndFireAreAppliedAndItsDesyncIsReported()
+        {
+            var menu = ToMainMenu();
+            var duel = menu.GetComponent<MM2Duel>();
+            menu.OpenOnline();
+            var online = menu.Online;
+            Assert.True(Until(() => online.Connected && online.IsHost, 20), online.Error);
+            Assert.True(MM2OnlineConfig.TryGetServiceUri(out Uri uri, out _));
+            var peer = new MM2OnlineTransport();
+            peer.Start(MM2OnlineConfig.Rooms(uri, Code(online.YourCode)), TimeSpan.FromSeconds(8));
+            var acks = new List<MM2OnlineWire>();
+            void Poll()
+            {
+                while (peer.TryReceive(out string text))
+                {
+                    var w = MM2OnlineProtocol.Parse(text);
+                    if (w.t == "welcome") peer.Send(MM2OnlineProtocol.Hello(MM2OnlineProtocol.Build));
+                    if (w.t == "ack") acks.Add(w);
+                }
+            }
+            Assert.True(Until(() => { Poll(); return online.Players == 2 && online.CanStart; }, 20), online.Status);
+            Assert.True(online.StartMatch());
+            Assert.True(Until(() => { Poll(); return menu.Current == MM2Menu.Page.Playing; }, 20), online.Error);
+
+            // Our carrier may open: it fires, and the peer's turn follows.
+            int seq = 0;
+            bool fired = false;
+            Assert.True(Until(() =>
+            {
+                Poll();
+                if (duel.NetworkLocalTurn && duel.CanAct && !fired) { duel.SetAim(60, 70); fired = duel.Fire(); }
+                return online.OwnerOfUnit(duel.ActivePlayer) == 1 && duel.Phase == "Ready" && duel.NetworkWaiting;
+            }, 30), duel.Status + duel.NetworkEndReason);
+            int unit = duel.ActivePlayer, turn = duel.TurnNumber, shots = duel.ShotsFired;
+            string Act(string k, int[] f, int[] i) => MM2OnlineProtocol.Act(k, ++seq, turn, f, i, unit: unit, match: 1);
+            int Bits(float v) => MM2OnlineBits.Of(v);
+
+            peer.Send(Act("aim", new[] { Bits(50f), Bits(75f), Bits(-1f) }, new[] { unit }));
+            Assert.True(Until(() => { Poll(); return duel.AimDegrees == 50f && duel.Power == 75f; }, 10), duel.AimDegrees + " " + duel.Power);
+
+            // A walk out and back, replayed here: the walker ends where the sender says, with the sender's allowance.
+            Vector3 from = duel.CarrierPosition(unit);
+            int corrections = duel.NetworkCorrections, s = from.x > 24 ? -1 : 1;
+            peer.Send(Act("move", new[] { Bits(.1f * s), Bits(.1f * s), Bits(-.1f * s), Bits(-.1f * s), Bits(from.x), Bits(from.y), Bits(2.6f) }, new[] { unit, 4 }));
+            Assert.True(Until(() => { Poll(); return duel.MovesRemaining == 2.6f; }, 10), duel.MovesRemaining + " " + duel.Status + duel.NetworkEndReason);
+            Assert.Equal(from, duel.CarrierPosition(unit));
+            Assert.Equal(corrections, duel.NetworkCorrections);
+
+            var shot = new List<int> { Bits(50f), Bits(75f), Bits(-1f) };
+            Vector3 muzzle = duel.MuzzlePosition;
+            Vector2 launch = duel.LaunchVelocity;
+            shot.AddRange(new[] { Bits(muzzle.x), Bits(muzzle.y), Bits(launch.x), Bits(launch.y), Bits(duel.Wind) });
+            int alive = 0;
+            for (int u = 0; u < 4; u++)
+            {
+                Vector3 at = duel.CarrierPosition(u);
+                shot.AddRange(new[] { Bits(at.x), Bits(at.y), Bits(duel.Health(u)) });
+                if (duel.Living(u)) alive |= 1 << u;
+            }
+            peer.Send(Act("fire", shot.ToArray(), new[] { unit, duel.WindLevel, shots + 1, alive }));
+            Assert.True(Until(() => { Poll(); return duel.ShotsFired == shots + 1; }, 10), duel.NetworkEndReason);
+            Assert.True(Until(() => { Poll(); return acks.Count == seq; }, 10));
+            Assert.All(acks, a => Assert.False(a.dup || a.stale));
+            Assert.Equal(Enumerable.Range(1, seq), acks.Select(a => a.seq));
+
+            // The shot lands and our carrier is up next, waiting for the peer's end-of-turn snapshot. The
+            // peer's game reports a disagreement instead, naming the carrier active there (ours).
+            Assert.True(Until(() => { Poll(); return duel.TurnNumber == turn + 1 && duel.Phase == "Ready"; }, 30), duel.Status);
+            Assert.Equal(0, online.OwnerOfUnit(duel.ActivePlayer));
+            peer.Send(MM2OnlineProtocol.Act("desync", ++seq, duel.TurnNumber, null, new[] { duel.TurnNumber }, unit: duel.ActivePlayer, match: 1));
+            Assert.True(Until(() => { Poll(); return duel.NetworkEndReason != ""; }, 10));
+            Assert.Equal("Match stopped: the other player's game disagreed with this one. No result was recorded.", duel.NetworkEndReason);
+            peer.Close("leave");
         }
     }
 }
