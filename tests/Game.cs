@@ -84,24 +84,11 @@ namespace Moonmail2.Tests
 
         // Runs the start program in its own process (flags are read from the command line, as in a player).
         public static int RunPlayer(out string output, int timeoutSeconds, params string[] args)
-        {
-            var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = Root };
-            info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Player.dll"));
-            foreach (var a in args) info.ArgumentList.Add(a);
-            info.Environment["MM2_UNPACED"] = "1";
-            info.Environment["MM2_PERSISTENT_DATA_PATH"] = FreshFolder();
-            using var p = Process.Start(info);
-            var err = p.StandardError.ReadToEndAsync();
-            var outText = p.StandardOutput.ReadToEndAsync();
-            bool ended = p.WaitForExit(timeoutSeconds * 1000);
-            if (!ended) { p.Kill(true); p.WaitForExit(); }
-            output = outText.Result + err.Result;
-            return ended ? p.ExitCode : -1;
-        }
+            => RunUntil(out output, "Player.dll", null, timeoutSeconds, null, args);
 
-        // Runs a program of the test output folder (the start, or this assembly's option probe) as RunPlayer does, with
-        // the extra environment, until it quits or writes a line containing `until` (then it is stopped): the exit
-        // code, or -1 when it was stopped or killed at the timeout.
+        // Runs a program of the test output folder (the start, or this assembly's option probe) unpaced, with a fresh
+        // persistent data folder and the extra environment, until it quits or writes a line containing `until` (then it
+        // is stopped): the exit code, or -1 when it was stopped or killed at the timeout.
         public static int RunUntil(out string output, string dll, string until, int timeoutSeconds,
             System.Collections.Generic.IDictionary<string, string> env, params string[] args)
         {

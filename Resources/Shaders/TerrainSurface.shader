@@ -1,1 +1,1 @@
-Shader "Moonmail2/Terrain Surface" { }
+Shader "Moonmail2/Terrain Surface" { Properties { _FacadeLod0 ("Facade LOD0 (A/B)", Float) = 0 } }
