@@ -36,7 +36,7 @@ namespace Moonmail2.Tests
             Environment.SetEnvironmentVariable("MM2_UNPACED", paced ? null : "1");
             if (!keepData || Environment.GetEnvironmentVariable("MM2_PERSISTENT_DATA_PATH") == null)
                 Environment.SetEnvironmentVariable("MM2_PERSISTENT_DATA_PATH", FreshFolder());
-            EngineHost.ResourcesRoot = Path.Combine(Root, "Resources");
+            EngineHost.ResourcesRoot = Environment.GetEnvironmentVariable("MM2_TEST_RESOURCES") ?? Path.Combine(Root, "Resources");
             GameObject root = null;
             EngineHost.Start(scene.Assembly, () => { root = new GameObject(scene.Name); root.AddComponent(scene); return root; });
             return root;

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using Moonmail2;
 using UnityEngine;
@@ -341,6 +342,46 @@ namespace Moonmail2.Tests
                 Assert.Equal(match + 1, duel.MatchId);
             }
             finally { System.Environment.SetEnvironmentVariable("MM2_LAYOUT_PROOF", null); }
+        }
+
+        public const string RematchProbeFlag = "--rematch-one-cell";
+
+        [Fact]
+        public void WithNoOtherCellOfferedTheRematchReplaysTheSameCell()
+        {
+            // The data with one installed cell, in a process of its own: the game reads its manifest once.
+            string data = Path.Combine(Game.FreshFolder(), "Resources");
+            foreach (string file in Directory.GetFiles(Path.Combine(Game.Root, "Resources"), "*", SearchOption.AllDirectories))
+            {
+                string to = Path.Combine(data, Path.GetRelativePath(Path.Combine(Game.Root, "Resources"), file));
+                Directory.CreateDirectory(Path.GetDirectoryName(to));
+                File.Copy(file, to);
+            }
+            string manifest = Path.Combine(data, "MM2Selection78Installed.json");
+            var index = JsonUtility.FromJson<MM2Selection78Content.Index>(File.ReadAllText(manifest));
+            index.arenas = new[] { "lunar-glass" };
+            index.cells = new[] { "lunar-glass--barricades" };
+            File.WriteAllText(manifest, JsonUtility.ToJson(index));
+            int code = Game.RunUntil(out string log, "Moonmail2.Tests.dll", null, 120,
+                new System.Collections.Generic.Dictionary<string, string> { ["MM2_TEST_RESOURCES"] = data }, RematchProbeFlag);
+            Assert.True(code == 0, log);
+            Assert.Contains("REMATCH offered=1 newArena=False match=2 cell=lunar-glass/Barricades", log);
+        }
+
+        // In the one-cell process: a crew match, then the R key's rematch.
+        public static int RematchOnTheOnlyCell()
+        {
+            var menu = ToMainMenu();
+            menu.OpenLocal();
+            var duel = Game.Find<MM2Duel>();
+            if (!menu.StartCrewMatch(new[] { CarrierKind.Post, CarrierKind.Relay }, new[] { CarrierKind.Cargo, CarrierKind.Zip })) return 1;
+            Game.Until(() => duel.CanAct, 600);
+            bool moved = menu.RematchNewArena();
+            Game.Tap(Key.R);
+            var scene = Game.Find<MM2Scene>();
+            System.Console.WriteLine("REMATCH offered=" + MM2CrewSelection.OfferedCells().Count + " newArena=" + moved + " match=" + duel.MatchId
+                + " cell=" + scene.ArenaId + "/" + scene.LoadedTerrain);
+            return 0;
         }
     }
 }

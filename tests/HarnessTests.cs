@@ -161,6 +161,7 @@ namespace Moonmail2.Tests
     {
         public static int Main(string[] args)
         {
+            if (args.Contains(GameFlowTests.RematchProbeFlag)) return GameFlowTests.RematchOnTheOnlyCell();
             var root = Game.Start();
             Game.Frames(5);
             var scene = root.GetComponent<MM2Scene>();

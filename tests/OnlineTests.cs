@@ -135,6 +135,34 @@ namespace Moonmail2.Tests
             Assert.Equal(0, g.GetProperty("corrections").GetInt32());
         }
 
+        // The Online37 proof as host and guest processes. It waits for an online crew page that the game no
+        // longer opens after pairing, so both sides run to the harness's own end: exit 1 (a failure, not the
+        // 2 of bad arguments) and an online37.json that names the failed step.
+        [Fact]
+        public void Online37ProofRunsToItsEndAndReportsPairingFailed()
+        {
+            string hostDir = Game.FreshFolder(), guestDir = Game.FreshFolder(), shared = Game.FreshFolder(), url = "--moonmail-online-url=" + service.Url;
+            using var host = Game.StartPlayer("--mm2-online37-out", hostDir, "--mm2-online37-shared", shared, "--mm2-online37-host", url);
+            var clock = Stopwatch.StartNew();
+            string codeFile = Path.Combine(shared, "host-code.txt");
+            while (!File.Exists(codeFile) && clock.Elapsed.TotalSeconds < 40) System.Threading.Thread.Sleep(250);
+            Assert.True(File.Exists(codeFile), "host opened no room\n" + host.Output + service.Log);
+            using var guest = Game.StartPlayer("--mm2-online37-out", guestDir, "--mm2-online37-shared", shared, url);
+            int hostExit = host.Wait(70), guestExit = guest.Wait(70);
+            output.WriteLine("proof pair took " + clock.Elapsed.TotalSeconds.ToString("F0") + " s, exits " + hostExit + "/" + guestExit);
+            foreach (var (dir, role, exit, player) in new[] { (hostDir, "host", hostExit, host), (guestDir, "guest", guestExit, guest) })
+            {
+                string file = Path.Combine(dir, "online37.json");
+                Assert.True(File.Exists(file), role + " wrote no report\n" + player.Output);
+                var r = JsonDocument.Parse(File.ReadAllText(file)).RootElement;
+                output.WriteLine(r.ToString());
+                Assert.True(exit == 1, role + " exit " + exit + "\n" + r + "\n" + player.Output);
+                Assert.Equal(role, r.GetProperty("role").GetString());
+                Assert.False(r.GetProperty("passed").GetBoolean());
+                Assert.StartsWith("System.InvalidOperationException: pairing failed", r.GetProperty("error").GetString());
+            }
+        }
+
         // This game hosts a listed room and plays a whole match against a guest process (the Online65 proof as
         // guest, playing on to the end): the room is in the open-rooms list, the guest joins by its code, the
         // host starts, both sides' acts reach the other and are acknowledged, turns alternate, both games
