@@ -479,17 +479,7 @@ namespace UnityEngine
             }
             else
             {
-                foreach (GameObject g in list)
-                    foreach (Component c in g.m_Components.ToArray())
-                        if (c is MonoBehaviour mb && !mb.m_Destroyed)
-                        {
-                            StopAllCoroutines(mb);
-                            if (mb.m_EnableCalled)
-                            {
-                                mb.m_EnableCalled = false;
-                                if (mb.m_Messages.OnDisable != null) Call(mb.m_Messages.OnDisable, mb);
-                            }
-                        }
+                DisableBehaviours(list);
             }
         }
 
@@ -535,10 +525,9 @@ namespace UnityEngine
             else obj.m_Destroyed = true;
         }
 
-        static void DestroyGameObject(GameObject go)
+        // Stops the coroutines of every live behaviour on these objects and sends OnDisable to the enabled ones.
+        static void DisableBehaviours(List<GameObject> list)
         {
-            var list = new List<GameObject>();
-            CollectSubtree(go.m_Transform, list);
             foreach (GameObject g in list)
                 foreach (Component c in g.m_Components.ToArray())
                     if (c is MonoBehaviour mb && !mb.m_Destroyed)
@@ -550,6 +539,13 @@ namespace UnityEngine
                             if (mb.m_Messages.OnDisable != null) Call(mb.m_Messages.OnDisable, mb);
                         }
                     }
+        }
+
+        static void DestroyGameObject(GameObject go)
+        {
+            var list = new List<GameObject>();
+            CollectSubtree(go.m_Transform, list);
+            DisableBehaviours(list);
             foreach (GameObject g in list)
                 foreach (Component c in g.m_Components.ToArray())
                     if (c is MonoBehaviour mb && !mb.m_Destroyed && mb.m_Awoken && mb.m_Messages.OnDestroy != null)
