@@ -480,8 +480,6 @@ namespace Moonmail2 {
             if (network == null) return false;
             if (networkFrozen) return true;
             if (!network.MatchLive) {
-                // A closing link may still hold the room's last message: the session ends the match with its reason.
-                if (!network.Ended) return true;
                 NetworkConnectionLost(string.IsNullOrEmpty(network.Error)
                     ? "Connection lost. The match can't continue." : network.Error);
                 return true;
@@ -622,7 +620,8 @@ namespace Moonmail2 {
                 }
                 return 1;
             }
-            // A desync names the unit active on the sender's side, which need not be the sender's own.
+            // A desync carries the unit active in the sender's game (SendAct fills it in), which another
+            // seat may own, so it is read before the seat check below.
             if (w.k == "desync") {
                 NetworkConnectionLost("Match stopped: the other player's game disagreed with this one. No result was recorded.");
                 return -1;

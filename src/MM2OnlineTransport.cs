@@ -13,8 +13,9 @@ namespace Moonmail2 {
 /// itself runs on background tasks that touch no Unity API. MM2OnlineSession polls it each frame.
 /// </summary>
 public sealed class MM2OnlineTransport {
-    // Idle until Start; Closing while a local Close flushes, or while received messages still wait
-    // after the connection ended, so a final "closed" or "error" is read before State says Closed.
+    // Idle until Start; Closing while a local Close flushes. Once the connection ended by itself,
+    // State still says Open while received messages wait, so a final "closed" or "error" is read
+    // before State says Closed.
     public enum Phase { Idle, Connecting, Open, Closing, Closed }
     /// <summary>
     /// The longest message kept, in characters: the limit MM2OnlineProtocol.Parse accepts.
@@ -47,7 +48,7 @@ public sealed class MM2OnlineTransport {
             // Closed is reported only once the inbox is empty. The network side queues a message
             // before it marks the connection closed, so reading phase first cannot miss one.
             Phase now = (Phase)phase;
-            return now == Phase.Closed && !inbox.IsEmpty ? Phase.Closing : now;
+            return now == Phase.Closed && !inbox.IsEmpty ? (closeRequested ? Phase.Closing : Phase.Open) : now;
         }
     }
     /// <summary>
@@ -260,11 +261,10 @@ public sealed class MM2OnlineTransport {
     }
 
     // The reason is kept only if none was set yet; the phase flips after every received message
-    // was queued.
+    // was queued. closeRequested stays as it was: it marks a local Close only.
     private void End(string reason) {
         lock (gate) {
             if (string.IsNullOrEmpty(closeReason)) closeReason = reason;
-            closeRequested = true;
             phase = (int)Phase.Closed;
         }
         try { stop.Cancel(); } catch (Exception) { }

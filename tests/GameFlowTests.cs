@@ -18,26 +18,25 @@ namespace Moonmail2.Tests
         public void OpeningPlaysAndAKeySkipsToTheMainMenu()
         {
             Game.Start();
-            Game.Frames(3);
+            Game.Frames(30);
             var boot = MM2Boot76.Instance;
             Assert.NotNull(boot);
-            output.WriteLine("boot " + boot.Current + " " + boot.EndReason);
-            Game.Frames(30);
-            output.WriteLine("boot " + boot.Current + " " + boot.EndReason);
+            Assert.NotEqual(MM2Boot76.Phase.Done, boot.Current);
             Game.Tap(Key.Space);
-            Game.Frames(5);
-            output.WriteLine("boot " + boot.Current + " " + boot.EndReason);
-            var menu = Game.Find<MM2Menu>();
-            Assert.Equal(MM2Menu.Page.Main, menu.Current);
+            Game.Frames(3);
+            Assert.Equal(MM2Boot76.Phase.Done, boot.Current);
+            Assert.StartsWith("skipped", boot.EndReason);
+            Assert.Equal(MM2Menu.Page.Main, Game.Find<MM2Menu>().Current);
         }
 
+        // The frames a skip needs: the tap, then the opening's Finish; the film alone runs for about 118.
         static MM2Menu ToMainMenu(bool keepData = false)
         {
             Game.Start(keepData: keepData);
             Game.Frames(3);
             Game.Tap(Key.Space);
             var menu = Game.Find<MM2Menu>();
-            Assert.True(Game.Until(() => MM2Boot76.Instance.Current == MM2Boot76.Phase.Done && menu.Current == MM2Menu.Page.Main, 120));
+            Assert.True(Game.Until(() => MM2Boot76.Instance.Current == MM2Boot76.Phase.Done && menu.Current == MM2Menu.Page.Main, 5));
             return menu;
         }
 

@@ -87,7 +87,7 @@ namespace Moonmail2.Tests
             Game.Frames(3);
             Game.Tap(Key.Space);
             var menu = Game.Find<MM2Menu>();
-            Assert.True(Game.Until(() => MM2Boot76.Instance.Current == MM2Boot76.Phase.Done && menu.Current == MM2Menu.Page.Main, 120));
+            Assert.True(Game.Until(() => MM2Boot76.Instance.Current == MM2Boot76.Phase.Done && menu.Current == MM2Menu.Page.Main, 5));
             return menu;
         }
 
