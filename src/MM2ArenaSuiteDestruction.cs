@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace Moonmail2
 {
-    // Moonmail 2 only. The render-side mirror of a registered suite cell. It sits on the same
+    // The render-side mirror of a registered suite cell. It sits on the same
     // grid as the live MM2LayeredTerrain (cell x + columns * row, row 0 at bottomY) and is built
     // from the registered collision cells plus the optional visual cells (art pixels that carry
     // no collision). It never reads or changes the terrain: it learns of damage only through

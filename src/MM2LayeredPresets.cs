@@ -5,7 +5,7 @@ namespace Moonmail2
     public static class MM2LayeredPresets
     {
         /// <summary>
-        /// Original and undefined values share the fallback label.
+        /// None (the original terrain) and undefined values share the fallback label.
         /// </summary>
         public static string Label(MM2LayeredPreset preset)
         {
@@ -22,7 +22,7 @@ namespace Moonmail2
 
         public static MM2LayeredTerrain Build(MM2LayeredPreset preset)
         {
-            // Original has no layered layout; undefined enum casts are rejected the same way.
+            // None has no layered layout; undefined enum casts are rejected the same way.
             if (preset == MM2LayeredPreset.None ||
                 !Enum.IsDefined(typeof(MM2LayeredPreset), preset))
             {

@@ -21,7 +21,7 @@ namespace Moonmail2 {
         private static readonly Color QuietLip = new Color(0f, 0f, 0f, .24f);
         private static readonly Color Muted = new Color(.55f, .6f, .6f);
 
-        private static Texture2D gear, back, close;
+        private static Texture2D gear, back, close, logo;
 
         /// White cog on transparent, tinted by the caller.
         public static Texture2D Gear {
@@ -144,29 +144,13 @@ namespace Moonmail2 {
             MM2Menu37Art.Round(r, new Color(1f, 1f, 1f, .08f * a), radius, 2f);
         }
 
-        /// The Moon Mail wordmark, top-left at (x, y) and height units tall: a
-        /// cream headline over a stepped orange extrusion, at most 560 wide.
+        /// The wordmark art (Resources/MM2/Logo), top-left at (x, y) and height units tall, at most
+        /// 560 wide, drawn to fit that band.
         public static void Logo(float x, float y, float height) {
-            const string word = "Moon Mail";
-            const float maxWidth = 560f;
-            int size = Mathf.Max(8, Mathf.RoundToInt(height * .8f));
-            GUIStyle style = MM2Menu37Art.Headline(size, TextAnchor.MiddleLeft);
-            float width = style.CalcSize(new GUIContent(word)).x;
-            // Shrinks the face when the measured word would pass the mode-card column.
-            if (width > maxWidth && width > 0f) {
-                size = Mathf.Max(8, Mathf.FloorToInt(size * maxWidth / width));
-                style = MM2Menu37Art.Headline(size, TextAnchor.MiddleLeft);
-                width = Mathf.Min(maxWidth, style.CalcSize(new GUIContent(word)).x);
-            }
-            float depth = Mathf.Max(3f, size * .07f);
-            Rect face = new Rect(x, y, Mathf.Max(width, 1f) + 8f, height - depth);
-            MM2Menu37Art.Label(new Rect(face.x + depth * .3f, face.y + depth + 5f, face.width, face.height),
-                               word, style, new Color(0f, .03f, .05f, .3f));
-            // Deepest step first so the cream face lands on top.
-            for (float step = depth; step >= 1f; step--)
-                MM2Menu37Art.Label(new Rect(face.x, face.y + step, face.width, face.height), word, style,
-                                   step > depth * .55f ? OrangeLip : MM2Menu37Art.OrangeDeep);
-            MM2Menu37Art.Label(face, word, style, MM2Menu37Art.Cream);
+            if (!logo) logo = Resources.Load<Texture2D>("MM2/Logo");
+            if (!logo || Event.current.type != EventType.Repaint) return;
+            float width = Mathf.Min(560f, height * logo.width / Mathf.Max(1f, logo.height));
+            GUI.DrawTexture(new Rect(x, y, width, height), logo, ScaleMode.ScaleToFit);
         }
 
         /// Destroys the glyph textures; the properties remake them on the next read.

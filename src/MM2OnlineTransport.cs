@@ -146,8 +146,8 @@ public sealed class MM2OnlineTransport {
                     if (uri == null) throw new ArgumentNullException(nameof(uri));
                     await socket.ConnectAsync(uri, connect.Token).ConfigureAwait(false);
                 } catch (Exception) {
-                    End(timer.IsCancellationRequested ? "The Moon Mail service did not answer in time."
-                                                      : "Couldn't reach the Moon Mail service.");
+                    End(timer.IsCancellationRequested ? "The online service did not answer in time."
+                                                      : "Couldn't reach the online service.");
                     return;
                 }
             }
@@ -214,8 +214,8 @@ public sealed class MM2OnlineTransport {
                     await socket.ReceiveAsync(new ArraySegment<byte>(buffer), stop.Token).ConfigureAwait(false);
                 if (result.MessageType == WebSocketMessageType.Close) {
                     string said = socket.CloseStatusDescription;
-                    SetReason(string.IsNullOrEmpty(said) ? "The Moon Mail service closed the connection."
-                                                         : "The Moon Mail service closed the connection (" + said + ").");
+                    SetReason(string.IsNullOrEmpty(said) ? "The online service closed the connection."
+                                                         : "The online service closed the connection (" + said + ").");
                     return;
                 }
                 // Binary frames are read to their end and dropped.
@@ -226,12 +226,12 @@ public sealed class MM2OnlineTransport {
                 message.Write(buffer, 0, result.Count);
                 // UTF-8 needs at most three bytes per UTF-16 character, so this bounds the
                 // character count checked below.
-                if (message.Length > MaxReceiveChars * 3L) { Fail(socket, "The Moon Mail service sent a message that was too long."); return; }
+                if (message.Length > MaxReceiveChars * 3L) { Fail(socket, "The online service sent a message that was too long."); return; }
                 if (!result.EndOfMessage) continue;
                 string text = Encoding.UTF8.GetString(message.GetBuffer(), 0, (int)message.Length);
                 message.SetLength(0);
-                if (text.Length > MaxReceiveChars) { Fail(socket, "The Moon Mail service sent a message that was too long."); return; }
-                if (Interlocked.Increment(ref queued) > MaxQueued) { Fail(socket, "The Moon Mail service sent too many messages."); return; }
+                if (text.Length > MaxReceiveChars) { Fail(socket, "The online service sent a message that was too long."); return; }
+                if (Interlocked.Increment(ref queued) > MaxQueued) { Fail(socket, "The online service sent too many messages."); return; }
                 inbox.Enqueue(text);
                 Interlocked.Exchange(ref lastReceiveTicks, DateTime.UtcNow.Ticks);
             }

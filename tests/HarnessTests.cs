@@ -46,6 +46,9 @@ namespace Moonmail2.Tests
         // The opening film has no verdict: it plays, is skipped at 1 s and quits at 3 s, with a still per phase.
         [InlineData("--mm2-boot76-proof --mm2-boot76-shots {out} --mm2-boot76-skip 1 --mm2-boot76-quit 3",
             0, "boot76-proof.log", "doneskipped.*end=skippedplayed=True", "MM2_BOOT76 done skipped")]
+        // The suite proof pins Closer20 spacing, which only the layout lab offers.
+        [InlineData("--mm2-layout-lab --mm2-suite-proof --mm2-suite-out={out}/s --mm2-suite-cell=lunar-turquoise--standard --mm2-suite-exit",
+            0, "s/manifest.json", "\"completed\":true.*\"requestedCells\":1,\"passedCells\":1", "MM2_SUITE_PROOF PASS cells 1/1")]
         public void Passes(string args, int exit, string report, string reportHas, string logHas)
             => Run(args, exit, report, reportHas, logHas);
 
@@ -58,7 +61,8 @@ namespace Moonmail2.Tests
         // Harnesses whose own expectation contradicts the current game (teams fixed at 2 a side, carrier roots named
         // by team, the full-bleed camera, suite cells for the public arenas, the retired HUD consoles and outside
         // rails, a roster of nine, the pull measured from the press point, the mirrored pass-and-play view, the
-        // spacing locked to Uniform30): each runs to its end and reports that failure.
+        // spacing locked to Uniform30, the Comet carrier, an older default crew, a wider camera): each runs to its end
+        // and reports that failure.
         [Theory]
         [InlineData("--mm2-proof --proof-output {out} --mm2-proof-width 960", 1, "result.json", "walkbudgetenforced", "MM2_NATIVE_PROOF")]
         [InlineData("--mm2-camera-proof --proof-output {out} --mm2-proof-width 960", 1, "camera-motion.json", "\"passed\":false,\"wentAboveFrame\":true", "Camera proof failed")]
@@ -79,10 +83,19 @@ namespace Moonmail2.Tests
         [InlineData("--mm2-framing-capture --mm2-capture-output {out}", 1, "framing-result.json", "\"completed\":false.*lowerwalkway/controlmargin", "FRAMING completed=False")]
         // The smoke quits with 0 even when it fails, by design.
         [InlineData("--mm2-spacing58-smoke --mm2-capture-output {out} --mm2-spacing58-smoke-exit", 0, "spacing58-smoke.json", "\"passed\":20,\"total\":20,\"crewPassed\":1,\"crewTotal\":7", "MM2_SPACING58_SMOKE_END FAIL")]
-        // Verdicts resting on rendered pixels (and older expectations too): they run to their report.
-        [InlineData("--mm2-visibility-proof --proof-output {out}", 1, "visibility-result.json", "\"passed\":false", "MM2_VISIBILITY_PROOF")]
-        [InlineData("--mm2-lower-terrain-capture --mm2-capture-output {out} --mm2-capture-exit", 1, null, null, "MM2_LOWER_TERRAIN done arenas=")]
-        [InlineData("--mm2-solar-wind-capture --mm2-capture-output {out} --mm2-capture-exit", 1, "sw-report.txt", "checks=\\d+failures=[1-9]", "MM2_SOLAR_WIND_CAPTURE FAIL")]
+        [InlineData("--mm2-visibility-proof --proof-output {out}", 1, "visibility-result.json", "ActiveCargorootmissing", "MM2_VISIBILITY_PROOF")]
+        [InlineData("--mm2-solar-wind-capture --mm2-capture-output {out} --mm2-capture-exit", 1, "sw-report.txt", "checks=\\d+failures=[1-9]", "ortho=9.4500 expected=12.4300")]
+        [InlineData("--mm2-signature-proof --mm2-signature-out={out}/s --mm2-signature-cell=lunar-turquoise--standard --mm2-signature-exit",
+            1, "s/signature.json", "rosterisnotPost,Relay,Cargo,Zip:Post,Tuck,Cargo,Zip", "MM2_SIGNATURE_PROOF FAIL")]
+        [InlineData("--mm2-turn-stall-proof --mm2-turn-stall-out {out}/t", 1, "t/turn-stall.json", "computersupportedbesidewall", "MM2_TURN_STALL_COMPLETE passed=False")]
+        [InlineData("--mm2-gameplay-repair-proof --mm2-gameplay-repair-out {out}/g", 1, "g/gameplay-repair.json", "availableKOsubjectComet", "MM2_REPAIR_COMPLETE passed=False")]
+        [InlineData("--mm2-performance33-proof --mm2-performance33-out {out}/p", 1, "p/performance33.json", "focuscarrieravailableComet", "MM2_PERF33_COMPLETE passed=False")]
+        [InlineData("--mm2-camera36-proof --mm2-camera36-out {out}/c", 1, "c/camera36.json", "fullbattlefieldwidthpreserved", "MM2_CAMERA36_PROOF FAIL")]
+        [InlineData("--mm2-menu37-out {out}/m", 1, "m/menu37.json", "realpreviewComet", "MM2_MENU37_NATIVE FAIL")]
+        // Verdicts resting on the real art's sizes: the placeholders are blank images of other sizes.
+        [InlineData("--mm2-aspect-proof --mm2-aspect-out={out}/a --mm2-aspect-cells=lunar-turquoise--standard --mm2-aspect-exit",
+            1, "a/manifest.json", "\"failures\":[1-9]", "MM2_ASPECT_PROOF FAIL approved registration 6336x2688")]
+        [InlineData("--mm2-lower-terrain-capture --mm2-capture-output {out} --mm2-capture-exit", 1, null, null, "reasons=facade-size-not-oracle")]
         public void RunsToItsReportedFailure(string args, int exit, string report, string reportHas, string logHas)
             => Run(args, exit, report, reportHas, logHas);
 
@@ -91,6 +104,16 @@ namespace Moonmail2.Tests
         public void LayoutProof64ReportsTheNineCarrierRoster()
             => Run("--mm2-capture-output {out} --mm2-layout-proof-exit", 1, "layout-proof64/layout-proof64.json", "\"passed\":0,\"total\":1,",
                 "MM2_LAYOUT_PROOF64 FAIL api reachable stable IDs / approved roster count", env: new Dictionary<string, string> { ["MM2_LAYOUT_PROOF"] = "1" });
+
+        // Older expectations in proofs with no exit flag: each runs to its verdict line, then it is stopped. They take
+        // a fresh output folder that does not exist yet.
+        [Theory]
+        [InlineData("--mm2-approved-layouts-proof --mm2-approved-layouts-out {out}/l", "MM2_APPROVED_LAYOUTS_PROOF ", "MM2_APPROVED_LAYOUTS_PROOF FAIL (see per-layout results)")]
+        [InlineData("--mm2-approved-ridge-proof --mm2-approved-ridge-out {out}/r", "MM2_APPROVED_RIDGE_PROOF ", "cold carrier is not grounded")]
+        [InlineData("--mm2-compact-standard-proof --mm2-compact-standard-out {out}/c", "MM2_COMPACT_STANDARD_PROOF ", "cold carrier is not grounded")]
+        [InlineData("--mm2-root-menu-proof --mm2-root-menu-out {out}/m", "MM2_MENU_TERRAIN_PROOF ", "Standard dispatch mismatch lunar-bauhaus-v2")]
+        public void RunsToItsReportedFailureAndKeepsRunning(string args, string until, string logHas)
+            => Run(args, -1, null, null, logHas, until: until);
 
         // The input-backend probe never quits: it runs until its verdict line (its release expects the unmirrored view).
         [Fact]

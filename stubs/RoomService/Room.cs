@@ -153,7 +153,7 @@ sealed class Room {
 
     void Hello(Seat seat, JsonElement m) {
         if (Int(m, "protocol", 0) != Protocol || Str(m, "build") != Build) {
-            seat.Link.Send(Error("bad_build", "This room needs the same version of Moon Mail."));
+            seat.Link.Send(Error("bad_build", "This room needs the same version of the game."));
             Remove(seat, "refused (build " + Str(m, "build") + ")");
             return;
         }
