@@ -42,6 +42,18 @@ namespace Moonmail2.Tests
             return root;
         }
 
+        // Starts the game and skips the opening with a key, in the frames a skip needs (the film alone runs for
+        // about 118): the main menu.
+        public static MM2Menu ToMainMenu(bool keepData = false, bool paced = false)
+        {
+            Start(keepData: keepData, paced: paced);
+            Frames(3);
+            Tap(UnityEngine.InputSystem.Key.Space);
+            var menu = Find<MM2Menu>();
+            Xunit.Assert.True(Until(() => MM2Boot76.Instance.Current == MM2Boot76.Phase.Done && menu.Current == MM2Menu.Page.Main, 5));
+            return menu;
+        }
+
         public static void Frames(int n) { for (int i = 0; i < n; i++) EngineHost.Frame(); }
 
         // Runs frames until the condition holds; false when it never did within the limit.

@@ -29,17 +29,6 @@ namespace Moonmail2.Tests
             Assert.Equal(MM2Menu.Page.Main, Game.Find<MM2Menu>().Current);
         }
 
-        // The frames a skip needs: the tap, then the opening's Finish; the film alone runs for about 118.
-        static MM2Menu ToMainMenu(bool keepData = false)
-        {
-            Game.Start(keepData: keepData);
-            Game.Frames(3);
-            Game.Tap(Key.Space);
-            var menu = Game.Find<MM2Menu>();
-            Assert.True(Game.Until(() => MM2Boot76.Instance.Current == MM2Boot76.Phase.Done && menu.Current == MM2Menu.Page.Main, 5));
-            return menu;
-        }
-
         // Two picks on the crew page: the focused card, then the next one.
         static void PickTwoByKeys()
         {
@@ -51,7 +40,7 @@ namespace Moonmail2.Tests
         [Fact]
         public void SinglePlayerPicksACrewAndTheComputerPlaysItsTurn()
         {
-            var menu = ToMainMenu();
+            var menu = Game.ToMainMenu();
             Game.Tap(Key.Digit1);
             Assert.Equal(MM2Menu.Page.Crew, menu.Current);
             Assert.True(menu.SoloMode);
@@ -73,7 +62,7 @@ namespace Moonmail2.Tests
         [Fact]
         public void PassAndPlayHandsOverAndTurnsPassBetweenThePlayers()
         {
-            var menu = ToMainMenu();
+            var menu = Game.ToMainMenu();
             Game.Tap(Key.Digit2);
             Assert.Equal(MM2Menu.Page.Crew, menu.Current);
             PickTwoByKeys();
@@ -97,7 +86,7 @@ namespace Moonmail2.Tests
         // A two-person crew match on an offered cell, ready for the first shot.
         static MM2Duel LocalMatch(out MM2Menu menu)
         {
-            menu = ToMainMenu();
+            menu = Game.ToMainMenu();
             return LocalMatchFromMenu(menu);
         }
 
@@ -146,7 +135,7 @@ namespace Moonmail2.Tests
         public void DraggingBackFromTheCarrierAimsAndReleaseFires()
         {
             // Right-handed, so side 0's view is mirrored and the pull goes the other way on screen.
-            var menu = ToMainMenu();
+            var menu = Game.ToMainMenu();
             menu.SetRightHanded(true);
             var duel = LocalMatchFromMenu(menu);
             var drag = Game.Find<MM2DragLaunch>();
@@ -235,7 +224,7 @@ namespace Moonmail2.Tests
         [Fact]
         public void AClickOnAMainMenuModeCardOpensThatMode()
         {
-            var menu = ToMainMenu();
+            var menu = Game.ToMainMenu();
             // The menu's canvas is 1600x900 on a 1920x1080 screen; the second mode card (Pass and Play)
             // sits at x 84..644, y 414..526 on it.
             Game.Click(new Vector2(364f, 470f) * 1.2f);
@@ -263,14 +252,14 @@ namespace Moonmail2.Tests
         [Fact]
         public void SettingsAreSavedAppliedAndQuitEndsWithCodeZero()
         {
-            var menu = ToMainMenu();
+            var menu = Game.ToMainMenu();
             menu.ToggleSettings();
             Game.Tap(Key.Space);
             Assert.False(menu.SoundOn);
             Assert.Equal(0f, AudioListener.volume);
             menu.SetRightHanded(true);
             // A relaunch reads both back from the saved preferences.
-            menu = ToMainMenu(keepData: true);
+            menu = Game.ToMainMenu(keepData: true);
             Assert.False(menu.SoundOn);
             Assert.True(menu.RightHanded);
             menu.OpenOnePlayer();
@@ -286,7 +275,7 @@ namespace Moonmail2.Tests
         [Fact]
         public void RightHandedPassAndPlayMirrorsTheViewOnSideZerosTurnsOnly()
         {
-            var menu = ToMainMenu();
+            var menu = Game.ToMainMenu();
             menu.SetRightHanded(true);
             var duel = LocalMatchFromMenu(menu);
             for (int turn = 0; turn < 2; turn++)
@@ -370,7 +359,7 @@ namespace Moonmail2.Tests
         // In the one-cell process: a crew match, then the R key's rematch.
         public static int RematchOnTheOnlyCell()
         {
-            var menu = ToMainMenu();
+            var menu = Game.ToMainMenu();
             menu.OpenLocal();
             var duel = Game.Find<MM2Duel>();
             if (!menu.StartCrewMatch(new[] { CarrierKind.Post, CarrierKind.Relay }, new[] { CarrierKind.Cargo, CarrierKind.Zip })) return 1;

@@ -81,16 +81,6 @@ namespace Moonmail2.Tests
             return true;
         }
 
-        static MM2Menu ToMainMenu()
-        {
-            Game.Start(paced: true);
-            Game.Frames(3);
-            Game.Tap(Key.Space);
-            var menu = Game.Find<MM2Menu>();
-            Assert.True(Game.Until(() => MM2Boot76.Instance.Current == MM2Boot76.Phase.Done && menu.Current == MM2Menu.Page.Main, 5));
-            return menu;
-        }
-
         static MM2OnlineSession OtherPlayer(string name) => new GameObject(name).AddComponent<MM2OnlineSession>();
 
         static string Code(string text) => MM2OnlineCode.Normalize(text);
@@ -171,7 +161,7 @@ namespace Moonmail2.Tests
         [Fact]
         public void HostedMatchPlaysToOneWinnerRematchesAndClosesWhenTheGuestLeaves()
         {
-            var menu = ToMainMenu();
+            var menu = Game.ToMainMenu(paced: true);
             var duel = menu.GetComponent<MM2Duel>();
             var scene = menu.GetComponent<MM2Scene>();
             menu.OpenOnline();
@@ -262,7 +252,7 @@ namespace Moonmail2.Tests
         [Fact]
         public void GuestJoinsFromTheListByCodeAndByInviteLinkAndUnknownCodesAreExplained()
         {
-            var menu = ToMainMenu();
+            var menu = Game.ToMainMenu(paced: true);
             var other = OtherPlayer("Other player");
             other.CreateRoom(true);
             Assert.True(Until(() => other.Connected, 20), other.Error);
@@ -306,7 +296,7 @@ namespace Moonmail2.Tests
         [Fact]
         public void FourPlayerRoomRearrangesTeams()
         {
-            var menu = ToMainMenu();
+            var menu = Game.ToMainMenu(paced: true);
             menu.OpenOnline();
             var online = menu.Online;
             Assert.True(Until(() => online.Connected && online.IsHost, 20), online.Error);
@@ -337,7 +327,7 @@ namespace Moonmail2.Tests
         [Fact]
         public void PeerAimMoveAndFireAreAppliedAndItsDesyncIsReported()
         {
-            var menu = ToMainMenu();
+            var menu = Game.ToMainMenu(paced: true);
             var duel = menu.GetComponent<MM2Duel>();
             menu.OpenOnline();
             var online = menu.Online;
