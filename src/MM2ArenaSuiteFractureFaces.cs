@@ -551,7 +551,7 @@ namespace Moonmail2
                 reach += Dist(px[k], py[k], px[next], py[next]);
                 k = next;
             }
-            float dot = Clamp(vx[lo] * vx[hi] + vy[lo] * vy[hi], -1, 1),
+            float dot = vx[lo] * vx[hi] + vy[lo] * vy[hi],
                 len = (float)Math.Sqrt(vx[lo] * vx[lo] + vy[lo] * vy[lo]) * (float)Math.Sqrt(vx[hi] * vx[hi] + vy[hi] * vy[hi]),
                 cosang = (float)Math.Acos(Clamp(dot / Math.Max(len, 1e-6f), -1, 1));
             // Acos gives the turn in radians. For example, 0.6 of rim around a 90 degree turn
