@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Globalization;
 using System.Text;
 using UnityEngine;
-using Debug=UnityEngine.Debug;
 
 namespace Moonmail2
 {
@@ -214,10 +213,10 @@ namespace Moonmail2
             {
                 Sample s=ring[(first+n)%Capacity];
                 b.Append(Names[s.kind<Names.Length?s.kind:0]).Append(',').Append(s.frame)
-                 .Append(',').Append((s.ms-t0).ToString("0.000")).Append(',')
-                 .Append(s.x.ToString("0.#")).Append(',').Append(s.y.ToString("0.#"))
-                 .Append(',').Append(s.angle.ToString("0.##")).Append(',')
-                 .Append(s.power.ToString("0.##")).Append(',').Append(s.extra.ToString("0.###"))
+                 .Append(',').Append((s.ms-t0).ToString("0.000",CultureInfo.InvariantCulture)).Append(',')
+                 .Append(s.x.ToString("0.#",CultureInfo.InvariantCulture)).Append(',').Append(s.y.ToString("0.#",CultureInfo.InvariantCulture))
+                 .Append(',').Append(s.angle.ToString("0.##",CultureInfo.InvariantCulture)).Append(',')
+                 .Append(s.power.ToString("0.##",CultureInfo.InvariantCulture)).Append(',').Append(s.extra.ToString("0.###",CultureInfo.InvariantCulture))
                  .Append(',').Append(s.flags).Append(';');
                 // Samples are logged 128 per line to bound line length.
                 if(++inBatch==128)
@@ -226,7 +225,7 @@ namespace Moonmail2
             if(inBatch>0) Log("MM2_CONTROL_TELEMETRY_SAMPLES "+b.ToString());
             Log("MM2_CONTROL_TELEMETRY_END");
         }
-        static void Log(string line) { Debug.LogFormat(LogType.Log,
+        static void Log(string line) { UnityEngine.Debug.LogFormat(LogType.Log,
             LogOption.NoStacktrace,null,"{0}",line); }
     }
 }
