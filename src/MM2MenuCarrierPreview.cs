@@ -343,9 +343,9 @@ namespace Moonmail2
         }
 
         /// <summary>
-        /// Triangles are wound a, c, b; reversing the order flips which side faces out.
+        /// Triangles are wound a, b, c; reversing the order flips which side faces out.
         /// </summary>
-        static void Quad(List<int> t,int a,int b,int c,int d){ t.Add(a);t.Add(c);t.Add(b);t.Add(a);t.Add(d);t.Add(c); }
+        static void Quad(List<int> t,int a,int b,int c,int d){ t.Add(a);t.Add(b);t.Add(c);t.Add(a);t.Add(c);t.Add(d); }
 
         public static int FindUnusedLayer()
         {
