@@ -54,6 +54,10 @@ namespace Moonmail2
             output = Path.GetFullPath(args[outIndex + 1]); shared = Path.GetFullPath(args[sharedIndex + 1]);
             if (Directory.Exists(output) && Directory.GetFileSystemEntries(output).Length != 0) { Application.Quit(2); yield break; }
             Directory.CreateDirectory(output); Directory.CreateDirectory(shared);
+            // The host clears handshake files left in the shared folder by an earlier run.
+            if (host)
+                foreach (string stale in new[] { "host-code.txt", "host-ready.json", "guest-ready.json", "guest-disconnected.txt" })
+                    File.Delete(Path.Combine(shared, stale));
             started = Time.realtimeSinceStartupAsDouble;
             // runInBackground keeps both copies stepping while only one window has focus.
             AudioListener.pause = true; Application.runInBackground = true;
