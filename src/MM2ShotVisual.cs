@@ -248,8 +248,8 @@ namespace Moonmail2
                     uv.Add(new Vector2(s * 0.5f + 0.5f, t * 0.5f + 0.5f));
                 }
                 List<int> T = tris[sub];
-                T.Add(start); T.Add(start + 2); T.Add(start + 1);
-                T.Add(start); T.Add(start + 3); T.Add(start + 2);
+                T.Add(start); T.Add(start + 1); T.Add(start + 2);
+                T.Add(start); T.Add(start + 2); T.Add(start + 3);
             }
         }
 
