@@ -124,7 +124,8 @@ public static class MM2TerrainRemnantChecks {
 		for (int y = 1; y < R; y++) for (int x = 1; x < C - 1; x++) {
 			int i = x + C * y;
 			if (!after[i] || !uAfter[i]) continue;
-			int src = cellBefore[i];
+			int src;
+			if (!cellBefore.TryGetValue(i, out src)) src = -1;
 			// A thin cell passes only if its source was already solid and thin before the blasts.
 			// Any other thin cell is damage-made.
 			if (src >= 0 && src < uBefore.Length && before[src] && uBefore[src]) {
