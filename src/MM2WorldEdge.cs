@@ -169,7 +169,7 @@ namespace Moonmail2
                         // triangle was skipped as an end cap, so the divisor is at least 0.001 in
                         // size. Example: U 0.9 at the plane 48 and 0.8 at x 47 gives du 0.1, so U
                         // reaches 1.5 at x 54.
-                        float du = terrainSubmesh ? photoUMargin : (srcUV[c].x - srcUV[a].x) / (srcV[c].x - plane);
+                        float du = terrainSubmesh ? photoUMargin : (a < srcUV.Count && c < srcUV.Count ? (srcUV[c].x - srcUV[a].x) / (srcV[c].x - plane) : 0f);
                         // Order is a and b at the plane, then a and b at the edge, as indices o to
                         // o+3. The index list below depends on this.
                         AddVertex(a, plane, plane, du); AddVertex(b2, plane, plane, du);
