@@ -87,7 +87,7 @@ namespace Moonmail2
             if (initialized) return;
             initialized = true;
             CaptureRigidRest(visual);
-            if (!Refined) return;
+            if (!Refined || visual == null) return;
             var replacements = new Dictionary<Material, Material>();
             foreach (var renderer in visual.GetComponentsInChildren<Renderer>())
             {
