@@ -103,5 +103,32 @@ namespace Moonmail2.Tests
             Assert.Equal(70f, session.Gesture.Power);
             Assert.Equal("right-click", session.Gesture.LastCancel);
         }
+
+        // Built meshes face out (Unity draws the side a triangle's winding normal points to): the menu
+        // preview platform's deck, rim top, skirt and inner wall agree with the normals it gives them, and
+        // every face of a box from the shot envelope's builder points away from the box's centre.
+        [Fact]
+        public void BuiltMeshesFaceOutward()
+        {
+            Mesh platform = MM2MenuCarrierPreview.BuildPlatformMesh(MM2MenuCarrierPreview.PlatformRadius, MM2MenuCarrierPreview.PlatformHeight, 24);
+            Vector3[] v = platform.vertices, n = platform.normals;
+            for (int s = 0; s < 2; s++)
+            {
+                int[] t = platform.GetTriangles(s);
+                for (int i = 0; i < t.Length; i += 3)
+                    Assert.True(Vector3.Dot(Vector3.Cross(v[t[i + 1]] - v[t[i]], v[t[i + 2]] - v[t[i]]), n[t[i]]) > 0f, "platform submesh " + s + " triangle " + i / 3);
+            }
+            var builder = new MM2BoxBuilder(1);
+            Vector3 centre = new Vector3(0.2f, 0.1f, -0.3f);
+            builder.Box(centre, new Vector3(0.08f, 0.36f, 0.56f), Quaternion.Euler(30f, 0f, 0f), 0);
+            Mesh box = builder.ToMesh("box");
+            Vector3[] bv = box.vertices;
+            int[] bt = box.GetTriangles(0);
+            for (int i = 0; i < bt.Length; i += 3)
+            {
+                Vector3 a = bv[bt[i]], b = bv[bt[i + 1]], c = bv[bt[i + 2]];
+                Assert.True(Vector3.Dot(Vector3.Cross(b - a, c - a), (a + b + c) / 3f - centre) > 0f, "box triangle " + i / 3);
+            }
+        }
     }
 }
