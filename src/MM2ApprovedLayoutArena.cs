@@ -93,10 +93,10 @@ namespace Moonmail2
             foreach (int id in Data.cells)
             {
                 int gx = id % 192 + 10;
-                // gy holds a full grid index, row * 212 + padded column; cell 385 (row 2, column
+                // gridIndex holds a full grid index, row * 212 + padded column; cell 385 (row 2, column
                 // 1) maps to 2 * 212 + 11 = 435.
-                int gy = id / 192 * 212 + gx;
-                owner[gy] = id; queue.Enqueue(gy);
+                int gridIndex = id / 192 * 212 + gx;
+                owner[gridIndex] = id; queue.Enqueue(gridIndex);
             }
             // Spread each authored cell's ownership over the surrounding grid.
             while (queue.Count > 0)
@@ -230,7 +230,7 @@ namespace Moonmail2
                 // Exact constant-gravity step: position uses the old velocity plus g dt²/2 before
                 // velocity gains g dt.
                 Vector2 n = f.Position + f.Velocity * dt + Vector2.down * (4.9f * dt * dt);
-                f.Velocity += Vector2.down * (9.8f * dt);
+                f.Velocity += Vector2.down * (MM2Ballistics.Gravity * dt);
                 MM2LayeredTerrain.Hit hit;
                 // The path is swept with radius .06; on a hit the fragment is pinned there and
                 // stops moving and spinning.
