@@ -134,7 +134,7 @@ namespace Moonmail2
                     MM2LayeredTerrain.Support snap; Require(terrain.SupportBelow(lower.x,r.spawns[1].y+.3f,.9f,2.2f,out snap) && snap.Y<lower.y-3f,"lower does not snap overhead"); n+=2;
                 }
                 var fg=Resources.Load<Texture2D>("ApprovedLayouts/"+r.key+"/foreground"); Require(fg && fg.width==r.width && fg.height==r.height,"exact texture import"); n++;
-                var s0=r.spawns[0]; int before=terrain.CellCount; terrain.Carve(new MM2LayeredTerrain.Hit{X=s0.x,Y=s0.y+.19411765f,NormalY=1f});
+                var s0=r.spawns[0]; int before=terrain.CellCount; terrain.Carve(new MM2LayeredTerrain.Hit{X=s0.x,Y=s0.y+MM2Ballistics.ProjectileRadius,NormalY=1f});
                 Require(terrain.CellCount<before && terrain.RemovedCells==before-terrain.CellCount,"localized shallow carve");
                 foreach(MM2LayeredTerrain.RenderCell rc in terrain.RenderCells()) Require(rc.Source>=0 && rc.Source<19968 && MM2Ballistics.Finite(rc.Y),"source ownership survives carving");
                 terrain.LoadRegisteredCells(r.columns,r.rows,r.cells); Require(terrain.CellCount==count && terrain.FallingCount==0 && terrain.RemovedCells==0 && terrain.SettledChunks==0,"rematch reset"); n+=2;
@@ -149,8 +149,8 @@ namespace Moonmail2
                     foreach(Vector3 v in mesh.vertices) Require(MM2Ballistics.Finite(v.x+v.y+v.z),"finite mesh vertices");
                     foreach(Vector3 v in mesh.normals) Require(MM2Ballistics.Finite(v.x+v.y+v.z) && v.sqrMagnitude>.9f,"stable nondegenerate normals");
                     foreach(Vector2 v in mesh.uv) Require(MM2Ballistics.Finite(v.x+v.y),"finite UVs");
-                    Require(((MeshRenderer)go.GetComponent<MeshRenderer>()).sharedMaterials[1].GetTexture("_BaseMap")==bundle.soil,"explicit rich interior texture");
-                    arena.Model.Carve(new MM2LayeredTerrain.Hit{X=s0.x,Y=s0.y+.19411765f,NormalY=1f}); arena.SyncMesh();
+                    Require(go.GetComponent<MeshRenderer>().sharedMaterials[1].GetTexture("_BaseMap")==bundle.soil,"explicit rich interior texture");
+                    arena.Model.Carve(new MM2LayeredTerrain.Hit{X=s0.x,Y=s0.y+MM2Ballistics.ProjectileRadius,NormalY=1f}); arena.SyncMesh();
                     Require(arena.Model.RemovedCells>0,"renderer cut revision");
                     // This reads the Mesh fetched before the carve, so ResetTerrain must rebuild
                     // into that same mesh object for the check to mean anything.
@@ -165,7 +165,7 @@ namespace Moonmail2
             frame.Fill(6,4,14,5);
             // The cell count is taken before the carve, so any collapse can be checked for
             // conservation of cells.
-            var unit=new MM2LayeredBody(new MM2LayeredSpawn{UnitId=0,X=12,Y=5}); int words=frame.CellCount;
+            var unit=new MM2LayeredBody(new MM2LayeredSpawn{UnitId=0,X=12,Y=5}); int cellsBefore=frame.CellCount;
             frame.Carve(new MM2LayeredTerrain.Hit{X=8.805882f,Y=2,NormalX=-1});
             Require(frame.FallingCount>0,"unit fixture support must detach");
             float oldY=unit.Y; bool traversed=false;
@@ -183,7 +183,7 @@ namespace Moonmail2
             }
             float releaseY, overlap;
             Require(traversed && unit.Grounded && unit.Y<4f && frame.SettledChunks>0 && frame.FallingCount==0 && frame.FootContacts(unit.X,unit.Y,MM2LayeredBody.HalfWidth,out releaseY,out overlap),"actual support collapse/landing");
-            Require(frame.CellCount+frame.RemovedCells==words,"collapse conserves surviving cells");
+            Require(frame.CellCount+frame.RemovedCells==cellsBefore,"collapse conserves surviving cells");
             foreach(var rc in frame.RenderCells()) Require(seenSources.Contains(rc.Source),"settled rubble original UV ownership"); n+=4;
             foreach(string id in MM2ArenaCatalog.PublicIds)
             {
@@ -194,7 +194,7 @@ namespace Moonmail2
                     Require(MM2TerrainSelection.Supported(id,MM2TerrainKind.TwoLevels)==MM2ArenaCatalog.SuiteCellInstalled(MM2TerrainSelection.CellId(id,MM2TerrainKind.TwoLevels)),"two-level availability must match an installed approved cell");
                 n++;
             }
-            string why; Require(!MM2ApprovedLayoutsProof.TryOutput(new []{"--mm2-approved-layouts-out","/unused"},false,out why,out _),"Release proof is inert"); n++;
+            Require(!MM2ApprovedLayoutsProof.TryOutput(new []{"--mm2-approved-layouts-out","/unused"},false,out _,out _),"Release proof is inert"); n++;
             return n;
         }
     }
