@@ -22,7 +22,7 @@ namespace Moonmail2 {
                 Mathf.Abs(r.upY - 46f / Mathf.Sqrt(2216f)) > 0.00001f)
                 throw new InvalidOperationException("Approved Ridge registration does not match the pinned camera/art.");
             for (int i = 0; i < 385; i++)
-                if (!MM2Ballistics.Finite(r.heights[i]) || r.heights[i] < -4f || r.heights[i] > 13f || !MM2Ballistics.Finite(r.decorationTop[i]))
+                if (!MM2Ballistics.Finite(r.heights[i]) || r.heights[i] < -4f || r.heights[i] > MM2Terrain.TextureTopY || !MM2Ballistics.Finite(r.decorationTop[i]))
                     throw new InvalidOperationException("Approved Ridge has an invalid profile sample.");
             // Data is cached only after it passes validation, so a failure throws again on every
             // access.
@@ -48,7 +48,7 @@ namespace Moonmail2 {
             // The 385 samples are 0.125 apart over 0..48. For example, x = 10.3 gives c = 82.4 and
             // blends sample 82 with sample 83 at 0.4. At x = 48, i stays at 383 so that i + 1 is
             // still in range.
-            float c = Mathf.Clamp(x, 0f, 48f) / 0.125f;
+            float c = Mathf.Clamp(x, 0f, MM2Terrain.Width) / MM2Terrain.Step;
             int i = Mathf.Min(383, Mathf.FloorToInt(c));
             return Mathf.Lerp(values[i], values[i + 1], c - i);
         }
@@ -56,16 +56,16 @@ namespace Moonmail2 {
             float bevel = Mathf.Min(0.22f, Mathf.Max(0f, original - height) * 0.25f);
             // Toward the front the surface leans to FrontY, lowered by a bevel of a quarter of the
             // removed depth, capped at 0.22. A removal of 0.4 gives a bevel of 0.1.
-            return z >= 0f ? height : Mathf.Lerp(height, FrontY(height) - bevel, Mathf.Clamp01(z / -1.2f));
+            return z >= 0f ? height : Mathf.Lerp(height, FrontY(height) - bevel, Mathf.Clamp01(z / MM2Terrain.FrontZ));
         } public static float DecorationTop(float x) { Registration r = Data;
             if (x < 0f) return r.marginDecorationLeft;
-            if (x > 48f) return r.marginDecorationRight;
+            if (x > MM2Terrain.Width) return r.marginDecorationRight;
             return Sample(r.decorationTop, x); }
         /// <summary>
         /// This is the height at the front edge, z = -1.2, that lands on the same image row as
         /// laneHeight at z = 0, because UV keeps (y - 7) * upY + z * upZ constant along a row.
         /// </summary>
-        public static float FrontY(float laneHeight) { return laneHeight - -1.2f * Data.upZ / Data.upY; }
+        public static float FrontY(float laneHeight) { return laneHeight - MM2Terrain.FrontZ * Data.upZ / Data.upY; }
         public const string FractureShader = "Moonmail2/Approved Ridge Fracture";
         public const int ImageWidth = 1918, ImageHeight = 820;
         public const float MaxFractureExtra = 0.85f, FractureExtraPerRemoval = 0.3f;
@@ -131,7 +131,7 @@ namespace Moonmail2 {
             float[] rubble = DonorRect(Donor.Rubble); float texels = TexelsPerUnit;
             // At z = -1.2, sampling starts 11 texels above the rectangle's bottom and climbs as z
             // rises.
-            float py = rubble[3] - 11f - (z - -1.2f) * Mathf.Abs(Data.upZ) * texels;
+            float py = rubble[3] - 11f - (z - MM2Terrain.FrontZ) * Mathf.Abs(Data.upZ) * texels;
             return DonorUV(Donor.Rubble, DonorPx(Donor.Rubble, columnLeft, columnWidth, x), py);
         }
         public static Color DustColor { get { var d = Donors; return new Color(d.dust[0], d.dust[1], d.dust[2], 1f); } }
