@@ -19,10 +19,10 @@ namespace Moonmail2 {
                 for (int p = 30; p <= 100; p += 5) {
                     Vector2 d = MM2Ballistics.Direction(a, facing);
                     Vector2 start = feet + MM2BodyGeometry.MuzzleOffset(facing, d);
-                    Vector2 f = d * (23f * p / 100f);
+                    Vector2 velocity = d * (MM2Duel.MaxLaunchSpeed * p / 100f);
                     MM2Ballistics.FlightResult r = MM2Ballistics.Fly(
-                        start, f, wind, height, bodies,
-                        MM2Duel.HitRadius + 0.19411765f);
+                        start, velocity, wind, height, bodies,
+                        MM2Duel.HitRadius + MM2Ballistics.ProjectileRadius);
                     float e = Mathf.Abs(r.contact.x - targetX);
                     // Only landings within 2.25 of targetX that hit no body count; strict < keeps
                     // the earliest of equal errors. With none, found stays false.
