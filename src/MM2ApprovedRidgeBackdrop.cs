@@ -34,7 +34,7 @@ namespace Moonmail2 {
             // LateUpdate widens it to cover the active orthographic frustum.
             Vector3 cameraDirection = new Vector3(0f, -10f, 46f).normalized;
             go.transform.SetPositionAndRotation(
-                new Vector3(24f, 17f, -46f) + cameraDirection * 95f,
+                MM2TurquoiseComposition.CameraPosition + cameraDirection * 95f,
                 Quaternion.LookRotation(cameraDirection));
             float verticalSpan = MM2ApprovedRidge.Data.viewHeight;
             go.transform.localScale = new Vector3(
@@ -79,7 +79,7 @@ namespace Moonmail2 {
             // vertical offset from its home position.
             Vector3 cameraHome = MM2TurquoiseComposition.CameraPosition;
             Vector3 cameraUp = MM2TurquoiseComposition.CameraUp;
-            float displaceability = Vector3.Dot(
+            float verticalOffset = Vector3.Dot(
                 cameraRef.transform.position - cameraHome, cameraUp);
             float requiredWidth = Mathf.Max(reg.imageSpan + 0.3f,
                 2f * cameraRef.orthographicSize * cameraRef.aspect + 0.3f);
@@ -87,7 +87,7 @@ namespace Moonmail2 {
             // needs height 26.3.
             float requiredHeight = Mathf.Max(reg.viewHeight + 6f,
                 2f * (cameraRef.orthographicSize +
-                    Mathf.Abs(displaceability)) + 0.3f);
+                    Mathf.Abs(verticalOffset)) + 0.3f);
             // Skipping changes under 0.001 avoids rewriting scale and UVs every frame.
             if (Mathf.Abs(requiredWidth - lastExtent.x) < 0.001f &&
                 Mathf.Abs(requiredHeight - lastExtent.y) < 0.001f) return;
