@@ -415,7 +415,7 @@ namespace Moonmail2 {
             yield return Ready();
             MM2DragLaunch drag = GetComponent<MM2DragLaunch>();
             // This call only proves an anchor exists. The values used are fetched again below.
-            Require(drag != null && duel.TryDragAnchor(out Vector2 lastAnchor, out float lastAmbient, out _), "pull adapter unavailable");
+            Require(drag != null && duel.TryDragAnchor(out _, out _, out _), "pull adapter unavailable");
             float[] before = Heights();
             int shooter = duel.ActivePlayer, turn = duel.TurnNumber, oldShots = duel.ShotsFired,
                 oldImpacts = duel.ImpactsResolved;
@@ -454,7 +454,7 @@ namespace Moonmail2 {
                 // Maps power onto pull length between the deadzone and the full pull. Power 20
                 // gives the deadzone and power 100 the full pull; power 24 is 4/80 = 5% of the
                 // way. Mathf.Lerp clamps t, so power 14 gives t = -0.075, clamped to the deadzone.
-                float magnitude = Mathf.Lerp(dead, full, (power - 20f) / 80f);
+                float magnitude = Mathf.Lerp(dead, full, (power - Original.DragAim.MinPower) / (Original.DragAim.MaxPower - Original.DragAim.MinPower));
                 float settleAngle = angle * Mathf.Deg2Rad;
                 Vector2 fixedDirection = new Vector2(facing * Mathf.Cos(settleAngle), Mathf.Sin(settleAngle));
                 // Ramps the pointer out over 10 frames, 10% of the final length per frame. The
@@ -468,7 +468,7 @@ namespace Moonmail2 {
                 + " cancel=" + drag.LastCancellation + " held=" + drag.PullHeld + " armed=" + drag.PullArmed);
             if (record || compact) yield return Capture(label + "-pull");
             duel.TryHeldDragAnchor(anchorUnit, anchorOffset, out anchor, out ambient, out facing);
-            float final = Mathf.Lerp(Original.DragAim.Deadzone(ambient), Original.DragAim.FullPull(ambient), (power - 20) / 80f);
+            float final = Mathf.Lerp(Original.DragAim.Deadzone(ambient), Original.DragAim.FullPull(ambient), (power - Original.DragAim.MinPower) / (Original.DragAim.MaxPower - Original.DragAim.MinPower));
             Vector2 exact = anchor - new Vector2(facing * Mathf.Cos(angle * Mathf.Deg2Rad), Mathf.Sin(angle * Mathf.Deg2Rad)) * final;
             // Moves the pointer to the exact final position, then releases it with phase 2 at the
             // same point. The shot's angle and power therefore come from this position, not from
