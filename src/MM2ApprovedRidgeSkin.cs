@@ -241,7 +241,7 @@ namespace Moonmail2
             vertices.Add(a); vertices.Add(b); vertices.Add(c);
             uv.Add(ua); uv.Add(ub); uv.Add(uc);
             colors.Add(color); colors.Add(color); colors.Add(color);
-            var target = triangles[4];
+            var target = triangles[DetailSlot];
             target.Add(start); target.Add(start + 1); target.Add(start + 2);
         }
 
@@ -295,11 +295,11 @@ namespace Moonmail2
             float yA = MM2ApprovedRidge.FrontY(floor), yB = MM2ApprovedRidge.FrontY(nextFloor);
             float cutA = removeA ? MM2ApprovedRidge.FractureProfile(x, baseA - floor) : 0f;
             float cutB = removeB ? MM2ApprovedRidge.FractureProfile(next, baseB - nextFloor) : 0f;
-            float yJ = -5f;
+            float bottomY = -5f;
             var data = MM2ApprovedRidge.Data;
-            float yK = Mathf.Max(yJ, 7f + (-0.5f * data.viewHeight + 1.2f * data.upZ) / data.upY);
+            float photoFloorY = Mathf.Max(bottomY, 7f + (-0.5f * data.viewHeight + 1.2f * data.upZ) / data.upY);
             // Facade is the original Z=-1.2 long surface and exact source top, broken into lateral source quads.
-            BaseFacade(x, next, yJ, yA - cutA, yB - cutB, yK);
+            BaseFacade(x, next, bottomY, yA - cutA, yB - cutB, photoFloorY);
             // The photo cap is only drawn while at least one end is intact. A removed end stays at
             // its floor, so the quad tapers to a point there.
             if (!removeA || !removeB)
@@ -318,10 +318,10 @@ namespace Moonmail2
             else Fracture(x, next, floor, nextFloor, removeA ? baseA - floor : 0f, removeB ? baseB - nextFloor : 0f, cutA, cutB);
             // End walls are only drawn on the strips outside 0..48, which only chunks 0 and 7
             // build.
-            if (x < 0f) Quad(2, new Vector3(x, yJ, 0.8f), new Vector3(x, floor, 0.8f), new Vector3(x, yA - cutA, -1.2f), new Vector3(x, yJ, -1.2f));
-            if (next > 48f) Quad(2, new Vector3(next, yJ, -1.2f), new Vector3(next, yB - cutB, -1.2f), new Vector3(next, nextFloor, 0.8f), new Vector3(next, yJ, 0.8f));
-            Quad(2, new Vector3(x, yJ, -1.2f), new Vector3(next, yJ, -1.2f), new Vector3(next, yJ, 0.8f), new Vector3(x, yJ, 0.8f));
-            Quad(2, new Vector3(x, yJ, 0.8f), new Vector3(next, yJ, 0.8f), new Vector3(next, nextFloor, 0.8f), new Vector3(x, floor, 0.8f));
+            if (x < 0f) Quad(2, new Vector3(x, bottomY, 0.8f), new Vector3(x, floor, 0.8f), new Vector3(x, yA - cutA, -1.2f), new Vector3(x, bottomY, -1.2f));
+            if (next > 48f) Quad(2, new Vector3(next, bottomY, -1.2f), new Vector3(next, yB - cutB, -1.2f), new Vector3(next, nextFloor, 0.8f), new Vector3(next, bottomY, 0.8f));
+            Quad(2, new Vector3(x, bottomY, -1.2f), new Vector3(next, bottomY, -1.2f), new Vector3(next, bottomY, 0.8f), new Vector3(x, bottomY, 0.8f));
+            Quad(2, new Vector3(x, bottomY, 0.8f), new Vector3(next, bottomY, 0.8f), new Vector3(next, nextFloor, 0.8f), new Vector3(x, floor, 0.8f));
         }
 
         void BaseFacade(float x, float next, float floor, float topA, float topB, float photoFloor)
@@ -359,9 +359,9 @@ namespace Moonmail2
             float splitA = Mathf.Max(0f, fA - bA), splitB = Mathf.Max(0f, fB - bB);
             float stratumA = topA - splitA * MM2ApprovedRidge.StrataSplit(x, 0.34f), stratumB = topB - splitB * MM2ApprovedRidge.StrataSplit(next, 0.34f);
             float debrisA = topA - splitA * MM2ApprovedRidge.StrataSplit(x + 11.1f, 0.7f), debrisB = topB - splitB * MM2ApprovedRidge.StrataSplit(next + 11.1f, 0.7f);
-            // restY and restB are the bottom of the fracture profile at each end, where the
+            // restA and restB are the bottom of the fracture profile at each end, where the
             // stepped face ends.
-            float restY = sA - fA, restB = sB - fB;
+            float restA = sA - fA, restB = sB - fB;
             float peak = splitA * 0.1f, peakB = splitB * 0.1f;
             float split = splitA * 0.14f, splitBackB = splitB * 0.14f;
             float back = splitA * 0.26f, backB = splitB * 0.26f;
@@ -376,43 +376,43 @@ namespace Moonmail2
             float dA0 = MM2ApprovedRidge.DonorPx(debris, x, length, x), dA1 = MM2ApprovedRidge.DonorPx(debris, x, length, next);
             float bAt = MM2ApprovedRidge.DonorPx(stone, x, length, x), bAn = MM2ApprovedRidge.DonorPx(stone, x, length, next);
             float cAt = MM2ApprovedRidge.DonorPx(crust, x, length, x), cAn = MM2ApprovedRidge.DonorPx(crust, x, length, next);
-            FQuad(3, new Vector3(x, hA, 0f), new Vector3(x, hA, 0.8f), new Vector3(next, hB, 0.8f), new Vector3(next, hB, 0f),
+            FQuad(FractureSlot, new Vector3(x, hA, 0f), new Vector3(x, hA, 0.8f), new Vector3(next, hB, 0.8f), new Vector3(next, hB, 0f),
                   MM2ApprovedRidge.CutCapUV(x, length, x, 0f), MM2ApprovedRidge.CutCapUV(x, length, x, 0.8f),
                   MM2ApprovedRidge.CutCapUV(x, length, next, 0.8f), MM2ApprovedRidge.CutCapUV(x, length, next, 0f),
                   0.97f, 1f, dA, dB);
             // The ordinary front stops at the bevelled top. The debris below becomes an inclined pseudo-cut.
-            FQuad(3, new Vector3(x, topA, -1.2f), new Vector3(x, hA, 0f), new Vector3(next, hB, 0f), new Vector3(next, topB, -1.2f),
+            FQuad(FractureSlot, new Vector3(x, topA, -1.2f), new Vector3(x, hA, 0f), new Vector3(next, hB, 0f), new Vector3(next, topB, -1.2f),
                   MM2ApprovedRidge.DonorUV(debris, dA0, srcTop + bA * MM2ApprovedRidge.Data.upY * tex), MM2ApprovedRidge.DonorUV(debris, dA0, srcTop),
                   MM2ApprovedRidge.DonorUV(debris, dA1, srcTop), MM2ApprovedRidge.DonorUV(debris, dA1, srcTop + bB * MM2ApprovedRidge.Data.upY * tex),
                   0.95f, 0.92f, dA * 0.8f, dB * 0.8f);
             // The layered steps are only built when the fracture is deeper than the bevel (by at
             // least 0.004) at one end or the other.
             if (splitA < 0.004f && splitB < 0.004f) return;
-            FQuad(3, new Vector3(x, stratumA, -1.2f), new Vector3(x, topA, -1.2f), new Vector3(next, topB, -1.2f), new Vector3(next, stratumB, -1.2f),
+            FQuad(FractureSlot, new Vector3(x, stratumA, -1.2f), new Vector3(x, topA, -1.2f), new Vector3(next, topB, -1.2f), new Vector3(next, stratumB, -1.2f),
                   MM2ApprovedRidge.DonorUV(crust, cAt, 1f + (topA - stratumA) * tex), MM2ApprovedRidge.DonorUV(crust, cAt, 1f),
                   MM2ApprovedRidge.DonorUV(crust, cAn, 1f), MM2ApprovedRidge.DonorUV(crust, cAn, 1f + (topB - stratumB) * tex),
                   1.02f, 0.86f, dA * 0.15f, dB * 0.15f);
             // The face below the crust steps inward in layers of the same stone.
-            FQuad(3, new Vector3(x, stratumA - peak, -1.2f - split), new Vector3(x, stratumA, -1.2f), new Vector3(next, stratumB, -1.2f), new Vector3(next, stratumB - peakB, -1.2f - splitBackB),
+            FQuad(FractureSlot, new Vector3(x, stratumA - peak, -1.2f - split), new Vector3(x, stratumA, -1.2f), new Vector3(next, stratumB, -1.2f), new Vector3(next, stratumB - peakB, -1.2f - splitBackB),
                   MM2ApprovedRidge.DonorUV(stone, bAt, 2f + (topA - stratumA + peak) * tex), MM2ApprovedRidge.DonorUV(stone, bAt, 2f + (topA - stratumA) * tex),
                   MM2ApprovedRidge.DonorUV(stone, bAn, 2f + (topB - stratumB) * tex), MM2ApprovedRidge.DonorUV(stone, bAn, 2f + (topB - stratumB + peakB) * tex),
                   1.04f, 1f, dA * 0.35f, dB * 0.35f);
-            FQuad(3, new Vector3(x, debrisA, -1.2f - split), new Vector3(x, stratumA - peak, -1.2f - split), new Vector3(next, stratumB - peakB, -1.2f - splitBackB), new Vector3(next, debrisB, -1.2f - splitBackB),
+            FQuad(FractureSlot, new Vector3(x, debrisA, -1.2f - split), new Vector3(x, stratumA - peak, -1.2f - split), new Vector3(next, stratumB - peakB, -1.2f - splitBackB), new Vector3(next, debrisB, -1.2f - splitBackB),
                   MM2ApprovedRidge.DonorUV(stone, bAt, 2f + (topA - debrisA) * tex), MM2ApprovedRidge.DonorUV(stone, bAt, 2f + (topA - stratumA + peak) * tex),
                   MM2ApprovedRidge.DonorUV(stone, bAn, 2f + (topB - stratumB + peakB) * tex), MM2ApprovedRidge.DonorUV(stone, bAn, 2f + (topB - debrisB) * tex),
                   0.96f, 0.84f, 0f, 0f);
-            FQuad(3, new Vector3(x, debrisA - peak, -1.2f - back), new Vector3(x, debrisA, -1.2f - split), new Vector3(next, debrisB, -1.2f - splitBackB), new Vector3(next, debrisB - peakB, -1.2f - backB),
+            FQuad(FractureSlot, new Vector3(x, debrisA - peak, -1.2f - back), new Vector3(x, debrisA, -1.2f - split), new Vector3(next, debrisB, -1.2f - splitBackB), new Vector3(next, debrisB - peakB, -1.2f - backB),
                   MM2ApprovedRidge.DonorUV(stone, bAt, 2f + (topA - debrisA + peak) * tex), MM2ApprovedRidge.DonorUV(stone, bAt, 2f + (topA - debrisA) * tex),
                   MM2ApprovedRidge.DonorUV(stone, bAn, 2f + (topB - debrisB) * tex), MM2ApprovedRidge.DonorUV(stone, bAn, 2f + (topB - debrisB + peakB) * tex),
                   1f, 1f, dA * 0.2f, dB * 0.2f);
-            FQuad(3, new Vector3(x, restY, -1.2f - back), new Vector3(x, debrisA - peak, -1.2f - back), new Vector3(next, debrisB - peakB, -1.2f - backB), new Vector3(next, restB, -1.2f - backB),
-                  MM2ApprovedRidge.DonorUV(stone, bAt, 2f + (topA - restY) * tex), MM2ApprovedRidge.DonorUV(stone, bAt, 2f + (topA - debrisA + peak) * tex),
+            FQuad(FractureSlot, new Vector3(x, restA, -1.2f - back), new Vector3(x, debrisA - peak, -1.2f - back), new Vector3(next, debrisB - peakB, -1.2f - backB), new Vector3(next, restB, -1.2f - backB),
+                  MM2ApprovedRidge.DonorUV(stone, bAt, 2f + (topA - restA) * tex), MM2ApprovedRidge.DonorUV(stone, bAt, 2f + (topA - debrisA + peak) * tex),
                   MM2ApprovedRidge.DonorUV(stone, bAn, 2f + (topB - debrisB + peakB) * tex), MM2ApprovedRidge.DonorUV(stone, bAn, 2f + (topB - restB) * tex),
                   0.88f, 0.72f, 0f, 0f);
             // This horizontal ledge at the rest height joins the recessed face back to the facade
             // plane.
-            FQuad(3, new Vector3(x, restY, -1.2f), new Vector3(x, restY, -1.2f - back), new Vector3(next, restB, -1.2f - backB), new Vector3(next, restB, -1.2f),
-                  MM2ApprovedRidge.DonorUV(stone, bAt, 2f + (topA - restY) * tex), MM2ApprovedRidge.DonorUV(stone, bAt, 2f + (topA - restY) * tex),
+            FQuad(FractureSlot, new Vector3(x, restA, -1.2f), new Vector3(x, restA, -1.2f - back), new Vector3(next, restB, -1.2f - backB), new Vector3(next, restB, -1.2f),
+                  MM2ApprovedRidge.DonorUV(stone, bAt, 2f + (topA - restA) * tex), MM2ApprovedRidge.DonorUV(stone, bAt, 2f + (topA - restA) * tex),
                   MM2ApprovedRidge.DonorUV(stone, bAn, 2f + (topB - restB) * tex), MM2ApprovedRidge.DonorUV(stone, bAn, 2f + (topB - restB) * tex),
                   0.7f, 1f, 0f, 0f);
         }
@@ -458,10 +458,10 @@ namespace Moonmail2
                               : slot == 0 ? Mathf.Lerp(0.1f + r, 0.4f, jitter)
                               : Mathf.Lerp(-0.62f, -0.18f - r, jitter);
                     float height = 0.05f + 0.08f * MM2TerrNoise.Hash(cell, slot, 9209);
-                    bool smallAiming = MM2TerrNoise.Hash(cell, slot, 9211) > 0.78f;
+                    bool useStone = MM2TerrNoise.Hash(cell, slot, 9211) > 0.78f;
                     Fragment(chunk, x, top, r, height, presence > 0.3f ? 5 : 4, MM2TerrNoise.Hash(cell, slot, 9213) * Mathf.PI * 2,
-                             smallAiming ? MM2ApprovedRidge.Donor.Stone : MM2ApprovedRidge.Donor.Rubble,
-                             smallAiming ? 1f : 0.95f, Dust(x, removal) * 0.5f, cell, slot);
+                             useStone ? MM2ApprovedRidge.Donor.Stone : MM2ApprovedRidge.Donor.Rubble,
+                             useStone ? 1f : 0.95f, Dust(x, removal) * 0.5f, cell, slot);
                 }
             // Copper stubs appear where a scanned pipe column meets a disturbed column.
             for (int i = first; i < last; i++)
@@ -476,14 +476,14 @@ namespace Moonmail2
         }
 
         void Fragment(int chunk, float x, float z, float radius, float height, int sides, float rotation,
-                      MM2ApprovedRidge.Donor donor, float tint, float dust, int ha, int hb)
+                      MM2ApprovedRidge.Donor donor, float tint, float dust, int hashCell, int hashSlot)
         {
             float lo = 1e9f, hi = -1e9f, sum = 0f;
             for (int i = 0; i < sides; i++)
             {
                 float a = rotation + i * Mathf.PI * 2 / sides;
                 // Each ring vertex sits at 68% to 100% of the radius, so the outline is irregular.
-                float r = radius * (0.68f + 0.32f * MM2TerrNoise.Hash(ha * 7 + i, hb, 9151));
+                float r = radius * (0.68f + 0.32f * MM2TerrNoise.Hash(hashCell * 7 + i, hashSlot, 9151));
                 float px = x + Mathf.Cos(a) * r, pz = z + Mathf.Sin(a) * r;
                 float s = Support(px, pz);
                 // The feet are sunk 0.012 below the ground so no gap shows at the base.
@@ -499,19 +499,19 @@ namespace Moonmail2
                 Vector3 f = foot[i];
                 // The crown ring is pulled 38% toward the axis and raised 45% to 85% of height
                 // above each foot.
-                crown[i] = new Vector3(Mathf.Lerp(f.x, x, 0.38f), f.y + 0.012f + height * (0.45f + 0.4f * MM2TerrNoise.Hash(ha * 7 + i, hb, 9153)), Mathf.Lerp(f.z, z, 0.38f));
+                crown[i] = new Vector3(Mathf.Lerp(f.x, x, 0.38f), f.y + 0.012f + height * (0.45f + 0.4f * MM2TerrNoise.Hash(hashCell * 7 + i, hashSlot, 9153)), Mathf.Lerp(f.z, z, 0.38f));
             }
             // The tip is jittered by ±15% of the radius in x and rests height above the mean foot
             // support.
-            var tip = new Vector3(x + (MM2TerrNoise.Hash(ha, hb, 9155) - 0.5f) * radius * 0.3f, sum / sides + height, z);
+            var tip = new Vector3(x + (MM2TerrNoise.Hash(hashCell, hashSlot, 9155) - 0.5f) * radius * 0.3f, sum / sides + height, z);
             var core = new Vector3(x, centre + height * 0.4f, z);
             var source = MM2ApprovedRidge.DonorRect(donor);
             float tex = MM2ApprovedRidge.TexelsPerUnit;
             // The random offset keeps the footprint (2r wide, 2r + height tall in texels) inside
             // the donor rectangle with a one-texel margin. If the donor is too small, the offset
             // falls back to 1.
-            float ox = 1f + MM2TerrNoise.Hash(ha, hb, 9157) * Mathf.Max(0f, source[2] - 2f - 2f * radius * tex);
-            float oy = 1f + MM2TerrNoise.Hash(ha, hb, 9159) * Mathf.Max(0f, source[3] - 2f - (2f * radius + height) * tex);
+            float ox = 1f + MM2TerrNoise.Hash(hashCell, hashSlot, 9157) * Mathf.Max(0f, source[2] - 2f - 2f * radius * tex);
+            float oy = 1f + MM2TerrNoise.Hash(hashCell, hashSlot, 9159) * Mathf.Max(0f, source[3] - 2f - (2f * radius + height) * tex);
             for (int i = 0; i < sides; i++)
             {
                 int j = (i + 1) % sides;
@@ -535,7 +535,7 @@ namespace Moonmail2
         {
             if (index < 0 || index > 384 || float.IsNaN(pipeY[index])) return;
             float center = pipeY[index], half = pipeHalf[index];
-            float removal = 0f;
+            float lastSupport = 0f;
             for (int n = 0; n <= 3; n++)
             {
                 float x = xb + dir * 0.1f * n;
@@ -555,7 +555,7 @@ namespace Moonmail2
                 stub[n] = new Vector3(x, y, -1.215f);
                 // When the loop ends, this holds the support height of the last point. It is
                 // reported as the z component of the stub end.
-                removal = support;
+                lastSupport = support;
             }
             float[] source = MM2ApprovedRidge.DonorRect(MM2ApprovedRidge.Donor.Copper);
             // V is scaled so that the donor's full height spans the pipe diameter (2 × half),
@@ -576,7 +576,7 @@ namespace Moonmail2
                 float ua = 1 + pathLength * vPerLength, ub = 1 + (pathLength + length) * vPerLength;
                 pathLength += length;
                 var donor = MM2ApprovedRidge.Donor.Copper;
-                FQuad(4, stubBottom[i], stubTop[i], stubTop[i + 1], stubBottom[i + 1],
+                FQuad(DetailSlot, stubBottom[i], stubTop[i], stubTop[i + 1], stubBottom[i + 1],
                       MM2ApprovedRidge.DonorUV(donor, ua, source[3]), MM2ApprovedRidge.DonorUV(donor, ua, 0),
                       MM2ApprovedRidge.DonorUV(donor, ub, 0), MM2ApprovedRidge.DonorUV(donor, ub, source[3]),
                       1.08f, 0.8f, 0f, i == 2 ? 0.12f : 0f);
@@ -602,7 +602,7 @@ namespace Moonmail2
             }
             // Layout: x and y are the root, z is the support under the last point, and w is the
             // pipe half-width.
-            stubEnds[chunk].Add(new Vector4(root.x, root.y, removal, half));
+            stubEnds[chunk].Add(new Vector4(root.x, root.y, lastSupport, half));
         }
 
         static void Release(UnityEngine.Object value)
