@@ -61,7 +61,7 @@ namespace Moonmail2
             public Vector2 Position, Velocity, UV;
             public float Age, Life, Size, Angle, Spin, Grow, Alpha;
             public int Kind, Seed;
-            public MM2ArenaSuiteDebrisChoreography.Dust D;
+            public MM2ArenaSuiteDebrisChoreography.Dust Dust;
         }
 
         sealed class FracturePiece
@@ -69,7 +69,7 @@ namespace Moonmail2
             public Vector2 Origin, UVOffset, BackShift;
             public Vector3 Grain;
             public float Inner, Thickness, BackScale, Picture;
-            public MM2ArenaSuiteDebrisChoreography.Body M;
+            public MM2ArenaSuiteDebrisChoreography.Body Motion;
             public readonly List<Vector2> Outline = new List<Vector2>();
             public Quaternion Rotation = Quaternion.identity;
         }
@@ -283,8 +283,8 @@ namespace Moonmail2
             switch (arenaId)
             {
                 case "lunar-brutalist-v2": return new Vector4(0.85f, 0.10f, 0f, 0.85f);
-                case "lunar-bauhaus-v2":   return new Vector4(PictureZ, 0.14f, 0.05f, InteriorZ);
-                case "lunar-glass":        return new Vector4(0.15f, 0.45f, PictureZ, 1.25f);
+                case "lunar-bauhaus-v2":   return new Vector4(0.55f, 0.14f, 0.05f, 0.9f);
+                case "lunar-glass":        return new Vector4(0.15f, 0.45f, 0.55f, 1.25f);
                 case "lunar-polar":        return new Vector4(0.30f, 0.35f, 0.30f, 1.10f);     // ice
                 default:      return new Vector4(0.60f, 0.22f, 0.06f, 1f);
             }
@@ -562,8 +562,8 @@ namespace Moonmail2
                 var f = fractures[i];
                 // Probes 0.03 below the piece's contact point. Once no solid terrain remains
                 // there, the piece falls again.
-                if (f.M.Settled && !Model.Contains(f.M.X, f.M.Y - f.M.Contact - 0.03f))
-                    MM2ArenaSuiteDebrisChoreography.Unsettle(ref f.M);
+                if (f.Motion.Settled && !Model.Contains(f.Motion.X, f.Motion.Y - f.Motion.Contact - 0.03f))
+                    MM2ArenaSuiteDebrisChoreography.Unsettle(ref f.Motion);
             }
 
             // syncedRevision is -1 only on the first sync after a reset, so loading or resetting
@@ -714,25 +714,25 @@ namespace Moonmail2
 
         void SpawnDebris()
         {
-            var u = Destruction.Destroyed; int n = u.Count;
+            var destroyed = Destruction.Destroyed; int n = destroyed.Count;
             // Both generators are reseeded from the impact seed, so the same impact always
             // produces the same debris.
             choreo.Begin(Destruction.ImpactSeed);
             random = new System.Random(Destruction.ImpactSeed);
             // The origins are filled before SpawnFractures, which partitions and reads them by
-            // index in step with u.
+            // index in step with destroyed.
             originX.Clear(); originY.Clear();
             Vector2 centroid = Vector2.zero;
             float lowestY = float.MaxValue;
             for (int i = 0; i < n; i++)
             {
-                Vector2 p = Origin(u[i]);
+                Vector2 p = Origin(destroyed[i]);
                 originX.Add(p.x); originY.Add(p.y); centroid += p;
                 lowestY = Mathf.Min(lowestY, p.y);
             }
             // The caller only arrives here with at least one destroyed cell, so n is never zero.
             centroid /= n;
-            SpawnFractures(u, centroid);
+            SpawnFractures(destroyed, centroid);
 
             int chip = MM2ArenaSuiteDebrisChoreography.ChipCount(n);
             int fine = MM2ArenaSuiteDebrisChoreography.FineCount(n);
@@ -741,7 +741,7 @@ namespace Moonmail2
             for (int i = 0; i < chip + fine; i++)
             {
                 int k = choreo.Pick(n);
-                SpawnChip(new Vector2(originX[k], originY[k]), centroid, u[k],
+                SpawnChip(new Vector2(originX[k], originY[k]), centroid, destroyed[k],
                     i < chip ? choreo.Range(0.035f, 0.08f) : choreo.Range(0.014f, 0.028f),
                     i >= chip);
             }
@@ -750,19 +750,19 @@ namespace Moonmail2
             int groundN = MM2ArenaSuiteDebrisChoreography.GroundDustCount(n);
             int sparkN = MM2ArenaSuiteDebrisChoreography.GlintCount(n, Theme.Sparks);
             // The binding puff samples its colour from the middle entry of the destroyed list.
-            int atom = u[n / 2];
+            int atom = destroyed[n / 2];
             AddDust(choreo.BindingPuff(centroid.x, centroid.y, n, Data.cellSize), Data.UV(Destruction.CenterX(atom), Destruction.CenterY(atom)));
             for (int i = 0; i < groundN; i++)
             {
                 int k = choreo.Pick(n);
-                int s = u[k];
+                int s = destroyed[k];
                 float y = Destruction.GroundBelow(originX[k], lowestY, 1.5f);
                 AddDust(choreo.GroundDust(originX[k], y, centroid.x), Data.UV(Destruction.CenterX(s), Destruction.CenterY(s)));
             }
             for (int i = 0; i < sparkN; i++)
             {
                 int k = choreo.Pick(n);
-                int s = u[k];
+                int s = destroyed[k];
                 Vector2 p = new Vector2(originX[k], originY[k]);
                 Vector2 dir = p - centroid + new Vector2(choreo.Range(-0.15f, 0.15f), choreo.Range(-0.05f, 0.2f));
                 dir = dir.sqrMagnitude < 1e-4f ? Vector2.up : dir.normalized;
@@ -773,7 +773,7 @@ namespace Moonmail2
 
         void AddDust(MM2ArenaSuiteDebrisChoreography.Dust d, Vector2 uv)
         {
-            debris.Add(new Debris { Kind = 1, D = d, UV = uv, Seed = random.Next(1 << 20) });
+            debris.Add(new Debris { Kind = 1, Dust = d, UV = uv, Seed = random.Next(1 << 20) });
         }
 
         // Past the cap the oldest pieces are retired; well past it they go at once.
@@ -785,7 +785,7 @@ namespace Moonmail2
             int over = fractures.Count - MaxFracturePieces;
             for (int i = 0; i < fractures.Count && over > 0; i++, over--)
             {
-                var f = fractures[i]; MM2ArenaSuiteDebrisChoreography.Retire(ref f.M);
+                var f = fractures[i]; MM2ArenaSuiteDebrisChoreography.Retire(ref f.Motion);
             }
             const int live = MaxFracturePieces + 25;
             if (fractures.Count > live) fractures.RemoveRange(0, fractures.Count - live);
@@ -800,7 +800,7 @@ namespace Moonmail2
             for (int i = 0; i < debris.Count && over > 0; i++, over--)
             {
                 var d = debris[i];
-                if (d.Kind == 1) MM2ArenaSuiteDebrisChoreography.Retire(ref d.D);
+                if (d.Kind == 1) MM2ArenaSuiteDebrisChoreography.Retire(ref d.Dust);
                 else d.Life = Mathf.Min(d.Life, d.Age + 0.05f);
                 debris[i] = d;
             }
@@ -850,7 +850,7 @@ namespace Moonmail2
                     shapePoints.Add(p + new Vector2(-h, h));
                 }
                 if (size == 0) continue;
-                if (size < 6)
+                if (size < MM2ArenaSuiteDebrisChoreography.MinChunkCells)
                 {
                     // a small group falls as one chip instead
                     SpawnChip(new Vector2(originX[first], originY[first]), centroid,
@@ -879,7 +879,7 @@ namespace Moonmail2
         {
             float radius = MM2ArenaSuiteDebrisShape.MeanRadius(p.Outline);
             p.Inner = MM2ArenaSuiteDebrisShape.Inradius(p.Outline);
-            p.M = chip
+            p.Motion = chip
                 ? choreo.LaunchChip(p.Origin.x, p.Origin.y, centroid.x, centroid.y, radius, fine)
                 : choreo.LaunchChunk(p.Origin.x, p.Origin.y, centroid.x, centroid.y, radius, p.Inner);
             p.Thickness = chip ? Mathf.Max(0.012f, radius * choreo.Range(0.6f, 1f)) : Mathf.Clamp(radius * choreo.Range(0.5f, 0.85f), 0.025f, 0.22f);
@@ -898,13 +898,13 @@ namespace Moonmail2
                 var f = fractures[i];
                 // Decided before Step, so rotation only accumulates on frames where the piece was
                 // moving and its launch delay had passed.
-                bool armed = !f.M.Settled && f.M.Age + dt >= f.M.Delay;
+                bool armed = !f.Motion.Settled && f.Motion.Age + dt >= f.Motion.Delay;
                 bool landed;
-                if (!MM2ArenaSuiteDebrisChoreography.Step(ref f.M, dt, sweepFn, floor, out landed))
+                if (!MM2ArenaSuiteDebrisChoreography.Step(ref f.Motion, dt, sweepFn, floor, out landed))
                     { fractures.RemoveAt(i); continue; }
                 if (armed)
                 {
-                    var ax = new Vector3(f.M.SpinX, f.M.SpinY, f.M.SpinZ);
+                    var ax = new Vector3(f.Motion.SpinX, f.Motion.SpinY, f.Motion.SpinZ);
                     float angle = ax.magnitude;
                     // The spin vector's length is the angular speed in radians per second and its
                     // direction is the axis. Below 1e-4 the axis is undefined, so no rotation is
@@ -914,7 +914,7 @@ namespace Moonmail2
                 // Landing dust comes only from picture pieces, not chips. It is skipped when the
                 // debris list is full instead of retiring older dust.
                 if (landed && f.Picture > 0 && debris.Count < MaxDebris)
-                    AddDust(choreo.LandingDust(f.M.X, f.M.Y - f.M.Contact, f.M.Radius), Data.UV(f.Origin.x + f.UVOffset.x, f.Origin.y + f.UVOffset.y));
+                    AddDust(choreo.LandingDust(f.Motion.X, f.Motion.Y - f.Motion.Contact, f.Motion.Radius), Data.UV(f.Origin.x + f.UVOffset.x, f.Origin.y + f.UVOffset.y));
             }
         }
 
@@ -922,12 +922,12 @@ namespace Moonmail2
         {
             var outline = p.Outline; int n = outline.Count;
             if (n < 3) return;
-            float fade = MM2ArenaSuiteDebrisChoreography.Alpha(in p.M);
+            float fade = MM2ArenaSuiteDebrisChoreography.Alpha(in p.Motion);
             float half = p.Thickness * 0.5f;
-            emitScale = p.M.Settled ? 0.9f + 0.1f * fade : 1f;
+            emitScale = p.Motion.Settled ? 0.9f + 0.1f * fade : 1f;
             // Depth is scaled down for larger pieces. A radius of 0.5 gives 0.13 / 0.7 ≈ 0.19. A
             // radius up to about 0.093 keeps full depth (zs = 1).
-            float zs = 0.13f / Mathf.Max(p.M.Radius * 1.4f, 0.13f);   // depth < a cell, so it never crosses the foreground
+            float zs = 0.13f / Mathf.Max(p.Motion.Radius * 1.4f, 0.13f);   // depth < a cell, so it never crosses the foreground
             Quaternion q = p.Rotation;
             Vector3 front = q * Vector3.back, back = -front;
 
@@ -982,7 +982,7 @@ namespace Moonmail2
             // Vertices are scaled, then rotated, then placed at the body position. Depth is
             // compressed by zs around DebrisZ.
             Vector3 v = q * (local * emitScale);
-            vertices.Add(Data.Project(p.M.X + v.x, p.M.Y + v.y, DebrisZ + v.z * zs));
+            vertices.Add(Data.Project(p.Motion.X + v.x, p.Motion.Y + v.y, DebrisZ + v.z * zs));
             normals.Add(normal);
             // Sampled at the source position in registered space, so a fragment keeps showing the
             // art of the cells it broke from.
@@ -1008,7 +1008,7 @@ namespace Moonmail2
                 Debris d = debris[i];
                 if (d.Kind == 1)     // dust is the shared particle model
                 {
-                    if (!MM2ArenaSuiteDebrisChoreography.StepDust(ref d.D, dt)) { debris.RemoveAt(i); continue; }
+                    if (!MM2ArenaSuiteDebrisChoreography.StepDust(ref d.Dust, dt)) { debris.RemoveAt(i); continue; }
                     debris[i] = d;
                     continue;
                 }
@@ -1063,13 +1063,13 @@ namespace Moonmail2
         {
             if (d.Kind == 1)      // dust is the shared particle model, in world space
             {
-                if (d.D.Age < 0) return;
-                d.Position = new Vector2(d.D.X, d.D.Y);
-                d.Angle = d.D.Angle;
+                if (d.Dust.Age < 0) return;
+                d.Position = new Vector2(d.Dust.X, d.Dust.Y);
+                d.Angle = d.Dust.Angle;
             }
             else if (d.Age < 0) return;
-            float fade = d.Kind == 1 ? MM2ArenaSuiteDebrisChoreography.DustAlpha(in d.D) : (1f - d.Age / d.Life) * d.Alpha;
-            float width = d.Kind == 1 ? MM2ArenaSuiteDebrisChoreography.DustSize(in d.D) : d.Size;
+            float fade = d.Kind == 1 ? MM2ArenaSuiteDebrisChoreography.DustAlpha(in d.Dust) : (1f - d.Age / d.Life) * d.Alpha;
+            float width = d.Kind == 1 ? MM2ArenaSuiteDebrisChoreography.DustSize(in d.Dust) : d.Size;
             float c = Mathf.Cos(d.Angle), s = Mathf.Sin(d.Angle);
             Vector2 along = new Vector2(c, s), across = new Vector2(-s, c);
             if (d.Kind == 2)
@@ -1112,13 +1112,13 @@ namespace Moonmail2
             if (viewCamera && viewCamera.orthographic)
             {
                 // the backdrop covers the camera's own view, plus a margin
-                Vector3 up = viewCamera.transform.up, right2 = viewCamera.transform.right, pos = viewCamera.transform.position;
+                Vector3 up = viewCamera.transform.up, cameraRight = viewCamera.transform.right, pos = viewCamera.transform.position;
                 // The backdrop is 3% plus 0.2 larger than the view. An orthographic size of 5
                 // gives a half-height of 5.35.
                 float half = viewCamera.orthographicSize * 1.03f + 0.2f;
                 float halfW = half * viewCamera.aspect;
                 float cz = Vector3.Dot(pos, up) / Mathf.Max(1e-4f, up.y);
-                float cx = Vector3.Dot(pos, right2);
+                float cx = Vector3.Dot(pos, cameraRight);
                 left = Mathf.Min(left, cx - halfW); right = Mathf.Max(right, cx + halfW);
                 bottom = Mathf.Min(bottom, cz - half / Mathf.Max(1e-4f, up.y));
                 // With the sky in play, the sky extension covers what is above the plate.
