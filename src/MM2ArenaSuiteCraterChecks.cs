@@ -136,7 +136,7 @@ namespace Moonmail2
             int[] art = Cells((x, y) =>
                 y < top + 12
                 || (x >= 200 && x < 216 && y < top + 40) // tower
-                || (x >= 400 && x < R && y < top + 40) // middle block
+                || (x >= 400 && x < 416 && y < top + 40) // middle block
                 || (x >= 600 && x < 631 // floating spur
                     && y >= top + 20 && y < top + 26));
             // The terrain and the destruction field are built from the same arrays but are
@@ -165,7 +165,7 @@ namespace Moonmail2
 
             // Heavy fracture under the tower, then let falling cells settle.
             t.Carve(new MM2LayeredTerrain.Hit {
-                X = 13f, Y = 0.19411765f, NormalY = 1f });
+                X = 13f, Y = MM2Ballistics.ProjectileRadius, NormalY = 1f });
             // This runs at most 3600 steps of 1/120 s, which is 30 simulated seconds, and stops
             // once nothing is falling.
             for (int s = 0; s < 60 * 60 && t.FallingCount > 0; s += 1)
@@ -194,15 +194,15 @@ namespace Moonmail2
             Check(CoverMismatch(f) == 0, "damaged: cover alpha tracks in-place collision exactly");
             Check(t.CellCount == initial - dropped,
                 "rendering never changes collision");
-            int plates = 0;
+            int strayScar = 0;
             for (int y = 0; y < R; y += 1)
                 for (int x = 0; x < C; x += 1)
                 { if (f.Field[(x + C * y) * 4 + 1] != 0) {
                       // Scar proximity counts as stray only beyond an 8-cell margin around the
                       // damage box.
                       if (x < f.BoxX0 - 8 || x > f.BoxX1 + 8
-                          || y < f.BoxY0 - 8 || y > f.BoxY1 + 8) { plates += 1; } } }
-            Check(plates == 0, "scar proximity (G) bounded to the damage box");
+                          || y < f.BoxY0 - 8 || y > f.BoxY1 + 8) { strayScar += 1; } } }
+            Check(strayScar == 0, "scar proximity (G) bounded to the damage box");
 
             f.Reset();
             anyHalo = false;
