@@ -254,17 +254,17 @@ namespace Moonmail2
             // A lab move and a platform cut never both run; the lab move returns early.
             if (reduction > 0f)
             {
-                string move = ApplyLabMove(d, reduction);
+                string moveFailure = ApplyLabMove(d, reduction);
                 // The throw comes after playScale is set, so calling Compact again on the same
                 // object does nothing.
-                if (move != null) throw new InvalidOperationException("Layout Test " + Mathf.RoundToInt(reduction * 100) + "% closer does not fit " + d.cellId + ": " + move);
+                if (moveFailure != null) throw new InvalidOperationException("Layout Test " + Mathf.RoundToInt(reduction * 100) + "% closer does not fit " + d.cellId + ": " + moveFailure);
                 return;
             }
             float fraction = MM2Spacing.CutFractionFor(d.cellId, MM2Spacing.Active);
             if (fraction > 0f)
             {
-                string proof = ApplyPlatformCut(d, fraction);
-                if (proof != null) throw new InvalidOperationException("Platform move " + Mathf.RoundToInt(fraction * 100) + "% does not fit " + d.cellId + ": " + proof);
+                string cutFailure = ApplyPlatformCut(d, fraction);
+                if (cutFailure != null) throw new InvalidOperationException("Platform move " + Mathf.RoundToInt(fraction * 100) + "% does not fit " + d.cellId + ": " + cutFailure);
             }
         }
 
@@ -408,14 +408,14 @@ namespace Moonmail2
             // registration unchanged.
             for (int c = cutStart; c < cutEnd; c++)
             {
-                float trimRim = (c + 0.5f) * d.cellSize;   // cell centre
+                float centerX = (c + 0.5f) * d.cellSize;   // cell centre
                 // This check always uses PlatformInnerMargin. The ridgeInnerMargin argument only
                 // reaches the ridge path.
-                if (trimRim <= westCarrier + PlatformInnerMargin || trimRim >= eastCarrier - PlatformInnerMargin)
+                if (centerX <= westCarrier + PlatformInnerMargin || centerX >= eastCarrier - PlatformInnerMargin)
                     return "a " + (cut * d.cellSize).ToString("0.0") + " m centred cut reaches within " + PlatformInnerMargin + " m of an inner carrier (inner gap " + wallGap.ToString("0.00") + " m)";
                 // Columns with no solid cells keep float.MinValue and never count as cover.
                 if (capTop[c] > carrierFace + PlatformCoverRise)
-                    return "a " + (cut * d.cellSize).ToString("0.0") + " m centred cut would slice cover at x " + trimRim.ToString("0.00") + " m (solid " + (capTop[c] - carrierFace).ToString("0.00") + " m above the walk plane)";
+                    return "a " + (cut * d.cellSize).ToString("0.0") + " m centred cut would slice cover at x " + centerX.ToString("0.00") + " m (solid " + (capTop[c] - carrierFace).ToString("0.00") + " m above the walk plane)";
             }
             int keptCols = d.columns - cut;
 
@@ -445,13 +445,13 @@ namespace Moonmail2
             d.imageSpan = keptCols * d.cellSize;
             // Spawns are never inside the cut at this point; targets inside it are dropped.
             foreach (Spawn spawn in d.spawns) if (spawn.x >= cutX + cutW) spawn.x -= cutW;
-            List<Target> kept2 = new List<Target>();
+            List<Target> keptTargets = new List<Target>();
             foreach (Target t in d.targets)
             {
-                if (t.x < cutX) kept2.Add(t);
-                else if (t.x >= cutX + cutW) { t.x -= cutW; kept2.Add(t); }
+                if (t.x < cutX) keptTargets.Add(t);
+                else if (t.x >= cutX + cutW) { t.x -= cutW; keptTargets.Add(t); }
             }
-            d.targets = kept2.ToArray();
+            d.targets = keptTargets.ToArray();
             d.cutWidth = cutW;
             d.cutSeamX = cutX;
             // Stored from the mean spawn height and the unchanged viewHeight, so it records the
@@ -461,19 +461,19 @@ namespace Moonmail2
             return null;
         }
 
-        public static string CompressRidgeBand(Registration d, float fraction, float l1, float r0, float feet)
+        public static string CompressRidgeBand(Registration d, float fraction, float westCarrier, float eastCarrier, float feet)
         {
-            return CompressRidgeBand(d, fraction, l1, r0, feet, PlatformInnerMargin);
+            return CompressRidgeBand(d, fraction, westCarrier, eastCarrier, feet, PlatformInnerMargin);
         }
         /// <summary>Compresses a centred band of ridge columns instead of deleting it, keeping the ridge's shape.</summary>
-        public static string CompressRidgeBand(Registration d, float fraction, float l1, float r0, float feet, float innerMargin)
+        public static string CompressRidgeBand(Registration d, float fraction, float westCarrier, float eastCarrier, float feet, float innerMargin)
         {
-            float wall = r0 - l1;
+            float wall = eastCarrier - westCarrier;
             int axisCol = d.columns / 2;
             // Each half of the band reaches from the axis to the nearer inner carrier minus
             // innerMargin. At scale 1 with carriers at 10 and 38 m and a 3.5 m margin, both sides
             // give 10.5 m, which is 168 columns, so the band is 336.
-            int bandEach = Mathf.FloorToInt(Mathf.Min(axisCol * d.cellSize - (l1 + innerMargin), r0 - innerMargin - axisCol * d.cellSize) / d.cellSize);
+            int bandEach = Mathf.FloorToInt(Mathf.Min(axisCol * d.cellSize - (westCarrier + innerMargin), eastCarrier - innerMargin - axisCol * d.cellSize) / d.cellSize);
             int bandIn = axisCol - bandEach;
             int band = 2 * bandEach;
             // Continuing the example, fraction .2 of the 28 m wall is 5.6 m, which rounds to 90
@@ -695,27 +695,27 @@ namespace Moonmail2
             /// <summary>Image UV for x mapped into art space on the side of the reference x.</summary>
             public Vector2 UVSide(float x, float laneY, float refX)
             {
-                return new Vector2(MM2RidgeBand.ArtXRegion(x, refX, cutSeamX, cutWidth, cutBand) / ArtSpan, 0.5f + (laneY - 7f) * upY / viewHeight);
+                return new Vector2(MM2RidgeBand.ArtXRegion(x, refX, cutSeamX, cutWidth, cutBand) / ArtSpan, 0.5f + (laneY - CenterY) * upY / viewHeight);
             }
             public Vector2 BackdropUV(float x, float laneY)
             {
                 // Shifting by half the cut width centres the narrowed play area on the backdrop.
-                return new Vector2((x + cutWidth * 0.5f) / ArtSpan, 0.5f + (laneY - 7f) * upY / viewHeight);
+                return new Vector2((x + cutWidth * 0.5f) / ArtSpan, 0.5f + (laneY - CenterY) * upY / viewHeight);
             }
             // Bottom edge of the visible image in its own lane frame (front feet line).
-            public float ImageBottomY { get { return 7f - 0.5f * viewHeight / upY; } }
-            public float ImageTopY { get { return 7f + 0.5f * viewHeight / upY; } }
+            public float ImageBottomY { get { return CenterY - 0.5f * viewHeight / upY; } }
+            public float ImageTopY { get { return CenterY + 0.5f * viewHeight / upY; } }
             /// <summary>Registered-image pixel to world (lane0 frame).</summary>
-            public Vector2 PixelToWorld(float px, float py) { return new Vector2(px / width * ArtSpan, 7f + (0.5f - py / height) * viewHeight / upY); }
+            public Vector2 PixelToWorld(float px, float py) { return new Vector2(px / width * ArtSpan, CenterY + (0.5f - py / height) * viewHeight / upY); }
             public Vector2 UV(float x, float laneY)
             {
-                return new Vector2(ArtX(x) / ArtSpan, 0.5f + (laneY - 7f) * upY / viewHeight);
+                return new Vector2(ArtX(x) / ArtSpan, 0.5f + (laneY - CenterY) * upY / viewHeight);
             }
             public Vector3 Project(float x, float laneY, float z)
             {
                 return new Vector3(x, laneY - z * upZ / upY, z);
             }
-            public float WorldWidth { get { return columns * (float)cellSize; } }
+            public float WorldWidth { get { return columns * cellSize; } }
         }
 
         // Per-spawn fit lookup: arena--layout -> side/slot -> spawn.
