@@ -69,7 +69,7 @@ namespace Moonmail2
 
         private static void Shoot(Fixture f, float x)
         {
-            f.Model.Carve(new MM2LayeredTerrain.Hit { X = x, Y = 0.19411765f, NormalY = 1f });
+            f.Model.Carve(new MM2LayeredTerrain.Hit { X = x, Y = MM2Ballistics.ProjectileRadius, NormalY = 1f });
             f.View.Capture(f.Model.RenderCells());
         }
 
@@ -130,7 +130,7 @@ namespace Moonmail2
                 float rad = (float)Math.Sqrt(count[cl]) * Cell * 0.55f;
                 // Clusters of 6 or more cells become chunks with a second radius of 0.6 * rad;
                 // smaller ones become chips.
-                if (count[cl] >= 6)
+                if (count[cl] >= MM2ArenaSuiteDebrisChoreography.MinChunkCells)
                 {
                     Add(s, ch.LaunchChunk(px, py, s.CentroidX, s.CentroidY, rad, rad * 0.6f));
                     s.Chunks++;
@@ -361,10 +361,10 @@ namespace Moonmail2
                 // per chunk and the glints.
                 int soft = 1 + MM2ArenaSuiteDebrisChoreography.GroundDustCount(n)
                          + chunks + MM2ArenaSuiteDebrisChoreography.GlintCount(n, true);
-                bounded &= chunks >= 3 && chunks <= 7 && solid <= 25 && soft <= 14;
+                bounded &= chunks >= MM2ArenaSuiteDebrisChoreography.MinChunks && chunks <= MM2ArenaSuiteDebrisChoreography.MaxChunks && solid <= MM2ArenaSuiteDebrisChoreography.MaxSolidPerImpact && soft <= MM2ArenaSuiteDebrisChoreography.MaxSoftPerImpact;
             }
-            Check(bounded, "every crater size: 3-7 chunks, solid <= " + 25
-                + ", soft <= " + 14 + " per impact");
+            Check(bounded, "every crater size: 3-7 chunks, solid <= " + MM2ArenaSuiteDebrisChoreography.MaxSolidPerImpact
+                + ", soft <= " + MM2ArenaSuiteDebrisChoreography.MaxSoftPerImpact + " per impact");
 
             var f = Ground();
             int solidBefore = f.Model.CellCount;
@@ -407,13 +407,13 @@ namespace Moonmail2
             log("debris impact: removed=" + removed + " chunks=" + sim.Chunks + " chips=" + sim.Chips
                 + " groundDust=" + sim.GroundDust + " solid=" + sim.Solid.Count + " soft=" + softBefore
                 + "+" + stats.LandingPuffs + " " + stats.Summary());
-            Check(sim.Chunks >= 3 && sim.Chunks <= 7, "a handful of readable chunks (" + sim.Chunks + ")");
-            Check(sim.Solid.Count <= 25 && softBefore + stats.LandingPuffs <= 14,
+            Check(sim.Chunks >= MM2ArenaSuiteDebrisChoreography.MinChunks && sim.Chunks <= MM2ArenaSuiteDebrisChoreography.MaxChunks, "a handful of readable chunks (" + sim.Chunks + ")");
+            Check(sim.Solid.Count <= MM2ArenaSuiteDebrisChoreography.MaxSolidPerImpact && softBefore + stats.LandingPuffs <= MM2ArenaSuiteDebrisChoreography.MaxSoftPerImpact,
                 "bounded spawn for the real crater");
             // Spawn and Simulate both ran between these snapshots, so neither may change the
             // model.
-            bool noMesh = f.Model.Revision == revBefore && f.Model.CellCount == cellsBefore;
-            Check(noMesh, "choreography never mutates terrain/collision (revision " + revBefore + " -> " + f.Model.Revision + ")");
+            bool terrainUnchanged = f.Model.Revision == revBefore && f.Model.CellCount == cellsBefore;
+            Check(terrainUnchanged, "choreography never mutates terrain/collision (revision " + revBefore + " -> " + f.Model.Revision + ")");
             Check(stats.MaxDelayChunk <= 0.10001f && stats.MaxDelayChip <= 0.03001f
                   && stats.MovingBy100ms == sim.Solid.Count,
                 "fast contact: every piece is moving by 100 ms (chunk hold <= "
@@ -498,7 +498,7 @@ namespace Moonmail2
                 // A null sweep and a floor at -20 with Y at -50, so the body is already below the
                 // floor.
                 MM2ArenaSuiteDebrisChoreography.Step(ref fall, Dt, null, -20f, out _);
-                Check(fall.Life <= fall.Age + 0.45f + 1e-5f, "below-floor pieces retire through the fade tail");
+                Check(fall.Life <= fall.Age + MM2ArenaSuiteDebrisChoreography.FadeTail + 1e-5f, "below-floor pieces retire through the fade tail");
             }
 
             log((failed == 0 ? "MM2_SUITE_DEBRIS_CHECKS_OK" : "MM2_SUITE_DEBRIS_CHECKS_FAILED") +
