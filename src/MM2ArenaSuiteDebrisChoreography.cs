@@ -101,7 +101,7 @@ namespace Moonmail2
             // the cell count (2 cells give k = 2). assignment must hold at least n entries.
             int k = Math.Min(ChunkCount(n), Math.Max(1, n));
             if (n == 0) return 0;
-            Span4(k);
+            EnsureSeedCapacity(k);
             for (int i = 0; i < k; i++)
             {
                 // Seeds are drawn with replacement, so two chunks can share a position; a chunk
@@ -109,10 +109,10 @@ namespace Moonmail2
                 int seed = Pick(n);
                 seedX[i] = xs[seed];
                 seedY[i] = ys[seed];
-                float spin = Range(0f, 0.3f);
+                float reach = Range(0f, 0.3f);
                 // Weights lie in [0, 0.09). A seed with weight 0.09 ties with an unweighted seed
                 // for a cell 0.3 units from the first and on top of the second.
-                seedW[i] = spin * spin;
+                seedW[i] = reach * reach;
             }
             for (int i = 0; i < n; i++)
             {
@@ -130,7 +130,7 @@ namespace Moonmail2
             return k;
         }
 
-        void Span4(int n)
+        void EnsureSeedCapacity(int n)
         {
             if (seedX.Length < n) { seedX = new float[n]; seedY = new float[n]; seedW = new float[n]; }
         }
@@ -191,8 +191,8 @@ namespace Moonmail2
             var b = new Body
             {
                 X = x, Y = y, Radius = radius,
-                VX = dx / (d + MaxDelay) * Range(fine ? 0.8f : 1.1f, fine ? 1.5f : ChunkFlight) + Range(-0.2f, 0.2f),
-                VY = Range(Friction, 1.2f) * (fine ? 0.8f : 1f)
+                VX = dx / (d + 0.1f) * Range(fine ? 0.8f : 1.1f, fine ? 1.5f : 2.1f) + Range(-0.2f, 0.2f),
+                VY = Range(0.35f, 1.2f) * (fine ? 0.8f : 1f)
             };
             Cap(ref b, MaxChipSpeed);
             b.SpinX = Range(-3f, 3f);
@@ -240,10 +240,10 @@ namespace Moonmail2
                 // The push-out may not lift the body above both its previous height and the hit
                 // point.
                 if (ny > b.Y) ny = Math.Max(hy, b.Y);
-                b.SpinX *= 0.3f; b.SpinY *= 0.3f;
+                b.SpinX *= SpinKeep; b.SpinY *= SpinKeep;
                 // Rolling spin uses the tangential speed from before friction; the radius floor of
                 // 0.04 bounds it for tiny bodies.
-                b.SpinZ = b.SpinZ * 0.3f - tx / Math.Max(b.Radius, 0.04f) * 0.25f;
+                b.SpinZ = b.SpinZ * SpinKeep - tx / Math.Max(b.Radius, 0.04f) * 0.25f;
                 b.Contacts++;
                 float speed = (float)Math.Sqrt(b.VX * b.VX + b.VY * b.VY);
                 // The body settles on a floor-like normal below 1.2, at any speed under 0.5, or on
@@ -273,13 +273,13 @@ namespace Moonmail2
             b.Life = Math.Max(b.Life, Math.Min(b.Age + 1f, HardLife));
         }
 
-        public static void Retire(ref Body b) => b.Life = Math.Min(b.Life, Math.Max(b.Age, b.Delay) + 0.45f);
-        public static void Retire(ref Dust d) => d.Life = Math.Min(d.Life, Math.Max(d.Age, 0f) + 0.45f);
+        public static void Retire(ref Body b) => b.Life = Math.Min(b.Life, Math.Max(b.Age, b.Delay) + FadeTail);
+        public static void Retire(ref Dust d) => d.Life = Math.Min(d.Life, Math.Max(d.Age, 0f) + FadeTail);
         /// <summary>
         /// The 0.45 fade window matches FadeTail and the Retire margin, so alpha is 1 until the
         /// last 0.45 seconds.
         /// </summary>
-        public static float Alpha(in Body b) => SmoothStep((b.Life - b.Age) / 0.45f);
+        public static float Alpha(in Body b) => SmoothStep((b.Life - b.Age) / FadeTail);
 
         public Dust BindingPuff(float cx, float cy, int cells, float cell)
         {
@@ -288,8 +288,8 @@ namespace Moonmail2
             return new Dust
             {
                 X = cx, Y = cy, VY = 0.08f,
-                Size = Clamp((float)Math.Sqrt(cells) * cell * 0.6f, 0.35f, ChunkRest), Grow = 0.4f,
-                Life = 0.55f, Alpha = Friction, Age = -0.02f, Angle = Range(0f, 6.283f),
+                Size = Clamp((float)Math.Sqrt(cells) * cell * 0.6f, 0.35f, 0.85f), Grow = 0.4f,
+                Life = 0.55f, Alpha = 0.35f, Age = -0.02f, Angle = Range(0f, 6.283f),
                 GroundY = float.NegativeInfinity
             };
         }
@@ -300,9 +300,9 @@ namespace Moonmail2
             float outward = x >= cx ? 1 : -1;
             return new Dust
             {
-                X = x, Y = groundY + Range(ChipDelay, 0.07f), GroundY = groundY, Grounded = true,
+                X = x, Y = groundY + Range(0.03f, 0.07f), GroundY = groundY, Grounded = true,
                 VX = outward * Range(0.25f, 0.6f),
-                VY = Range(ChipDelay, MaxDelay), Size = Range(0.16f, 0.3f),
+                VY = Range(0.03f, 0.1f), Size = Range(0.16f, 0.3f),
                 Grow = Range(0.5f, 0.9f), Life = Range(1.1f, 1.5f), Alpha = Range(0.3f, 0.5f),
                 Age = -Range(0.06f, 0.14f), Angle = Range(0f, 6.283f), Spin = Range(-0.3f, 0.3f)
             };
@@ -314,7 +314,7 @@ namespace Moonmail2
             return new Dust
             {
                 X = x, Y = groundY + 0.02f, GroundY = groundY, Grounded = true,
-                VX = Range(-0.22f, 0.22f), VY = ChipDelay,
+                VX = Range(-0.22f, 0.22f), VY = 0.03f,
                 Size = Clamp(radius * 1.3f, 0.12f, 0.3f), Grow = 0.6f, Life = Range(0.8f, 1f),
                 Alpha = 0.3f, Angle = Range(0f, 6.283f), Spin = Range(-0.2f, 0.2f)
             };
