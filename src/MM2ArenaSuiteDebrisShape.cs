@@ -111,16 +111,16 @@ namespace Moonmail2
         {
             result.Clear();
             int n = 4 + r.Next(3);
-            float angle = Next(r) * 6.2832f, alive = 0.7f + 0.6f * Next(r);
+            float angle = Next(r) * 6.2832f, stretch = 0.7f + 0.6f * Next(r);
             for (int i = 0; i < n; i++)
             {
                 // The jitter is ±0.275 of a slot, leaving at least 0.45 of a slot between
                 // neighbours, so vertices stay in angle order.
                 float a = angle + (i + (Next(r) - 0.5f) * 0.55f) * 6.2832f / n;
                 float d = radius * (0.55f + 0.45f * Next(r));
-                // x is scaled by alive and y by its inverse, which stretches the shard while
+                // x is scaled by stretch and y by its inverse, which stretches the shard while
                 // roughly keeping its area.
-                result.Add(new Vector2(Mathf.Cos(a) * d * alive, Mathf.Sin(a) * d / alive));
+                result.Add(new Vector2(Mathf.Cos(a) * d * stretch, Mathf.Sin(a) * d / stretch));
             }
         }
 
