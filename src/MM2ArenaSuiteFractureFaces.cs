@@ -250,12 +250,12 @@ namespace Moonmail2
                 if (here != cell)
                 {
                     cell = here;
-                    if (!(arc[t] - arc[panelStart[panelStart.Count - 1]] < 0.12f))
+                    if (!(arc[t] - arc[panelStart[panelStart.Count - 1]] < MinPanel))
                         panelStart.Add(t);
                 }
             }
             // A last piece under 0.12 is folded into the panel before it.
-            if (panelStart.Count > 1 && total - arc[panelStart[panelStart.Count - 1]] < 0.12f)
+            if (panelStart.Count > 1 && total - arc[panelStart[panelStart.Count - 1]] < MinPanel)
                 panelStart.RemoveAt(panelStart.Count - 1);
             int panels = panelStart.Count;
             Panels += panels;
@@ -297,9 +297,9 @@ namespace Moonmail2
                     float h1 = Hash(px[at] * 3.1f, py[at] * 3.1f, 13);
                     cornerDepth[p] = MinDepth + (MaxDepth - MinDepth) * (0.25f + 0.75f * h0);
                     if (Hash(px[at] * 3.1f, py[at] * 3.1f, 17) < CreviceShare)
-                        cornerDepth[p] *= 0.45f;
-                    cornerExtra[p] = BackBreak * (0.55f + BackVar * h1);
-                    cornerLip[p] = LipDepth * (0.8f + 0.45f * Hash(px[at] * 3.1f, py[at] * 3.1f, 19));
+                        cornerDepth[p] *= CreviceScale;
+                    cornerExtra[p] = BackBreak * (BackMin + BackVar * h1);
+                    cornerLip[p] = LipDepth * (LipMin + LipVar * Hash(px[at] * 3.1f, py[at] * 3.1f, 19));
                 }
             }
 
@@ -314,9 +314,9 @@ namespace Moonmail2
                 float hb = Hash(px[mid] * 2.9f, py[mid] * 2.9f, 29);
                 float up = SmoothStep(0.45f, 0.85f, faceY[p]);
                 float scale = 0.45f + 0.55f * up;
-                block[p] = hb < 0.55f ? BlockDepth * (0.45f + 0.55f * hb / 0.55f) * scale : 0;
-                blockLo[p] = 0.14f + BlockDepth * Hash(px[s0] * 2.9f, py[s0] * 2.9f, 31);
-                blockHi[p] = 0.66f + BlockDepth * Hash(px[s1] * 2.9f, py[s1] * 2.9f, 33);
+                block[p] = hb < BlockShare ? BlockDepth * (0.45f + 0.55f * hb / BlockShare) * scale : 0;
+                blockLo[p] = 0.14f + 0.2f * Hash(px[s0] * 2.9f, py[s0] * 2.9f, 31);
+                blockHi[p] = 0.66f + 0.2f * Hash(px[s1] * 2.9f, py[s1] * 2.9f, 33);
                 float len = Math.Max(arc[s1] - arc[s0], 0.0001f);
                 // The block's rise is capped at 0.45 per unit over 90% of the panel. Block 0.2 on
                 // a 0.3 panel gives slope 0.74, so the block drops to about 0.12. Lo and hi then
@@ -332,13 +332,13 @@ namespace Moonmail2
                 if (block[p] <= 0)
                 {
                     float hr = Hash(px[mid] * 3.7f, py[mid] * 3.7f, 43);
-                    ridgeAt[p] = CreviceShare + VoidShare * Hash(px[s0] * 3.7f, py[s0] * 3.7f, 47);
+                    ridgeAt[p] = 0.3f + 0.4f * Hash(px[s0] * 3.7f, py[s0] * 3.7f, 47);
                     float height = (RidgeMin + RidgeVar * hr) * scale;
                     // The ridge stays under 0.9 of the distance from ridgeAt to the nearer panel
                     // end. Panels shorter than 0.12 get no ridge.
                     float room = Math.Max(Math.Min(ridgeAt[p], 1 - ridgeAt[p]) * len, 0.0001f);
                     if (Math.Abs(height) > 0.9f * room) height = Math.Sign(height) * 0.9f * room;
-                    ridge[p] = len >= 0.12f ? height : 0;
+                    ridge[p] = len >= MinPanel ? height : 0;
                 }
             }
 
@@ -413,19 +413,19 @@ namespace Moonmail2
                 }
                 // Open chains taper towards their ends.
                 if (!loop)
-                    depth *= BackVar + VoidShare * SmoothStep(0, CreviceShare, Math.Min(arc[t], total - arc[t]));
+                    depth *= 0.6f + 0.4f * SmoothStep(0, 0.3f, Math.Min(arc[t], total - arc[t]));
                 depth = Math.Min(depth, limit[t]);
                 depth = Math.Min(depth, 0.72f);
                 // Back is depth plus a noise-varied extra, capped at 1.25 times the fold limit (or
                 // depth, if larger) and at MaxBack.
-                float back = Math.Min(Math.Min(depth + extra * (0.9f + BlockDepth * Noise2(sx[t] * 1.7f, sy[t] * 1.7f, 5)),
+                float back = Math.Min(Math.Min(depth + extra * (0.9f + 0.2f * Noise2(sx[t] * 1.7f, sy[t] * 1.7f, 5)),
                     Math.Max(depth, limit[t] * 1.25f)), MaxBack);
                 float room = VoidShare * free[t];
                 // Back is cut to the free room first, then depth to back and lip to 0.6 of depth,
                 // so lip ≤ depth ≤ back along the sweep.
                 back = Math.Min(back, room);
                 depth = Math.Min(depth, back);
-                lip = Math.Min(lip, Math.Max(depth * BackVar, 0));
+                lip = Math.Min(lip, Math.Max(depth * 0.6f, 0));
                 lipOf[t] = lip;
                 depthOf[t] = depth;
                 backOf[t] = back;
@@ -439,7 +439,7 @@ namespace Moonmail2
                 float lip = lipOf[t], depth = depthOf[t], back = backOf[t];
                 // The skirt reaches from back to at most 0.22 beyond it, limited to half the free
                 // room but never shorter than back.
-                float skirt = Math.Min(back + 0.22f, Math.Max(back, 0.5f * free[t]));
+                float skirt = Math.Min(back + Skirt, Math.Max(back, SkirtShare * free[t]));
                 r0[t] = new P2 { X = px[t] + nx[t] * Inset, Y = py[t] + ny[t] * Inset };
                 r1[t] = new P2 { X = sx[t] + vx[t] * lip, Y = sy[t] + vy[t] * lip };
                 r2[t] = new P2 { X = sx[t] + vx[t] * depth, Y = sy[t] + vy[t] * depth };
@@ -447,7 +447,7 @@ namespace Moonmail2
                 r4[t] = new P2 { X = sx[t] + vx[t] * skirt, Y = sy[t] + vy[t] * skirt };
                 // skirtStart runs from 1.5 (no skirt, equal to SkirtT) down to 1.001 for a full
                 // 0.22 skirt, so skirt Depth values stay above the back band's 1.
-                float open = Clamp((skirt - back) / 0.22f, 0, 1);
+                float open = Clamp((skirt - back) / Skirt, 0, 1);
                 skirtStart[t] = Math.Max(1f + 0.5f * (1 - open), SkirtStartMin);
             }
             // This copies point 0 into the last slot so the ring seam closes exactly.
@@ -470,7 +470,7 @@ namespace Moonmail2
                 float ax = px[s1] - px[s0], ay = py[s1] - py[s0];
                 Normalize(ref ax, ref ay);
                 float pitch = 0.28f + 0.38f * Hash(px[s0] * 1.9f, py[s0] * 1.9f, 41);
-                float tilt = (Hash(px[s0] * 4.3f, py[s0] * 4.3f, 53) - 0.5f) * CreviceShare;
+                float tilt = (Hash(px[s0] * 4.3f, py[s0] * 4.3f, 53) - 0.5f) * 0.3f;
                 var rimN = Norm3(fx * 0.62f + ax * tilt, fy * 0.62f + ay * tilt + 0.12f, -0.78f);
 
                 // Facet breaks across the face: at the block edges or the ridge.
@@ -499,20 +499,20 @@ namespace Moonmail2
                     // The slope tilts the normal along the panel chord. z stays negative (pitch
                     // 0.28 to 0.66 times 0.82 to 1.18), so Norm3 never divides by zero.
                     facetN.Add(Norm3(fx + ax * slope * 0.55f, fy + ay * slope * 0.55f, -pitch * (0.82f + 0.36f * jitter)));
-                    facetTone.Add(Clamp(tone + (jitter - 0.5f) * CreviceShare, 0, 1));
+                    facetTone.Add(Clamp(tone + (jitter - 0.5f) * 0.3f, 0, 1));
                 }
                 float fall = Clamp((depthOf[s1] - depthOf[s0]) / len, -1, 1);
-                var backN = Norm3(fx * 0.5f - ax * fall * CreviceShare, fy * 0.5f - ay * fall * CreviceShare, -0.12f);
+                var backN = Norm3(fx * 0.5f - ax * fall * 0.3f, fy * 0.5f - ay * fall * 0.3f, -0.12f);
 
                 for (int t = s0; t < s1; t++)
                 {
                     Segments++;
                     float sA = arc[t], sB = arc[t + 1];
-                    Quad(r0[t], r0[t + 1], r1[t + 1], r1[t], 0, 0, 0.12f, rimN, tone * 0.8f, 0, crack[p], t, sA, sB);
+                    Quad(r0[t], r0[t + 1], r1[t + 1], r1[t], 0, 0, LipT, rimN, tone * 0.8f, 0, crack[p], t, sA, sB);
                     float u = ((sA + sB) * 0.5f - arc[s0]) / len;
                     int f = 0;
                     while (f + 2 < facetU.Count && u > facetU[f + 1]) f++;
-                    Quad(r1[t], r1[t + 1], r2[t + 1], r2[t], 0.12f, 0.12f, PlaneT, facetN[f], facetTone[f], 0.5f, crack[p], t, sA, sB);
+                    Quad(r1[t], r1[t + 1], r2[t + 1], r2[t], LipT, LipT, PlaneT, facetN[f], facetTone[f], 0.5f, crack[p], t, sA, sB);
                     Quad(r2[t], r2[t + 1], r3[t + 1], r3[t], PlaneT, PlaneT, 1, backN, tone, 1, crack[p], t, sA, sB);
                     Quad(r3[t], r3[t + 1], r4[t + 1], r4[t], skirtStart[t], skirtStart[t + 1], SkirtT, backN, tone, 1, crack[p], t, sA, sB);
                 }
@@ -553,11 +553,11 @@ namespace Moonmail2
             }
             float dot = vx[lo] * vx[hi] + vy[lo] * vy[hi],
                 len = (float)Math.Sqrt(vx[lo] * vx[lo] + vy[lo] * vy[lo]) * (float)Math.Sqrt(vx[hi] * vx[hi] + vy[hi] * vy[hi]),
-                cosang = (float)Math.Acos(Clamp(dot / Math.Max(len, 1e-6f), -1, 1));
+                turn = (float)Math.Acos(Clamp(dot / Math.Max(len, 1e-6f), -1, 1));
             // Acos gives the turn in radians. For example, 0.6 of rim around a 90 degree turn
             // gives 0.7 * 0.6 / 1.571 ≈ 0.27. Straight or zero-length spans get 0.64.
-            if (cosang < 0.001f || reach < 0.0001f) return 0.64f;
-            return 0.7f * reach / cosang;
+            if (turn < 0.001f || reach < 0.0001f) return 0.64f;
+            return 0.7f * reach / turn;
         }
 
         // Relaxes the depth and back rings until neighbouring offsets neither
@@ -635,7 +635,7 @@ namespace Moonmail2
                 for (int g = 0; g < m; g++)
                 {
                     depthOf[g] = Math.Min(depthOf[g], backOf[g] * 0.9f);
-                    lipOf[g] = Math.Min(lipOf[g], depthOf[g] * BackVar);
+                    lipOf[g] = Math.Min(lipOf[g], depthOf[g] * 0.6f);
                 }
                 if (loop)
                 {
@@ -660,8 +660,8 @@ namespace Moonmail2
             float zNear = FrontZ + (BackZ - FrontZ) * near;
             float zFar = FrontZ + (BackZ - FrontZ) * Math.Min(tb, 1) + 0.05f * Math.Max(tb - 1, 0);
             // The sample point is the raw rim point pushed 0.2 outward along its corner normal.
-            float ax = px[i] + nx[i] * BlockDepth, ay = py[i] + ny[i] * BlockDepth,
-                bx = px[i + 1] + nx[i + 1] * BlockDepth, by = py[i + 1] + ny[i + 1] * BlockDepth;
+            float ax = px[i] + nx[i] * 0.2f, ay = py[i] + ny[i] * 0.2f,
+                bx = px[i + 1] + nx[i + 1] * 0.2f, by = py[i + 1] + ny[i + 1] * 0.2f;
             // Each quad gets four vertices of its own, so every band keeps its flat normal and
             // tone.
             Vertices.Add(V(fa, zNear, n, ax, ay, sA, tfa, tone, row, cav));
@@ -735,7 +735,7 @@ namespace Moonmail2
         static long PanelCell(float x, float y)
         {
             // 0.8 and 0.6 form a unit rotation, so cells stay 0.34 by 0.29 in contour units.
-            float gx = x * 0.8f + y * BackVar, gy = -x * BackVar + y * 0.8f;
+            float gx = x * 0.8f + y * 0.6f, gy = -x * 0.6f + y * 0.8f;
             return ((long)Math.Floor(gx / PanelU) << 32) ^ (uint)(int)Math.Floor(gy / PanelW);
         }
 
@@ -759,9 +759,9 @@ namespace Moonmail2
             // Dividing by 16 cancels Hash's scaling, so each integer corner gets its own value.
             float a = Hash(bx / 16, by / 16, salt),
                 b = Hash((bx + 1) / 16, by / 16, salt),
-                cc = Hash(bx / 16, (by + 1) / 16, salt),
+                c = Hash(bx / 16, (by + 1) / 16, salt),
                 d = Hash((bx + 1) / 16, (by + 1) / 16, salt);
-            return (a * (1 - sx) + b * sx) * (1 - sy) + (cc * (1 - sx) + d * sx) * sy;
+            return (a * (1 - sx) + b * sx) * (1 - sy) + (c * (1 - sx) + d * sx) * sy;
         }
 
         static float Dist(float ax, float ay, float bx, float by)
