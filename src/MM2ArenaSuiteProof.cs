@@ -75,8 +75,7 @@ namespace Moonmail2
         /// </summary>
         public static float CellBudgetFor(int stillWidth, int stillHeight, int clipWidth, int clipHeight)
         {
-            // 10 is StillsPerCell.
-            float stillMp = 10f * Megapixels(stillWidth, stillHeight);
+            float stillMp = StillsPerCell * Megapixels(stillWidth, stillHeight);
             float clipMp = 274f * Megapixels(clipWidth, clipHeight);
             return BaseCellBudget + SecondsPerMegapixel * (stillMp + clipMp);
         }
@@ -89,7 +88,7 @@ namespace Moonmail2
         /// Before a cell supplies its world width, the frame centre falls back to BaseCenter.
         /// </summary>
         Vector2 FrameCenter => (current != null && current.worldWidth > 0f)
-            ? new Vector2(current.worldWidth * 0.5f, 7f) : BaseCenter;
+            ? new Vector2(current.worldWidth * 0.5f, MM2ArenaSuiteData.CenterY) : BaseCenter;
 
         public static string CellIdFor(string world, string layout) => world + "--" + layout;
 
@@ -244,7 +243,7 @@ namespace Moonmail2
         /// At scale 1, 768×416 gives 48 × 416 / 768 = 26.0.
         /// </summary>
         public static float ExpectedViewHeight(string cellId, MM2SpacingOption o, int width, int height)
-            => 48f * MM2Spacing.ScaleFor(cellId, o) * height / Mathf.Max(1, width);
+            => MM2ArenaSuiteData.ContractImageSpan * MM2Spacing.ScaleFor(cellId, o) * height / Mathf.Max(1, width);
 
         /// <summary>
         /// These are static so boot state and the once-only preference restore are shared by every
@@ -272,7 +271,7 @@ namespace Moonmail2
         int savedPeople;
         int savedCaptureFramerate;
         readonly Manifest manifest = new Manifest();
-        float cellBudget = 45f;
+        float cellBudget = BaseCellBudget;
         float totalBudget = 1500f;
         /// <summary>
         /// Registered targets of the current cell. firstTarget carries the first shot's target to
@@ -353,12 +352,12 @@ namespace Moonmail2
                 rec.error = Flag + " not requested";
                 return rec;
             }
-            string foreign;
+            string parseError;
             foreach (var proof in OtherProofFlags)
                 if (Array.IndexOf(args, proof) >= 0) { rec.error = "choose one native proof per process (" + proof + ")"; return rec; }
-            if (!TryParse(args, assetsPath, defaultOutput, out rec.options, out foreign))
+            if (!TryParse(args, assetsPath, defaultOutput, out rec.options, out parseError))
             {
-                rec.error = string.IsNullOrEmpty(foreign) ? ("invalid " + Flag + " arguments") : foreign;
+                rec.error = string.IsNullOrEmpty(parseError) ? ("invalid " + Flag + " arguments") : parseError;
                 return rec;
             }
             rec.chosenCell = PlanBoot(rec.options.cells, preflight, rec.skipped);
@@ -787,8 +786,8 @@ namespace Moonmail2
             // Cell size is 0.0625 scaled by the cell's play scale; a play scale of 0.8 gives 0.05.
             // Bottom and cell size are compared with tolerances of 1e-5 and 1e-6.
             current.modelGeometryExact = model.Columns == SuiteColumns && model.Rows == SuiteRows
-                && Mathf.Abs(model.CellSize - 0.0625f * scale) < 1e-6f
-                && Mathf.Abs(model.BottomY - MM2ArenaSuiteData.PlayY(-8f, scale)) < 1e-5f;
+                && Mathf.Abs(model.CellSize - MM2ArenaSuiteData.ContractCellSize * scale) < 1e-6f
+                && Mathf.Abs(model.BottomY - MM2ArenaSuiteData.PlayY(MM2ArenaSuiteData.ContractBottomY, scale)) < 1e-5f;
             Require(duel.UnitCount == 4 && duel.HumanCount == 2, "public 2v2 missing");
             var data = suite.Data;
             Require(data != null, "suite has no registration data");
@@ -946,7 +945,7 @@ namespace Moonmail2
                 {
                     option = option.ToString(),
                     fits = MM2Spacing.Fits(current.cellId, option),
-                    expectedWorldWidth = 48f * MM2Spacing.ScaleFor(current.cellId, option)
+                    expectedWorldWidth = MM2ArenaSuiteData.ContractImageSpan * MM2Spacing.ScaleFor(current.cellId, option)
                 };
                 current.spacingUi.Add(rec);
                 // A non-fitting option passes only if the HUD refuses it and both the active
@@ -1144,15 +1143,14 @@ namespace Moonmail2
                 // Balanced contact requires the contacts 0.0625 below the feet to reach within
                 // 0.025 of the centre on both sides.
                 bool balanced = terrain.BalanceContacts(positions[i].x, positions[i].y, MM2LayeredBody.HalfWidth,
-                    0.0625f, out var contactLeft, out var contactRight) && footContact
+                    MM2LayeredBody.BalanceDrop, out var contactLeft, out var contactRight) && footContact
                     && contactLeft <= positions[i].x + 0.025f && contactRight >= positions[i].x - 0.025f;
                 int contactSamples = 0;
                 // Five probes at 0, ±0.4 and ±0.8 half-widths, 0.015 below the feet.
                 for (int offset = -2; offset <= 2; offset++)
                     if (terrain.Contains(positions[i].x + offset * MM2LayeredBody.HalfWidth * 0.4f,
                         positions[i].y - 0.015f)) contactSamples++;
-                SupportVerdict verdict;
-                verdict = ClassifySupport(terrain, positions[i].x, positions[i].y, duel.UnitGrounded(i),
+                var verdict = ClassifySupport(terrain, positions[i].x, positions[i].y, duel.UnitGrounded(i),
                     IntactOccupancy());
                 into.Add(new UnitRecord
                 {
@@ -1176,7 +1174,7 @@ namespace Moonmail2
                     braced = duel.UnitBraced(i),
                     contactLeft = contactLeft,
                     contactRight = contactRight,
-                    balanceDrop = 0.0625f,
+                    balanceDrop = MM2LayeredBody.BalanceDrop,
                     centerContact = terrain.Contains(positions[i].x, positions[i].y - 0.015f),
                     contactSamples = contactSamples
                 });
@@ -1210,8 +1208,8 @@ namespace Moonmail2
             int shooter = duel.ActivePlayer;
             // The anchor's facing is a screen direction; ViewDirection turns it back into the
             // world direction the flight uses when the pass-and-play view is mirrored.
-            duel.TryDragAnchor(out _, out _, out int variant);
-            variant = duel.ViewDirection(variant);
+            duel.TryDragAnchor(out _, out _, out int facing);
+            facing = duel.ViewDirection(facing);
             var origins = new Vector2[duel.UnitCount];
             for (int i = 0; i < origins.Length; i++)
                 origins[i] = duel.Living(i) ? (Vector2)duel.CarrierPosition(i) : new Vector2(-10000, -10000);
@@ -1221,8 +1219,8 @@ namespace Moonmail2
             for (int a = bayWall ? 10 : 15; a <= 75; a += 5)
                 for (int p = bayWall ? 10 : 30; p <= 100; p += 5)
                 {
-                    var muzzle = MM2LayeredFlight.Muzzle(terrain, origin, a, variant);
-                    var velocity = MM2Ballistics.Launch(a, p, variant);
+                    var muzzle = MM2LayeredFlight.Muzzle(terrain, origin, a, facing);
+                    var velocity = MM2Ballistics.Launch(a, p, facing);
                     var hit = MM2LayeredFlight.Trace(terrain, muzzle, velocity,
                         duel.Wind, origins, shooter, 0);
                     // Only contacts with terrain are kept. A trace that hits a unit or nothing is
@@ -1348,7 +1346,7 @@ namespace Moonmail2
             record.predictedTime = aim.hit.Time;
             record.predictedRemoved = aim.removed;
             record.hitNormal = new Vector2(aim.hit.TerrainHit.NormalX, aim.hit.TerrainHit.NormalY);
-            record.projectileRadius = 0.19411765f;
+            record.projectileRadius = MM2Ballistics.ProjectileRadius;
             record.craterRadius = 2.0463383f;
             record.craterDepth = 1.0231692f;
             record.insideSamplesBeforeContact = InsideBeforeContact(terrain, aim);
@@ -1789,7 +1787,7 @@ namespace Moonmail2
             if (shot.frames == 0) return;
             shot.concatFile = "clip/" + current.cellId + "-" + shot.tag + ".ffconcat";
             // 1/30 s matches the stride-2 clip grid at 60 simulated steps per second.
-            File.WriteAllText(Path.Combine(options.output, shot.concatFile), ConcatList(shot.files, shot.shotSimTimes, 1f / 30f));
+            File.WriteAllText(Path.Combine(options.output, shot.concatFile), ConcatList(shot.files, shot.shotSimTimes, 1f / ClipPlan.Fps));
             // Reproduction documentation only: the matching ffmpeg one-liner, never executed.
             shot.encodeCommand = "cd clip && ffmpeg -f concat -safe 0 -i '" + Path.GetFileName(shot.concatFile)
                 + "' -fps_mode vfr -pix_fmt yuv420p -c:v libx264 '" + current.cellId + "-" + shot.tag
