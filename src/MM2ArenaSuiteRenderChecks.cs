@@ -69,8 +69,8 @@ namespace Moonmail2
             var walls = Cells((x, y) => y < 16 || (y < surface && (x < 400 || x >= 480 || y < deckGhost)));
             var floats = Cells((x, y) => (y < surface + 12 && (x < 400 || x >= 480 || y < deckGhost))
                 || (x >= 600 && x < 610 && y >= surface && y < surface + 32) || (x >= 300 && x < 320 && y >= surface + 48 && y < surface + 52));
-            var terrain = new MM2LayeredTerrain(C, R, Cell, -8); terrain.LoadRegisteredCells(C, R, walls);
-            int before = terrain.CellCount; var art = new MM2ArenaSuiteDestruction(C, R, Cell, -8, walls, floats);
+            var terrain = new MM2LayeredTerrain(C, R, Cell, Bottom); terrain.LoadRegisteredCells(C, R, walls);
+            int before = terrain.CellCount; var art = new MM2ArenaSuiteDestruction(C, R, Cell, Bottom, walls, floats);
             Check(terrain.CellCount == before && before == walls.Length,
                 "visual cells add no collision");
             Check(Fr(art, 100, surface + 11) == 255 && Fr(art, 100, surface + 5) == 255,
@@ -90,7 +90,7 @@ namespace Moonmail2
 
             // X = 24 m is column 384. Y is the surface plus the same 0.19411765 offset, with an
             // upward normal.
-            terrain.Carve(new MM2LayeredTerrain.Hit { X = 24, Y = 0.19411765f, NormalY = 1 });
+            terrain.Carve(new MM2LayeredTerrain.Hit { X = 24, Y = MM2Ballistics.ProjectileRadius, NormalY = 1 });
             art.Capture(terrain.RenderCells());
             // The removed column erases its own supported art.
             int c = 384;
@@ -132,12 +132,12 @@ namespace Moonmail2
             // 160 columns by 4 rows gives 640 art cells, all of which must travel with the falling
             // chunk.
             var deckArt = Cells((x, y) => x >= 160 && x < 320 && y >= surface + 16 && y < surface + 20);
-            var deckTerrain = new MM2LayeredTerrain(C, R, Cell, -8); deckTerrain.LoadRegisteredCells(C, R, deck);
-            var deckDraw = new MM2ArenaSuiteDestruction(C, R, Cell, -8, deck, deckArt);
+            var deckTerrain = new MM2LayeredTerrain(C, R, Cell, Bottom); deckTerrain.LoadRegisteredCells(C, R, deck);
+            var deckDraw = new MM2ArenaSuiteDestruction(C, R, Cell, Bottom, deck, deckArt);
             deckTerrain.Carve(new MM2LayeredTerrain.Hit { X = 11.194118f, Y = -3f, NormalX = 1 });
             if (deckTerrain.FallingCount == 0)
             {
-                Check(deckTerrain.Sweep(12, -3, 9, -3, 0.19411765f, out var second),
+                Check(deckTerrain.Sweep(12, -3, 9, -3, MM2Ballistics.ProjectileRadius, out var second),
                     "second bridge shot reaches surviving column");
                 deckTerrain.Carve(second);
             }
@@ -158,29 +158,29 @@ namespace Moonmail2
             // rows under surface, resting only on the lower step.
             Func<int, int, bool> stack = (x, y) => y >= low && y < surface - 6
                 && ((x >= 400 && x < 409) || (x >= 700 && x < 709));
-            var st = Cells(collision);
-            var stArt = Cells((x, y) => collision(x, y) || stack(x, y));
-            var stT = new MM2LayeredTerrain(C, R, Cell, -8); stT.LoadRegisteredCells(C, R, st);
-            var stA = new MM2ArenaSuiteDestruction(C, R, Cell, -8, st, stArt);
-            int before = stT.CellCount;
-            Check(stA.VisualOwner(404 + C * (surface - 10)) == 404 + C * (low - 1) && Fr(stA, 404, surface - 10) == 255,
+            var stairCells = Cells(collision);
+            var stairArt = Cells((x, y) => collision(x, y) || stack(x, y));
+            var stairTerrain = new MM2LayeredTerrain(C, R, Cell, Bottom); stairTerrain.LoadRegisteredCells(C, R, stairCells);
+            var stairDraw = new MM2ArenaSuiteDestruction(C, R, Cell, Bottom, stairCells, stairArt);
+            int before = stairTerrain.CellCount;
+            Check(stairDraw.VisualOwner(404 + C * (surface - 10)) == 404 + C * (low - 1) && Fr(stairDraw, 404, surface - 10) == 255,
                 "stair: riser art owned by the lower step, drawn intact");
             // 24.5 m is column 392, eight columns left of the step edge at 400. The checks expect
             // column 398 gone and the lower step at row low - 1 kept.
-            stT.Carve(new MM2LayeredTerrain.Hit { X = 24.5f, Y = 0.19411765f, NormalY = 1 });
-            stA.Capture(stT.RenderCells());
-            Check(stA.InPlace(404 + C * (low - 1)) && stA.Original(398 + C * (surface - 10))
-                && !stA.InPlace(398 + C * (surface - 10)),
+            stairTerrain.Carve(new MM2LayeredTerrain.Hit { X = 24.5f, Y = MM2Ballistics.ProjectileRadius, NormalY = 1 });
+            stairDraw.Capture(stairTerrain.RenderCells());
+            Check(stairDraw.InPlace(404 + C * (low - 1)) && stairDraw.Original(398 + C * (surface - 10))
+                && !stairDraw.InPlace(398 + C * (surface - 10)),
                 "stair: crater removes the higher step beside the art but not its deep owner");
             int orphans = 0;
             for (int y = low; y < surface - 6; y++)
-                for (int x = 400; x < 409; x++) if (Fr(stA, x, y) != 0) orphans++;
+                for (int x = 400; x < 409; x++) if (Fr(stairDraw, x, y) != 0) orphans++;
             Check(orphans == 0, "stair: no free-standing picket/orphan art left in the removed stair: " + orphans + " cells");
-            Check(Fr(stA, 704, surface - 10) == 255 && !stA.VisualErased(704 + C * (surface - 10)),
+            Check(Fr(stairDraw, 704, surface - 10) == 255 && !stairDraw.VisualErased(704 + C * (surface - 10)),
                 "stair: identical art far from the crater untouched");
-            Check(stT.CellCount == before - stT.RemovedCells, "stair: renderer erasure changes no collision");
-            stT.LoadRegisteredCells(C, R, st); stA.Reset();
-            Check(Fr(stA, 404, surface - 10) == 255, "stair: rematch restores the riser art");
+            Check(stairTerrain.CellCount == before - stairTerrain.RemovedCells, "stair: renderer erasure changes no collision");
+            stairTerrain.LoadRegisteredCells(C, R, stairCells); stairDraw.Reset();
+            Check(Fr(stairDraw, 404, surface - 10) == 255, "stair: rematch restores the riser art");
         }
 
         static void NarrowMovingArt()
@@ -189,26 +189,26 @@ namespace Moonmail2
             int surface = Row(0);
             // The column is 10 cells (0.625 m) wide, under the 16-cell meter. Its art run is the 4
             // rows above its top.
-            var nwTerrain = Cells((x, y) => y < 16
+            var narrowCells = Cells((x, y) => y < 16
                 || (x >= 160 && x < 170 && y < surface + 16));
-            var nwArt = Cells((x, y) => (x >= 160 && x < 170 && y < surface + 20) || y < 16);
-            var nwT = new MM2LayeredTerrain(C, R, Cell, -8); nwT.LoadRegisteredCells(C, R, nwTerrain);
-            var nwA = new MM2ArenaSuiteDestruction(C, R, Cell, -8, nwTerrain, nwArt);
+            var narrowArt = Cells((x, y) => (x >= 160 && x < 170 && y < surface + 20) || y < 16);
+            var narrowTerrain = new MM2LayeredTerrain(C, R, Cell, Bottom); narrowTerrain.LoadRegisteredCells(C, R, narrowCells);
+            var narrowDraw = new MM2ArenaSuiteDestruction(C, R, Cell, Bottom, narrowCells, narrowArt);
             int nwIn = 165 + C * (surface + 15);
-            Check(nwA.VisualRun(nwIn) == 4, "narrow: in-place stair crest owns its art run");
+            Check(narrowDraw.VisualRun(nwIn) == 4, "narrow: in-place stair crest owns its art run");
             // The column's right edge is at 170 / 16 = 10.625 m. The hit sits 0.19411765 m out
             // along the normal, the same offset every hit here uses from its face.
-            nwT.Carve(new MM2LayeredTerrain.Hit { X = 10.819118f, Y = -3f, NormalX = 1 });
-            nwA.Capture(nwT.RenderCells());
+            narrowTerrain.Carve(new MM2LayeredTerrain.Hit { X = 10.819118f, Y = -3f, NormalX = 1 });
+            narrowDraw.Capture(narrowTerrain.RenderCells());
             int carried = 0, moving = 0;
-            foreach (var fs in nwA.Falling.Values) foreach (var p in fs)
-            { moving++; carried += nwA.VisualRun(p.Source); }
-            foreach (var p in nwA.Rubble) { moving++; carried += nwA.VisualRun(p.Source); }
+            foreach (var fs in narrowDraw.Falling.Values) foreach (var p in fs)
+            { moving++; carried += narrowDraw.VisualRun(p.Source); }
+            foreach (var p in narrowDraw.Rubble) { moving++; carried += narrowDraw.VisualRun(p.Source); }
             Check(moving > 0 && carried == 0,
                 "narrow: a moving piece narrower than 1 m carries no drawn-only art: carried=" + carried + " moving=" + moving);
-            Check(Fr(nwA, 165, surface + 17) == 0, "narrow: its art is not drawn at the original place either");
-            nwT.LoadRegisteredCells(C, R, nwTerrain); nwA.Reset();
-            Check(nwA.VisualRun(nwIn) == 4 && Fr(nwA, 165, surface + 17) == 255,
+            Check(Fr(narrowDraw, 165, surface + 17) == 0, "narrow: its art is not drawn at the original place either");
+            narrowTerrain.LoadRegisteredCells(C, R, narrowCells); narrowDraw.Reset();
+            Check(narrowDraw.VisualRun(nwIn) == 4 && Fr(narrowDraw, 165, surface + 17) == 255,
                 "narrow: rematch restores the in-place art run");
         }
 
@@ -216,30 +216,30 @@ namespace Moonmail2
         {
             // Unowned art over a removed support is revealed; the far strip stays intact.
             int surface = Row(0);
-            var uaTerrain = Cells((x, y) => y < surface);
+            var unownedCells = Cells((x, y) => y < surface);
             // The strips are 30 rows tall, past the 24-row ownership limit, so their upper part is
             // unowned.
             Func<int, int, bool> strip = (x, y) => y >= surface && y < surface + 30 && ((x >= 384 && x < 387) || (x >= 700 && x < 703));
-            var uaArt = Cells((x, y) => y < surface || strip(x, y));
-            var uaT = new MM2LayeredTerrain(C, R, Cell, -8); uaT.LoadRegisteredCells(C, R, uaTerrain);
-            var uaA = new MM2ArenaSuiteDestruction(C, R, Cell, -8, uaTerrain, uaArt);
+            var unownedArt = Cells((x, y) => y < surface || strip(x, y));
+            var unownedTerrain = new MM2LayeredTerrain(C, R, Cell, Bottom); unownedTerrain.LoadRegisteredCells(C, R, unownedCells);
+            var unownedDraw = new MM2ArenaSuiteDestruction(C, R, Cell, Bottom, unownedCells, unownedArt);
             int stripIn = 385 + C * (surface + 27);
-            Check(uaA.VisualOwner(stripIn) < 0 && Fr(uaA, 385, surface + 27) == 255 && Fb(uaA, 385, surface + 27) == 0,
+            Check(unownedDraw.VisualOwner(stripIn) < 0 && Fr(unownedDraw, 385, surface + 27) == 255 && Fb(unownedDraw, 385, surface + 27) == 0,
                 "unowned: art above 1.5 m is unowned; repair15: intact it is drawn by the foreground (background shows plate inside the mask)");
             // 24.0625 m is column 385, the middle of the three-column strip.
-            uaT.Carve(new MM2LayeredTerrain.Hit { X = 24.0625f, Y = 0.19411765f, NormalY = 1 });
-            uaA.Capture(uaT.RenderCells());
+            unownedTerrain.Carve(new MM2LayeredTerrain.Hit { X = 24.0625f, Y = MM2Ballistics.ProjectileRadius, NormalY = 1 });
+            unownedDraw.Capture(unownedTerrain.RenderCells());
             int stripBad = 0;
             for (int y = surface; y < surface + 30; y++)
-                for (int x = 384; x < 387; x++) if (Fb(uaA, x, y) == 0 || Fr(uaA, x, y) != 0) stripBad++;
+                for (int x = 384; x < 387; x++) if (Fb(unownedDraw, x, y) == 0 || Fr(unownedDraw, x, y) != 0) stripBad++;
             Check(stripBad == 0,
                 "unowned: no stair strip survives on removed support in either layer: " + stripBad + " cells");
-            Check(Fb(uaA, 701, surface + 27) == 0 && Fr(uaA, 701, surface + 5) == 255,
+            Check(Fb(unownedDraw, 701, surface + 27) == 0 && Fr(unownedDraw, 701, surface + 5) == 255,
                 "unowned: identical far strip untouched");
-            uaT.LoadRegisteredCells(C, R, uaTerrain); uaA.Reset();
+            unownedTerrain.LoadRegisteredCells(C, R, unownedCells); unownedDraw.Reset();
             bool any = false;
-            for (int i = 0; i < C * R; i++) if (uaA.Field[i * 4 + 2] != 0) { any = true; break; }
-            Check(!any && Fr(uaA, 385, surface + 5) == 255, "unowned: rematch restores the intact field exactly");
+            for (int i = 0; i < C * R; i++) if (unownedDraw.Field[i * 4 + 2] != 0) { any = true; break; }
+            Check(!any && Fr(unownedDraw, 385, surface + 5) == 255, "unowned: rematch restores the intact field exactly");
         }
 
         // Counts remnants after the given hits: short contiguous rubble runs that still carry
@@ -287,7 +287,7 @@ namespace Moonmail2
                 {
                     var id = x + c * y;
                     var visual = !art.Original(id) && (art.VisualOwner(id) >= 0
-                        || visualOnlySet(visualCells, id));
+                        || IsVisualOnly(visualCells, id));
                     if (!visual) { erased = false; continue; }
                     // && binds tighter than ||, so this reads (original and no longer in place) or
                     // visually erased. Once set, the flag carries up the column until a non-visual
@@ -304,7 +304,7 @@ namespace Moonmail2
         }
         // Cached set of the last visual-only cell array.
         static HashSet<int> lastVisualSet; static int[] lastVisual;
-        static bool visualOnlySet(int[] visualCells, int id)
+        static bool IsVisualOnly(int[] visualCells, int id)
         {
             // The cache is keyed by array reference. Passing the same array again reuses the set,
             // so contents changed in place are not picked up. A null array yields an empty set.
@@ -332,7 +332,7 @@ namespace Moonmail2
             Check(!a.FieldChanged && uploaded == a.FieldVersion,
                 "initial sync uploads although Capture reports no change");
             // A collision change makes FieldChanged true; then the reset must re-upload
-            t.Carve(new MM2LayeredTerrain.Hit { X = 24, Y = 0.19411765f, NormalY = 1 });
+            t.Carve(new MM2LayeredTerrain.Hit { X = 24, Y = MM2Ballistics.ProjectileRadius, NormalY = 1 });
             sync(); int damaged = uploaded;
             t.LoadRegisteredCells(C, R, cells); a.Reset(); sync();
             // After reset the version must differ from the damaged one. Otherwise sync would skip
@@ -353,7 +353,7 @@ namespace Moonmail2
             var cells = Cells((x, y) => y < surface || (x >= bx0 && x < bx1 && y < blockTop));
             var original = new HashSet<int>(cells);
             var (t, a) = Make(cells);
-            float reach = 0.19411765f;
+            float reach = MM2Ballistics.ProjectileRadius;
             // The block spans columns 480..543 (30..34 m) up to Row(3) = 176, so (34, 3) is its
             // top-right corner. The first hit strikes it diagonally and the second strikes its
             // right side at 0.75 m.
@@ -456,7 +456,7 @@ namespace Moonmail2
                 "reset: one-cell rim kept for mask silhouette, no orphan beyond");
             var sw = Stopwatch.StartNew(); a.Capture(t.RenderCells()); var idleMs = sw.ElapsedMilliseconds;
             Check(!a.FieldChanged && a.Destroyed.Count == 0, "capture without change is a no-op");
-            int removed = t.Carve(new MM2LayeredTerrain.Hit { X = 24, Y = 0.19411765f, NormalY = 1 });
+            int removed = t.Carve(new MM2LayeredTerrain.Hit { X = 24, Y = MM2Ballistics.ProjectileRadius, NormalY = 1 });
             sw.Restart(); a.Capture(t.RenderCells()); var carveMs = sw.ElapsedMilliseconds;
             log("ground: removed=" + removed + " faces=" + (a.Contour.Count / 6)
                 + " captureIdleMs=" + idleMs + " captureCarveMs=" + carveMs);
@@ -511,7 +511,7 @@ namespace Moonmail2
             {
                 // If the first cut left the deck supported, sweep leftwards at y = -3 from 12 m to
                 // 9 m to find the surviving column and cut again.
-                bool reached = t.Sweep(12, -3, 9, -3, 0.19411765f, out var second);
+                bool reached = t.Sweep(12, -3, 9, -3, MM2Ballistics.ProjectileRadius, out var second);
                 Check(reached, "second column shot reaches surviving support");
                 t.Carve(second);
             }
@@ -589,7 +589,7 @@ namespace Moonmail2
         static void Spawns()
         {
             var cells = Cells((x, y) => y < Row(0));
-            var t = new MM2LayeredTerrain(C, R, Cell, -8);
+            var t = new MM2LayeredTerrain(C, R, Cell, Bottom);
             t.LoadRegisteredCells(C, R, cells);
             var anchors = new List<MM2ArenaSuiteSpawns.Anchor>
             {
@@ -623,7 +623,7 @@ namespace Moonmail2
                 { anchors[0], anchors[2] }, 2, "g"), "missing 2v2 slot rejected");
             Throws(() => MM2ArenaSuiteSpawns.Resolve(t, anchors, 3, "g"), "3v3 rejected");
             // The crater at 10 m takes the support from under side 0, slot 1.
-            t.Carve(new MM2LayeredTerrain.Hit { X = 10, Y = 0.19411765f, NormalY = 1 });
+            t.Carve(new MM2LayeredTerrain.Hit { X = 10, Y = MM2Ballistics.ProjectileRadius, NormalY = 1 });
             Throws(() => MM2ArenaSuiteSpawns.Resolve(t, anchors, 2, "g"),
                 "anchor over a crater rejected (no full footprint)");
         }
