@@ -45,9 +45,9 @@ namespace Moonmail2
                 for (int x = 0; x < C; x++)
                 {
                     bool floor = r < 16;
-                    bool wall = x >= 160 && x < 176 && r < Row(0f);
+                    bool pillar = x >= 160 && x < 176 && r < Row(0f);
                     bool box = x >= 160 && x < 320 && r >= Row(0f) && r < Row(1f);
-                    if (floor || wall || box) numbers.Add(x + C * r);
+                    if (floor || pillar || box) numbers.Add(x + C * r);
                 }
             var solids = numbers.ToArray();
 
@@ -60,8 +60,8 @@ namespace Moonmail2
             if (terrain.FallingCount == 0 && terrain.Sweep(12f, -3f, 9f, -3f, 0.19411764705882353f, out var flat))
                 terrain.Carve(flat);
             ground.Capture(terrain.RenderCells());
-            bool throws = terrain.FallingCount > 0 && ground.Falling.Count > 0;
-            Check(throws, "fixture detaches a falling body (" + terrain.FallingCount + ")");
+            bool detached = terrain.FallingCount > 0 && ground.Falling.Count > 0;
+            Check(detached, "fixture detaches a falling body (" + terrain.FallingCount + ")");
 
             var shape = new MM2ArenaSuiteRubbleShape(C, Cell, Bottom);
 
@@ -71,7 +71,7 @@ namespace Moonmail2
                 .Select(p => ToCell(ground, p)).ToList();
             // Counted before any shape is built, so the check after the drop loop can confirm
             // Build left the terrain alone.
-            int countFalling = terrain.CellCount;
+            int cellsBefore = terrain.CellCount;
             // This copy holds the values from before the drops, so the later SequenceEqual can
             // detect any change to flying.
             var wantedFalling = flying.ToList();
@@ -95,7 +95,7 @@ namespace Moonmail2
                             Math.Abs(fell[i].Item2 + drop - moved[i].Item2) < 1e-4f;
                 Check(still, "a body keeps identical pieces while it falls (drop " + drop + ")");
             }
-            Check(wantedFalling.SequenceEqual(flying) && terrain.CellCount == countFalling,
+            Check(wantedFalling.SequenceEqual(flying) && terrain.CellCount == cellsBefore,
                   "building rubble geometry never touches cells or collision");
 
             // Then it settles where it falls, as pieces.
@@ -142,7 +142,7 @@ namespace Moonmail2
                              List<MM2ArenaSuiteRubbleShape.Cell> cells)
         {
             s.Build(cells);
-            int far = 0, silly = 0, exactN = 0, verts = 0, nonFinite = 0;
+            int far = 0, degenerate = 0, exactN = 0, verts = 0, nonFinite = 0;
 
             // The cells we were asked to draw, each with the run drawn above it.
             var cellsWide = cells.Select(c => (minX: c.X * Cell, bottomY: c.Y, height: Cell * (1 + Math.Max(0, c.VisualRun)))).ToList();
@@ -151,7 +151,7 @@ namespace Moonmail2
             foreach (var p in s.Pieces)
             {
                 if (p.Exact) exactN++;
-                if (p.Count < 3) { silly++; continue; }
+                if (p.Count < 3) { degenerate++; continue; }
                 verts += p.Count;
                 for (int v = 0; v < p.Count; v++)
                 {
@@ -161,15 +161,15 @@ namespace Moonmail2
                     // every fan triangle around the centre must wind the same
                     // way; a nil or negative twist is a degenerate piece
                     if ((((ax - p.CentreX) * (by - p.CentreY) - (bx - p.CentreX) * (ay - p.CentreY)) * 0.5f) <= 1e-8f)
-                        silly++;
+                        degenerate++;
 
                     // Distance from the point to the nearest cell it came from.
                     float best = float.MaxValue;
                     foreach (var k in cellsWide)
                     {
                         float dx = Math.Max(Math.Max(k.minX - ax, 0), ax - (k.minX + Cell));
-                        float dyy = Math.Max(Math.Max(k.bottomY - ay, 0), ay - (k.bottomY + k.height));
-                        best = Math.Min(best, dx * dx + dyy * dyy);
+                        float dy = Math.Max(Math.Max(k.bottomY - ay, 0), ay - (k.bottomY + k.height));
+                        best = Math.Min(best, dx * dx + dy * dy);
                     }
                     if (Math.Sqrt(best) > Cell * 1.5f)
                         far++;
@@ -196,8 +196,8 @@ namespace Moonmail2
             log("rubble " + name + ": cells=" + cells.Count + " pieces=" + s.Pieces.Count + " broken=" + broken +
                 " exact=" + exactN + " verts=" + verts + " area=" + ratio.ToString("0.00") +
                 " far=" + far + " distinctSilhouettes=" + silhouettes.Count);
-            Check(s.Pieces.Count > 0 && silly == 0 && nonFinite == 0,
-                  name + ": non-degenerate finite fan pieces (bad " + silly + ", nonFinite " + nonFinite + ")");
+            Check(s.Pieces.Count > 0 && degenerate == 0 && nonFinite == 0,
+                  name + ": non-degenerate finite fan pieces (bad " + degenerate + ", nonFinite " + nonFinite + ")");
             Check(far == 0, name + ": every outline point stays within 1.5 cells of its own material (" + far + ")");
             Check(ratio >= 0.7f && ratio <= 1.3f, name + ": drawn area matches moved material (ratio " + ratio + ")");
             // Most pieces must be broken rock rather than exact cell rectangles.
