@@ -77,21 +77,21 @@ namespace Moonmail2
             {
                 int x = c.Source % columns; int r = c.Source / columns;
                 float sx = x * cell, sy = bottom + r * cell;
-                int cb = c.X - x; float oy = c.Y - sy;
+                int columnShift = c.X - x; float oy = c.Y - sy;
                 // The vertical offset is bucketed in thousandths. Neighbours ±1 are searched, so
                 // offsets within 1e-4 join one group even across a bucket edge, e.g. 0.00099 and
                 // 0.00101.
                 int row = (int)Math.Floor(oy * 1000f);
                 int g = -1;
                 for (int n = row - 1; n <= row + 1 && g < 0; n++)
-                    if (groupIds.TryGetValue((cb, n), out var ids))
+                    if (groupIds.TryGetValue((columnShift, n), out var ids))
                         foreach (var id in ids)
                             if (Math.Abs(groupOffset[id].Item2 - oy) < 0.0001f) { g = id; break; }
                 if (g < 0)
                 {
                     g = groupOffset.Count;
-                    groupOffset.Add((cb * cell, oy));
-                    if (!groupIds.TryGetValue((cb, row), out var ids)) groupIds[(cb, row)] = ids = new List<int>();
+                    groupOffset.Add((columnShift * cell, oy));
+                    if (!groupIds.TryGetValue((columnShift, row), out var ids)) groupIds[(columnShift, row)] = ids = new List<int>();
                     ids.Add(g);
                 }
                 // Rectangles are added at their source position, so the band and part a cell lands
@@ -111,11 +111,11 @@ namespace Moonmail2
                 // revisited, and an emptied part is skipped.
                 if (rects.Count == 0 || AreaOf(rects) >= minArea) continue;
                 var best = key; float bestArea = 0f;
-                for (int dx2 = -1; dx2 <= 1; dx2++)
+                for (int dq = -1; dq <= 1; dq++)
                     for (int dn = -1; dn <= 1; dn++)
                     {
-                        if (dx2 == 0 && dn == 0) continue;
-                        var n = (key.Item1, key.Item2 + dx2, key.Item3 + dn);
+                        if (dq == 0 && dn == 0) continue;
+                        var n = (key.Item1, key.Item2 + dq, key.Item3 + dn);
                         if (!parts.TryGetValue(n, out var o) || o.Count == 0) continue;
                         float a = AreaOf(o);
                         // The largest neighbour in the same group whose combined fill reaches
@@ -304,13 +304,13 @@ namespace Moonmail2
             }
             else { cx /= 3f * A; cy /= 3f * A; }
 
-            int fractureEdge = 0; float fracture = -1f;
+            int fractureEdge = 0; float longestSq = -1f;
             for (int i = 0; i < p.Count; i++)
             {
                 var a = p[i]; var b = p[(i + 1) % p.Count];
                 float d = (b.Item1 - a.Item1) * (b.Item1 - a.Item1) + (b.Item2 - a.Item2) * (b.Item2 - a.Item2);
                 // The longest edge always gets at least one extra point.
-                if (d > fracture) { fracture = d; fractureEdge = i; }
+                if (d > longestSq) { longestSq = d; fractureEdge = i; }
             }
             // Rocks smaller than 0.02 in area get their corners pulled up to 22% toward the
             // centre; larger rocks up to 6%.
@@ -331,7 +331,7 @@ namespace Moonmail2
                 if (sub == 0 && i == fractureEdge) sub = 1;
                 for (int j = 0; j < sub; j++)
                 {
-                    float at = sub == 1 ? PartW + 0.4f * Next(ref seed) : (j + 0.25f + 0.5f * Next(ref seed)) / 2f;
+                    float at = sub == 1 ? 0.30f + 0.4f * Next(ref seed) : (j + 0.25f + 0.5f * Next(ref seed)) / 2f;
                     float px = a.Item1 + (b.Item1 - a.Item1) * at;
                     float py = a.Item2 + (b.Item2 - a.Item2) * at;
                     float along = 0.05f + 0.17f * Next(ref seed);
@@ -348,7 +348,7 @@ namespace Moonmail2
             if (d < 1e-5f) return p;
             // The point moves by Gap, or by 30% of its distance when that is smaller; at d = 0.01
             // it moves 0.003.
-            float k = Math.Min(Gap, d * PartW) / d;
+            float k = Math.Min(Gap, d * 0.30f) / d;
             return (p.Item1 + dx * k, p.Item2 + dy * k);
         }
 
