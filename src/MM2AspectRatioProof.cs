@@ -305,8 +305,8 @@ namespace Moonmail2
                 return false;
             }
             // Only one native proof may run in a process.
-            string[] not = { "--mm2-suite-proof", "--mm2-hud-overlay-capture", "--mm2-framing-capture", "--mm2-layout-proof" };
-            foreach (string n in not)
+            string[] conflictingProofs = { "--mm2-suite-proof", "--mm2-hud-overlay-capture", "--mm2-framing-capture", "--mm2-layout-proof" };
+            foreach (string n in conflictingProofs)
             {
                 if (Array.IndexOf(args, n) >= 0)
                 {
@@ -600,13 +600,13 @@ namespace Moonmail2
                 bool rising = v.py > c.py;
                 c.py = Mathf.Lerp(c.py, v.py, 1f - Mathf.Exp(-(rising ? p.liftRiseRate : p.liftFallRate) * dt));
             }
-            var out2 = new View { px = c.px, py = c.py, size = size, aspect = aspect };
+            var result = new View { px = c.px, py = c.py, size = size, aspect = aspect };
             // The result is clamped again and written back into the state, so the next frame eases
             // from exactly the view that was returned.
-            ClampToArt(ref out2, b);
-            c.px = out2.px;
-            c.py = out2.py;
-            return out2;
+            ClampToArt(ref result, b);
+            c.px = result.px;
+            c.py = result.py;
+            return result;
         }
 
         // Orthographic size of the production isotropic fit divided by the ratio's
@@ -687,7 +687,7 @@ namespace Moonmail2
                 check(up >= -0.0001f && down >= -0.0001f, r.id + " lift room non-negative");
 
                 // Descriptive metrics (logged; no promotion, no assumed device truth).
-                float seenWFrac = ov.Rect.width / 48f;
+                float seenWFrac = ov.Rect.width / MM2CameraFraming.WorldWidth;
                 log(string.Format(CultureInfo.InvariantCulture,
                     "{0,-7} overview size={1:0.000} visibleWidth={2:0.00}/48 ({3:0}%) visibleHeight={4:0.00}/{5:0.00} productionLiftRoom up={6:0.000} down={7:0.000}",
                     r.label, ov.size, ov.Rect.width, seenWFrac * 100f, ov.Rect.height, f.ViewHeight, up, down));
@@ -1221,15 +1221,15 @@ namespace Moonmail2
         {
             MM2LayeredTerrain model = duel.LayeredModel;
             int facing = duel.SideOf(shooter) == 0 ? 1 : -1;
-            int leftFacing;
+            int screenFacing;
             Vector2 anchor;
-            float power;
+            float bodyPixels;
             // A drag anchor, when present, overrides the side-based facing. Side 0 otherwise fires
             // toward +x. The anchor's facing is a screen direction, so ViewDirection turns it back
             // into the world direction when the pass-and-play view is mirrored.
-            if (duel.TryDragAnchor(out anchor, out power, out leftFacing))
+            if (duel.TryDragAnchor(out anchor, out bodyPixels, out screenFacing))
             {
-                facing = duel.ViewDirection(leftFacing);
+                facing = duel.ViewDirection(screenFacing);
             }
             Vector2[] positions = new Vector2[duel.UnitCount];
             for (int i = 0; i < positions.Length; i++)
@@ -1257,10 +1257,10 @@ namespace Moonmail2
                     {
                         continue;
                     }
-                    float footprint = (hitCandidate.Point.x - selfPos.x) * facing;
+                    float distanceAhead = (hitCandidate.Point.x - selfPos.x) * facing;
                     // A candidate must land at least 8 units ahead of the shooter, measured along
                     // facing. Shots behind or under the shooter fail this test.
-                    if (footprint < 8f)
+                    if (distanceAhead < 8f)
                     {
                         continue;
                     }
@@ -1278,9 +1278,9 @@ namespace Moonmail2
                         }
                     }
                     // The score favours distance, up to 22 units and weighted x3, and arc height
-                    // above the shooter, up to 14 units and weighted x2. A 15-unit footprint with
+                    // above the shooter, up to 14 units and weighted x2. A shot 15 units ahead with
                     // a 10-unit apex scores 45 + 20 = 65, before damage penalties.
-                    float score = Mathf.Min(footprint, 22f) * 3f + Mathf.Min(apex - selfPos.y, 14f) * 2f;
+                    float score = Mathf.Min(distanceAhead, 22f) * 3f + Mathf.Min(apex - selfPos.y, 14f) * 2f;
                     bool lethal = false;
                     for (int i = 0; i < positions.Length; i++)
                     {
@@ -1763,8 +1763,8 @@ namespace Moonmail2
                 Vector3 wp = duel.CarrierPosition(i);
                 // Carrier boxes run from the support point up the scaled roster height, with width
                 // 2 x HalfWidth. Min and Abs keep the rect valid if the up axis projects downward.
-                float height3 = MM2Roster.Height(duel.KindOf(i)) * MM2CameraFraming.CarrierHeightScale;
-                float top = ViewY(wp + Vector3.up * height3);
+                float carrierHeight = MM2Roster.Height(duel.KindOf(i)) * MM2CameraFraming.CarrierHeightScale;
+                float top = ViewY(wp + Vector3.up * carrierHeight);
                 float mid = ViewX(wp);
                 float bottom = ViewY(wp);
                 var box = new Rect(mid - MM2LayeredBody.HalfWidth, Mathf.Min(bottom, top),
@@ -1813,16 +1813,15 @@ namespace Moonmail2
                 var src = snap;
                 if (width > MaxStripWidth)
                 {
-                    int target = MaxStripWidth;
                     // Keeps the aspect when shrinking to 2560 wide, for example 3840x2160 to
                     // 2560x1440.
                     int targetHeight = Mathf.RoundToInt(height * (float)MaxStripWidth / width);
-                    RenderTexture tmp = RenderTexture.GetTemporary(target, targetHeight, 0, RenderTextureFormat.ARGB32);
+                    RenderTexture tmp = RenderTexture.GetTemporary(MaxStripWidth, targetHeight, 0, RenderTextureFormat.ARGB32);
                     Graphics.Blit(snap, tmp);
                     RenderTexture prev = RenderTexture.active;
                     RenderTexture.active = tmp;
-                    dst = new Texture2D(target, targetHeight, TextureFormat.RGB24, false);
-                    dst.ReadPixels(new Rect(0f, 0f, target, targetHeight), 0, 0);
+                    dst = new Texture2D(MaxStripWidth, targetHeight, TextureFormat.RGB24, false);
+                    dst.ReadPixels(new Rect(0f, 0f, MaxStripWidth, targetHeight), 0, 0);
                     dst.Apply();
                     RenderTexture.active = prev;
                     RenderTexture.ReleaseTemporary(tmp);
