@@ -114,16 +114,16 @@ namespace Moonmail2
 			// The plate sits 95 units ahead of the camera and faces along it.
 			transform.position = cameraRef.transform.position + cameraRef.transform.forward * 95f;
 			transform.rotation = cameraRef.transform.rotation;
-			float frontDistance = 10.217249f, verticalFov = 2.3391814f;
+			float orthoSize = MM2TurquoiseComposition.RestSize, aspect = MM2TurquoiseComposition.WorldAspect;
 			if (widePlate)
 			{
-				transform.localScale = MM2TurquoiseComposition.WideBackdropScale(frontDistance, verticalFov);
+				transform.localScale = MM2TurquoiseComposition.WideBackdropScale(orthoSize, aspect);
 			}
 			else
 			{
 				// 16:9 plate with a small overscan.
-				float visibleHeight = 2f * frontDistance * verticalFov * 1.035f;
-				transform.localScale = new Vector3(visibleHeight, visibleHeight * 9f / 16f, 1f);
+				float plateWidth = 2f * orthoSize * aspect * 1.035f;
+				transform.localScale = new Vector3(plateWidth, plateWidth * 9f / 16f, 1f);
 			}
 
 			// Crop: map the paintable region to full coverage, then stretch uniformly
@@ -134,13 +134,13 @@ namespace Moonmail2
 				float centreY = ((contentRect.y + contentRect.w) * 0.5f - 0.5f) * full.y;
 				full.x *= contentRect.z - contentRect.x;
 				full.y *= contentRect.w - contentRect.y;
-				// The half-height is never less than frontDistance, even for a small orthographic
+				// The half-height is never less than orthoSize, even for a small orthographic
 				// size.
-				float viewHalfHeight = Mathf.Max(cameraRef.orthographic ? cameraRef.orthographicSize : frontDistance,
-					frontDistance);
+				float viewHalfHeight = Mathf.Max(cameraRef.orthographic ? cameraRef.orthographicSize : orthoSize,
+					orthoSize);
 				float cropStretchX = CoverStretch(centreX, full.x * 0.5f, viewHalfHeight * cameraRef.aspect, 0f);
 				// Vertical scaling is anchored below the viewport centre.
-				float pivotY = -0.39f * frontDistance;
+				float pivotY = -0.39f * orthoSize;
 				float cropStretchY = CoverStretch(centreY, full.y * 0.5f, viewHalfHeight, pivotY);
 				float factor = Mathf.Max(cropStretchX, cropStretchY);
 				full.x *= factor;
