@@ -299,26 +299,26 @@ namespace Moonmail2
             {
                 // Stride in working texels. Gentle at 3840 wide has width 1280, so the step is 1.5
                 // × 1280 / 1920 = 1.0. At 512×288 the source is not scaled, so the step is 0.4.
-                float largestStep = plan.legacyStep * plan.width / ReferenceWidth;
+                float workingStride = plan.legacyStep * plan.width / ReferenceWidth;
                 plan.passes = 1;
                 plan.pairs = 2;
                 plan.center = LegacyCenter;
                 plan.weights[0] = LegacyNear;
                 plan.weights[1] = LegacyFar;
-                plan.offsets[0] = LegacyNearOffset * largestStep;
-                plan.offsets[1] = LegacyFarOffset * largestStep;
-                plan.sigmaTexels = plan.perPassSigma = LegacySigmaPerStride * largestStep;
+                plan.offsets[0] = LegacyNearOffset * workingStride;
+                plan.offsets[1] = LegacyFarOffset * workingStride;
+                plan.sigmaTexels = plan.perPassSigma = LegacySigmaPerStride * workingStride;
                 return plan;
             }
-            int sourceChecksWidth = sourceWidth;
-            int sourceChecksHeight = sourceHeight;
+            int halvedWidth = sourceWidth;
+            int halvedHeight = sourceHeight;
             // Halve while both halves still cover the working size, so the last resample shrinks
             // by less than 2× per axis. Medium at 4K goes 3840 → 1920 → 960 (2 halvings) and stops
             // because 480 < 720.
-            while (sourceChecksWidth / 2 >= plan.width && sourceChecksHeight / 2 >= plan.height)
+            while (halvedWidth / 2 >= plan.width && halvedHeight / 2 >= plan.height)
             {
-                sourceChecksWidth /= 2;
-                sourceChecksHeight /= 2;
+                halvedWidth /= 2;
+                halvedHeight /= 2;
                 plan.halvings++;
             }
             // Example: Medium at 4K gives 8 × 720 / 1920 = 3 texels.
@@ -447,7 +447,7 @@ namespace Moonmail2
                 RenderTexture previous = RenderTexture.active;
                 RenderTexture horizontal = null;
                 RenderTexture output = null;
-                RenderTexture firstScale = null;
+                RenderTexture lastDownsample = null;
                 try
                 {
                     horizontal = MakeTarget(plan.width, plan.height, "Background horizontal");
@@ -463,15 +463,15 @@ namespace Moonmail2
                         reducedHeight /= 2;
                         RenderTexture down = MakeTarget(reducedWidth, reducedHeight, "Background downsample");
                         Graphics.Blit(reduced, down);
-                        Release(firstScale);
-                        firstScale = down;
+                        Release(lastDownsample);
+                        lastDownsample = down;
                         reduced = down;
                     }
                     // Final resample to the working size. With zero halvings this reads the source
                     // directly.
                     Graphics.Blit(reduced, output);
-                    Release(firstScale);
-                    firstScale = null;
+                    Release(lastDownsample);
+                    lastDownsample = null;
                     kernel.SetFloat("_Center", plan.center);
                     kernel.SetFloatArray("_Weights", plan.weights);
                     kernel.SetFloatArray("_Offsets", plan.offsets);
@@ -509,7 +509,7 @@ namespace Moonmail2
                     // Runs on success and on failure. Targets that were handed over are already
                     // null here.
                     RenderTexture.active = previous;
-                    Release(firstScale);
+                    Release(lastDownsample);
                     Release(horizontal);
                     Release(output);
                 }
