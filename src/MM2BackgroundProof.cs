@@ -319,8 +319,8 @@ namespace Moonmail2
                 // deterministic. The previous active target is restored before the request.
                 GL.Clear(true, true, Color.black);
                 RenderTexture.active = previous;
-                var pipeline = focus.GetComponent<MM2Backdrop>();
-                if (pipeline) pipeline.Refresh();
+                var backdrop = focus.GetComponent<MM2Backdrop>();
+                if (backdrop) backdrop.Refresh();
                 RenderPipeline.SubmitRenderRequest(camera, new UniversalRenderPipeline.SingleCameraRequest { destination = target });
                 // ReadPixels reads from RenderTexture.active, so the target is made active again.
                 RenderTexture.active = target;
