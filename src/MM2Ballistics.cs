@@ -26,7 +26,7 @@ namespace Moonmail2
             }
             // The right edge sits 2 beyond the arena width, matching the MissMargin allowed past
             // the left edge at 0.
-            MissMaxX = width + 2f;
+            MissMaxX = width + MissMargin;
             MissMinY = bottom;
         }
         public static void ResetArenaMissBounds()
@@ -159,7 +159,7 @@ namespace Moonmail2
             // Contact happens when the projectile's bottom reaches the ground. Heights are read
             // only inside 0..48, so beyond that span the edge height continues flat. A straight
             // drop from y 12 to -4 onto flat height 4 touches at y 4.194, fraction 0.48787.
-            return p.y - ProjectileRadius <= height(Mathf.Clamp(p.x, 0f, 48f));
+            return p.y - ProjectileRadius <= height(Mathf.Clamp(p.x, 0f, MM2Terrain.Width));
         }
 
         static float KnotContact(Vector2 from, Vector2 to, float t0, float t1,
@@ -168,8 +168,8 @@ namespace Moonmail2
             float dx = to.x - from.x;
             // A vertical segment crosses no knots, so its samples alone decide.
             if (Mathf.Abs(dx) < 0.0000001f) return -1f;
-            float x0 = Mathf.Clamp(from.x + dx * t0, 0f, 48f);
-            float x1 = Mathf.Clamp(from.x + dx * t1, 0f, 48f);
+            float x0 = Mathf.Clamp(from.x + dx * t0, 0f, MM2Terrain.Width);
+            float x1 = Mathf.Clamp(from.x + dx * t1, 0f, MM2Terrain.Width);
             int first = Mathf.CeilToInt(Mathf.Min(x0, x1) / TerrainKnot);
             int last = Mathf.FloorToInt(Mathf.Max(x0, x1) / TerrainKnot);
             for (int offset = 0, count = last - first; offset <= count; ++offset)
@@ -212,10 +212,10 @@ namespace Moonmail2
                 Vector2 point = Position(origin, velocity, time, wind);
                 Vector2 next = Position(origin, velocity, time + dt, wind);
                 // 2 lies outside 0..1 and marks no contact in this step.
-                float happened = 2f;
+                float earliest = 2f;
                 float hit;
                 int target = -1;
-                if (SweepTerrain(point, next, height, out hit)) happened = hit;
+                if (SweepTerrain(point, next, height, out hit)) earliest = hit;
                 if (bodies != null)
                     for (int i = 0; i < bodies.Length; ++i)
                     {
@@ -225,17 +225,17 @@ namespace Moonmail2
                         // Only a strictly earlier body hit replaces the current best. On a tie,
                         // terrain wins over bodies and a lower index wins over a higher one.
                         if (MM2BodyGeometry.SweepExpanded(point, next, feet,
-                            radius, out hit) && hit < happened)
-                        { happened = hit; target = i; }
+                            radius, out hit) && hit < earliest)
+                        { earliest = hit; target = i; }
                     }
                 time += dt;
                 result.steps = step + 1;
                 result.time = time;
-                if (happened <= 1f)
+                if (earliest <= 1f)
                 {
                     result.landed = true;
                     // Contact lies on the straight chord of the step, not on the curve.
-                    result.contact = Vector2.Lerp(point, next, happened);
+                    result.contact = Vector2.Lerp(point, next, earliest);
                     result.hitBody = target;
                     return result;
                 }
