@@ -13,7 +13,7 @@ namespace Moonmail2
         /// 1.1 before BodyScale is applied.
         /// </summary>
         public const float BaseCenterY = Unit * 0.5f;
-        public const float ProjectilePadding = 0.19411765f;
+        public const float ProjectilePadding = MM2Ballistics.ProjectileRadius;
         public const float BasePivotX = 1.0f;
         public const float BaseBarrel = 1.25f;
         public static float Scale { get { return MM2LayoutLab.BodyScale; } }
