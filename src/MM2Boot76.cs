@@ -163,10 +163,10 @@ namespace Moonmail2
         {
             proof = pendingProof;
             pendingProof = null;
-            GameObject cgo = new GameObject("MM2 Boot76 camera");
-            cgo.transform.SetParent(transform, false);
-            cgo.transform.position = new Vector3(0f, -10000f, 0f);
-            bootCamera = cgo.AddComponent<Camera>();
+            GameObject cameraObject = new GameObject("MM2 Boot76 camera");
+            cameraObject.transform.SetParent(transform, false);
+            cameraObject.transform.position = new Vector3(0f, -10000f, 0f);
+            bootCamera = cameraObject.AddComponent<Camera>();
             bootCamera.clearFlags = CameraClearFlags.SolidColor;
             bootCamera.backgroundColor = Turquoise;
             // cullingMask 0 makes this camera only clear to turquoise. Depth 100 puts it after the
@@ -194,25 +194,25 @@ namespace Moonmail2
             composite.SetColor("_Bg", Turquoise);
             calibrateNow = true;
 
-            TextAsset su = Resources.Load<TextAsset>(SequenceResource);
-            if (su != null)
+            TextAsset manifestAsset = Resources.Load<TextAsset>(SequenceResource);
+            if (manifestAsset != null)
             {
-                try { seq = JsonUtility.FromJson<SeqManifest>(su.text); }
+                try { seq = JsonUtility.FromJson<SeqManifest>(manifestAsset.text); }
                 catch (Exception e) { Log("sequence-manifest " + e.Message); }
-                Resources.UnloadAsset(su);
+                Resources.UnloadAsset(manifestAsset);
             }
             if (seq == null || seq.frames == null || seq.frames.Length == 0)
             {
                 seq = null;
                 Log("sequence-missing");
             }
-            TextAsset st = Resources.Load<TextAsset>(LastStillResource);
-            if (st != null)
+            TextAsset stillAsset = Resources.Load<TextAsset>(LastStillResource);
+            if (stillAsset != null)
             {
                 lastStill = new Texture2D(2, 2, TextureFormat.RGBA32, false, false) { name = "MM2 Boot76 final still" };
                 // LoadImage resizes the 2x2 placeholder to the image. Passing true drops the CPU
                 // copy after upload.
-                if (lastStill.LoadImage(st.bytes, true))
+                if (lastStill.LoadImage(stillAsset.bytes, true))
                 {
                     lastStill.wrapMode = TextureWrapMode.Clamp;
                     lastStill.filterMode = FilterMode.Bilinear;
@@ -222,7 +222,7 @@ namespace Moonmail2
                     Destroy(lastStill);
                     lastStill = null;
                 }
-                Resources.UnloadAsset(st);
+                Resources.UnloadAsset(stillAsset);
             }
             if (lastStill == null) Log("final-still-missing");
         }
@@ -596,7 +596,7 @@ namespace Moonmail2
                 composite.SetFloat("_Alpha", alpha);
                 composite.SetFloat("_Encode", Encode);
                 composite.SetFloat("_HasTex", want != null ? 1f : 0f);
-                Graphics.DrawTexture(new Rect(0f, 0f, scX, scY), want != null ? (Texture)want : Texture2D.whiteTexture, composite);
+                Graphics.DrawTexture(new Rect(0f, 0f, scX, scY), want != null ? want : Texture2D.whiteTexture, composite);
             }
             GUI.matrix = prev;
         }
