@@ -157,7 +157,7 @@ namespace Moonmail2
                     float x = 18f - slot * 3f;
                     if (side == 1) x = 48f - x;
                     // Every spawn needs the floor top (y 0) among the floors under its footprint.
-                    if (!model.Floors(x, 0.9f, 2.2f).Contains(0f))
+                    if (!model.Floors(x, MM2LayeredBody.BaseHalfWidth, MM2LayeredBody.BaseClearance).Contains(0f))
                         throw new InvalidOperationException("Boulder spawn lost full-footprint support");
                     int unit = side * size + slot;
                     spawns[unit] = new MM2LayeredSpawn
