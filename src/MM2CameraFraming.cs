@@ -241,7 +241,7 @@ namespace Moonmail2
         /// Size whose visible width is exactly 48.
         /// </summary>
         public static float CoverageLimitedSize(float viewportAspect) => WorldWidth / (2f * Mathf.Max(0.1f, viewportAspect));
-        public static bool SidesCovered(float viewportAspect, float centreX = 24f)
+        public static bool SidesCovered(float viewportAspect, float centreX = HomeCentreX)
         {
             float halfWidth = ViewSizeFor(viewportAspect, 0f) * viewportAspect;
             // Edges may reach 5.5 units past either end of the 48-unit world.
