@@ -348,7 +348,7 @@ namespace Moonmail2
                       : Mathf.Clamp((EndingElapsed - endingDelay - endingAirHeld) * tempo, 0f, main);
             float performance = endingP;
             // Offsets scale with height; a unit 2.5 tall gets hs = 1.
-            float hs = height / FlinchDegrees;
+            float hs = height / 2.5f;
             Vector3 axis = Vector3.Cross(Vector3.up, opponent).normalized;
             // The performances mix assignment and +=, so all slots are cleared each frame. Only
             // endSpin[1] and endSpin[2] are ever read.
@@ -386,7 +386,7 @@ namespace Moonmail2
             float blend = 1f - endingAir;
             // Cross(up, axisF) equals -axisL: the axle direction for Cargo hubs and the pitch axis
             // for Relay tracks.
-            Vector3 forward = Vector3.Cross(Vector3.up, axisF).normalized;
+            Vector3 axle = Vector3.Cross(Vector3.up, axisF).normalized;
             // Support follows each contact's own terrain height, within a clamp.
             for (int i = 1; i <= 2; i++)
             {
@@ -394,12 +394,12 @@ namespace Moonmail2
                 Quaternion pose;
                 if (kind == CarrierKind.Cargo)
                 {
-                    pose = Quaternion.AngleAxis(endSpin[i], forward)
+                    pose = Quaternion.AngleAxis(endSpin[i], axle)
                            * (i == 1 ? endingWheelA : endingWheelB);
                 }
                 else if (kind == CarrierKind.Relay)
                 {
-                    pose = Rot(forward * (TrackPitch(i) * blend) + endRot[i]);
+                    pose = Rot(axle * (TrackPitch(i) * blend) + endRot[i]);
                 }
                 else pose = Rot(endRot[i]);
                 EndingPose(i, ground + endOff[i], pose);
@@ -504,7 +504,7 @@ namespace Moonmail2
         void RelayWin(float p, float hs, Vector3 b)
         {
             // The glance settles toward 0.30 between p = 2.5 and 3.5.
-            float windup = S(0.05f, 0.40f, p), glance = Mathf.Lerp(Hold(p, 0.20f, 0.75f, 2.30f, 2.75f) + StaggerStep*Arc(p, 0.55f, 0.90f), 0.30f, S(2.50f, 3.50f, p));
+            float windup = S(0.05f, 0.40f, p), glance = Mathf.Lerp(Hold(p, 0.20f, 0.75f, 2.30f, 2.75f) + 0.15f*Arc(p, 0.55f, 0.90f), 0.30f, S(2.50f, 3.50f, p));
             endOff[4] = Vector3.up * (0.070f * hs * glance); endOff[5] = Vector3.up * (0.060f * hs * glance);
             // telescope runs one full sine cycle over p = 0.9..2.15.
             float sweep = Hold(p, 0.75f, 0.95f, 2.10f, 2.35f), telescope = Mathf.Sin(Mathf.Clamp01((p - 0.9f) / 1.25f) * Mathf.PI * 2f) * sweep;
@@ -545,7 +545,7 @@ namespace Moonmail2
             endRot[3] += Out(3) * (30f * chop + 8f * twice) + b * (-8f * chop); endRot[4] += Out(4) * (30f * chop + 8f * twice) + b * (-8f * chop);
             endRot[5] += Vector3.up * (12f * Mathf.Sin((p - 1.9f) * 9f) * chop) + b * (-6f * chop);
             endingHop = 0.070f * hs * (Arc(p, 2.15f, 2.45f) + Arc(p, 2.60f, 2.90f));
-            endOff[0].y -= 0.030f * hs * (Arc(p, 2.0f, WinnerTempo) + Arc(p, 2.45f, 2.62f) + Arc(p, 2.87f, 3.05f));
+            endOff[0].y -= 0.030f * hs * (Arc(p, 2.0f, 2.2f) + Arc(p, 2.45f, 2.62f) + Arc(p, 2.87f, 3.05f));
             float drop = S(3.10f, 3.70f, p); endRot[3] += Out(3) * (7f * drop); endRot[4] += Out(4) * (7f * drop); endRot[5] += b * (-5f * windup);
             EndingBeat = p < 0.15f ? "attention" : p < 0.75f ? "stamp" : p < 1.8f ? "salute" : p < 3.3f ? "cheer" : "proud-hold";
         }
@@ -659,7 +659,7 @@ namespace Moonmail2
         }
 
         public void NotifyFire() { manualNotifyTime = clock; Recoil(); }
-        public void NotifyHit(float damage = 34f) { manualNotifyTime = clock; Hit(damage); }
+        public void NotifyHit(float damage = MM2Ballistics.DirectDamage) { manualNotifyTime = clock; Hit(damage); }
 
         // Model-space distance of a named part from its rest position (the deformation probe).
         public float PartDisplacement(string boneName)
@@ -754,24 +754,24 @@ namespace Moonmail2
             int n = P.Count;
             var verts = P.ToArray();
             // Height frame from the world-up span.
-            float hi = float.MaxValue, top = float.MinValue;
-            // hi holds the minimum y and top the maximum. The height is kept at 0.01 or more.
-            foreach (var v in verts) { hi = Mathf.Min(hi, v.y); top = Mathf.Max(top, v.y); }
-            height = Mathf.Max(0.01f, top - hi);
+            float minY = float.MaxValue, maxY = float.MinValue;
+            // minY and maxY are the lowest and highest vertex y. The height is kept at 0.01 or more.
+            foreach (var v in verts) { minY = Mathf.Min(minY, v.y); maxY = Mathf.Max(maxY, v.y); }
+            height = Mathf.Max(0.01f, maxY - minY);
 
             // Split axis from the low, wheel-rich slice.
             var low = new List<Vector3>();
             // The bottom 12% of the height, where the contact groups are.
-            foreach (var v in verts) if ((v.y - hi) / height < 0.12f) low.Add(v);
+            foreach (var v in verts) if ((v.y - minY) / height < 0.12f) low.Add(v);
             axisL = FindSplitAxis(low);
             axisF = Vector3.Cross(Vector3.up, axisL).normalized;
-            Extent(verts, axisL, out float laL, out float heL); Extent(verts, axisF, out float laF, out float heF);
-            float midL = (laL + heL) * 0.5f, halfL = Mathf.Max(0.0001f, (heL - laL) * 0.5f);
-            float midF = (laF + heF) * 0.5f, halfF = Mathf.Max(0.0001f, (heF - laF) * 0.5f);
+            Extent(verts, axisL, out float minL, out float maxL); Extent(verts, axisF, out float minF, out float maxF);
+            float midL = (minL + maxL) * 0.5f, halfL = Mathf.Max(0.0001f, (maxL - minL) * 0.5f);
+            float midF = (minF + maxF) * 0.5f, halfF = Mathf.Max(0.0001f, (maxF - minF) * 0.5f);
             var vL = new float[n]; var vF = new float[n]; var vT = new float[n];
             // vL and vF are normalised to -1..1 across the model's extents; vT is 0 at the base
             // and 1 at the top.
-            for (int i = 0; i < n; i++) { vL[i] = (Vector3.Dot(verts[i], axisL) - midL) / halfL; vF[i] = (Vector3.Dot(verts[i], axisF) - midF) / halfF; vT[i] = (verts[i].y - hi) / height; }
+            for (int i = 0; i < n; i++) { vL[i] = (Vector3.Dot(verts[i], axisL) - midL) / halfL; vF[i] = (Vector3.Dot(verts[i], axisF) - midF) / halfF; vT[i] = (verts[i].y - minY) / height; }
             float lowL = float.MaxValue, highL = float.MinValue;
             for (int i = 0; i < n; i++) if (vT[i] < 0.07f) { lowL = Mathf.Min(lowL, vL[i]); highL = Mathf.Max(highL, vL[i]); }
             // The midpoint of the bottom 7% along axisL separates the two contact groups.
@@ -830,7 +830,7 @@ namespace Moonmail2
                     wheelRadius[s] = r;
                     // x holds the forward coordinate. y puts the hub one radius above the base, so
                     // the wheel rests on the ground.
-                    wheelCenter[s] = new Vector2(hi2 > lo ? (lo + hi2) * 0.5f : midF, hi + r);
+                    wheelCenter[s] = new Vector2(hi2 > lo ? (lo + hi2) * 0.5f : midF, minY + r);
                 }
             }
             for (int i = 0; i < n; i++)
@@ -862,13 +862,12 @@ namespace Moonmail2
                         // Tight wheel cluster: a body that merely dips into a wheel's
                         // plane must not become part of a wheel bone.
                         {
-                            int cs = side;
                             float r = Vector2.Distance(new Vector2(Vector3.Dot(verts[i], axisF), verts[i].y),
-                                wheelCenter[cs]) / wheelRadius[cs];
+                                wheelCenter[side]) / wheelRadius[side];
                             // Wheel membership is all-or-nothing. A vertex must lie in the bottom
                             // 24%, within the wheel's across-track extent plus 0.018, and within
                             // 1.06 hub radii of the hub centre.
-                            float wheel = t < 0.24f && l >= wheelLo[cs] - 0.018f && l <= wheelHi[cs] + 0.018f && r < 1.06f ? 1f : 0f;
+                            float wheel = t < 0.24f && l >= wheelLo[side] - 0.018f && l <= wheelHi[side] + 0.018f && r < 1.06f ? 1f : 0f;
                             // sl is measured positive toward the parcel side. The claw is taken
                             // from the opposite side (-sl), and the mast from the parcel side or
                             // the top centre.
@@ -876,7 +875,7 @@ namespace Moonmail2
                             float claw = S(0.58f, 0.68f, -sl) * S(0.05f, 0.10f, t) * (1f - S(0.50f, 0.56f, t));
                             float mast = Mathf.Max(S(0.30f, 0.42f, sl) * S(0.46f, 0.52f, t),
                                                    S(0.8f, 0.85f, t) * S(-0.05f, 0.05f, sl));
-                            if (wheel > 0f) { b0 = 1 + cs; f = 1f - wheel; break; }
+                            if (wheel > 0f) { b0 = 1 + side; f = 1f - wheel; break; }
                             if (claw > 0f) { b0 = 3; f = 1f - claw; break; }
                             if (mast > 0f) { b0 = 4; f = 1f - mast; break; }
                             break;
@@ -952,7 +951,7 @@ namespace Moonmail2
             var bodyC = Vector3.zero; int nb = 0;
             for (int s = 1; s <= 2; s++) if (cnt[s] > 0) { bodyC += sum[s] / cnt[s]; nb++; }
             // Falls back to (0, lowest y, 0) when neither contact group owns any vertex.
-            bodyC = nb > 0 ? bodyC / nb : new Vector3(0f, hi, 0f);
+            bodyC = nb > 0 ? bodyC / nb : new Vector3(0f, minY, 0f);
             for (int i = 0; i < bCount; i++)
             {
                 var c = cnt[i] > 0 ? sum[i] / cnt[i] : bodyC;
@@ -961,7 +960,7 @@ namespace Moonmail2
                 if (kind == CarrierKind.Cargo && (i == 3 || i == 4))
                     c += Vector3.Project(bodyC - c, axisL) * 0.5f;
                 // The pivot height always comes from anchorLevel, whatever the centroid gave.
-                c.y = hi + anchorLevel[i] * height;
+                c.y = minY + anchorLevel[i] * height;
                 if (kind == CarrierKind.Cargo && (i == 1 || i == 2))
                 {
                     float along = Vector3.Dot(c, axisL);
@@ -1022,7 +1021,7 @@ namespace Moonmail2
             smr.updateWhenOffscreen = false;     // offscreen carrier: skip the skinning pass
             var size = Vector3.one * height * 1.6f;
             // Fixed bounds: a cube 1.6 × height on a side, centred at mid-height.
-            smr.localBounds = new Bounds(new Vector3(0f, hi + height * 0.5f, 0f), size);
+            smr.localBounds = new Bounds(new Vector3(0f, minY + height * 0.5f, 0f), size);
             // hidden is non-empty here, because at least one part was read.
             var firstHidden = hidden[0];
             smr.shadowCastingMode = firstHidden.shadowCastingMode;
@@ -1055,12 +1054,12 @@ namespace Moonmail2
                 for (int i = 0; i < low.Count; i += stride) { float d = Vector3.Dot(low[i], dir); lo = Mathf.Min(lo, d); hi = Mathf.Max(hi, d); }
                 float mid = (lo + hi) * 0.5f, band = (hi - lo) * 0.08f;
                 // score: the fewest points near the middle (a gap between the wheel groups) wins.
-                float below = 0; int ca = 0;
+                float nearMiddle = 0; int sampled = 0;
                 for (int i = 0; i < low.Count; i += stride)
-                { ca++; if (Mathf.Abs(Vector3.Dot(low[i], dir) - mid) < band) below++; }
+                { sampled++; if (Mathf.Abs(Vector3.Dot(low[i], dir) - mid) < band) nearMiddle++; }
                 // The fraction of points within ±8% of the span around the midpoint, minus a small
                 // bonus for a wider span.
-                float score = below / Mathf.Max(1, ca) - 0.02f * (hi - lo);
+                float score = nearMiddle / Mathf.Max(1, sampled) - 0.02f * (hi - lo);
                 if (score < bestScore) { bestScore = score; best = dir; }
             }
             return best;
@@ -1149,16 +1148,16 @@ namespace Moonmail2
             float attentionTarget = refined && aiming && duel != null && me == duel.ActivePlayer && duel.CanAct ? 1f : 0f;
             attention = Mathf.MoveTowards(attention, attentionTarget, dt * 3f);
             // Maps the aim angle from 10°..80° onto 0..1, so 45° gives 0.5.
-            float power = Mathf.InverseLerp(10f, 80f, aimNow);
+            float aimFraction = Mathf.InverseLerp(10f, 80f, aimNow);
             // Reset here every frame, because the ending path and the fallback both write into it.
             rigRoot.localPosition = Vector3.zero;
-            BuildTerrainReactionPose(height / FlinchDegrees, oppLocal, dirRig, dt);
+            BuildTerrainReactionPose(height / 2.5f, oppLocal, dirRig, dt);
             if (!Skinned) { AnimateFallback(dt, oppLocal, lost, crouch); return; }
 
             bool isTarget = duel != null && duel.IsFlying && shooter >= 0 && shooter != me;
             brace = Mathf.MoveTowards(brace, isTarget ? 1f : 0f, dt * 3f);   // ease in, hold, ease out
 
-            float hs = height / FlinchDegrees;
+            float hs = height / 2.5f;
             float stride = (kind == CarrierKind.Zip ? 0.62f : 0.5f) * hs;     // gait cycle per world metre
             // When the walk is allowed, the phase advances by distance over stride.
             if (m > 0f && gaitWeight > 0f && reaction.GaitAllowed) gaitPhase += m / stride;   // phase integrates motion: stance never slides
@@ -1184,7 +1183,7 @@ namespace Moonmail2
                 bodyOffTarget.y += gaitWeight * 0.006f * hs * Mathf.Sin(gaitPhase * 37f);
             }
             if (refined)
-                bodyRotTarget += Vector3.Cross(Vector3.up, oppLocal) * (attention * (1f + power * 0.8f) * (1f - gaitWeight));
+                bodyRotTarget += Vector3.Cross(Vector3.up, oppLocal) * (attention * (1f + aimFraction * 0.8f) * (1f - gaitWeight));
 
             bodyOffTarget.y -= (brace * 0.05f + crouch + (lost ? 0.09f : 0f)) * hs;   // brace also dips slightly
             // Brace pushes the body away from the opponent and tilts it back.
@@ -1194,18 +1193,18 @@ namespace Moonmail2
 
             // --- intentional gait offsets (alternating stride, mirrored between sides) ---
             float gaitSquat = 0f;
-            Vector3 fs_x = Vector3.zero, fs_r = Vector3.zero, fg_x = Vector3.zero, fg_r = Vector3.zero;
+            Vector3 footAOffset = Vector3.zero, footARot = Vector3.zero, footBOffset = Vector3.zero, footBRot = Vector3.zero;
             if (legged)
             {
-                FootPose(1, ph, dirRig, stride, hs, out fs_x, out fs_r);
-                FootPose(2, ph + Mathf.PI, dirRig, stride, hs, out fg_x, out fg_r);
+                FootPose(1, ph, dirRig, stride, hs, out footAOffset, out footARot);
+                FootPose(2, ph + Mathf.PI, dirRig, stride, hs, out footBOffset, out footBRot);
             }
             // Feet follow the ground only while the platform is grounded.
             float groundedFeet = terrainSnapshot.Valid && terrainSnapshot.Grounded ? 1f : 0f;
-            fs_x.y += GroundDelta(1, fs_x) * groundedFeet;
-            fg_x.y += GroundDelta(2, fg_x) * groundedFeet;
+            footAOffset.y += GroundDelta(1, footAOffset) * groundedFeet;
+            footBOffset.y += GroundDelta(2, footBOffset) * groundedFeet;
             // Only a downward foot offset lowers the body, and only by 60% of the lower foot.
-            gaitSquat = Mathf.Min(0f, Mathf.Min(fs_x.y, fg_x.y));
+            gaitSquat = Mathf.Min(0f, Mathf.Min(footAOffset.y, footBOffset.y));
             bodyOffTarget.y += gaitSquat * 0.6f;
 
             // --- deterministic spring integration ---
@@ -1226,7 +1225,7 @@ namespace Moonmail2
             {
                 case CarrierKind.Post:
                 case CarrierKind.Zip:
-                    Pose(1, fs_x, Rot(fs_r)); Pose(2, fg_x, Rot(fg_r));
+                    Pose(1, footAOffset, Rot(footARot)); Pose(2, footBOffset, Rot(footBRot));
                     float sw = gaitWeight * (kind == CarrierKind.Zip ? 16f : 7f) * Mathf.Sin(ph), munion = 0f, bl = brace * 10f;
                     for (int i = 0; i < 2; i++)
                     {
@@ -1236,7 +1235,7 @@ namespace Moonmail2
                         Pose(3 + i, Vector3.zero, Rot(rv));
                     }
                     if (kind == CarrierKind.Zip)
-                        Pose(5, Vector3.zero, Rot(headLag * 1.6f + Vector3.Cross(Vector3.up, oppLocal) * (attention * -3f * power) + Vector3.Cross(Vector3.up, oppLocal) * (lost ? 14f : 0f) - bodyRot * 0.4f));
+                        Pose(5, Vector3.zero, Rot(headLag * 1.6f + Vector3.Cross(Vector3.up, oppLocal) * (attention * -3f * aimFraction) + Vector3.Cross(Vector3.up, oppLocal) * (lost ? 14f : 0f) - bodyRot * 0.4f));
                     break;
 
                 case CarrierKind.Cargo:
@@ -1249,7 +1248,7 @@ namespace Moonmail2
                         // Composes onto the previous rotation, so the hub angle accumulates from
                         // frame to frame. Cross(up, axisF) equals -axisL, the axle.
                         wt.localRotation = Quaternion.AngleAxis(spin, Vector3.Cross(Vector3.up, axisF)) * wt.localRotation;
-                        wt.localPosition = restPos[1 + i] + Vector3.up * (i == 0 ? fs_x.y : fg_x.y);
+                        wt.localPosition = restPos[1 + i] + Vector3.up * (i == 0 ? footAOffset.y : footBOffset.y);
                     }
                     Pose(3, Vector3.zero, Rot(limbKick * 1.3f + Vector3.Cross(Vector3.up, oppLocal) * (brace * -12f)));
                     Pose(4, Vector3.zero, Rot(-bodyRot * 0.85f + headLag * 0.8f - limbKick * 0.3f));
@@ -1258,12 +1257,12 @@ namespace Moonmail2
                 default: // relay: trackA/trackB, neck1, neck2, head
                     for (int i = 0; i < 2; i++)
                     {
-                        var bRest = i == 0 ? fs_x : fg_x;
+                        var footOffset = i == 0 ? footAOffset : footBOffset;
                         float pitch = TrackPitch(1 + i);
                         float bob = gaitWeight * 0.008f * hs * Mathf.Sin(gaitPhase * 31f + i * 1.7f);
-                        Pose(1 + i, new Vector3(0f, bRest.y + bob, 0f), Rot(Vector3.Cross(Vector3.up, axisF).normalized * pitch));
+                        Pose(1 + i, new Vector3(0f, footOffset.y + bob, 0f), Rot(Vector3.Cross(Vector3.up, axisF).normalized * pitch));
                     }
-                    var radar = Vector3.Cross(Vector3.up, oppLocal) * (attention * -4f * power);   // neck1 radar turn
+                    var radar = Vector3.Cross(Vector3.up, oppLocal) * (attention * -4f * aimFraction);   // neck1 radar turn
                     var glance = headLag * 1.2f - bodyRot * 0.35f + Vector3.Cross(Vector3.up, oppLocal) * (lost ? 10f : -brace * 6f);
                     Pose(3, Vector3.zero, Rot(glance * 0.6f));
                     Pose(4, Vector3.zero, Rot(glance * 0.9f + radar * 0.3f));
@@ -1364,7 +1363,7 @@ namespace Moonmail2
         // Body-only motion when the rig could not be built (unexpected mesh format).
         void AnimateFallback(float dt, Vector3 opp, bool lost, float crouch)
         {
-            float hs = height / FlinchDegrees;
+            float hs = height / 2.5f;
             var offTarget = Vector3.up * (-(crouch) - (lost ? 0.05f : 0f)) * hs;
             Spring(ref bodyOff, ref bodyOffV, offTarget, 5.5f, 0.55f, dt);
             Spring(ref bodyRot, ref bodyRotV, Vector3.zero, 4.5f, 0.5f, dt);
@@ -1411,7 +1410,7 @@ namespace Moonmail2
             // Impulses go into spring velocities, not positions, so the kick and its rebound come
             // from the springs. backRig is world right expressed in rig space.
             var backRig = rigRoot != null ? Quaternion.Inverse(rigRoot.localRotation) * Vector3.right : Vector3.right;
-            float hs = height / FlinchDegrees;
+            float hs = height / 2.5f;
             bodyOffV += -backRig * 1.3f * hs + Vector3.down * 0.3f * hs;
             bodyRotV += Vector3.Cross(backRig, Vector3.up) * 110f;
             limbKickV += Vector3.Cross(backRig, Vector3.up) * 260f;
@@ -1444,7 +1443,7 @@ namespace Moonmail2
             reaction.NotifyHit();
             flinchAge = 0f;   // restart the reaction at every presented hit
             // Intensity saturates at 34 damage, with a floor of half strength.
-            flinchK = Mathf.Clamp(damage / 34f, 0.5f, 1f);
+            flinchK = Mathf.Clamp(damage / MM2Ballistics.DirectDamage, 0.5f, 1f);
         }
 
         void RestoreOriginal()
