@@ -147,9 +147,9 @@ namespace Moonmail2
             // A 22 × 26 face must get at least 4 units of padding on each side.
             Require(hit.width >= 30f && hit.height >= 34f && Inside(face, hit), "padded hit area exceeds compact face");
 
-            Require(Near(0.75f, 0.75f) && Near(2.5f, 2.5f) && Near(0.3f, 0.3f),
+            Require(Near(MM2CarrierMoveButtons.TapStep, 0.75f) && Near(MM2CarrierMoveButtons.WalkSpeed, 2.5f) && Near(MM2CarrierMoveButtons.TapSeconds, 0.3f),
                 "spec constants");
-            Require(Near(3f, 3f),
+            Require(Near(MM2CarrierMoveButtons.MaxBursts * MM2CarrierMoveButtons.TapStep, 3f),
                 "four clicks spend the existing 3 m allowance");
 
             // 1) Holds of every duration walk zero, queue nothing, reserve
@@ -441,7 +441,7 @@ namespace Moonmail2
             // 10) A change of turn context cancels all pending work; the old
             // release adds nothing, and a press in a new context drops stale
             // bursts.
-            for (int cc0 = 0; cc0 < 3; cc0++)
+            for (int changedField = 0; changedField < 3; changedField++)
             {
                 MM2CarrierMoveButtons cm = new MM2CarrierMoveButtons();
                 // Each pass changes exactly one of the three context numbers by one.
@@ -451,20 +451,20 @@ namespace Moonmail2
                 cm.Release(true, float.PositiveInfinity);
                 Require(cm.Tick(1f / 60f, null, 4, 7, 2, false) > 0f, "walks in its own context");
                 cm.Press(-1, hit, 4, 7, 2);
-                Require(cm.Tick(1f / 60f, null, cc0 == 0 ? 5 : 4, cc0 == 1 ? 8 : 7, cc0 == 2 ? 3 : 2, false) == 0f &&
+                Require(cm.Tick(1f / 60f, null, changedField == 0 ? 5 : 4, changedField == 1 ? 8 : 7, changedField == 2 ? 3 : 2, false) == 0f &&
                         !cm.Active && cm.Outstanding == 0 && cm.LastStop == "turn-change",
-                    "context change " + cc0);
+                    "context change " + changedField);
                 cm.Release(true, float.PositiveInfinity);
                 Require(cm.Tick(1f / 60f, null, 4, 7, 2, false) == 0f && cm.Clicks == 2,
-                    "old release after context change adds nothing " + cc0);
+                    "old release after context change adds nothing " + changedField);
                 MM2CarrierMoveButtons fresh = new MM2CarrierMoveButtons();
                 fresh.Press(1, hit, 4, 7, 2);
                 fresh.Release(true, float.PositiveInfinity);
-                fresh.Press(-1, hit, cc0 == 0 ? 5 : 4, cc0 == 1 ? 8 : 7, cc0 == 2 ? 3 : 2);
+                fresh.Press(-1, hit, changedField == 0 ? 5 : 4, changedField == 1 ? 8 : 7, changedField == 2 ? 3 : 2);
                 // The stale bursts are dropped when the new-context press arrives, and that press
                 // is held with no stop reason.
                 Require(fresh.Held && !fresh.Walking && fresh.LastStop == null && fresh.Cancels == 1,
-                    "new-context press drops stale bursts " + cc0);
+                    "new-context press drops stale bursts " + changedField);
             }
 
             // Keyboard wins: held keys pause the walk, consume no distance,
@@ -575,8 +575,8 @@ namespace Moonmail2
             int extraRequests = 0;
             for (int i = 0; i < 400 && bounce.Active; i++)
             {
-                float xx = bw2.X;
-                if (Frame(bounce, bw2, 1f / 60f) > 0f && bw2.X == xx) extraRequests++;
+                float xBefore = bw2.X;
+                if (Frame(bounce, bw2, 1f / 60f) > 0f && bw2.X == xBefore) extraRequests++;
             }
             Require(Near(bw2.X, 0f, 1e-3f) && bounce.Completed == 2 && bounce.Blocked == 2 && extraRequests == 0,
                 "L walks away, the later R walks back to the wall without pushing");
@@ -647,7 +647,7 @@ namespace Moonmail2
                 {
                     Rect drawn = MM2CarrierMoveButtons.Face(face, damaged);
                     Require(Inside(drawn, face), "face inside button");
-                    for (int headColumn = 0; headColumn < 9; headColumn++)
+                    for (int headColumn = 0; headColumn < MM2CarrierMoveButtons.HeadColumns; headColumn++)
                         Require(Inside(MM2CarrierMoveButtons.HeadColumn(drawn, dir, headColumn), drawn),
                             "head column inside face");
                     Require(Inside(MM2CarrierMoveButtons.Shaft(drawn, dir), drawn), "shaft inside face");
@@ -695,11 +695,11 @@ namespace Moonmail2
                 foreach (bool wide in new[] { false, true })
                 {
                     Rect[] boxes = new Rect[8];
-                    Rect[] offscreen = new Rect[8];
+                    Rect[] bodies = new Rect[8];
                     bool[] alive = new bool[8];
                     // The body is 8.5% or 11% of screen height, and its width is 0.64 of that.
-                    float armHeight = full.height * fraction;
-                    float armWidth = armHeight * 0.64f;
+                    float bodyHeight = full.height * fraction;
+                    float bodyWidth = bodyHeight * 0.64f;
                     for (int u = 0; u < count; u++)
                     {
                         // Screen positions: a wide spread, plus a closer pair
@@ -716,9 +716,9 @@ namespace Moonmail2
                         float y = 0.50f + 0.12f * ((u * 7) % 3) / 2f;
                         // Shifting by 0.32 of the height, half the body width, centres the body on
                         // its screen position.
-                        offscreen[u] = new Rect(full.x + full.width * position - armHeight * 0.32f, full.y + full.height * y,
-                            armWidth, armHeight);
-                        boxes[u] = MM2CarrierOverlay.HealthTag(offscreen[u], MM2CarrierOverlay.TagWidth(count), layout, out bool dead);
+                        bodies[u] = new Rect(full.x + full.width * position - bodyHeight * 0.32f, full.y + full.height * y,
+                            bodyWidth, bodyHeight);
+                        boxes[u] = MM2CarrierOverlay.HealthTag(bodies[u], MM2CarrierOverlay.TagWidth(count), layout, out _);
                         alive[u] = true;
                     }
                     MM2CarrierOverlay.Separate(boxes, alive, count, layout);
@@ -726,13 +726,13 @@ namespace Moonmail2
                     // on the other.
                     bool ownerHigh = active < count / 2;
                     Rect badge = damaged == 0 ? default : MM2CarrierOverlay.PowerBadge(boxes[active], layout, ownerHigh ? 1 : -1);
-                    Rect marker = MM2ActiveTurnMarker.Place(offscreen[active], boxes, alive, count, badge, damaged == 1, layout);
-                    Rect body = offscreen[active];
+                    Rect marker = MM2ActiveTurnMarker.Place(bodies[active], boxes, alive, count, badge, damaged == 1, layout);
+                    Rect body = bodies[active];
                     // The widened footprint is 1.3 times as wide and stays centred on the body.
-                    Rect reeled = wide ? new Rect(body.x - body.width * 0.15f, body.y, body.width * 1.3f, body.height) : body;
+                    Rect footprint = wide ? new Rect(body.x - body.width * 0.15f, body.y, body.width * 1.3f, body.height) : body;
 
                     Rect leftArrow, rightArrow;
-                    bool placed = wide ? MM2CarrierMoveButtons.Place(body, reeled, layout, boxes, alive, count, badge, damaged == 1, marker,
+                    bool placed = wide ? MM2CarrierMoveButtons.Place(body, footprint, layout, boxes, alive, count, badge, damaged == 1, marker,
                         true, out leftArrow, out rightArrow) : MM2CarrierMoveButtons.Place(body, layout, boxes, alive, count,
                         badge, damaged == 1, marker, true, out leftArrow, out rightArrow);
                     checksRun++;
@@ -752,12 +752,12 @@ namespace Moonmail2
                         Require(!hit.Contains(body.center) && !hit.Overlaps(body), at + " hit never covers the active body");
                         if (placed)
                         {
-                            Require(!hit.Overlaps(reeled), at + " hit clear of the visual footprint");
+                            Require(!hit.Overlaps(footprint), at + " hit clear of the visual footprint");
                             // Three heights are allowed: bottom on the body's ground line, up to 6
                             // units below it, or top 7 units below it.
                             float sink = arrow.yMax - body.yMax;
                             bool onLine = Mathf.Abs(sink) <= 1e-3f;
-                            bool underFeet = sink > 1e-3f && sink <= 6f + 1e-3f;
+                            bool underFeet = sink > 1e-3f && sink <= MM2CarrierMoveButtons.MaxGroundDrop + 1e-3f;
                             bool tuckedBelow = Mathf.Abs(arrow.y - (body.yMax + 7f)) <= 1e-3f;
                             Require(onLine || underFeet || tuckedBelow,
                                 at + " stands on the ground line, slightly below it, or tucked under the feet: sink=" + sink);
@@ -783,10 +783,10 @@ namespace Moonmail2
                         Require(!leftHit.Overlaps(MM2CarrierMoveButtons.Hit(rightArrow)), at + " arrows distinct");
                         Require(leftArrow.center.x < body.center.x && rightArrow.center.x > body.center.x,
                             at + " left/right of the carrier");
-                        if (leftArrow.yMax <= body.yMax + 6f + 1e-3f)
-                            Require(leftArrow.xMax <= reeled.xMin, at + " left beside the feet");
-                        if (rightArrow.yMax <= body.yMax + 6f + 1e-3f)
-                            Require(rightArrow.xMin >= reeled.xMax, at + " right beside the feet");
+                        if (leftArrow.yMax <= body.yMax + MM2CarrierMoveButtons.MaxGroundDrop + 1e-3f)
+                            Require(leftArrow.xMax <= footprint.xMin, at + " left beside the feet");
+                        if (rightArrow.yMax <= body.yMax + MM2CarrierMoveButtons.MaxGroundDrop + 1e-3f)
+                            Require(rightArrow.xMin >= footprint.xMax, at + " right beside the feet");
                         if (count == 2 && active == 1 && damaged == 1)
                         {
                             // With room on both sides, both arrows take the
@@ -794,7 +794,7 @@ namespace Moonmail2
                             Require(Near(leftArrow.yMax, body.yMax, 1e-3f) && Near(rightArrow.yMax, body.yMax, 1e-3f), at + " both on the ground line");
                             // 7 units is the gap from the widened footprint to the nearest ground
                             // slot.
-                            Require(Near(leftArrow.xMax, reeled.xMin - 7f, 1e-3f) && Near(rightArrow.xMin, reeled.xMax + 7f, 1e-3f),
+                            Require(Near(leftArrow.xMax, footprint.xMin - MM2CarrierMoveButtons.Gap, 1e-3f) && Near(rightArrow.xMin, footprint.xMax + MM2CarrierMoveButtons.Gap, 1e-3f),
                                 at + " nearest ground slot");
                         }
                         Ownership(layout, body, leftArrow, rightArrow, at);
