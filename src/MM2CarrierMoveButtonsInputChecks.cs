@@ -84,10 +84,9 @@ namespace Moonmail2
                     // footprint is visited.
                     for (var shift = 0f; shift <= 40f; shift += 1f)
                     {
-                        var gearCandidate = Footprint(body);
-                        var owner = body;
+                        var footprint = Footprint(body);
 
-                        MM2CarrierMoveButtons.Place(owner, gearCandidate, layout, null,
+                        MM2CarrierMoveButtons.Place(body, footprint, layout, null,
                             null, 0, default, false, default, false,
                             out var handleLeft, out var handleRight);
                         var leftArrow = MM2CarrierMoveButtons.Hit(handleLeft);
@@ -96,17 +95,17 @@ namespace Moonmail2
                         // A fresh controller for each shift keeps held, capture and walk state
                         // from leaking between cases.
                         var b = new MM2CarrierMoveButtons();
-                        var firstDirection = facing < 0 ? leftArrow : rightArrow;
+                        var firstArrow = facing < 0 ? leftArrow : rightArrow;
 
                         // 1) The first click on the visible arrow walks that way.
-                        Require(b.PressDirection(firstDirection.center, leftArrow,
-                            rightArrow, gearCandidate, out var captured) == facing,
+                        Require(b.PressDirection(firstArrow.center, leftArrow,
+                            rightArrow, footprint, out var captured) == facing,
                             "first press resolves its arrow");
                         Require(b.Press(facing, captured, 1, 1, 0), "first press");
                         // While held, a point far from every rect is owned exactly when it lies
                         // inside the frozen capture.
                         Require(b.OwnsPress(new Vector2(-999f, -999f), leftArrow,
-                            rightArrow, gearCandidate, true)
+                            rightArrow, footprint, true)
                             == b.InCapture(new Vector2(-999f, -999f)),
                             "held owns only its capture");
                         b.Release(true, 3f);
@@ -118,8 +117,8 @@ namespace Moonmail2
                         // Moving in the facing direction slides the footprint under where the
                         // arrows stood at the first click.
                         slid.x += facing * shift;
-                        var slidGear = Footprint(slid);
-                        MM2CarrierMoveButtons.Place(slid, slidGear, layout, null,
+                        var slidFootprint = Footprint(slid);
+                        MM2CarrierMoveButtons.Place(slid, slidFootprint, layout, null,
                             null, 0, default, false, default, false,
                             out var newLeft, out var newRight);
                         var liveLeft = MM2CarrierMoveButtons.Hit(newLeft);
@@ -127,10 +126,10 @@ namespace Moonmail2
                         // Probe area covers the slid footprint and the frozen capture with a 10 px
                         // margin.
                         var probe = Rect.MinMaxRect(
-                        Mathf.Min(slidGear.xMin, b.Captured.xMin) - 10f,
-                        Mathf.Min(slidGear.yMin, b.Captured.yMin) - 10f,
-                        Mathf.Max(slidGear.xMax, b.Captured.xMax) + 10f,
-                        Mathf.Max(slidGear.yMax, b.Captured.yMax) + 10f);
+                        Mathf.Min(slidFootprint.xMin, b.Captured.xMin) - 10f,
+                        Mathf.Min(slidFootprint.yMin, b.Captured.yMin) - 10f,
+                        Mathf.Max(slidFootprint.xMax, b.Captured.xMax) + 10f,
+                        Mathf.Max(slidFootprint.yMax, b.Captured.yMax) + 10f);
                         // Widened sideways to take in both live arrows as well.
                         probe = Rect.MinMaxRect(Mathf.Min(probe.xMin, liveLeft.xMin), probe.yMin,
                             Mathf.Max(probe.xMax, liveRight.xMax), probe.yMax);
@@ -146,18 +145,18 @@ namespace Moonmail2
                             if (legacyOwn && legacyDir == 0) deadLegacy++;
                             // A point inside the live footprint the baseline rule would still
                             // claim.
-                            if (slidGear.Contains(point) && legacyOwn) swallowed++;
+                            if (slidFootprint.Contains(point) && legacyOwn) swallowed++;
 
                             var owns = b.OwnsPress(point, liveLeft, liveRight,
-                                slidGear, true);
+                                slidFootprint, true);
                             var direction = b.PressDirection(point, liveLeft, liveRight,
-                                slidGear, out var press);
+                                slidFootprint, out var press);
                             // An owned press must always act; owning with direction 0 would eat
                             // the click.
                             Require(owns == (direction != 0),
                                 "owned press always acts (no dead click) at " + point
                                 + " shift=" + shift);
-                            if (slidGear.Contains(point))
+                            if (slidFootprint.Contains(point))
                                 Require(!owns, "walking never claims the live carrier footprint at " + point
                                     + " shift=" + shift);
                             // A visible arrow always wins over a stale capture.
@@ -178,25 +177,25 @@ namespace Moonmail2
                             // With the last argument false, nothing is owned, not even the
                             // capture.
                             Require(!b.OwnsPress(point, liveLeft, liveRight,
-                                slidGear, false),
+                                slidFootprint, false),
                                 "hidden arrows never own a released press");
                         }
 
                         // The next click fires exactly like the first.
-                        var repeat = firstDirection.center;
+                        var repeat = firstArrow.center;
                         // Skipped when the old arrow centre now lies in the footprint, since
                         // walking never claims that area.
-                        if (!slidGear.Contains(repeat))
+                        if (!slidFootprint.Contains(repeat))
                         {
-                            int dir2 = b.PressDirection(repeat, liveLeft, liveRight,
-                                slidGear, out var repeatHandle);
-                            Require(dir2 == facing, "repeat click at the same spot walks the same way"
+                            int repeatDirection = b.PressDirection(repeat, liveLeft, liveRight,
+                                slidFootprint, out var repeatHandle);
+                            Require(repeatDirection == facing, "repeat click at the same spot walks the same way"
                                 + " shift=" + shift);
-                            Require(b.Press(dir2, repeatHandle, 1, 1, 0) && b.Held,
+                            Require(b.Press(repeatDirection, repeatHandle, 1, 1, 0) && b.Held,
                                 "repeat press captured");
                             // A second press is refused while the first is still held.
                             Require(b.PressDirection(repeat, liveLeft, liveRight,
-                                slidGear, out _) == 0, "no second press while held");
+                                slidFootprint, out _) == 0, "no second press while held");
                             b.Release(b.InCapture(repeat), 3f);
                             // Passes when two walks are outstanding, or when the walk stopped for
                             // a reason other than "released".
