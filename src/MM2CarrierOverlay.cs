@@ -119,7 +119,7 @@ namespace Moonmail2
                 if (living[i] && CoveredFraction(aim, bodies[i]) > AimOcclusionThreshold)
                     return ConsoleAlpha;
             }
-            return 1f;
+            return AimAlpha;
         }
 
         public static Layout Compute(Rect world)
