@@ -143,14 +143,14 @@ namespace Moonmail2
         {
             // Idle positions range from far from the edge to 0.05 before it; without walking none
             // of them ever crosses Edge.
-            float[] spans = { Edge - 7f, Edge - 0.3f, Edge - 0.05f };
-            foreach (float x in spans)
+            float[] startXs = { Edge - 7f, Edge - 0.3f, Edge - 0.05f };
+            foreach (float x in startXs)
             {
                 var r = new Rig(hz, x, Upper);
                 // At 30 Hz this is 3600 steps, with drift measured only over the final 30 steps
                 // (the last second), so early settling is excluded.
                 int steps = Mathf.CeilToInt(120f / r.Dt);
-                int barrier = Mathf.CeilToInt(1f / r.Dt);
+                int measuredSteps = Mathf.CeilToInt(1f / r.Dt);
                 float drift = 0f;
                 // Slots 0 to 5 hold the previous positions and slots 6 to 11 the previous
                 // rotations.
@@ -160,7 +160,7 @@ namespace Moonmail2
                     r.Step(false);
                     Require(r.Grounded && r.Timeline.Phase == "none", hz + "Hz grounded idle x=" + x + " stays quiet");
                     r.Timeline.BuildPose(CarrierKind.Zip, 1.2f, Vector3.forward, Vector3.right, Vector3.right, Vector3.right, 1f, true, r.Pos, r.Rot, out _);
-                    if (i >= steps - barrier)
+                    if (i >= steps - measuredSteps)
                     {
                         for (int slot = 0; slot < 6; slot++)
                         {
@@ -232,26 +232,26 @@ namespace Moonmail2
         private static void Footing()
         {
             var timeline = new MM2CarrierReactionTimeline();
-            var grounded = new MM2CarrierTerrainState.Snapshot { Valid = true, Grounded = true, Slope = 15f, Roughness = 0.5f };
+            var snapshot = new MM2CarrierTerrainState.Snapshot { Valid = true, Grounded = true, Slope = 15f, Roughness = 0.5f };
             // 120 steps at 60 Hz (2 s) let Slope and Balance settle before they are read.
-            for (int i = 0; i < 120; i++) timeline.Step(grounded, 1f / 60f, false);
+            for (int i = 0; i < 120; i++) timeline.Step(snapshot, 1f / 60f, false);
             // 15 degrees maps to 0.5, that is, the slope is divided by 30.
             Require(Mathf.Abs(timeline.Slope - 0.5f) < 0.001f, "slope consumed as signed degrees (15/30)");
             Require(Mathf.Abs(timeline.Balance - 0.5f) < 0.001f, "roughness consumed as 0..1");
-            grounded.Grounded = false;
-            grounded.Slope = 0f;
-            grounded.Roughness = 0f;
-            grounded.FallSpeed = 3f;
+            snapshot.Grounded = false;
+            snapshot.Slope = 0f;
+            snapshot.Roughness = 0f;
+            snapshot.FallSpeed = 3f;
             // The ungrounded snapshots never set LostSupport, so the later landing has no interval
             // to close.
-            for (int i = 0; i < 30; i++) timeline.Step(grounded, 1f / 60f, false);
-            grounded.Grounded = true;
-            grounded.Landed = true;
-            grounded.LandingSpeed = 6f;
-            timeline.Step(grounded, 1f / 60f, false);
+            for (int i = 0; i < 30; i++) timeline.Step(snapshot, 1f / 60f, false);
+            snapshot.Grounded = true;
+            snapshot.Landed = true;
+            snapshot.LandingSpeed = 6f;
+            timeline.Step(snapshot, 1f / 60f, false);
             Require(timeline.ReactionCount == 0 && timeline.LandingCount == 0, "no interval without a tracked LostSupport");
-            timeline.Step(grounded, 0f, false);
-            timeline.Step(grounded, float.NaN, false);
+            timeline.Step(snapshot, 0f, false);
+            timeline.Step(snapshot, float.NaN, false);
             Require(timeline.LandingCount == 0, "untimed steps ignored");
             checks += 4;
         }
