@@ -132,9 +132,9 @@ public sealed class MM2CarrierReactionTimeline
 
         // When a landing is more recent than the air loss, the startle fades to zero within 0.08 s
         // of touchdown.
-        float hitGate = sinceLand < sinceLoss ? 1f - S(0f, 0.08f, sinceLand) : 1f;
+        float landingGate = sinceLand < sinceLoss ? 1f - S(0f, 0.08f, sinceLand) : 1f;
         // The startle rises over 0.05 s after confirmation and fades between 0.10 and 0.26 s.
-        StartleEnvelope = S(0f, 0.05f, sinceLoss) * (1f - S(0.10f, 0.26f, sinceLoss)) * hitGate;
+        StartleEnvelope = S(0f, 0.05f, sinceLoss) * (1f - S(0.10f, 0.26f, sinceLoss)) * landingGate;
 
         float la = LandingAmplitude;
         Compress = la * S(0f, 0.045f, sinceLand) * (1f - S(0.07f, 0.40f, sinceLand));
@@ -176,7 +176,7 @@ public sealed class MM2CarrierReactionTimeline
         wheelSpinRate = 0f;
         float k = Mask;
         // Fewer than six slots, or a zero mask, leaves the pose neutral.
-        if (k <= 0f || pos.Length < 6 || rot.Length < 6) return;
+        if (k <= 0f || pos.Length < MaxBones || rot.Length < MaxBones) return;
 
         float su = StartleEnvelope * k, fa = FallWeight * k, co = Compress * k, lg = Lag * k;
         float wo = Wobble * k, re = RecoverEnvelope * k, ra = Balance * k;
