@@ -81,11 +81,11 @@ namespace Moonmail2
             RigidPose pose = default;
             if (!winner)
             {
-                // The loser's weight eases in over .05–.6. The colour curve starts at KoSaturation
-                // (.3) used as a time. The beat turns to "powered-down" only at the very end.
+                // The loser's weight eases in over .05–.6. The colour curve eases in over
+                // .3–1. The beat turns to "powered-down" only at the very end.
                 p = Mathf.Clamp(p, 0f, 1f);
                 var weight = Sm(.05f, .60f, p);
-                var stateColor = Sm(KoSaturation, 1f, p);
+                var stateColor = Sm(.3f, 1f, p);
                 const string beat = "power-down";
                 switch (kind)
                 {
@@ -134,7 +134,7 @@ namespace Moonmail2
 
             // The winner's time is clamped to [0, 3.6]. colorSettle eases in over .05–.3.
             p = Mathf.Clamp(p, 0f, RigidWinnerMain);
-            var colorSettle = Sm(.05f, KoSaturation, p);
+            var colorSettle = Sm(.05f, .3f, p);
             switch (kind)
             {
                 case CarrierKind.Tuck:
@@ -250,9 +250,9 @@ namespace Moonmail2
                 }
                 default:
                 {
-                    const float nod1Start = .50f, nod1Peak = 1.0f, nod2Start = 1.1f, nod2Peak = 1.6f;
+                    const float nod1Start = .50f, nod1End = 1.0f, nod2Start = 1.1f, nod2End = 1.6f;
                     const float leanStart = 2f, leanEnd = 3f;
-                    var nod = Arc(p, nod1Start, nod1Peak) + Arc(p, nod2Start, nod2Peak);
+                    var nod = Arc(p, nod1Start, nod1End) + Arc(p, nod2Start, nod2End);
                     var lean = Sm(leanStart, leanEnd, p);
                     pose.pitch = 8f * nod - 2f * colorSettle - 5f * lean;
                     pose.squash = .03f * lean;
@@ -329,7 +329,7 @@ namespace Moonmail2
         private void StepRigidEnding(float dt)
         {
             if (pivotT == null || visualT == null) return;
-            var settleSeconds = RigidWinner ? RigidWinnerMain : RigidLoserMain;
+            var performanceSeconds = RigidWinner ? RigidWinnerMain : RigidLoserMain;
             var durationSeconds = RigidWinner ? RigidWinnerHold : RigidLoserHold;
             // Elapsed time is capped at the ending's duration.
             RigidElapsed = Mathf.Min(RigidElapsed + dt, durationSeconds);
@@ -344,11 +344,11 @@ namespace Moonmail2
             var speed = RigidWinner ? RigidWinnerTempo : 1f;
             // Time spent falling pauses the performance, but never beyond what still lets it
             // finish. For an odd loser: 4.8 - 1 - .15 - .05 = 3.6 s.
-            var airCeiling = Mathf.Max(0f, durationSeconds - settleSeconds / speed - rigidDelay - .05f);
+            var airCeiling = Mathf.Max(0f, durationSeconds - performanceSeconds / speed - rigidDelay - .05f);
             if (rigidAir) rigidAirHeld = Mathf.Min(airCeiling, rigidAirHeld + dt);
             if (RigidElapsed >= durationSeconds) RigidPhase = RigidWinner ? "victorious" : "defeated";
             // Once complete, the time snaps to the end so the final pose is exact.
-            RigidPerformanceTime = RigidComplete ? settleSeconds : Mathf.Clamp((RigidElapsed - rigidDelay - rigidAirHeld) * speed, 0f, settleSeconds);
+            RigidPerformanceTime = RigidComplete ? performanceSeconds : Mathf.Clamp((RigidElapsed - rigidDelay - rigidAirHeld) * speed, 0f, performanceSeconds);
             var pose = Performance(rigidKind, RigidWinner, RigidPerformanceTime);
             RigidBeat = rigidAir ? "falling" : pose.beat;
             ApplyRigidPose(pose);
