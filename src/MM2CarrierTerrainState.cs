@@ -162,7 +162,7 @@ namespace Moonmail2
         void Footing(float x, float y, ISupportProbe probe, ref Snapshot s)
         {
             if (probe == null) return;
-            int used = 0, walls = 0, known = 0;
+            int used = 0, walls = 0, airProbes = 0;
             for (int i=0;i<ProbeCount;i++)
             {
                 // With 7 probes, i=0 is -FootHalfWidth, i=3 is 0 and i=6 is +FootHalfWidth.
@@ -175,13 +175,13 @@ namespace Moonmail2
                 if (result == Probe.Supported && support > y + StepBand + 0.0001f) result = Probe.Blocked;
                 if (result == Probe.Supported && support < y - DropBand) result = Probe.Air;
                 if (result == Probe.Blocked) { walls++; continue; }
-                if (result == Probe.Air) { known++; continue; }
+                if (result == Probe.Air) { airProbes++; continue; }
                 sx[used] = dx; sy[used] = support - y; used++;
             }
             // Walls leave the denominator, so toe is the share of non-wall probes that found air.
             // All walls gives 0.
             int denominator = ProbeCount - walls;
-            float toe = denominator == 0 ? 0f : (float)known / denominator;
+            float toe = denominator == 0 ? 0f : (float)airProbes / denominator;
             // A line is fitted only from two or more supports spanning at least half the foot
             // width.
             if (used>=2 && sx[used-1]-sx[0]>=FootHalfWidth*.5f)
@@ -194,10 +194,10 @@ namespace Moonmail2
                     float td=sx[i]-mx,td2=sy[i]-my;
                     sxx+=td*td; sxy+=td*td2;
                 }
-                float slope=sxy/sxx,intercept=my-slope*mx,mean=0;
-                for(int i=0;i<used;i++){float q=sy[i]-(intercept+slope*sx[i]);mean+=q*q;}
-                float rms=(float)Math.Sqrt(mean/used);
-                s.Slope=Clamp((float)(Math.Atan(slope)*180.0/Math.PI),-60f,MaxSlope);
+                float slope=sxy/sxx,intercept=my-slope*mx,sumSquares=0;
+                for(int i=0;i<used;i++){float q=sy[i]-(intercept+slope*sx[i]);sumSquares+=q*q;}
+                float rms=(float)Math.Sqrt(sumSquares/used);
+                s.Slope=Clamp((float)(Math.Atan(slope)*180.0/Math.PI),-MaxSlope,MaxSlope);
                 s.SupportY=y+intercept;
                 // RMS residual above 0.02 m raises roughness. An RMS of 0.095 gives (0.095 - 0.02)
                 // / 0.15 = 0.5.
@@ -289,7 +289,7 @@ namespace Moonmail2
                     // A probe that starts inside solid ground is a wall.
                     if (model.Contains(x, topY)) return Probe.Blocked;
                     MM2LayeredTerrain.Support below;
-                    if (!model.SupportBelow(x, topY, RoughnessFloor, 0f, out below)) return Probe.Air;
+                    if (!model.SupportBelow(x, topY, 0.02f, 0f, out below)) return Probe.Air;
                     supportY = below.Y;
                     return Probe.Supported;
                 }
