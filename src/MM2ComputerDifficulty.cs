@@ -18,8 +18,8 @@ namespace Moonmail2
                 ((uint)Mathf.RoundToInt(planPower * 64f) << 12));
             float angleError = Normal(ref state), powerError = Normal(ref state);
             // Angle ends in 10..80, power in 10..100, whatever the drawn error.
-            angle = Mathf.Clamp(planAngle + angleError * AngleSigma, PowerSigma, 80f);
-            power = Mathf.Clamp(planPower + powerError * PowerSigma, PowerSigma, 100f);
+            angle = Mathf.Clamp(planAngle + angleError * AngleSigma, 10f, 80f);
+            power = Mathf.Clamp(planPower + powerError * PowerSigma, 10f, 100f);
         }
         static uint Hash(uint x)
         {
