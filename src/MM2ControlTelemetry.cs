@@ -31,7 +31,7 @@ namespace Moonmail2
         readonly Sample[] ring=new Sample[Capacity];
         readonly int[] frameBins=new int[Bins],heldFrameBins=new int[Bins];
         int count,head,gestures,aba,sourceFlips,appliedAfterGuide,gc0Start=-1,guiDuplicates;
-        long next,frames,heldFrames;
+        long totalRecorded,frames,heldFrames;
         double lastFrameMs=-1,maxFrameMs,maxHeldFrameMs,maxGuideAgeMs,sumGuideAgeMs,firstGestureMs=-1,lastAppliedMs=-1;
         int guideAgeCount,lastSource;
         int lastLateFrame=-1;
@@ -97,9 +97,9 @@ namespace Moonmail2
             ref Sample s=ref ring[head];
             s.kind=kind;s.flags=flags;s.frame=Time.frameCount;s.ms=Now();
             s.x=x;s.y=y;s.angle=angle;s.power=power;s.extra=extra;
-            // next counts every record, including overwritten ones. The summary shows samples as
-            // count/next.
-            head=(head+1)%Capacity; if(count<Capacity)count++; next++;
+            // totalRecorded counts every record, including overwritten ones. The summary shows
+            // samples as count/totalRecorded.
+            head=(head+1)%Capacity; if(count<Capacity)count++; totalRecorded++;
         }
 
         public void GestureBegin(float x,float y,float body,bool synthetic)
@@ -195,15 +195,14 @@ namespace Moonmail2
              .Append(" queued=").Append(QualitySettings.maxQueuedFrames)
              .Append(" refresh=").Append(Screen.currentResolution.refreshRateRatio.value.ToString("0.##"))
              .Append(" screen=").Append(Screen.width).Append('x').Append(Screen.height)
-             .Append(" samples=").Append(count).Append('/').Append(next);
+             .Append(" samples=").Append(count).Append('/').Append(totalRecorded);
             return b.ToString();
         }
         public void Flush(string reason)
         {
             // Flushes only once. After this, Record ignores all calls.
             if(flushed) return; flushed=true;
-            string summary=Summary();
-            Log("MM2_CONTROL_TELEMETRY v1 reason="+reason+" "+summary);
+            Log("MM2_CONTROL_TELEMETRY v1 reason="+reason+" "+Summary());
             Log("MM2_CONTROL_TELEMETRY_FORMAT kind,frame,ms,x,y,angle,power,extra,flags (flags 1=synthetic 2=after-guide-LateUpdate 4=retraced; guide: x,y=velocity angle=dashes power=ageMs extra=costUs; frame: extra=frameMs)");
             // first is the oldest kept sample. With head 10 and a full ring it is index 10.
             var b=new StringBuilder(8192); int first=(head-count+Capacity)%Capacity; int inBatch=0;
