@@ -177,7 +177,7 @@ namespace Moonmail2 {
           if(Allowed()) { duel.SetOriginalDragAim(Gesture.Angle,Gesture.Power); fired=duel.Fire(); }
           feedback.End(fired); FeedbackState=fired?"fired":"cancelled";
           if(!fired) { RecordCancellation("release-fire-rejected"); Restore(); }
-          telemetry.GestureEnd(fired?(byte)7:(byte)9,edge.Position.x,edge.Position.y,Gesture.Angle,Gesture.Power,synthetic);
+          telemetry.GestureEnd(fired?MM2ControlTelemetry.Up:MM2ControlTelemetry.Cancel,edge.Position.x,edge.Position.y,Gesture.Angle,Gesture.Power,synthetic);
           RecordAggregate(fired?"fired":"fire-rejected"); probeHeld=false;
           break;
         case DragAimStep.Cancelled: EndCancel(synthetic); break;
@@ -210,7 +210,7 @@ namespace Moonmail2 {
       // The power is reported as capped from 100 upward.
       FeedbackState=!Gesture.Armed?"grabbed":Gesture.Power>=100f?"capped":"armed";
       live=duel.CaptureAim();
-      telemetry.Applied(synthetic?(byte)13:(byte)15,p.x,p.y,Gesture.Angle,Gesture.Power,synthetic);
+      telemetry.Applied(synthetic?MM2ControlTelemetry.ProbeApplied:MM2ControlTelemetry.DeviceApplied,p.x,p.y,Gesture.Angle,Gesture.Power,synthetic);
     }
     void Restore(){ restorePending=true; TryRestore(); }
     void TryRestore(){
@@ -228,7 +228,7 @@ namespace Moonmail2 {
       RecordAggregate("cancel:"+Gesture.LastCancel);
       RecordCancellation(Gesture.LastCancel); feedback.End(false); FeedbackState="cancelled";
       if(duel!=null) { duel.PointerAimHeld=false; duel.PointerAimArmed=false; }
-      telemetry.GestureEnd(9,0,0,Gesture.Angle,Gesture.Power,synthetic); Restore(); probeHeld=false;
+      telemetry.GestureEnd(MM2ControlTelemetry.Cancel,0,0,Gesture.Angle,Gesture.Power,synthetic); Restore(); probeHeld=false;
     }
     /// <summary>
     /// The timeline is resynced even with no pull held, so a button still down becomes the baseline
@@ -306,7 +306,7 @@ namespace Moonmail2 {
       Step(finger,new DragPointerEvent{Edge=phase==0?DragPointerEdge.LeftDown:(phase==2?DragPointerEdge.LeftUp:DragPointerEdge.Move),Position=p},true); FlushLive(); if(!Gesture.Held) probeHeld=false; if(Gesture.Held) feedback.Render(Gesture.Original); if(duel!=null) duel.RefreshAimGuide();
     }
     // Second touch during a pull; returns whether it hit the cancel button.
-    internal bool ProbeSecondFinger(int finger,Vector2 pixel){ bool shot=TouchCancelsShot(finger,pixel,true); if(!Gesture.Held) probeHeld=false; return shot; }
+    internal bool ProbeSecondFinger(int finger,Vector2 pixel){ bool hitCancel=TouchCancelsShot(finger,pixel,true); if(!Gesture.Held) probeHeld=false; return hitCancel; }
     internal void ProbeRightButton(bool down,Vector2 p){ timeline.Observe(p,timeline.Left,down); while(timeline.TryTake(out DragPointerEvent e)) Step(-1,e,true); FlushLive(); if(!Gesture.Held) probeHeld=false; }
     internal void ProbeLeftButton(bool down,Vector2 p){ if(down) probeHeld=true; timeline.Observe(p,down,timeline.Right); while(timeline.TryTake(out DragPointerEvent e)) Step(-1,e,true); FlushLive(); if(!Gesture.Held) probeHeld=false; }
     internal void ProbePointer(int phase,Vector2 p,bool validPosition=true){
