@@ -73,7 +73,7 @@ namespace Moonmail2 {
             if (LayeredModel == null) return MM2Ballistics.SweepTerrain(from, to, heightAt, out fraction);
             MM2LayeredTerrain.Hit hit;
             bool did = LayeredModel.Sweep(from.x, from.y, to.x, to.y,
-                0.19411765f, out hit);
+                MM2Ballistics.ProjectileRadius, out hit);
             fraction = hit.Fraction;
             return did;
         }
@@ -141,7 +141,7 @@ namespace Moonmail2 {
             Vector3 muzzle = feet + Vector3.up * MM2BodyGeometry.CenterY;
             MM2LayeredTerrain.Hit hit;
             return LayeredModel.Sweep(muzzle.x, muzzle.y, nominal.x, nominal.y,
-                0.19411765f, out hit) ? new Vector3(hit.X, hit.Y, nominal.z) : nominal;
+                MM2Ballistics.ProjectileRadius, out hit) ? new Vector3(hit.X, hit.Y, nominal.z) : nominal;
         }
         // Teammates are not rock.
         public bool LayeredCoverBlocks(Vector2 from, Vector2 to) {
@@ -200,7 +200,7 @@ namespace Moonmail2 {
             // A terrain hit carves where the last step met rock. A direct carrier hit, or a
             // re-sweep that finds nothing, carves the floor below instead, with an upward normal.
             if (directPlayer < 0 && LayeredModel.Sweep(before.x, before.y, after.x, after.y,
-                0.19411765f, out hit)) LayeredModel.Carve(hit);
+                MM2Ballistics.ProjectileRadius, out hit)) LayeredModel.Carve(hit);
             else {
                 MM2LayeredTerrain.Support support;
                 // A direct hit searches from the carrier's height, so the floor it stands on is
@@ -208,7 +208,7 @@ namespace Moonmail2 {
                 float carrierHeight = directPlayer >= 0 ? CarrierPosition(directPlayer).y : point.y;
                 if (LayeredModel.SupportBelow(point.x, carrierHeight, .01f, 0f, out support))
                     LayeredModel.Carve(new MM2LayeredTerrain.Hit {
-                        X = point.x, Y = support.Y + 0.19411765f, NormalY = 1f });
+                        X = point.x, Y = support.Y + MM2Ballistics.ProjectileRadius, NormalY = 1f });
             }
             SyncSolidMesh();
         }
@@ -216,8 +216,8 @@ namespace Moonmail2 {
             layeredAccumulator += dt;
             // At most 16 steps (about 0.133 s) per call; further owed time stays in the
             // accumulator.
-            int step = 16;
-            while (layeredAccumulator >= Step && step-- > 0) {
+            int budget = 16;
+            while (layeredAccumulator >= Step && budget-- > 0) {
                 layeredAccumulator -= Step;
                 // Refreshed every step, since a unit can be eliminated in the step before.
                 for (int unit = 0; unit < UnitCount; unit++) layeredAlive[unit] = Living(unit);
@@ -290,7 +290,7 @@ namespace Moonmail2 {
             // misses or carves nothing changes no state.
             if (!MM2LayeredProof.Requested || LayeredModel == null || state != State.Ready) return false;
             MM2LayeredTerrain.Hit hit;
-            if (!LayeredModel.Sweep(ax, ay, bx, by, 0.19411765f, out hit)) return false;
+            if (!LayeredModel.Sweep(ax, ay, bx, by, MM2Ballistics.ProjectileRadius, out hit)) return false;
             if (LayeredModel.Carve(hit) == 0) return false;
             // The cut settles like a walk, so the same mover is Ready again afterwards.
             state = State.Settling; settlingAfterWalk = true; settleTime = layeredAccumulator = 0f;
@@ -810,7 +810,7 @@ namespace Moonmail2 {
                 // Falling pieces are not occupied cells yet, so their count is folded in
                 // separately.
                 h = (h ^ (uint)model.FallingCount) * 16777619u;
-            } else if (heightAt != null) for (int i = 0; i <= 384; i++) h = (h ^ (uint)MM2OnlineBits.Of(heightAt(i * NetworkAimInterval))) * 16777619u;
+            } else if (heightAt != null) for (int i = 0; i <= 384; i++) h = (h ^ (uint)MM2OnlineBits.Of(heightAt(i * MM2Terrain.Step))) * 16777619u;
             return (int)h;
         }
         // Distances beyond the tolerance are repaired from the snapshot.
@@ -842,7 +842,7 @@ namespace Moonmail2 {
         public void ClearSelectedCrews() { selectedCrews = null; }
         private static void ValidateCrew(CarrierKind[] crew, string name) {
             // A crew is exactly two distinct carriers from the available cast.
-            if (crew == null || crew.Length != 2)
+            if (crew == null || crew.Length != MM2CrewSelection.Size)
                 throw new ArgumentException("A crew is exactly " + 2 + " carriers.", name);
             for (int i = 0; i < crew.Length; i++) {
                 if (!MM2Roster.Available(crew[i]))
@@ -983,7 +983,7 @@ namespace Moonmail2 {
                 Vector3 p = CarrierPosition(unit);
                 // A numeric corruption is eliminated as an invalid state.
                 if (!MM2Ballistics.Finite(p.x) || !MM2Ballistics.Finite(p.y) ||
-                    p.x < 0f || p.x > 48f || p.y > 32f) {
+                    p.x < 0f || p.x > MM2Terrain.Width || p.y > 32f) {
                     EliminateUnsupported(unit, "lost the route (invalid position)"); continue;
                 }
                 float support = heightAt(p.x);
@@ -1004,14 +1004,14 @@ namespace Moonmail2 {
                 float previous = p.y;
                 // Constant-gravity step with g = 9.8: y + v·dt − 4.9·dt². From rest, dt = 0.1
                 // drops 0.049 and leaves v = −0.98.
-                float step = previous + supportVelocity[unit] * dt - 4.9f * dt * dt;
+                float nextY = previous + supportVelocity[unit] * dt - 4.9f * dt * dt;
                 supportVelocity[unit] -= 9.8f * dt;
                 // Only a unit that began the step at or above the surface is snapped onto it when
                 // it crosses.
-                if (previous >= support - .001f && step <= support) {
-                    step = support; supportVelocity[unit] = 0f;
+                if (previous >= support - .001f && nextY <= support) {
+                    nextY = support; supportVelocity[unit] = 0f;
                 }
-                carriers[unit].transform.position = new Vector3(p.x, step, p.z);
+                carriers[unit].transform.position = new Vector3(p.x, nextY, p.z);
             }
             SyncSolidMesh();
             // Only a Ready turn is interrupted here; flight and settling handle support
@@ -1066,7 +1066,7 @@ namespace Moonmail2 {
         public int ShotWindTurn { get; private set; }
         public bool SetWindLevel(int level) {
             // The level changes only while Ready and only within −4 to 4.
-            if (state != State.Ready || level < -4 || level > 4) return false;
+            if (state != State.Ready || level < -MM2SolarWind.MaxLevel || level > MM2SolarWind.MaxLevel) return false;
             if (WindLevel != level) { WindLevel = level; ++ActionVersion; }
             return true;
         }
@@ -1539,8 +1539,8 @@ namespace Moonmail2 {
                         MM2BodyGeometry.SweepShot(q, r, CarrierPosition(u), u == ActivePlayer, out f)) return count;
                     elapsed = next;
                 }
-                Vector2 x = MM2Ballistics.Position(origin, velocity, target, wind);
-                points[count++] = new Vector3(x.x, x.y, z);
+                Vector2 point = MM2Ballistics.Position(origin, velocity, target, wind);
+                points[count++] = new Vector3(point.x, point.y, z);
             }
             return count;
         }
@@ -1567,11 +1567,11 @@ namespace Moonmail2 {
             // walkable height.
             int samples = Mathf.Max(1, Mathf.CeilToInt(Mathf.Abs(next - position.x) / .08f));
             for (int sample = 1; sample <= samples; sample++) {
-                float froot = Mathf.Lerp(position.x, next, (float)sample / samples);
+                float sampleX = Mathf.Lerp(position.x, next, (float)sample / samples);
                 // A height change above 0.3 between neighbouring samples stops the walk at the
                 // last good sample.
-                if (Mathf.Abs(heightAt(froot) - heightAt(reached)) > .3f) break;
-                reached = froot;
+                if (Mathf.Abs(heightAt(sampleX) - heightAt(reached)) > .3f) break;
+                reached = sampleX;
             }
             // Only the distance reached is charged.
             MovesRemaining = Mathf.Max(0f, MovesRemaining - Mathf.Abs(reached - position.x));
@@ -1612,7 +1612,7 @@ namespace Moonmail2 {
         private void Update() {
             if (state == State.Uninitialized || MenuOpen) return;
             // Online matches advance on their own fixed clock; see NetworkAdvance.
-            if (!NetworkAdvance(Mathf.Min(Time.deltaTime, NetworkMoveInterval))) AdvanceSimulation(Mathf.Min(Time.deltaTime, NetworkMoveInterval));
+            if (!NetworkAdvance(Mathf.Min(Time.deltaTime, 0.1f))) AdvanceSimulation(Mathf.Min(Time.deltaTime, 0.1f));
             ReadKeyboard();
         }
         // Body support first (it reads terrain the blasts carved last frame),
@@ -1710,7 +1710,7 @@ namespace Moonmail2 {
                     return;
                 }
             if (!CanAct) return;
-            float dt = Mathf.Min(Time.deltaTime, NetworkMoveInterval);
+            float dt = Mathf.Min(Time.deltaTime, 0.1f);
             float aim = (Input.GetKey(KeyCode.RightArrow) || Input.GetKey(KeyCode.UpArrow) ? 1f : 0f) -
                 (Input.GetKey(KeyCode.LeftArrow) || Input.GetKey(KeyCode.DownArrow) ? 1f : 0f);
             float power = (Input.GetKey(KeyCode.W) ? 1f : 0f) - (Input.GetKey(KeyCode.S) ? 1f : 0f);
@@ -1737,7 +1737,7 @@ namespace Moonmail2 {
             }
             flightTime += dt;
             Vector2 trajectoryVelocity = ShotWind == 0f ?
-                shotVelocity + Vector2.down * (9.8f * flightTime) : MM2Ballistics.Velocity(shotVelocity, flightTime, ShotWind);
+                shotVelocity + Vector2.down * (MM2Ballistics.Gravity * flightTime) : MM2Ballistics.Velocity(shotVelocity, flightTime, ShotWind);
             if (terrainFraction <= 1f) {
                 Vector2 point = Vector2.Lerp(from, to, terrainFraction);
                 if (shot != null) shot.SetPose(new Vector3(point.x, point.y, 0), trajectoryVelocity);
@@ -1768,8 +1768,8 @@ namespace Moonmail2 {
             if (LayeredModel != null) CarveLayeredImpact(point, directPlayer);
             else {
                 // The carve is centred on the surface under the impact.
-                MM2CarveResult result = scene.Terrain.CarveMeasured(new Vector3(Mathf.Clamp(point.x, 0, 48),
-                    heightAt(Mathf.Clamp(point.x, 0, 48)), 0), 2.5f, 1.25f);
+                MM2CarveResult result = scene.Terrain.CarveMeasured(new Vector3(Mathf.Clamp(point.x, 0, MM2Terrain.Width),
+                    heightAt(Mathf.Clamp(point.x, 0, MM2Terrain.Width)), 0), 2.5f, 1.25f);
                 // Destruction and impact effects share the seed Seed + ShotsFired × 7919 for this
                 // shot.
                 if (destruction != null) destruction.OnImpact(result, Seed + ShotsFired * 7919);
