@@ -160,11 +160,11 @@ namespace Moonmail2
                         Require(entry.legalWinner, "finished winner agrees with live HP");
                         var leftBefore = duel.CarrierPosition(0); var rightBefore = duel.CarrierPosition(1);
                         int shotsBefore = duel.ShotsFired; float movesBefore = duel.MovesRemaining;
-                        bool rejectedFire = duel.Fire();
+                        bool fireAccepted = duel.Fire();
                         // A move each way would cancel out in position, but the MovesRemaining
                         // comparison still detects a move that was accepted.
                         duel.MoveActive(1f); duel.MoveActive(-1f);
-                        entry.finishRejectsFireAndMove = !rejectedFire && shotsBefore == duel.ShotsFired && movesBefore == duel.MovesRemaining
+                        entry.finishRejectsFireAndMove = !fireAccepted && shotsBefore == duel.ShotsFired && movesBefore == duel.MovesRemaining
                             && leftBefore == duel.CarrierPosition(0) && rightBefore == duel.CarrierPosition(1) && !duel.CanAct;
                         Require(entry.finishRejectsFireAndMove, "finished duel rejects public fire and movement");
                     }
@@ -264,7 +264,7 @@ namespace Moonmail2
                 // target lies on or above the barrel line, which no speed reaches at that angle.
                 float denominator = 2f * Mathf.Cos(radians) * Mathf.Cos(radians) * (dx * Mathf.Tan(radians) - dy);
                 if (denominator <= 0f) continue;
-                float speed = Mathf.Sqrt(9.8f * dx * dx / denominator);
+                float speed = Mathf.Sqrt(MM2Ballistics.Gravity * dx * dx / denominator);
                 // Speed 5 maps to power 10 and speed 23 to power 100. For example, speed 14 gives
                 // 10 + 9/18 × 90 = 55. If the duel launches with different constants, shots miss
                 // and the 16-attempt limit fails the match.
@@ -404,10 +404,10 @@ namespace Moonmail2
             public bool passed;
             public int screenWidth, screenHeight, totalframes, worldFrames, pngFiles, nativeRenderRequests;
             /// <summary>
-            /// These numbers repeat the sizes and Rate used above and must be kept in step with
-            /// them by hand.
+            /// These numbers copy Rate and repeat the sizes used above; the sizes must be kept in
+            /// step with them by hand.
             /// </summary>
-            public int captureFramerate = 30, width = 1920, height = 912, cropWidth = 960, cropHeight = 912, stillWidth = 3840, stillHeight = 1824, worldWidth = 1280, worldHeight = 608;
+            public int captureFramerate = Rate, width = 1920, height = 912, cropWidth = 960, cropHeight = 912, stillWidth = 3840, stillHeight = 1824, worldWidth = 1280, worldHeight = 608;
             public string failure = "", engine = "", platform = "", graphicsDevice = "";
             public bool earlyCancelExercised;
             public string rematchMode = "After terminal celebration; early knockout cancellation not exercised.";
