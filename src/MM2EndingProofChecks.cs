@@ -68,19 +68,19 @@ public static class MM2FacadeExtent {
     }
     public static float FixedFloorY(int paddedRows,int height){
         // Zero rows or an unknown height falls back to the base floor at -5.
-        if(paddedRows<=0||height<=0)return -5f;
+        if(paddedRows<=0||height<=0)return MM2Terrain.FloorY;
         // Example: 383 padded rows of 1412 give -5 + 0.27125*18 = -0.117.
-        return -5f+paddedRows/(float)height*18f;
+        return MM2Terrain.FloorY+paddedRows/(float)height*18f;
     }
     public static float ProjectedFloorY(float plateLift){
         Vector3 up=MM2TurquoiseComposition.CameraUp,pos=MM2TurquoiseComposition.CameraPosition;
         float artY=plateLift-20f/MM2TurquoiseComposition.PixelsPerUnit-10.217249f;
-        float z=pos.y+(artY-(-1.2f-pos.z)*up.z)/up.y;
+        float z=pos.y+(artY-(MM2Terrain.FrontZ-pos.z)*up.z)/up.y;
         // Clamped so the projected floor never sits below the -5 base used by the fixed path.
-        return Mathf.Max(-5f,z);
+        return Mathf.Max(MM2Terrain.FloorY,z);
     }
     public static float FloorY(MM2ArenaCatalog.Bundle arena,bool projected,float plateLift){
-        if(arena==null)return -5f;
+        if(arena==null)return MM2Terrain.FloorY;
         if(projected)return ProjectedFloorY(plateLift);
         return FixedFloorY(PaddedRows(arena.id,arena.facade),arena.facade!=null?arena.facade.height:0);
     }
@@ -169,7 +169,7 @@ public sealed class MM2FidelityProof : MonoBehaviour {
         public string status="unrun",failure="";
         public string note="texelsPerPixel < 1 = source pixels are magnified on this display (no detail exists to recover in-engine); capture is the actual end-of-frame main window at backbuffer resolution.";
     }
-    readonly Report r=new Report();
+    readonly Report report=new Report();
 
     void Start(){StartCoroutine(Run());}
 
@@ -200,14 +200,14 @@ public sealed class MM2FidelityProof : MonoBehaviour {
             if(!menu.SelectArena("lunar-turquoise"))throw new InvalidOperationException("Turquoise not selectable");
             menu.SelectMode(false);
             if(!menu.StartPair())throw new InvalidOperationException("ordinary StartPair failed");
-        }catch(Exception e){r.status="fail";r.failure=e.ToString();}
+        }catch(Exception e){report.status="fail";report.failure=e.ToString();}
         // Sixty frames let the match render before facts are read. The wait is skipped once setup
         // has failed.
-        for(int f=0;f<60&&r.status!="fail";f++)yield return null;
+        for(int f=0;f<60&&report.status!="fail";f++)yield return null;
         Texture2D capture=null;
-        if(r.status!="fail"){
+        if(report.status!="fail"){
             // A Facts failure still lets the capture run, but the status stays fail.
-            try{Facts(scene);}catch(Exception e){r.status="fail";r.failure=e.ToString();}
+            try{Facts(scene);}catch(Exception e){report.status="fail";report.failure=e.ToString();}
             // The grab must follow end of frame so it holds the finished frame, not a partial one.
             yield return new WaitForEndOfFrame();
             // PERFORMANCE.md timing: a grab made before the present is render-begin ->
@@ -215,64 +215,64 @@ public sealed class MM2FidelityProof : MonoBehaviour {
             // as captureMs rather than presented as a frame time.
             Stopwatch grab=Stopwatch.StartNew();
             capture=ScreenCapture.CaptureScreenshotAsTexture();
-            r.captureWidth=capture.width;r.captureHeight=capture.height;
+            report.captureWidth=capture.width;report.captureHeight=capture.height;
             File.WriteAllBytes(Path.Combine(output,"fidelity-native-window.png"),
                 ImageConversion.EncodeToPNG(capture));
             // The timing also includes the PNG encode and the file write, not only the grab.
-            r.captureMs=(float)grab.Elapsed.TotalMilliseconds;
+            report.captureMs=(float)grab.Elapsed.TotalMilliseconds;
             Destroy(capture);
-            if(r.status!="fail"){
+            if(report.status!="fail"){
                 // Pass requires the capture size to equal the backbuffer exactly.
-                bool same=r.captureWidth==Screen.width&&r.captureHeight==Screen.height;
-                r.status=same?"pass":"fail";
-                if(!same)r.failure="capture "+r.captureWidth+"x"+r.captureHeight+" != backbuffer "+Screen.width+"x"+Screen.height;
+                bool same=report.captureWidth==Screen.width&&report.captureHeight==Screen.height;
+                report.status=same?"pass":"fail";
+                if(!same)report.failure="capture "+report.captureWidth+"x"+report.captureHeight+" != backbuffer "+Screen.width+"x"+Screen.height;
             }
         }
         // The report is written on failure too, so a failed run still leaves its facts and reason.
-        File.WriteAllText(Path.Combine(output,"fidelity.json"),JsonUtility.ToJson(r,true));
-        Debug.Log("MM2_FIDELITY_PROOF status="+r.status+" backbuffer="+r.screenWidth+"x"+r.screenHeight
-            +" world="+r.worldViewportWidth+"x"+r.worldViewportHeight
-            +" bgTexelsPerPixel="+(r.background!=null?r.background.texelsPerPixel.ToString("0.###"):"n/a")
+        File.WriteAllText(Path.Combine(output,"fidelity.json"),JsonUtility.ToJson(report,true));
+        Debug.Log("MM2_FIDELITY_PROOF status="+report.status+" backbuffer="+report.screenWidth+"x"+report.screenHeight
+            +" world="+report.worldViewportWidth+"x"+report.worldViewportHeight
+            +" bgTexelsPerPixel="+(report.background!=null?report.background.texelsPerPixel.ToString("0.###"):"n/a")
             +" output="+output);
         for(int f=0;f<10;f++)yield return null;
         // Exit code 0 means pass and 3 means anything else, including setup failure.
-        Application.Quit(r.status=="pass"?0:3);
+        Application.Quit(report.status=="pass"?0:3);
     }
 
     void Facts(MM2Scene scene){
-        r.arena=scene.ArenaId;
-        r.os=SystemInfo.operatingSystem;r.device=SystemInfo.deviceName;r.deviceModel=SystemInfo.deviceModel;
-        r.graphicsDevice=SystemInfo.graphicsDeviceName;r.graphicsApi=SystemInfo.graphicsDeviceType.ToString();
-        r.screenWidth=Screen.width;r.screenHeight=Screen.height;r.dpi=Screen.dpi;
-        r.fullScreenMode=Screen.fullScreenMode.ToString();
-        r.systemWidth=Display.main.systemWidth;r.systemHeight=Display.main.systemHeight;
-        r.renderingWidth=Display.main.renderingWidth;r.renderingHeight=Display.main.renderingHeight;
-        r.qualityLevel=QualitySettings.GetQualityLevel();r.vSyncCount=QualitySettings.vSyncCount;
-        r.targetFrameRate=Application.targetFrameRate;r.globalTextureMipmapLimit=QualitySettings.globalTextureMipmapLimit;
-        r.anisotropicFiltering=QualitySettings.anisotropicFiltering.ToString();
+        report.arena=scene.ArenaId;
+        report.os=SystemInfo.operatingSystem;report.device=SystemInfo.deviceName;report.deviceModel=SystemInfo.deviceModel;
+        report.graphicsDevice=SystemInfo.graphicsDeviceName;report.graphicsApi=SystemInfo.graphicsDeviceType.ToString();
+        report.screenWidth=Screen.width;report.screenHeight=Screen.height;report.dpi=Screen.dpi;
+        report.fullScreenMode=Screen.fullScreenMode.ToString();
+        report.systemWidth=Display.main.systemWidth;report.systemHeight=Display.main.systemHeight;
+        report.renderingWidth=Display.main.renderingWidth;report.renderingHeight=Display.main.renderingHeight;
+        report.qualityLevel=QualitySettings.GetQualityLevel();report.vSyncCount=QualitySettings.vSyncCount;
+        report.targetFrameRate=Application.targetFrameRate;report.globalTextureMipmapLimit=QualitySettings.globalTextureMipmapLimit;
+        report.anisotropicFiltering=QualitySettings.anisotropicFiltering.ToString();
         var urp=GraphicsSettings.currentRenderPipeline as UniversalRenderPipelineAsset;
-        if(urp!=null){r.pipeline=urp.name;r.renderScale=urp.renderScale;r.msaa=urp.msaaSampleCount;
-            r.hdr=urp.supportsHDR;r.upscalingFilter=urp.upscalingFilter.ToString();}
+        if(urp!=null){report.pipeline=urp.name;report.renderScale=urp.renderScale;report.msaa=urp.msaaSampleCount;
+            report.hdr=urp.supportsHDR;report.upscalingFilter=urp.upscalingFilter.ToString();}
         var cam=scene.SceneCamera;
-        r.cameraRect=cam.rect.ToString();r.cameraOrtho=cam.orthographicSize;r.cameraHdr=cam.allowHDR;
+        report.cameraRect=cam.rect.ToString();report.cameraOrtho=cam.orthographicSize;report.cameraHdr=cam.allowHDR;
         var data=cam.GetUniversalAdditionalCameraData();
-        r.postProcessing=data!=null&&data.renderPostProcessing;
-        r.worldViewportWidth=Mathf.RoundToInt(cam.pixelRect.width);
-        r.worldViewportHeight=Mathf.RoundToInt(cam.pixelRect.height);
+        report.postProcessing=data!=null&&data.renderPostProcessing;
+        report.worldViewportWidth=Mathf.RoundToInt(cam.pixelRect.width);
+        report.worldViewportHeight=Mathf.RoundToInt(cam.pixelRect.height);
         var bg=FindFirstObjectByType<MM2BackgroundFocus>();
         var plate=bg!=null?bg.SourceTexture:null;
-        r.background=Describe("background (camera-locked plate)",plate,
-            plate!=null?MM2FidelityChecks.CoverTexelsPerPixel(plate.width,plate.height,r.worldViewportWidth,r.worldViewportHeight):0f);
+        report.background=Describe("background (camera-locked plate)",plate,
+            plate!=null?MM2FidelityChecks.CoverTexelsPerPixel(plate.width,plate.height,report.worldViewportWidth,report.worldViewportHeight):0f);
         if(MM2ArenaCatalog.TryLoad(scene.ArenaId,out var a,out _)){
             // The binding the composer actually chose (authored LOD0 vs packaged remote LOD).
             Texture bound=a.facade;
             foreach(var rd in scene.Terrain.GetComponentsInChildren<Renderer>(true))
                 foreach(var m in rd.sharedMaterials)
                     if(m!=null&&m.shader.name=="Moonmail2/Terrain Surface"&&m.GetTexture("_DetailMap"))bound=m.GetTexture("_DetailMap");
-            r.facadeOriginal=Describe("facade (unchanged registration/source identity)",a.facade,0f);
-            r.facade=Describe("facade (actual bound color map; cover upper bound, not GPU LOD)",bound,
-                bound!=null?MM2FidelityChecks.CoverTexelsPerPixel(bound.width,bound.height,r.worldViewportWidth,r.worldViewportHeight):0f);
-            r.crust=Describe("crust tile",a.crust,0f);r.soil=Describe("soil tile",a.soil,0f);
+            report.facadeOriginal=Describe("facade (unchanged registration/source identity)",a.facade,0f);
+            report.facade=Describe("facade (actual bound color map; cover upper bound, not GPU LOD)",bound,
+                bound!=null?MM2FidelityChecks.CoverTexelsPerPixel(bound.width,bound.height,report.worldViewportWidth,report.worldViewportHeight):0f);
+            report.crust=Describe("crust tile",a.crust,0f);report.soil=Describe("soil tile",a.soil,0f);
         }
     }
 }
