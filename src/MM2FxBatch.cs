@@ -13,8 +13,8 @@ namespace Moonmail2
         readonly List<Vector3> v = new List<Vector3>();
         readonly List<Color> col = new List<Color>();
         readonly List<Vector2> uv = new List<Vector2>();
-        readonly List<int> add = new List<int>();
-        readonly List<int> alp = new List<int>();
+        readonly List<int> additiveTris = new List<int>();
+        readonly List<int> alphaTris = new List<int>();
         /// <summary>
         /// World axes until Begin first finds Camera.main; if it is missing later, the last
         /// camera's axes are kept.
@@ -25,7 +25,7 @@ namespace Moonmail2
 
         public void Begin()
         {
-            v.Clear(); col.Clear(); uv.Clear(); add.Clear(); alp.Clear();
+            v.Clear(); col.Clear(); uv.Clear(); additiveTris.Clear(); alphaTris.Clear();
             var cam = Camera.main;
             if (cam != null)
             {
@@ -68,7 +68,7 @@ namespace Moonmail2
             uv.Add(new Vector2(0, 0)); uv.Add(new Vector2(1, 0)); uv.Add(new Vector2(1, 1)); uv.Add(new Vector2(0, 1));
             // Additive quads go to submesh 0 and alpha quads to submesh 1, matching the order in
             // Materials.
-            var tris = additive ? add : alp;
+            var tris = additive ? additiveTris : alphaTris;
             tris.Add(i); tris.Add(i + 2); tris.Add(i + 1);
             tris.Add(i); tris.Add(i + 3); tris.Add(i + 2);
         }
@@ -82,8 +82,8 @@ namespace Moonmail2
             // Two submeshes must exist before SetTriangles addresses index 1; bounds are
             // recalculated once after both.
             Mesh.subMeshCount = 2;
-            Mesh.SetTriangles(add, 0, false);
-            Mesh.SetTriangles(alp, 1, false);
+            Mesh.SetTriangles(additiveTris, 0, false);
+            Mesh.SetTriangles(alphaTris, 1, false);
             Mesh.RecalculateBounds();
         }
 
