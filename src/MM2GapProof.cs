@@ -143,7 +143,7 @@ public sealed class MM2GapProof : MonoBehaviour {
         duel.SetAim(12, 30);
         // 385 samples at 0.125 spacing cover x 0 to 48.
         float[] baseline = new float[385];
-        for (int index = 0; index < baseline.Length; index++) baseline[index] = scene.Terrain.HeightAt(index * .125f);
+        for (int index = 0; index < baseline.Length; index++) baseline[index] = scene.Terrain.HeightAt(index * MM2Terrain.Step);
         Require(duel.Fire(), "terrain-delivery shot accepted");
         Directory.CreateDirectory(Path.Combine(folder, "impact"));
         bool impacted = false;
@@ -164,16 +164,16 @@ public sealed class MM2GapProof : MonoBehaviour {
         }
         Require(impacted, "real delivery resolves");
         Capture("02-settled", 1920, 912);
-        float first = 0f;
-        int firstX = 0;
+        float deepest = 0f;
+        int deepestIndex = 0;
         for (int index = 0; index < baseline.Length; index++) {
-            float depth = baseline[index] - scene.Terrain.HeightAt(index * .125f);
-            if (depth > first) { first = depth; firstX = index; }
+            float depth = baseline[index] - scene.Terrain.HeightAt(index * MM2Terrain.Step);
+            if (depth > deepest) { deepest = depth; deepestIndex = index; }
         }
-        evidence.firstDepth = first;
+        evidence.firstDepth = deepest;
         // A single shot must cut more than 0.9 and at most 1.26.
-        Require(first > .9f && first <= 1.26f, "one shot stays shallow");
-        float x = firstX * .125f;
+        Require(deepest > .9f && deepest <= 1.26f, "one shot stays shallow");
+        float x = deepestIndex * MM2Terrain.Step;
         float once = scene.Terrain.HeightAt(x);
         // Probes the end of the field opposite the crater.
         float farX = x < 24 ? 47 : 1;
@@ -194,7 +194,7 @@ public sealed class MM2GapProof : MonoBehaviour {
         // Every sample must match the pre-shot baseline, which shows that a new duel regenerates
         // the terrain.
         for (int index = 0; index < baseline.Length; index++)
-            Require(Mathf.Abs(baseline[index] - scene.Terrain.HeightAt(index * .125f)) < .001f, "reset restores terrain");
+            Require(Mathf.Abs(baseline[index] - scene.Terrain.HeightAt(index * MM2Terrain.Step)) < .001f, "reset restores terrain");
         // Set only after every Require above has passed.
         evidence.passed = true;
     }
