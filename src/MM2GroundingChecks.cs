@@ -64,14 +64,14 @@ namespace Moonmail2
                 // Carrier 0 fires to the right and carrier 2 fires to the left.
                 int shooter = shot == 0 ? 0 : 2;
                 int facing = shot == 0 ? 1 : -1;
-                float speed = shot == 0 ? 70f : 75f;
-                float elevation = shot == 0 ? 80f : 90f;
-                float lean = shot == 0 ? -0.4f : -1.6f;
+                float angle = shot == 0 ? 70f : 75f;
+                float power = shot == 0 ? 80f : 90f;
+                float wind = shot == 0 ? -0.4f : -1.6f;
                 var p = new UnityEngine.Vector2[4];
                 for (int k = 0; k < 4; k++) p[k] = new UnityEngine.Vector2(b[k].X, b[k].Y);
                 MM2LayeredFlight.Result hit = MM2LayeredFlight.Trace(
-                    t, MM2LayeredFlight.Muzzle(t, p[shooter], speed, facing),
-                    MM2Ballistics.Launch(speed, elevation, facing), lean, p, shooter, 0);
+                    t, MM2LayeredFlight.Muzzle(t, p[shooter], angle, facing),
+                    MM2Ballistics.Launch(angle, power, facing), wind, p, shooter, 0);
                 // The shell must strike terrain and not a carrier (a negative Unit).
                 Require(hit.Contact && hit.Unit < 0, "ridge regression reaches terrain");
                 Require(t.Carve(hit.TerrainHit) > 0, "ridge regression removes real terrain");
@@ -114,7 +114,7 @@ namespace Moonmail2
             Require(edge.Y == 0f && edge.X == 20.875f, "real edge contact stays fixed under the simplified movement rules");
             // With the 0.9 span, the left foot reaches 19.975, which is 0.025 m inside the ledge
             // that ends at 20.
-            Require(t.FootContacts(edge.X, edge.Y, 0.9f, out _, out _), "edge still has real solid foot contact");
+            Require(t.FootContacts(edge.X, edge.Y, MM2LayeredBody.BaseHalfWidth, out _, out _), "edge still has real solid foot contact");
 
             // A one-cell pillar under the body's centre keeps it in place.
             MM2LayeredTerrain pillar = Terrain();
@@ -144,7 +144,7 @@ namespace Moonmail2
             Settle(wall, w);
             // 20.1 + 0.9 = 21.0 puts the foot exactly at the wall face, so the tolerance is
             // 0.0001.
-            Require(w.Y == 0f && w.X == 20.1f && w.X + 0.9f <= 21.0001f, "wall contact stays still without clipping or killing carrier");
+            Require(w.Y == 0f && w.X == 20.1f && w.X + MM2LayeredBody.BaseHalfWidth <= 21.0001f, "wall contact stays still without clipping or killing carrier");
 
             // Two neighbouring carriers neither push each other nor come closer than 1.8 m.
             MM2LayeredTerrain rollers = Terrain();
@@ -157,7 +157,7 @@ namespace Moonmail2
             // The carriers start 1.85 m apart; the check allows them down to 1.8 m.
             Require(right.X - left.X >= 1.7999f, "edge roll cannot enter another carrier");
             Require(left.X == 20.1f && right.X == 21.95f, "neighbors never automatically push or counter-walk");
-            Require(rollers.FootContacts(left.X, left.Y, 0.9f, out _, out _), "still supported by real terrain");
+            Require(rollers.FootContacts(left.X, left.Y, MM2LayeredBody.BaseHalfWidth, out _, out _), "still supported by real terrain");
 
             // A body walking past its support loses contact and falls to the
             // next solid surface.
