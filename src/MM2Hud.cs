@@ -163,7 +163,7 @@ namespace Moonmail2
             try
             {
                 int units = UnityEngine.Mathf.Min(this.duel.UnitCount, 8);
-                for (int unit = 0, count = units; unit < count; unit++)
+                for (int unit = 0; unit < units; unit++)
                 {
                     // Only units tagged in Measure, living and above zero health get a light.
                     if (!this.tagUsed[unit] || !this.duel.Living(unit) || this.duel.Health(unit) <= 0f) continue;
@@ -610,7 +610,7 @@ namespace Moonmail2
         // A presented rail: flat card cream with a small orange base lip, hard 2pt shadow.
         private void DrawArrow(UnityEngine.Rect r, int direction, Vector2 mouse)
         {
-            bool shown = this.ArrowsEnabled;
+            bool arrowsEnabled = this.ArrowsEnabled;
             // Pressed shows for the held direction while the pointer is inside the capture, and
             // throughout the finishing phase wherever the pointer is.
             bool pressed = this.moveButtons.Direction == direction
@@ -618,31 +618,31 @@ namespace Moonmail2
                                || this.moveButtons.Inside);
             // Hover appears only with no gesture active and no control holding hotControl, so
             // dragging across the other arrow does not light it.
-            bool hovered = shown && !this.moveButtons.Active
+            bool hovered = arrowsEnabled && !this.moveButtons.Active
                            && UnityEngine.GUIUtility.hotControl == 0
                            && MM2CarrierMoveButtons.Hit(r).Contains(mouse);
             const float radius = 5f;
             // Layers paint back to front: shadow, lip, border, orange body, face, bevel, glyph; a
             // pressed face drops its offset shadow and bevel.
-            if (shown && !pressed)
+            if (arrowsEnabled && !pressed)
                 RoundFill(new UnityEngine.Rect(r.x + 0.5f, r.y + 2.5f, r.width, r.height),
                           new Color(0f, 0f, 0f, 0.14f), radius + 1.5f);            // solid offset shadow
             RoundFill(new UnityEngine.Rect(r.x, r.y + 1f, r.width, r.height),
-                      new Color(0f, 0f, 0f, shown ? 0.22f : 0.12f), radius + 1f);  // base lip
+                      new Color(0f, 0f, 0f, arrowsEnabled ? 0.22f : 0.12f), radius + 1f);  // base lip
             RoundFill(MM2CarrierMoveButtons.Grow(r, 1f),
-                      shown ? Teal : ArrowDisabledInk, radius + 1f);              // interactive-state border
+                      arrowsEnabled ? Teal : ArrowDisabledInk, radius + 1f);              // interactive-state border
             var face = MM2CarrierMoveButtons.Face(r, pressed);
-            if (shown)
+            if (arrowsEnabled)
                 RoundFill(new UnityEngine.Rect(r.x, face.y, r.width, r.yMax - face.y), ArrowLip, radius); // body down to their contact
-            Color faceColor = !shown ? ArrowDisabledFace
+            Color faceColor = !arrowsEnabled ? ArrowDisabledFace
                 : pressed ? Color.Lerp(Ivory, Gold, 0.5f)
                 : hovered ? Color.Lerp(Ivory, UnityEngine.Color.white, 0.5f) : Ivory;
             RoundFill(face, faceColor, radius);
-            if (shown && !pressed)
+            if (arrowsEnabled && !pressed)
                 Fill(new UnityEngine.Rect(face.x + radius, face.y + 1f, face.width - 2f * radius, 1f),
                      new Color(1f, 1f, 1f, 0.7f));                               // top inner bevel
-            Color glyph = !shown ? ArrowDisabledInk : (pressed ? Orange * new Color(0.82f, 0.82f, 0.82f, 1f) : Teal);
-            for (int column = 0; column < 9; column++)                             // 9-column arrow head
+            Color glyph = !arrowsEnabled ? ArrowDisabledInk : (pressed ? Orange * new Color(0.82f, 0.82f, 0.82f, 1f) : Teal);
+            for (int column = 0; column < MM2CarrierMoveButtons.HeadColumns; column++)                             // 9-column arrow head
                 Fill(MM2CarrierMoveButtons.HeadColumn(face, direction, column), glyph);
             Fill(MM2CarrierMoveButtons.Shaft(face, direction), glyph);
         }
@@ -672,7 +672,7 @@ namespace Moonmail2
             // Everything below is in logical units; the matrix scales them to pixels, and the
             // finally block restores it and the colors.
             UnityEngine.GUI.matrix = UnityEngine.Matrix4x4.TRS(UnityEngine.Vector3.zero, UnityEngine.Quaternion.identity, new UnityEngine.Vector3(scale, scale, 1f));
-            UnityEngine.Color ivory = UnityEngine.Color.white; UnityEngine.GUI.contentColor = ivory; UnityEngine.GUI.color = ivory;
+            UnityEngine.Color white = UnityEngine.Color.white; UnityEngine.GUI.contentColor = white; UnityEngine.GUI.color = white;
             try
             {
                 var cam = this.duel.ArenaCamera;
@@ -687,7 +687,7 @@ namespace Moonmail2
                         this.duel.DragStrength >= 0f ? this.duel.DragStrength : UnityEngine.Mathf.InverseLerp(10f, 100f, this.duel.Power),
                         this.duel.CanAct, this.duel.IsComputerTurn, this.duel.IsFlying, false, this.duel.IsFinished, this.duel.InputBlocked);
                 if (this.remote == null && MM2RemoteDriver.PlatformSupported) this.remote = this.GetComponent<MM2RemoteDriver>();
-                if (this.remote != null && this.remote.TryChargeReading(out MM2PowerMeter.Reading remoteLevel)) meter = remoteLevel;
+                if (this.remote != null && this.remote.TryChargeReading(out MM2PowerMeter.Reading remoteReading)) meter = remoteReading;
                 // Published after any remote override, so it matches what the tags and readout
                 // draw. Without a drag component and no live drag strength, Power 10..100 maps
                 // onto 0..1: Power 55 gives 0.5.
@@ -821,7 +821,7 @@ namespace Moonmail2
                 int percent = UnityEngine.Mathf.Clamp(this.drawnHp[unit], 0, 100);
                 // Real battery: outlined body + terminal nub, fill tinted by health.
                 bool broken = MM2CarrierOverlay.KnockedOut(this.duel.Living(unit), this.duel.Health(unit));
-                RoundFill(r, new UnityEngine.Color(Teal.r, Teal.g, Teal.b, broken ? 0.82f : 0.48f), 6f);
+                RoundFill(r, new UnityEngine.Color(Teal.r, Teal.g, Teal.b, broken ? 0.82f : MM2CarrierOverlay.TagAlpha), 6f);
                 if (active) RoundFill(new UnityEngine.Rect(r.x + 6f, r.y, r.width - 12f, 1.5f), Ivory, 0.75f);
                 UnityEngine.Rect body = MM2CarrierOverlay.BatteryRect(r);
                 UnityEngine.Color stroke = broken ? BatteryRed : Ivory;
@@ -842,7 +842,7 @@ namespace Moonmail2
                 if (UnityEngine.Event.current.type == UnityEngine.EventType.Repaint
                     && (broken ? this.tagKo : this.tagHp).CalcSize(new UnityEngine.GUIContent(shown)).x > labelLane.width + 0.5f) readableTags = false;
                 UnityEngine.GUI.Label(labelLane, shown, broken ? this.tagKo : this.tagHp);
-                Pointer(r, this.bodies[unit], this.tagFlipped[unit], active ? Ivory : new UnityEngine.Color(Teal.r, Teal.g, Teal.b, 0.48f));
+                Pointer(r, this.bodies[unit], this.tagFlipped[unit], active ? Ivory : new UnityEngine.Color(Teal.r, Teal.g, Teal.b, MM2CarrierOverlay.TagAlpha));
             }
             if (UnityEngine.Event.current.type == UnityEngine.EventType.Repaint) this.TagTextFits = readableTags;
         }
@@ -872,12 +872,12 @@ namespace Moonmail2
             // Aim is rounded and clamped to 0..90, the range Degrees covers; in slack mode it
             // reads "cancel" instead.
             string power = Percent[percent], aim = cancel ? "cancel" : Degrees[UnityEngine.Mathf.Clamp(UnityEngine.Mathf.RoundToInt(this.duel.AimDegrees), 0, 90)];
-            float width = this.readoutBig.CalcSize(new UnityEngine.GUIContent(power)).x, tail = this.readoutSmall.CalcSize(new UnityEngine.GUIContent(aim)).x;
+            float powerWidth = this.readoutBig.CalcSize(new UnityEngine.GUIContent(power)).x, aimWidth = this.readoutSmall.CalcSize(new UnityEngine.GUIContent(aim)).x;
             // Fits when 12 padding, the power text, a 10 gap, the aim text and 12 padding all fit.
             // Example: power text 70 and aim text 40 need a rect at least 144 wide.
-            this.ReadoutFits = rect.width >= 12f + width + 10f + tail + 12f;
-            UnityEngine.GUI.Label(new UnityEngine.Rect(rect.x + 12f, rect.y + 1f, width + 2f, rect.height - 11f), power, this.readoutBig);
-            UnityEngine.GUI.Label(new UnityEngine.Rect(rect.xMax - 12f - tail, rect.y + 1f, tail, rect.height - 11f), aim, this.readoutSmall);
+            this.ReadoutFits = rect.width >= 12f + powerWidth + 10f + aimWidth + 12f;
+            UnityEngine.GUI.Label(new UnityEngine.Rect(rect.x + 12f, rect.y + 1f, powerWidth + 2f, rect.height - 11f), power, this.readoutBig);
+            UnityEngine.GUI.Label(new UnityEngine.Rect(rect.xMax - 12f - aimWidth, rect.y + 1f, aimWidth, rect.height - 11f), aim, this.readoutSmall);
             // The fill strip sits inside the same pill.
             UnityEngine.Rect gauge = new UnityEngine.Rect(rect.x + 10f, rect.yMax - 9f, rect.width - 20f, 4f);
             RoundFill(gauge, MeterTrack, 2f);
