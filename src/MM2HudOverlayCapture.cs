@@ -478,9 +478,8 @@ namespace Moonmail2
                 // destroyed.
                 if (soft != null) return soft;
                 const int size = 64;
-                var t = new Texture2D(size, size, TextureFormat.RGBA32, true) { name = "MM2SoftDot" };
-                t.wrapMode = TextureWrapMode.Clamp;
-                soft = t;
+                soft = new Texture2D(size, size, TextureFormat.RGBA32, true) { name = "MM2SoftDot" };
+                soft.wrapMode = TextureWrapMode.Clamp;
                 var pixels = new Color[size * size];
                 for (int y = 0; y < size; y++)
                     for (int x = 0; x < size; x++)
