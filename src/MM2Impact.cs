@@ -120,9 +120,9 @@ namespace Moonmail2
                     tpl = rng.Next(MM2RockShapes.Count),
                 };
             }
-            int hot = 22;
-            sparks = new Mote[hot];
-            for (int i = 0; i < hot; i++)
+            int sparkCount = 22;
+            sparks = new Mote[sparkCount];
+            for (int i = 0; i < sparkCount; i++)
             {
                 var d = new Vector3(R() * 2f - 1f, R() * 1.1f, (R() - 0.5f) * 0.6f).normalized;
                 sparks[i] = new Mote {
@@ -135,9 +135,9 @@ namespace Moonmail2
             // keeping layered terrain perceptible after it fractures.
             var soil = soilTint;
             var crust = crustTint;
-            int debrisN = withRubble ? 10 : 18;
-            chips = new Mote[debrisN];
-            for (int i = 0; i < debrisN; i++)
+            int chipCount = withRubble ? 10 : 18;
+            chips = new Mote[chipCount];
+            for (int i = 0; i < chipCount; i++)
             {
                 float ang = Mathf.Lerp(25f, 155f, R()) * Mathf.Deg2Rad;
                 float sp = (2.5f + R() * 4f) * Mathf.Sqrt(power);
@@ -321,12 +321,12 @@ namespace Moonmail2
             rv.Clear(); rn.Clear(); ruv.Clear(); rt0.Clear(); rt1.Clear();
             // 1 until the last 0.9s, then falls linearly to 0; with rubble, shrinking starts at
             // 2.3s.
-            float rg = Mathf.Clamp01((lifetime - age) / 0.9f);   // settled rubble fades with the rest
+            float fadeScale = Mathf.Clamp01((lifetime - age) / 0.9f);   // settled rubble fades with the rest
             for (int ri = 0; ri < rocks.Length; ri++)
             {
                 var rock = rocks[ri];
                 var sh = MM2RockShapes.Get(rock.tpl);
-                float s = rock.s * rg;      // settled rubble fades with the rest at the end of the window
+                float s = rock.s * fadeScale;      // settled rubble fades with the rest at the end of the window
                 // Rocks shrunk below this emit no geometry.
                 if (s < 0.005f) continue;
                 int b = rv.Count;
