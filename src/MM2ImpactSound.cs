@@ -94,13 +94,13 @@ namespace Moonmail2
             var grains = new Schedule();
 
             // Thud: a short low sine with a fast decay, starting just after the first sample.
-            float thudHop = 50f + rng.Next() * 15f;
+            float thudHz = 50f + rng.Next() * 15f;
             float thudDecay = 0.010f + rng.Next() * 0.005f;
             float thudOnset = 0.0008f + rng.Next() * 0.0015f;
             float thudGain = 1.0f + rng.Next() * 0.2f;
 
             // Body: lowpassed noise with a short rise and a decay over a fraction of a second.
-            float res22Hz = 85f + rng.Next() * 35f;
+            float bodyHz = 85f + rng.Next() * 35f;
             float bodyRise = 0.003f + rng.Next() * 0.003f;
             float bodyTau = 0.13f + rng.Next() * 0.06f;
             float bodyGain = 0.6f + rng.Next() * 0.15f;
@@ -142,13 +142,13 @@ namespace Moonmail2
                 fragLevels[f] = (0.5f - 0.10f * f) * (0.8f + rng.Next() * 0.4f);
                 fragThrows[f] = 0.025f + rng.Next() * 0.030f;
                 fragRings[f] = 0.070f + rng.Next() * 0.060f;
-                float dustD = 0.008f + rng.Next() * 0.008f;
+                float dustTau = 0.008f + rng.Next() * 0.008f;
                 float landLow = 220f + rng.Next() * 120f;
                 float landHigh = 650f + rng.Next() * 350f;
                 // A chunk lasts six of its release time constants, by which point its exponential
                 // is down to about 0.25%.
-                grains.Add(Chunk, fragBase + fragThrows[f] * 0.4f, 6f * dustD,
-                    0.05f * fragLevels[f], Pole(landLow), Pole(landHigh), tau: dustD);
+                grains.Add(Chunk, fragBase + fragThrows[f] * 0.4f, 6f * dustTau,
+                    0.05f * fragLevels[f], Pole(landLow), Pole(landHigh), tau: dustTau);
                 // Each gap is at least 5% longer than the one before, so onsets ascend. The latest
                 // onset is at most about 0.88 s, and its chunk ends by about 1.0 s, before the
                 // final fade.
@@ -194,20 +194,20 @@ namespace Moonmail2
             var rRoar = new Rng((uint)seed ^ 0x2545F491u);
             var rTwinkle = new Rng((uint)seed ^ 0x61C88647u);
 
-            var lowGain = new Lp(res22Hz, 4);
+            var bodyLp = new Lp(bodyHz, 4);
             var roarShape = new Lp(roarHz, 3);
             var hiBand = new Band(whangLow, whangHigh);
             var rubbleBand = new Band(150f, rubbleHz);
             var twinkleLp = new Lp(twinkleLow, 2);
 
             // Each gain must use the same corners and stage counts as the filter it scales.
-            float gLo = NoiseGain(res22Hz, 4, 0f);
+            float gLo = NoiseGain(bodyHz, 4, 0f);
             float gRo = NoiseGain(roarHz, 3, 0f);
             float gHi = NoiseGain(whangHigh, 2, whangLow);
             float gRb = NoiseGain(rubbleHz, 2, 150f);
             float gTw = NoiseGain(twinkleLow, 2, 0f);
 
-            float viz = 0f, vir = 0f;
+            float prevOut = 0f, prevIn = 0f;
             int cursor = 0;
             float peak = 0f;
             for (int i = 0; i < total; i++)
@@ -220,10 +220,10 @@ namespace Moonmail2
                 if (td > 0f && td < 0.12f)
                 {
                     float w = td < 0.0015f ? Clamp01(td / 0.0015f) : 1f;
-                    thud = thudGain * (float)Math.Sin(2f * (float)Math.PI * thudHop * td) * Exp(-td / thudDecay) * w;
+                    thud = thudGain * (float)Math.Sin(2f * (float)Math.PI * thudHz * td) * Exp(-td / thudDecay) * w;
                 }
                 float body = Clamp01(t / bodyRise) * Exp(-t / bodyTau);
-                float colour = lowGain.Step(rBody.Bip()) * gLo * bodyGain * body;
+                float colour = bodyLp.Step(rBody.Bip()) * gLo * bodyGain * body;
                 // Before 40 ms the clamp is zero, which also cancels the exponential that exceeds
                 // 1 there. The base ramp completes at 120 ms.
                 float roarEnv = Clamp01((t - 0.04f) / 0.08f) * Exp(-(t - 0.04f) / roarTau) * 0.35f;
@@ -254,12 +254,12 @@ namespace Moonmail2
                     + rubbleBand.Step(rBand.Bip()) * gRb * 0.28f * roarEnv;
 
                 // Twinkle: only in the first 40 ms.
-                float motionFire = 0f;
+                float twinkle = 0f;
                 // twinkleTau is at most 5 ms, so by 40 ms the envelope is under e^-8. The filter
                 // and its stream stop advancing once the twinkle is cut.
                 if (t < 0.04f)
                 {
-                    motionFire = twinkleLp.Step(rTwinkle.Bip()) * gTw * twinkleGain * Clamp01(t / 0.0004f) * Exp(-t / twinkleTau);
+                    twinkle = twinkleLp.Step(rTwinkle.Bip()) * gTw * twinkleGain * Clamp01(t / 0.0004f) * Exp(-t / twinkleTau);
                 }
 
                 // Mix the grains. An active grain is one at or before t that has not run its own
@@ -320,14 +320,14 @@ namespace Moonmail2
                     grainSum += grainHp * grainAdsr * g[gi].Amp * 3.2f;
                 }
 
-                float soft = SoftClip(shaped + rattle + motionFire + grainSum);
+                float soft = SoftClip(shaped + rattle + twinkle + grainSum);
                 // This is a DC blocker, y = x - previous x + 0.9972 * previous y. It acts as a
                 // high pass near 20 Hz: (1 - 0.9972) * 44100 / 2pi is about 19.7.
-                float lpOut = soft - vir + 0.9972f * viz;
-                vir = soft;
-                viz = lpOut;
+                float dcOut = soft - prevIn + 0.9972f * prevOut;
+                prevIn = soft;
+                prevOut = dcOut;
                 // The factor is 1 up to 1.01 s and falls linearly to near zero at 1.05 s.
-                float rend = lpOut * Clamp01((Seconds - t) / 0.040f);   // 40 ms fade to dead zero
+                float rend = dcOut * Clamp01((Seconds - t) / 0.040f);   // 40 ms fade to dead zero
 
                 samples[i] = rend;
                 float mag = rend < 0f ? -rend : rend;
