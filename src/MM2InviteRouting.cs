@@ -10,7 +10,7 @@ namespace Moonmail2
 
         public static string Canonical(string code)
         {
-            if (code == null || code.Length != 10) return null;
+            if (code == null || code.Length != MM2OnlineCode.Length) return null;
             foreach (char character in code)
             {
                 // Uppercase only, and I, L, O and U are left out of the alphabet.
@@ -18,7 +18,7 @@ namespace Moonmail2
                     return null;
             }
             // The tenth character is a check character over the first nine.
-            return MM2OnlineCode.Check(code.Substring(0, 9)) == code[9] ? code : null;
+            return MM2OnlineCode.Check(code.Substring(0, MM2OnlineCode.RandomLength)) == code[MM2OnlineCode.RandomLength] ? code : null;
         }
 
         public static string Parse(string raw)
@@ -39,7 +39,7 @@ namespace Moonmail2
             // Legacy codes take either case and may carry a hyphen after five characters, as in
             // abcde-fghij; Normalize sets the final form.
             string candidate = raw.Substring(LegacyPrefix.Length);
-            if (candidate.Length != 10 && candidate.Length != 11) return null;
+            if (candidate.Length != MM2OnlineCode.Length && candidate.Length != MM2OnlineCode.Length + 1) return null;
             for (int index = 0; index < candidate.Length; index++)
             {
                 char value = candidate[index];
