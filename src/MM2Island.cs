@@ -101,7 +101,7 @@ namespace Moonmail2
             if (delta.sqrMagnitude < 1e-12f) return false;
             float nearest = float.PositiveInfinity;
             for (int i = 0; i < collisionTriangles.Length; i += 3)
-                if (TriangleHit(start, delta, collisionVertices[collisionTriangles[i]], collisionVertices[collisionTriangles[i + 1]], collisionVertices[collisionTriangles[i + 2]], out float distance) && distance < nearest) nearest = distance;
+                if (TriangleHit(start, delta, collisionVertices[collisionTriangles[i]], collisionVertices[collisionTriangles[i + 1]], collisionVertices[collisionTriangles[i + 2]], out float fraction) && fraction < nearest) nearest = fraction;
             if (float.IsPositiveInfinity(nearest)) return false;
             // nearest is a fraction of the segment in [0, 1], not a distance.
             hit = Vector3.LerpUnclamped(from, to, nearest); return true;
@@ -253,21 +253,21 @@ namespace Moonmail2
                     int i = TopIndex(ring, s), j = TopIndex(ring, s + 1), k = TopIndex(ring + 1, s), l = TopIndex(ring + 1, s + 1);
                     Tri(crustTriangles, i, j, k); Tri(crustTriangles, k, j, l);
                 }
-            // The outer top ring is contiguous, so firstWall + s equals TopIndex(Rings, s) and row
+            // The outer top ring is contiguous, so previousRowStart + s equals TopIndex(Rings, s) and row
             // 1 stitches directly to the rim.
-            int firstWall = TopIndex(Rings, 0);
+            int previousRowStart = TopIndex(Rings, 0);
             for (int row = 1; row <= 12; row++)
             {
-                int lastWall = vertices.Count;
+                int rowStart = vertices.Count;
                 for (int s = 0; s < Sectors; s++)
                 {
                     Vector3 p = WallPoint(s, row);
-                    float spur = current[TopIndex(Rings, s)];
+                    float rimHeight = current[TopIndex(Rings, s)];
                     // Wall crust fades once a row sits more than .38 below the original rim and is
                     // gone by 1.28. The next line also removes it once that rim sector is carved
                     // by .28.
                     float overhang = 1f - SmoothRange(.38f, 1.28f, original[TopIndex(Rings, s)] - p.y);
-                    overhang *= 1f - Mathf.Clamp01((original[TopIndex(Rings, s)] - spur) / .28f);
+                    overhang *= 1f - Mathf.Clamp01((original[TopIndex(Rings, s)] - rimHeight) / .28f);
                     AddVertex(p, overhang, row == 3 || row == 5 || row == 8 || row == 11 ? .74f : .94f);
                 }
                 for (int s = 0; s < Sectors; s++)
@@ -275,14 +275,14 @@ namespace Moonmail2
                     int next = (s + 1) % Sectors;
                     // Rows 1 and 2 use the crust submesh, so the top material wraps over the lip.
                     List<int> panel = row <= 2 ? crustTriangles : soilTriangles;
-                    Tri(panel, firstWall + s, firstWall + next, lastWall + s);
-                    Tri(panel, firstWall + next, lastWall + next, lastWall + s);
+                    Tri(panel, previousRowStart + s, previousRowStart + next, rowStart + s);
+                    Tri(panel, previousRowStart + next, rowStart + next, rowStart + s);
                 }
-                firstWall = lastWall;
+                previousRowStart = rowStart;
             }
             // Row 12 sits at -thickness, and this point lies slightly lower to close the volume.
             int bottom = AddVertex(new Vector3(.11f, -thickness * 1.025f, -.09f), 0f, .75f);
-            for (int s = 0; s < Sectors; s++) Tri(soilTriangles, firstWall + s, firstWall + (s + 1) % Sectors, bottom);
+            for (int s = 0; s < Sectors; s++) Tri(soilTriangles, previousRowStart + s, previousRowStart + (s + 1) % Sectors, bottom);
             AddEmbeddedRocks();
 
             mesh.Clear(); mesh.SetVertices(vertices); mesh.SetUVs(0, uvs); mesh.SetColors(colors);
@@ -384,8 +384,8 @@ namespace Moonmail2
                 Vector3 a = collisionVertices[collisionTriangles[i]], b = collisionVertices[collisionTriangles[i + 1]], c = collisionVertices[collisionTriangles[i + 2]];
                 // Hits at a fraction near 1 lie on p itself and are left out, so a point resting
                 // on a face adds no crossing.
-                if (TriangleHit(rayStart, rayDelta, a, b, c, out float distance) && distance < .999999f)
-                { crossingFractions[crossings] = distance; crossingSigns[crossings++] = Vector3.Cross(b - a, c - a).y > 0f ? 1 : -1; }
+                if (TriangleHit(rayStart, rayDelta, a, b, c, out float fraction) && fraction < .999999f)
+                { crossingFractions[crossings] = fraction; crossingSigns[crossings++] = Vector3.Cross(b - a, c - a).y > 0f ? 1 : -1; }
             }
             // Sorting moves each sign with its fraction so equal depths can be grouped below. The
             // buffers hold one entry per triangle, so crossings cannot overflow them. They are
