@@ -51,9 +51,9 @@ namespace Moonmail2
 	    Require(!MM2IslandsDuel.SweepSphere(new Vector3(-3f, 0f, 2f), new Vector3(3f, 0f, 2f), Vector3.zero, 1.1f, out front),
 		"behind-sphere shot misses in three dimensions", ref failed);
 
-	    MM2IslandsContact noHit;
+	    MM2IslandsContact contact;
 	    Vector3 void0 = new Vector3(1000f, 10f, 1000f);
-	    Require(!duel.TraceSegment(void0, void0 + Vector3.down * 60f, out noHit, true), "no imaginary terrain in far void", ref failed);
+	    Require(!duel.TraceSegment(void0, void0 + Vector3.down * 60f, out contact, true), "no imaginary terrain in far void", ref failed);
 
 	    bool exposedGap = false;
 	    for (int index = 0; index < 2 && !exposedGap; index++)
@@ -66,7 +66,7 @@ namespace Moonmail2
 		if (!covered)
 		{
 		    exposedGap = true;
-		    Require(!duel.TraceSegment(new Vector3(middle.x, 30f, middle.z), new Vector3(middle.x, -30f, middle.z), out noHit, false),
+		    Require(!duel.TraceSegment(new Vector3(middle.x, 30f, middle.z), new Vector3(middle.x, -30f, middle.z), out contact, false),
 			"vertical trace through actual inter-island gap is clear", ref failed);
 		}
 	    }
@@ -76,16 +76,16 @@ namespace Moonmail2
 	    {
 		Vector3 center = scene.Islands[index].Center;
 		float top = scene.Islands[index].SurfaceY(center.x, center.z);
-		Require(duel.TraceSegment(new Vector3(center.x, top + 12f, center.z), new Vector3(center.x, top - 3f, center.z), out noHit, false) &&
-		    noHit.Island == index && Mathf.Abs(noHit.Point.y - top) < 0.06f,
+		Require(duel.TraceSegment(new Vector3(center.x, top + 12f, center.z), new Vector3(center.x, top - 3f, center.z), out contact, false) &&
+		    contact.Island == index && Mathf.Abs(contact.Point.y - top) < 0.06f,
 		    "top collision matches island " + index + " visible surface", ref failed);
 	    }
 
 	    // Aims 1.35 above the carrier position; a trace from 4 above that point must report the
 	    // player before any terrain.
-	    Vector3 target = duel.CarrierPosition(1 - duel.ActivePlayer) + Vector3.up * 1.35f;
-	    Require(duel.TraceSegment(target + Vector3.up * 4f, target, out noHit, true) &&
-		noHit.Player == 1 - duel.ActivePlayer, "target sphere precedes its terrain", ref failed);
+	    Vector3 target = duel.CarrierPosition(1 - duel.ActivePlayer) + Vector3.up * MM2IslandsDuel.HitHeight;
+	    Require(duel.TraceSegment(target + Vector3.up * 4f, target, out contact, true) &&
+		contact.Player == 1 - duel.ActivePlayer, "target sphere precedes its terrain", ref failed);
 
 	    MM2Island source = scene.Islands[0];
 	    Vector3 crossing = scene.Islands[2].Center - source.Center;
@@ -100,8 +100,8 @@ namespace Moonmail2
 	    Vector3 start = lateral - crossing * (Mathf.Max(source.Radii.x, source.Radii.y) * 1.5f + 2f);
 	    Vector3 far = new Vector3(scene.Islands[2].Center.x, lateral.y, scene.Islands[2].Center.z);
 	    Vector3 visible;
-	    Require(source.SegmentHit(start, far, out visible) && duel.TraceSegment(start, far, out noHit, false) &&
-		noHit.Island == 0 && Vector3.Distance(noHit.Point, visible) < 0.01f,
+	    Require(source.SegmentHit(start, far, out visible) && duel.TraceSegment(start, far, out contact, false) &&
+		contact.Island == 0 && Vector3.Distance(contact.Point, visible) < 0.01f,
 		"near-island solid occludes the continuing ray at its earliest contact", ref failed);
 	    MM2IslandsDuel occluded = duel;
 	    Vector3 occludedOrigin = start;
@@ -120,8 +120,8 @@ namespace Moonmail2
 		duel.HasBlastLineOfSight(farCarrier, target, carrierIsland, default(Vector3)) &&
 		duel.DamageForContact(surfaceContact, farPlayer, default(Vector3)) > 25f;
 	    Require(exposedSurfaceSplash, "surface contact does not falsely block nearby exposed splash", ref failed);
-	    MM2IslandsContact sameMetres = new MM2IslandsContact { Point = farCarrier, Island = carrierIsland, Player = farPlayer };
-	    Require(duel.DamageForContact(sameMetres, farPlayer, default(Vector3)) == 40f, "confirmed direct hit preserves full damage", ref failed);
+	    MM2IslandsContact directContact = new MM2IslandsContact { Point = farCarrier, Island = carrierIsland, Player = farPlayer };
+	    Require(duel.DamageForContact(directContact, farPlayer, default(Vector3)) == 40f, "confirmed direct hit preserves full damage", ref failed);
 	    Require(MM2IslandsDuel.DamageAt(0f, true) == 40f && MM2IslandsDuel.DamageAt(10f, false) == 0f, "bounded direct and splash damage", ref failed);
 	    return failed;
 	}
@@ -214,14 +214,14 @@ namespace Moonmail2
 		// Inverts the ballistic launch speed v = sqrt(g·reach² / (2·cos²θ·(reach·tanθ − height)))
 		// through speed = 8 + 0.24·power, so a needed speed of 20 gives power (20 − 8) / 0.24 =
 		// 50.
-		float basePower = (Mathf.Sqrt(9.81f * reach * reach / denominator) - 8f) / .24f;
+		float basePower = (Mathf.Sqrt(MM2IslandsDuel.Gravity * reach * reach / denominator) - 8f) / .24f;
 		foreach (float yaw in yaws) for (int offset = 0; offset < powerOffsets.Length; offset++)
 		{
 		    float power = Mathf.Clamp(basePower + powerOffsets[offset], 10f, 100f);
 		    MM2IslandsContact contact; float time;
 		    if (!duel.PredictHit(yaw, elevation, power, out contact, out time)) continue;
 		    float damage = duel.DamageForContact(contact, opponent,
-			duel.LaunchVelocityFor(yaw, elevation, power) + Vector3.down * 9.81f * time);
+			duel.LaunchVelocityFor(yaw, elevation, power) + Vector3.down * MM2IslandsDuel.Gravity * time);
 		    // A shot that lands on the firing player is never kept as a candidate, whatever damage
 		    // it would score.
 		    if (contact.Player == duel.ActivePlayer) continue;
@@ -257,7 +257,7 @@ namespace Moonmail2
 		duel.MoveActive(100f);
 		// Asks for 100 metres, but only the 3-metre budget may be used, so the carrier ends
 		// exactly 3 further along X.
-		Require(duel.MovesRemaining <= .001f && Mathf.Abs(duel.CarrierPosition(0).x - initialPlayerCarrier.x - 3f) < .05f,
+		Require(duel.MovesRemaining <= .001f && Mathf.Abs(duel.CarrierPosition(0).x - initialPlayerCarrier.x - MM2IslandsDuel.WalkBudget) < .05f,
 		    "movement consumes at most the three-metre budget", ref failed);
 		duel.ResetDuel();
 		duel.SetAim(23f, 47f, 61f);
@@ -318,7 +318,7 @@ namespace Moonmail2
 		{
 		    Vector3 chosen;
 		    if (!FindDelivery(duel, out chosen)) { Require(false, "bounded aim sampling found damaging delivery", ref failed); break; }
-		    int firingPlayer = duel.TurnNumber;
+		    int turnBefore = duel.TurnNumber;
 		    int target = 1 - duel.ActivePlayer;
 		    float before = duel.Health(target);
 		    duel.SetAim(chosen.x, chosen.y, chosen.z);
@@ -346,7 +346,7 @@ namespace Moonmail2
 		    if (matchShots == 1)
 			Require(duel.LastHitPlayer == target, "target-directed comparison hits the actual opponent sphere", ref failed);
 		    // TurnNumber must rise by exactly one per shot unless the match has ended.
-		    Require(duel.IsFinished || duel.TurnNumber == firingPlayer + 1, "shot hands off exactly one turn", ref failed);
+		    Require(duel.IsFinished || duel.TurnNumber == turnBefore + 1, "shot hands off exactly one turn", ref failed);
 		}
 		Require(duel.IsFinished && duel.Winner >= 0, "actual projectiles produce a winner", ref failed);
 		Require(!SameProfile(original, Profile(duel.Scene)), "match leaves real crater damage", ref failed);
