@@ -130,10 +130,10 @@ namespace Moonmail2
         {
             // Bearing is measured from the flat direction toward the opponent; if both carriers
             // share x and z, world forward is used.
-            var fromTarget = CarrierPosition(1 - ActivePlayer) - CarrierPosition(ActivePlayer);
-            fromTarget.y = 0f;
-            if (fromTarget.sqrMagnitude < .0001f) fromTarget = Vector3.forward;
-            var flat = Quaternion.AngleAxis(bearing, Vector3.up) * fromTarget.normalized;
+            var toTarget = CarrierPosition(1 - ActivePlayer) - CarrierPosition(ActivePlayer);
+            toTarget.y = 0f;
+            if (toTarget.sqrMagnitude < .0001f) toTarget = Vector3.forward;
+            var flat = Quaternion.AngleAxis(bearing, Vector3.up) * toTarget.normalized;
             var radians = angle * Mathf.Deg2Rad;
             // Speed is 8 + .24 × strength: 10.4 m/s at power 10, 20.48 at the default 52, 32 at
             // 100.
@@ -238,9 +238,9 @@ namespace Moonmail2
                     // Reground.
                     if (CarrierPosition(i).y < -30f) falling[i] = false; else anyFalling = true;
                 }
-                // The turn ends only after at least HitRadius seconds (1.1) of settling and once
-                // no carrier is still falling.
-                if (settleTime >= HitRadius && !anyFalling) CompleteTurn();
+                // The turn ends only after at least 1.1 seconds of settling and once no carrier
+                // is still falling.
+                if (settleTime >= 1.1f && !anyFalling) CompleteTurn();
             }
         }
 
@@ -326,7 +326,7 @@ namespace Moonmail2
                 if (next.y < -30f) break;
                 prior = next;
             }
-            seconds = WalkBudget + 9f;
+            seconds = 12f;
             return false;
         }
 
@@ -346,9 +346,8 @@ namespace Moonmail2
             }
             flightTime += FixedStep; ShotPosition = b;
             if (shot != null) shot.SetPose(b, launchVelocity + Vector3.down * Gravity * flightTime);
-            // WalkBudget + 9 gives a 12 s flight limit; the shot also ends once it drops below y =
-            // -30.
-            if (b.y < -30f || flightTime >= WalkBudget + 9f)
+            // The flight limit is 12 s; the shot also ends once it drops below y = -30.
+            if (b.y < -30f || flightTime >= 12f)
             {
                 LastImpact = b; FinishVisual();
                 state = State.Settling; settleTime = 0; Status = "Lost in space · next delivery";
@@ -402,8 +401,8 @@ namespace Moonmail2
             // The carrier struck directly takes the flat 40; every other carrier takes splash
             // measured to its hit-sphere center.
             if (contact.Player == player) return DamageAt(0, true);
-            var feet = CarrierPosition(player) + Vector3.up * HitHeight;
-            return SplashDamageAt(contact.Point, feet, contact.Island, incomingDirection);
+            var center = CarrierPosition(player) + Vector3.up * HitHeight;
+            return SplashDamageAt(contact.Point, center, contact.Island, incomingDirection);
         }
 
         public float SplashDamageAt(Vector3 point, Vector3 target, int contactIsland = -1,
