@@ -143,7 +143,7 @@ namespace Moonmail2
         {
             GUI.Label(new Rect(x, y, width - 80, 24), name, label);
             GUI.Label(new Rect(x + width - 78, y, 78, 24), value0.ToString("0") + unit, value);
-            Fill(new Rect(x, y + 48, width, 4), new Color(.02f, .09f, .10f));
+            Fill(new Rect(x, y + 48, width, 4), MeterTrack);
             // This fill draws the visible track under the slider, scaled by how far the value lies
             // between lo and hi.
             Fill(new Rect(x, y + 48, width * Mathf.InverseLerp(lo, hi, value0), 4), accent);
