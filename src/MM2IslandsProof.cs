@@ -129,12 +129,11 @@ namespace Moonmail2
             Require(Mathf.Abs(before - middle.SurfaceY(center.x, center.z)) < .0001f, "island reset restores exact height");
 
             bool found = false; Vector3 best = Vector3.zero; MM2IslandsContact predicted = default;
-            float arrival = 0f;
             // This grid makes at most 7 × 19 = 133 predictions. The first one landing on island 1
             // ends both loops.
             for (int yaw = 10; yaw <= 40 && !found; yaw += 5)
                 for (int elevation = 10; elevation <= 65 && !found; elevation += 3)
-                    if (duel.PredictHit(0, yaw, elevation, out MM2IslandsContact contact, out arrival) && contact.Island == 1)
+                    if (duel.PredictHit(0, yaw, elevation, out MM2IslandsContact contact, out _) && contact.Island == 1)
                     {
                         found = true; best = new Vector3(0, yaw, elevation); predicted = contact;
                     }
@@ -191,7 +190,7 @@ namespace Moonmail2
             // size.
             var target = new RenderTexture(result.captureWidth, result.captureHeight, 24, RenderTextureFormat.ARGB32);
             target.Create();
-            RenderTexture oldTarget = RenderTexture.active;
+            RenderTexture oldActive = RenderTexture.active;
             Texture2D texture = null;
             try
             {
@@ -210,7 +209,7 @@ namespace Moonmail2
             }
             finally
             {
-                RenderTexture.active = oldTarget;
+                RenderTexture.active = oldActive;
                 camera.rect = oldRect;
                 camera.aspect = oldAspect;
                 // Called again after restoring so the backdrop matches the window camera.
