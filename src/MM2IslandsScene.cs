@@ -58,8 +58,8 @@ namespace Moonmail2
                 if (launchers[i]) { launchers[i].gameObject.SetActive(false); Destroy(launchers[i].gameObject); }
                 // Player 0 stands on the near island and player 1 on the far one. The middle
                 // island never holds a carrier.
-                MM2Island line = Islands[i == 0 ? 0 : 2];
-                Vector3 p = line.Center; p.y = line.SurfaceY(p.x, p.z);
+                MM2Island island = Islands[i == 0 ? 0 : 2];
+                Vector3 p = island.Center; p.y = island.SurfaceY(p.x, p.z);
                 CarrierObjects[i] = MakeCarrier(i == 0 ? CarrierKind.Post : CarrierKind.Cargo, p, i == 0);
                 launchers[i] = MakeLauncher();
             }
@@ -68,9 +68,9 @@ namespace Moonmail2
         private GameObject MakeCarrier(CarrierKind kind, Vector3 position, bool faceRight)
         {
             var body = new GameObject(kind.ToString()); body.transform.position = position; body.transform.rotation = Quaternion.Euler(0f, faceRight ? 0f : 180f, 0f);
-            var scene = Resources.Load<GameObject>("Carriers/" + kind + "/model");
-            if (!scene) throw new InvalidOperationException("Missing Moonmail 2 carrier " + kind);
-            var visual = UnityEngine.Object.Instantiate(scene, body.transform); visual.name = "Carrier visual";
+            var prefab = Resources.Load<GameObject>("Carriers/" + kind + "/model");
+            if (!prefab) throw new InvalidOperationException("Missing Moonmail 2 carrier " + kind);
+            var visual = UnityEngine.Object.Instantiate(prefab, body.transform); visual.name = "Carrier visual";
             visual.transform.localRotation = Quaternion.Euler(0f, faceRight ? 152f : 28f, 0f) * visual.transform.localRotation;
             // The model needs at least one Renderer, because bounds start from the first one.
             var renderers = visual.GetComponentsInChildren<Renderer>(); var bounds = renderers[0].bounds; foreach (var r in renderers) bounds.Encapsulate(r.bounds);
