@@ -63,7 +63,7 @@ namespace Moonmail2 {
                 // Waiting for FallingCount == 0 keeps settling debris from being judged as a
                 // landing.
                 if (b.Grounded && t.FallingCount == 0) {
-                    float _, y0; if (!t.FootContacts(b.X, b.Y, MM2LayeredBody.HalfWidth, out _, out y0)) return "hovering";
+                    if (!t.FootContacts(b.X, b.Y, MM2LayeredBody.HalfWidth, out _, out _)) return "hovering";
                     float ySeen = b.Y;
                     // 120 steps is one second at Dt.
                     for (int k = 0; k < 120; k++) {
@@ -133,8 +133,8 @@ namespace Moonmail2 {
                 var r = new Random(1000 + i);
                 // The loop variable is an x position. Columns are 1 to 6 cells wide, 1 to 16 cells
                 // tall and may overlap.
-                for (float y = 18f; y < 30f; y += 0.0625f * (1 + r.Next(4)))
-                    t.Fill(y, 0f, Math.Min(30f, y + 0.0625f * (1 + r.Next(6))), 0.0625f * (1 + r.Next(16)));
+                for (float columnX = 18f; columnX < 30f; columnX += 0.0625f * (1 + r.Next(4)))
+                    t.Fill(columnX, 0f, Math.Min(30f, columnX + 0.0625f * (1 + r.Next(6))), 0.0625f * (1 + r.Next(16)));
                 float x = 21f + (float)r.NextDouble() * 6f;
                 var b = new MM2LayeredBody(new MM2LayeredSpawn { UnitId = 0, X = x, Y = 20f });
                 // The expected top uses the full half width, taken before the fall.
