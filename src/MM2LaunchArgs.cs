@@ -62,16 +62,16 @@ namespace Moonmail2 {
     static void WriteReceipt() {
       // Static fields can outlive a reload, so they are cleared before reading.
       all = null; native = null; managed = null;
-      bool managedHas = AnyProofArg(Managed), nativeHasArgs = AnyProofArg(Native);
-      if (!managedHas && !nativeHasArgs) return;
+      bool managedHasProof = AnyProofArg(Managed), nativeHasProof = AnyProofArg(Native);
+      if (!managedHasProof && !nativeHasProof) return;
       var receipt = new Receipt {
         time = DateTime.UtcNow.ToString("o"),
         platform = Application.platform.ToString(),
         persistentDataPath = Application.persistentDataPath,
         managed = Managed,
         native = Native,
-        managedHasProof = managedHas,
-        nativeHasProof = nativeHasArgs
+        managedHasProof = managedHasProof,
+        nativeHasProof = nativeHasProof
       };
       Debug.Log("MM2_LAUNCH_ARGS managed=" + string.Join(" ", Managed) + " | native=" + string.Join(" ", Native));
       // Overwrites any earlier receipt. A failed write is only logged.
