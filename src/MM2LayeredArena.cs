@@ -32,7 +32,7 @@ namespace Moonmail2 {
         // Sweeps a body-sized shape from one point to another; fraction tells how far it got.
         public bool Sweep(Vector2 from, Vector2 to, out float fraction) {
             bool result = Model.Sweep(from.x, from.y, to.x, to.y,
-                0.19411765f, out var hit);
+                MM2Ballistics.ProjectileRadius, out var hit);
             // The fraction is copied even when Sweep returns false.
             fraction = hit.Fraction;
             return result;
