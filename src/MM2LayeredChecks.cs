@@ -44,8 +44,8 @@ namespace Moonmail2
                 MM2LayeredTerrain t = MM2LayeredPresets.Build(preset);
                 // At x = 8 the full .9 half-width footprint fits between the pillars (3–5 and
                 // 15–17), so both the ground (0) and the slab top (5) must be standable.
-                Check(t.Floors(8f, .9f, 2.2f).Contains(0f) &&
-                      t.Floors(8f, .9f, 2.2f).Contains(5f),
+                Check(t.Floors(8f, MM2LayeredBody.BaseHalfWidth, MM2LayeredBody.BaseClearance).Contains(0f) &&
+                      t.Floors(8f, MM2LayeredBody.BaseHalfWidth, MM2LayeredBody.BaseClearance).Contains(5f),
                     preset + " overlapping-x floors");
                 // 1.1 is air under the slab, 6.1 is air above it and below the sheltered roof at
                 // 8.5, and 4.5 lies inside the 3.5–5 slab.
@@ -68,10 +68,10 @@ namespace Moonmail2
                             "stable unit IDs");
                         // The box starts .001 above the feet so the floor being stood on is not
                         // counted as overlap.
-                        Check(!t.Overlaps(spawns[i].X - .9f,
+                        Check(!t.Overlaps(spawns[i].X - MM2LayeredBody.BaseHalfWidth,
                                           spawns[i].Y + .001f,
-                                          spawns[i].X + .9f,
-                                          spawns[i].Y + 2.2f),
+                                          spawns[i].X + MM2LayeredBody.BaseHalfWidth,
+                                          spawns[i].Y + MM2LayeredBody.BaseClearance),
                             "spawn clearance");
                     }
                     for (int humans = 1; humans <= 4; humans++)
@@ -112,7 +112,7 @@ namespace Moonmail2
                         Check(teams.Living(0) == size && teams.Turn == 1, "teams reset");
                     }
                 }
-                Check(t.Floors(8f, .9f, 2.2f).Count >= 2,
+                Check(t.Floors(8f, MM2LayeredBody.BaseHalfWidth, MM2LayeredBody.BaseClearance).Count >= 2,
                     "both walkable floors retained after team checks");
                 foreach (float floor in new[] { 0f, 5f })
                 {
@@ -139,7 +139,7 @@ namespace Moonmail2
 
                 MM2LayeredTerrain front = t;
                 // From x = 13 at height 2, the shell meets the inner pillar face at 15 on side 0.
-                Check(front.Sweep(13f, 2f, 18f, 2f, .19411765f,
+                Check(front.Sweep(13f, 2f, 18f, 2f, MM2Ballistics.ProjectileRadius,
                     out MM2LayeredTerrain.Hit frontHit), "front wall contact");
                 front.Carve(frontHit);
                 // A rebuild must restore the pillar's first 0.25 m cell (15–15.25, centre 15.125)
@@ -216,9 +216,9 @@ namespace Moonmail2
             MM2LayeredTerrain t = new MM2LayeredTerrain();
             t.Fill(0f, -8f, 48f, 0f);
             t.Fill(20f, 0f, 22f, 6f);
-            // .19411765 is the projectile radius used throughout. A single 46 m sweep must still
+            // The projectile radius is .19411765. A single 46 m sweep must still
             // stop at the 2 m wall.
-            Check(t.Sweep(1f, 3f, 47f, 3f, .19411765f,
+            Check(t.Sweep(1f, 3f, 47f, 3f, MM2Ballistics.ProjectileRadius,
                 out MM2LayeredTerrain.Hit h), "fast sweep does not tunnel");
             // Wall face 20 minus radius .19411765 = 19.805882.
             Near(h.X, 19.805882f, .0001f, "exact first face contact");
@@ -228,14 +228,14 @@ namespace Moonmail2
             // 21.875 is the centre of the wall's last column (21.75–22).
             Check(t.Contains(21.875f, 3f),
                 "one shallow shot cannot erase two metre wall");
-            Check(t.Sweep(1f, 3f, 47f, 3f, .19411765f, out h),
+            Check(t.Sweep(1f, 3f, 47f, 3f, MM2Ballistics.ProjectileRadius, out h),
                 "remaining wall still collides");
             for (int i = 0; i < 4 &&
-                 t.Sweep(18f, 3f, 24f, 3f, .19411765f, out h); i++)
+                 t.Sweep(18f, 3f, 24f, 3f, MM2Ballistics.ProjectileRadius, out h); i++)
             {
                 t.Carve(h);
             }
-            Check(!t.Sweep(18f, 3f, 24f, 3f, .19411765f, out h),
+            Check(!t.Sweep(18f, 3f, 24f, 3f, MM2Ballistics.ProjectileRadius, out h),
                 "breached wall is air for collision");
             Check(!t.Contains(20.125f, 3f),
                 "breached wall absent from mesh source");
@@ -246,18 +246,18 @@ namespace Moonmail2
             // true distance of ≈ .229 exceeds .194, so only a box test would hit.
             Check(!exactCorner.Sweep(9.838235f, 1.1617647f,
                                      9.838235f, 1.1617647f,
-                                     .19411765f, out h),
+                                     MM2Ballistics.ProjectileRadius, out h),
                 "no inflated-AABB phantom corner");
             // Offsets of .129412 give a distance of ≈ .183, within .194.
             Check(exactCorner.Sweep(9.870588f, 1.1294118f,
                                     9.870588f, 1.1294118f,
-                                    .19411765f, out h),
+                                    MM2Ballistics.ProjectileRadius, out h),
                 "round projectile actual corner collision");
 
             MM2LayeredTerrain sheltered =
                 MM2LayeredPresets.Build(MM2LayeredPreset.ShelteredOutposts);
             // The roof underside is at 8.5, so the contact centre is 8.5 − .194 = 8.305882.
-            Check(sheltered.Sweep(8f, 6.1f, 8f, 12f, .19411765f,
+            Check(sheltered.Sweep(8f, 6.1f, 8f, 12f, MM2Ballistics.ProjectileRadius,
                 out h), "high shot hits actual roof underside");
             Near(h.Y, 8.305882f, .0001f, "roof collision registered");
             sheltered.Carve(h);
@@ -280,8 +280,8 @@ namespace Moonmail2
             float inv = (float)Math.Sqrt(.5);
             oblique.Carve(new MM2LayeredTerrain.Hit
             {
-                X = 20f - .19411765f * inv,
-                Y = 6f + .19411765f * inv,
+                X = 20f - MM2Ballistics.ProjectileRadius * inv,
+                Y = 6f + MM2Ballistics.ProjectileRadius * inv,
                 NormalX = -inv,
                 NormalY = inv
             });
@@ -400,13 +400,13 @@ namespace Moonmail2
             {
                 UnitId = 17, X = 10f, Y = 5f, FloorId = 52
             });
-            Check(t.Sweep(4f, 1.5f, 8f, 1.5f, .19411765f,
+            Check(t.Sweep(4f, 1.5f, 8f, 1.5f, MM2Ballistics.ProjectileRadius,
                 out MM2LayeredTerrain.Hit hit), "support pillar contact");
             t.Carve(hit);
             // One carve may leave enough pillar to hold the slab, so one more shot is allowed.
             if (t.FallingCount == 0)
             {
-                Check(t.Sweep(4f, 1.5f, 8f, 1.5f, .19411765f,
+                Check(t.Sweep(4f, 1.5f, 8f, 1.5f, MM2Ballistics.ProjectileRadius,
                     out hit), "second shot reaches remaining support");
                 t.Carve(hit);
             }
@@ -430,7 +430,7 @@ namespace Moonmail2
             Check(t.CellCount == mass, "collapse conserves remaining solid mass");
             Check(upper.Grounded && !upper.Crushed && upper.Y < 5f && upper.Y >= 0f,
                 "upper unit settles on physical fallen slab");
-            Check(t.SupportBelow(upper.X, upper.Y, .9f, 2.2f,
+            Check(t.SupportBelow(upper.X, upper.Y, MM2LayeredBody.BaseHalfWidth, MM2LayeredBody.BaseClearance,
                 out MM2LayeredTerrain.Support support), "settled support exists");
             Near(upper.Y, support.Y, .0001f, "feet/support agreement");
             float area = 0f;
@@ -482,7 +482,7 @@ namespace Moonmail2
                 .0001f, "legacy maximum power mapping");
             Near(MM2Ballistics.SplashDamage(100f, true), 34f,
                 .0001f, "direct damage remains 34");
-            Near(9.8f, 9.8f, .0001f, "gravity unchanged");
+            Near(MM2Ballistics.Gravity, 9.8f, .0001f, "gravity unchanged");
             Near(MM2SolarWind.Acceleration(4), 1.6f,
                 .0001f, "wind unchanged");
         }
