@@ -30,7 +30,7 @@ namespace Moonmail2
                 MM2BodyGeometry.MuzzleOffset(direction,
                     MM2Ballistics.Direction(angle, direction));
             return terrain.Sweep(center.x, center.y, mouth.x, mouth.y,
-                .19411765f, out MM2LayeredTerrain.Hit hit) ?
+                MM2Ballistics.ProjectileRadius, out MM2LayeredTerrain.Hit hit) ?
                     new Vector2(hit.X, hit.Y) : mouth;
         }
 
@@ -59,7 +59,7 @@ namespace Moonmail2
                 // 2 means no contact, since hit fractions run from 0 to 1.
                 float best = 2f;
                 int who = -1;
-                if (terrain.Sweep(a.x, a.y, b.x, b.y, .19411765f,
+                if (terrain.Sweep(a.x, a.y, b.x, b.y, MM2Ballistics.ProjectileRadius,
                     out MM2LayeredTerrain.Hit wall))
                 {
                     best = wall.Fraction;
@@ -99,7 +99,7 @@ namespace Moonmail2
                 }
                 // Leaving x −2 to 50, or falling below the ground's bottom at −8, ends the trace
                 // without contact.
-                if (b.x < -2f || b.x > 50f || b.y < -8f || t >= 12f)
+                if (b.x < -MM2Ballistics.MissMargin || b.x > MM2Ballistics.LegacyMissMaxX || b.y < MM2Ballistics.LegacyMissMinY || t >= MM2Ballistics.MaxFlightSeconds)
                 {
                     return new Result { Unit = -1, Point = b, Time = t };
                 }
