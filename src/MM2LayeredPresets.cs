@@ -74,7 +74,7 @@ namespace Moonmail2
                     float x = slot < 2 ? 8 : 12;
                     float feet = slot % 2 == 0 ? 0 : 5;
                     if (side == 1) x = 48f - x;
-                    if (!terrain.Floors(x, .9f, 2.2f).Contains(feet))
+                    if (!terrain.Floors(x, MM2LayeredBody.BaseHalfWidth, MM2LayeredBody.BaseClearance).Contains(feet))
                     {
                         throw new InvalidOperationException(
                             "Missing mirrored full-footprint spawn floor");
