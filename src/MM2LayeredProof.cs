@@ -66,7 +66,7 @@ public sealed class MM2LayeredProof:MonoBehaviour{
  /// that the shots above aim with. Dead units are parked at -10000 so they cannot block a trace. A
  /// hit on side 1 sets left for even shooters and right for odd ones.
  /// </summary>
- bool BothFloorsExposed(){bool left=false,right=false;Vector2[]obstacles=new Vector2[duel.UnitCount];for(int i=0;i<obstacles.Length;i++)obstacles[i]=duel.Living(i)?(Vector2)duel.CarrierPosition(i):new Vector2(-10000,-10000);for(int i=0;i<duel.TeamSize;i++)if(duel.Living(i))foreach(float power in new[]{10f,15f}){var origin=MM2LayeredFlight.Muzzle(scene.Layered.Model,obstacles[i],power,1);var result=MM2LayeredFlight.Trace(scene.Layered.Model,origin,MM2Ballistics.Launch(power,100,1),0,obstacles);if(result.Unit>=0&&duel.SideOf(result.Unit)==1){if(i%2==0)left=true;else right=true;}}return left&&right;}
+ bool BothFloorsExposed(){bool left=false,right=false;Vector2[]obstacles=new Vector2[duel.UnitCount];for(int i=0;i<obstacles.Length;i++)obstacles[i]=duel.Living(i)?(Vector2)duel.CarrierPosition(i):new Vector2(-10000,-10000);for(int i=0;i<duel.TeamSize;i++)if(duel.Living(i))foreach(float angle in new[]{10f,15f}){var origin=MM2LayeredFlight.Muzzle(scene.Layered.Model,obstacles[i],angle,1);var result=MM2LayeredFlight.Trace(scene.Layered.Model,origin,MM2Ballistics.Launch(angle,100,1),0,obstacles);if(result.Unit>=0&&duel.SideOf(result.Unit)==1){if(i%2==0)left=true;else right=true;}}return left&&right;}
  /// <summary>
  /// SyncMesh runs first so meshRevision matches the model being recorded. A repeated marker
  /// overwrites its JSON file.
