@@ -143,11 +143,11 @@ namespace Moonmail2
                 float natural = Mathf.Max(ground[i], ground[last - i]);
                 if (kind == MM2LayoutKind.CentralRidge)
                 {
-                    float distance = i * Step, bell = MM2Layout.Bell(distance);
+                    float x = i * Step, bell = MM2Layout.Bell(x);
                     // Noise on the ridge height is scaled by the bell, so it vanishes at the foot.
-                    float root = FootSink * (MM2TerrNoise.Value(Mathf.Abs(distance - MM2Layout.Centre) * 1.7f, 4.2f, 9031) - 0.5f) * 2f * bell;
+                    float relief = MM2Layout.RidgeRelief * (MM2TerrNoise.Value(Mathf.Abs(x - MM2Layout.Centre) * 1.7f, 4.2f, 9031) - 0.5f) * 2f * bell;
                     // The ridge can only raise the natural surface, never lower it.
-                    if (bell > 0f) natural = Mathf.Max(natural, crest + MM2Layout.RidgeRise * bell + root);
+                    if (bell > 0f) natural = Mathf.Max(natural, crest + MM2Layout.RidgeRise * bell + relief);
                 }
                 float surface = Mathf.Min(natural, 12.5f);
                 // Structure earth is the height above ground, capped at 12.5 and never negative.
@@ -197,9 +197,9 @@ namespace Moonmail2
         public float Thickness(int i) => earth[i] + Block(i);
         public float BaseThickness(int i) { int c = column[i]; return earthBase[i] + (c < 0 ? 0f : rowsBase[c] * MM2Layout.CoverBlock); }
         public float At(float x)
-        { float p = Mathf.Clamp(x, 0f, 48f) / Step; int i = Mathf.Min(Mathf.FloorToInt(p), Samples - 2); return Mathf.Lerp(Thickness(i), Thickness(i + 1), p - i); }
+        { float p = Mathf.Clamp(x, 0f, MM2Terrain.Width) / Step; int i = Mathf.Min(Mathf.FloorToInt(p), Samples - 2); return Mathf.Lerp(Thickness(i), Thickness(i + 1), p - i); }
         public float BaseAt(float x)
-        { float p = Mathf.Clamp(x, 0f, 48f) / Step; int i = Mathf.Min(Mathf.FloorToInt(p), Samples - 2); return Mathf.Lerp(BaseThickness(i), BaseThickness(i + 1), p - i); }
+        { float p = Mathf.Clamp(x, 0f, MM2Terrain.Width) / Step; int i = Mathf.Min(Mathf.FloorToInt(p), Samples - 2); return Mathf.Lerp(BaseThickness(i), BaseThickness(i + 1), p - i); }
         public float WallMinX(int wall) => columnFirst[wall * MM2Layout.CoverColumnsPerWall] * Step;
         public float WallMaxX(int wall) => columnLast[wall * MM2Layout.CoverColumnsPerWall + MM2Layout.CoverColumnsPerWall - 1] * Step;
         /// <summary>
@@ -260,10 +260,10 @@ namespace Moonmail2
 
             for (int i = first; i <= last; i++)
             {
-                // Holds a column index, or -1 outside any column.
-                int row = s == null ? -1 : s.column[i];
-                float rock = row < 0 ? 0f : originalRows[row] * MM2Layout.CoverBlock;
-                float remainingRock = row < 0 ? 0f : s.rows[row] * MM2Layout.CoverBlock;
+                // Column index, or -1 outside any column.
+                int col = s == null ? -1 : s.column[i];
+                float rock = col < 0 ? 0f : originalRows[col] * MM2Layout.CoverBlock;
+                float remainingRock = col < 0 ? 0f : s.rows[col] * MM2Layout.CoverBlock;
                 float stale = s == null ? 0f : s.earth[i], oldGround = ground[i];
                 float fraction = (i * Step - point.x) / radius;
                 if (rock <= 0f && stale <= 0f)
@@ -277,7 +277,7 @@ namespace Moonmail2
                     // While any rock stands, nothing beneath is dug. Once the column is cleared,
                     // only the depth beyond the original rock height goes on. For 3.0 of rock and
                     // 3.5 requested, 0.5 remains.
-                    if (row >= 0) requested = remainingRock > 0f ? 0f : Mathf.Max(0f, requested - rock);
+                    if (col >= 0) requested = remainingRock > 0f ? 0f : Mathf.Max(0f, requested - rock);
                     // Structure earth is removed before the ground beneath it.
                     if (requested > 0f && s.earth[i] > 0f) { float e = Mathf.Min(s.earth[i], requested); s.earth[i] -= e; requested -= e; structureChanged = true; }
                     if (requested > 0f) ground[i] = Mathf.Min(ground[i], Mathf.Max(-4.5f, ground[i] - requested));
@@ -378,13 +378,13 @@ namespace Moonmail2
                 {
                     float z = DepthRows[row];
                     // UVs tile every 4.2 world units.
-                    m.V(new Vector3(xa, deck(xa, z) + ba, z), new Vector2(xa / 4.2f, z / 4.2f));
+                    m.V(new Vector3(xa, deck(xa, z) + ba, z), new Vector2(xa / MM2Terrain.SoilTextureSpan, z / MM2Terrain.SoilTextureSpan));
                 }
                 int farStart = m.vertices.Count;
                 for (int row = 0; row < rowCount; row++)
                 {
                     float z = DepthRows[row];
-                    m.V(new Vector3(xb, deck(xb, z) + bb, z), new Vector2(xb / 4.2f, z / 4.2f));
+                    m.V(new Vector3(xb, deck(xb, z) + bb, z), new Vector2(xb / MM2Terrain.SoilTextureSpan, z / MM2Terrain.SoilTextureSpan));
                 }
                 // Row 3 sits at depth 0.
                 m.laneTop[i] = m.vertices[nearStart + LaneRow].y;
@@ -400,7 +400,7 @@ namespace Moonmail2
                 float front = DepthRows[0];
                 // The foot hangs FootSink below the deck so the face meets the ground without a
                 // gap.
-                float footA = deck(xa, -1.2f) - FootSink, footB = deck(xb, -1.2f) - FootSink;
+                float footA = deck(xa, MM2Terrain.FrontZ) - FootSink, footB = deck(xb, MM2Terrain.FrontZ) - FootSink;
                 float earthA = deck(xa, front) + earth[i], earthB = deck(xb, front) + earth[i + 1];
                 // Inside one standing column, soil runs from the foot to the earth top, followed
                 // by one quad per cover row.
@@ -426,10 +426,10 @@ namespace Moonmail2
                 }
 
                 float back = DepthRows[rowCount - 1];
-                int a = m.V(new Vector3(xa, deck(xa, back) - FootSink, back), new Vector2(xa / 4.2f, 0f));
-                int b = m.V(new Vector3(xb, deck(xb, back) - FootSink, back), new Vector2(xb / 4.2f, 0f));
-                int cc = m.V(new Vector3(xb, deck(xb, back) + bb, back), new Vector2(xb / 4.2f, bb / 4.2f));
-                int d = m.V(new Vector3(xa, deck(xa, back) + ba, back), new Vector2(xa / 4.2f, ba / 4.2f));
+                int a = m.V(new Vector3(xa, deck(xa, back) - FootSink, back), new Vector2(xa / MM2Terrain.SoilTextureSpan, 0f));
+                int b = m.V(new Vector3(xb, deck(xb, back) - FootSink, back), new Vector2(xb / MM2Terrain.SoilTextureSpan, 0f));
+                int cc = m.V(new Vector3(xb, deck(xb, back) + bb, back), new Vector2(xb / MM2Terrain.SoilTextureSpan, bb / MM2Terrain.SoilTextureSpan));
+                int d = m.V(new Vector3(xa, deck(xa, back) + ba, back), new Vector2(xa / MM2Terrain.SoilTextureSpan, ba / MM2Terrain.SoilTextureSpan));
                 m.Quad(SubSoil, a, b, cc, d);
             }
             for (int side = 0; side < 2; side++)
@@ -438,9 +438,9 @@ namespace Moonmail2
                 if (!Drawn(i)) continue;
                 float x = i * Step, b = Thickness(i);
                 int ea = m.V(new Vector3(x, deck(x, DepthRows[0]) - FootSink, DepthRows[0]), Vector2.zero);
-                int eb = m.V(new Vector3(x, deck(x, DepthRows[0]) + b, DepthRows[0]), new Vector2(0f, b / 4.2f));
+                int eb = m.V(new Vector3(x, deck(x, DepthRows[0]) + b, DepthRows[0]), new Vector2(0f, b / MM2Terrain.SoilTextureSpan));
                 // 0.80 is the back depth row.
-                int ec = m.V(new Vector3(x, deck(x, .80f) + b, .80f), new Vector2(1f, b / 4.2f));
+                int ec = m.V(new Vector3(x, deck(x, .80f) + b, .80f), new Vector2(1f, b / MM2Terrain.SoilTextureSpan));
                 int ed = m.V(new Vector3(x, deck(x, .80f) - FootSink, .80f), new Vector2(1f, 0f));
                 if (side == 0) m.Quad(SubSoil, ea, eb, ec, ed);
                 else m.Quad(SubSoil, ea, ed, ec, eb);
@@ -453,7 +453,7 @@ namespace Moonmail2
             if (ta - ba <= Epsilon && tb - bb <= Epsilon) return;
             // Soil tiles every 4.2 units. Other materials tile 0.75 wide and 0.5 high, so one
             // cover block spans one tile vertically.
-            float ux = sub == 1 ? 4.2f : .75f, uy = sub == 1 ? 4.2f : .5f;
+            float ux = sub == 1 ? MM2Terrain.SoilTextureSpan : .75f, uy = sub == 1 ? MM2Terrain.SoilTextureSpan : .5f;
             int a = m.V(new Vector3(xa, ba, z), new Vector2(xa / ux, ba / uy));
             int b = m.V(new Vector3(xa, ta, z), new Vector2(xa / ux, ta / uy));
             int c = m.V(new Vector3(xb, tb, z), new Vector2(xb / ux, tb / uy));
