@@ -49,12 +49,12 @@ namespace Moonmail2
         public static float LastSafeLeft { get; private set; }
         public static float LastSafeRight { get; private set; }
         internal static void RecordCamera(
-            float study, float width, float sl, float sr)
+            float study, float width, float safeLeft, float safeRight)
         {
             LastCameraStudyWidth = study;
             LastCameraWidth = width;
-            LastSafeLeft = sl;
-            LastSafeRight = sr;
+            LastSafeLeft = safeLeft;
+            LastSafeRight = safeRight;
         }
 
         public static string Label(MM2LabOption o)
@@ -491,7 +491,7 @@ namespace Moonmail2
             // approved height profiles in Run.
             for (int column = 0; column < 48 * 8 + 1; column++)
             {
-                float x = column * 0.125f;
+                float x = column * MM2Terrain.Step;
                 float collision = T.HeightAt(x);
                 float render = T.StructureLaneTop(column);
                 // Wherever the structure has real thickness, something must be drawn. Wherever
@@ -516,7 +516,7 @@ namespace Moonmail2
             {
                 // Spawns must mirror about the arena centre of a 48-wide field. Example: 10 pairs
                 // with 38. The first TeamSize entries are side 0 and the next TeamSize are side 1.
-                Check(Mathf.Abs((xs[i] + xs[count + i]) - 48f) < 0.001f, label + ": mirrored spawns");
+                Check(Mathf.Abs((xs[i] + xs[count + i]) - MM2Terrain.Width) < 0.001f, label + ": mirrored spawns");
                 Check(Mathf.Abs(T.HeightAt(xs[i]) - T.HeightAt(xs[count + i])) < 0.001f,
                     label + ": equal spawn ground");
                 Check(Mathf.Abs(duel.CarrierPosition(i).y - T.HeightAt(duel.CarrierPosition(i).x)) < 0.001f,
@@ -557,7 +557,7 @@ namespace Moonmail2
                                 MM2Ballistics.Direction(angle, direction) * 1.25f;
                 flight = MM2Ballistics.Fly(start, MM2Ballistics.Launch(angle, power, direction),
                     0f, T.HeightAt, bodies,
-                    MM2Duel.HitRadius + 0.19411765f);
+                    MM2BodyGeometry.ExpandedRadius);
                 if (accept(flight)) return true;
             }
             angle = 0f;
@@ -615,15 +615,15 @@ namespace Moonmail2
             MM2ArenaCatalog.Bundle turquoise;
             string failure;
             Check(MM2ArenaCatalog.TryLoad("lunar-turquoise", out turquoise, out failure), "approved Turquoise profile");
-            for (int i = 0; i < 385; i++)
-                Check(Mathf.Abs(T.HeightAt(i * 0.125f) - turquoise.heights[i]) < 0.00001f,
+            for (int i = 0; i < MM2LayoutStructure.Samples; i++)
+                Check(Mathf.Abs(T.HeightAt(i * MM2Terrain.Step) - turquoise.heights[i]) < 0.00001f,
                     "Standard collision is the approved profile");
             yield return Capture(0);
 
             yield return StartOn("lunar-turquoise", MM2LayoutKind.CentralRidge, 2, 2);
             // Checks the ground under the ridge, not the ridge top, against the approved profile.
-            for (int i = 0; i < 385; i++)
-                Check(Mathf.Abs(T.GroundHeightAt(i * 0.125f) - turquoise.heights[i]) < 0.00001f,
+            for (int i = 0; i < MM2LayoutStructure.Samples; i++)
+                Check(Mathf.Abs(T.GroundHeightAt(i * MM2Terrain.Step) - turquoise.heights[i]) < 0.00001f,
                     "ridge sits on the untouched approved ground");
             // x = 24 is the arena centre, midway between the mirrored teams.
             result.ridgeCrest = T.HeightAt(24f);
@@ -658,8 +658,8 @@ namespace Moonmail2
             Spawns("cover");
             Agree("cover intact");
             int intactTriangles = T.StructureTriangleCount;
-            float[] intact = new float[385];
-            for (int i = 0; i < intact.Length; i++) intact[i] = T.HeightAt(i * 0.125f);
+            float[] intact = new float[MM2LayoutStructure.Samples];
+            for (int i = 0; i < intact.Length; i++) intact[i] = T.HeightAt(i * MM2Terrain.Step);
             // A copy, so the rematch comparison still holds if SpawnXs hands back the same array
             // object.
             float[] spawnXs = (float[])duel.SpawnXs.Clone();
@@ -696,13 +696,13 @@ namespace Moonmail2
             }
             Check(structure.Breached(0) && structure.Breached(1), "both barricades eventually breached without power retuning");
             for (int wall = 0; wall < 2; wall++)
-                for (int column = Mathf.CeilToInt(structure.WallLeft(wall) / 0.125f);
-                     column <= Mathf.FloorToInt(structure.WallRight(wall) / 0.125f); column++)
+                for (int column = Mathf.CeilToInt(structure.WallLeft(wall) / MM2Terrain.Step);
+                     column <= Mathf.FloorToInt(structure.WallRight(wall) / MM2Terrain.Step); column++)
                 {
-                    Check(Mathf.Abs(T.HeightAt(column * 0.125f) - T.GroundHeightAt(column * 0.125f)) < 0.00001f,
+                    Check(Mathf.Abs(T.HeightAt(column * MM2Terrain.Step) - T.GroundHeightAt(column * MM2Terrain.Step)) < 0.00001f,
                         "breach opens collision");
                     float render = T.StructureLaneTop(column);
-                    Check(float.IsNaN(render) || Mathf.Abs(render - T.GroundHeightAt(column * 0.125f)) < 0.001f,
+                    Check(float.IsNaN(render) || Mathf.Abs(render - T.GroundHeightAt(column * MM2Terrain.Step)) < 0.001f,
                         "breach opens the rendered route");
                 }
             Check(T.StructureTriangleCount < intactTriangles, "crate geometry actually removed");
@@ -720,7 +720,7 @@ namespace Moonmail2
             Check(T.Layout == MM2LayoutKind.BreakableCover && structure.WallRows(0) == 24 &&
                   structure.WallRows(1) == 24, "rematch restores every crate");
             for (int i = 0; i < intact.Length; i++)
-                Check(T.HeightAt(i * 0.125f) == intact[i], "rematch collision is exact");
+                Check(T.HeightAt(i * MM2Terrain.Step) == intact[i], "rematch collision is exact");
             for (int i = 0; i < spawnXs.Length; i++)
                 Check(duel.SpawnXs[i] == spawnXs[i] && duel.Health(i) == 100f,
                     "rematch spawns / HP exact");
@@ -733,8 +733,8 @@ namespace Moonmail2
             MM2ArenaCatalog.Bundle purple;
             Check(MM2ArenaCatalog.TryLoad("lunar-purple", out purple, out failure), "approved Purple profile");
             Check(T.Structure == null, "arena switch leaves no layout structure");
-            for (int i = 0; i < 385; i++)
-                Check(Mathf.Abs(T.HeightAt(i * 0.125f) - purple.heights[i]) < 0.00001f,
+            for (int i = 0; i < MM2LayoutStructure.Samples; i++)
+                Check(Mathf.Abs(T.HeightAt(i * MM2Terrain.Step) - purple.heights[i]) < 0.00001f,
                     "Standard Purple collision is the approved profile");
             yield return Capture(6);
         }
