@@ -128,7 +128,7 @@ namespace Moonmail2
                 // The fallback picks the first four available carriers in MM2Roster.All order, two
                 // per side, and fails with fewer than four.
                 Fallbacks.Add("StartLayoutTest missing: used OpenOnePlayer + StartCrewMatch");
-                if (!MM2ArenaSuiteProof.TrySplit(cell, out var tile,
+                if (!MM2ArenaSuiteProof.TrySplit(cell, out var arena,
                         out _, out var terrain)) return false;
                 m.OpenMain();
                 m.OpenOnePlayer();
@@ -137,7 +137,7 @@ namespace Moonmail2
                     if (m.CrewPicks.Available(k)) avail.Add(k);
                 return avail.Count >= 4 && m.StartCrewMatch(
                     new[] { avail[0], avail[1] }, new[] { avail[2], avail[3] },
-                    tile, terrain);
+                    arena, terrain);
             }
 
             public static bool Switch(MM2Menu m, MM2Duel d, MM2LabOption o)
@@ -263,7 +263,7 @@ namespace Moonmail2
         private IEnumerator StableHuman(float timeout)
         {
             // Starting from infinity means the first sampled frame never counts as unchanged.
-            var lp = Vector3.positiveInfinity; float ls = -1f;
+            var lastPos = Vector3.positiveInfinity; float lastSize = -1f;
             int stable = 0, frames = 0;
             yield return Wait(() =>
             {
@@ -271,10 +271,10 @@ namespace Moonmail2
                 // turn ending mid-wait cannot pass early.
                 if (!HumanReady) { stable = 0; return false; }
                 var c = duel.ArenaCamera;
-                bool same = (c.transform.position - lp).sqrMagnitude < 1e-10f
-                            && Mathf.Abs(c.orthographicSize - ls) < 1e-5f;
+                bool same = (c.transform.position - lastPos).sqrMagnitude < 1e-10f
+                            && Mathf.Abs(c.orthographicSize - lastSize) < 1e-5f;
                 stable = same ? stable + 1 : 0;
-                lp = c.transform.position; ls = c.orthographicSize;
+                lastPos = c.transform.position; lastSize = c.orthographicSize;
                 // Needs at least 12 sampled frames and 6 consecutive frames with an unchanged
                 // camera position and zoom.
                 return ++frames >= 12 && stable >= 6;
@@ -282,7 +282,7 @@ namespace Moonmail2
         }
 
         // ------------------------------------------------------------------
-        private static string aiEngineRoot()
+        private static string CaptureRoot()
         {
             var argv = MM2LaunchArgs.All;
             int i = Array.IndexOf(argv, "--mm2-capture-output");
@@ -460,9 +460,9 @@ namespace Moonmail2
         {
             // Hit capsule at scale s: a vertical segment above the feet
             // with a scaled radius plus a fixed margin.
-            radius = 0.7117647f * s + 0.19411765f;
-            return SegDist(p, feet + Vector2.up * 0.7117647f * s,
-                feet + Vector2.up * 1.4882352f * s);
+            radius = MM2BodyGeometry.BaseRadius * s + MM2BodyGeometry.ProjectilePadding;
+            return SegDist(p, feet + Vector2.up * MM2BodyGeometry.BaseRadius * s,
+                feet + Vector2.up * MM2BodyGeometry.BaseUpperY * s);
         }
 
         private static string RegistrationHash(MM2ArenaSuiteData.Registration d)
@@ -900,14 +900,13 @@ namespace Moonmail2
                         "baseline applied " + MM2Spacing.Active);
                 }
                 // Capsule hit area relative to the unscaled capsule.
-                float hitRatio = (MM2BodyGeometry.Radius*MM2BodyGeometry.Radius*Mathf.PI
+                r.hitAreaRatio = (MM2BodyGeometry.Radius*MM2BodyGeometry.Radius*Mathf.PI
                     + 2f * MM2BodyGeometry.Radius * (MM2BodyGeometry.UpperY - MM2BodyGeometry.Radius))
                     / 2.6968877f;
-                r.hitAreaRatio = hitRatio;
                 // Both shared capsule dimensions must equal their scale-1 values times the
                 // expected scale to 1e-5, not merely the lab's reported scale.
-                Need(Mathf.Abs(MM2BodyGeometry.Radius / 0.7117647f - expectScale) < 1e-5f
-                     && Mathf.Abs(MM2BodyGeometry.UpperY / 1.4882352f - expectScale) < 1e-5f,
+                Need(Mathf.Abs(MM2BodyGeometry.Radius / MM2BodyGeometry.BaseRadius - expectScale) < 1e-5f
+                     && Mathf.Abs(MM2BodyGeometry.UpperY / MM2BodyGeometry.BaseUpperY - expectScale) < 1e-5f,
                      "shared capsule dimensions must scale vs 1.0");
                 r.seed = duel.Seed; r.windLevel = duel.WindLevel;
                 r.matchId = duel.MatchId; r.turn = duel.TurnNumber;
@@ -936,8 +935,8 @@ namespace Moonmail2
                 left.Sort(); right.Sort(); right.Reverse();
                 // Each group's mean x and the midpoint between them. Example: left 10 and 12,
                 // right 40 and 42 give 11, 41, center 26 and sepM 30.
-                float lager = (left[0] + left[1]) / 2f, rager = (right[0] + right[1]) / 2f, center = (lager+rager)/2f;
-                r.sepM = rager - lager;
+                float leftMean = (left[0] + left[1]) / 2f, rightMean = (right[0] + right[1]) / 2f, center = (leftMean+rightMean)/2f;
+                r.sepM = rightMean - leftMean;
                 D0(cell, out r.baselineSeparationM);
                 // Indexing throws for an uncached cell; Try turns that into a layout failure.
                 r.d0M = legacyRawD0[cell];             // historical diagnostic
@@ -1019,8 +1018,8 @@ namespace Moonmail2
                 // 1.984), length about 2.736; at s = 1.3 the length is about 3.557. CrossChecks
                 // divides by the unscaled length to get the ratio.
                 float unclamped = r.scale * new Vector2(
-                    1f + 1.25f * Mathf.Cos(45f * Mathf.Deg2Rad),
-                    1.10f + 1.25f * Mathf.Sin(45f * Mathf.Deg2Rad)).magnitude;
+                    MM2BodyGeometry.BasePivotX + MM2BodyGeometry.BaseBarrel * Mathf.Cos(45f * Mathf.Deg2Rad),
+                    MM2BodyGeometry.BaseCenterY + MM2BodyGeometry.BaseBarrel * Mathf.Sin(45f * Mathf.Deg2Rad)).magnitude;
                 var vis = Api.VisibleMuzzle(duel);
                 r.visibleMuzzleErrM = Vector2.Distance(vis, mz);
                 // Below 98% of the expected reach (about 2.68 m at scale 1) the muzzle counts as
@@ -1274,8 +1273,8 @@ namespace Moonmail2
                         Add(c + " launcher unclamped", !cur.clampedMuzzle,
                             "tipErr=" + cur.visibleMuzzleErrM);
                         float unscaledReach = new Vector2(
-                            1f + 1.25f * Mathf.Cos(45f * Mathf.Deg2Rad),
-                            1.10f + 1.25f * Mathf.Sin(45f * Mathf.Deg2Rad)).magnitude;
+                            MM2BodyGeometry.BasePivotX + MM2BodyGeometry.BaseBarrel * Mathf.Cos(45f * Mathf.Deg2Rad),
+                            MM2BodyGeometry.BaseCenterY + MM2BodyGeometry.BaseBarrel * Mathf.Sin(45f * Mathf.Deg2Rad)).magnitude;
                         Add(c + " muzzle ratio vs scale1",
                             Mathf.Abs(cur.muzzleOffsetM / unscaledReach - expectRatio) <= 0.025f,
                             (cur.muzzleOffsetM / unscaledReach).ToString("0.000"));
@@ -1325,8 +1324,8 @@ namespace Moonmail2
             var opts = Api.Options;
 
             // (a) switch while a pull is HELD (never fired).
-            var fresh30b = Find(DefaultCell, 6);
-            var fresh20n = Find(DefaultCell, 1);
+            var fresh20Plus30 = Find(DefaultCell, 6);
+            var fresh10Plus10 = Find(DefaultCell, 1);
             var ht = new Row { option = "switch-held-pull", cell = DefaultCell };
             report.rows.Add(ht);
             if (Try(ht, "start", () =>
@@ -1362,18 +1361,18 @@ namespace Moonmail2
                         Need(scene.Suite.CellId == DefaultCell,
                              "cell changed on switch");
                         // Fresh-start determinism against the earlier job row.
-                        Need(duel.ShotsFired == 0 || (fresh30b != null
-                            && fresh30b.firstTurnComputer),
+                        Need(duel.ShotsFired == 0 || (fresh20Plus30 != null
+                            && fresh20Plus30.firstTurnComputer),
                             "stale shot count " + duel.ShotsFired);
-                        if (fresh30b != null)
+                        if (fresh20Plus30 != null)
                         {
-                            Need(duel.Seed == fresh30b.seed
-                                 && duel.WindLevel == fresh30b.windLevel,
+                            Need(duel.Seed == fresh20Plus30.seed
+                                 && duel.WindLevel == fresh20Plus30.windLevel,
                                  "seed/wind differ from a fresh start");
-                            Need(Mathf.Abs(duel.DragStrength - fresh30b.initialDragStrength)
+                            Need(Mathf.Abs(duel.DragStrength - fresh20Plus30.initialDragStrength)
                                  < 1e-4f, "aim strength carried over " + duel.DragStrength);
                             Need((duel.ArenaCamera.transform.position
-                                  - fresh30b.cameraPosition).magnitude < 1e-3f,
+                                  - fresh20Plus30.cameraPosition).magnitude < 1e-3f,
                                  "camera differs from a fresh start");
                         }
                     })) ht.pass = true;
@@ -1408,7 +1407,7 @@ namespace Moonmail2
                         Need(!timedOut, "no human turn after switch");
                         // Without an AI first turn, nothing may have fired
                         // into the new match.
-                        if (fresh20n == null || !fresh20n.firstTurnComputer)
+                        if (fresh10Plus10 == null || !fresh10Plus10.firstTurnComputer)
                             Need(duel.ShotsFired == 0 && duel.ImpactsResolved == 0,
                                  "stale projectile resolved: shots " + duel.ShotsFired
                                  + " impacts " + duel.ImpactsResolved);
@@ -1446,8 +1445,8 @@ namespace Moonmail2
                         Need(!timedOut, "no human turn after switch");
                         // Without an AI first turn at this cell, no shot
                         // may have fired into the new match.
-                        var c40 = Find(DefaultCell, 3);
-                        if (c40 == null || !c40.firstTurnComputer)
+                        var fresh10Plus30 = Find(DefaultCell, 3);
+                        if (fresh10Plus30 == null || !fresh10Plus30.firstTurnComputer)
                         {
                             Need(duel.ShotsFired == 0,
                                  "stale AI action fired into the new match");
@@ -1479,15 +1478,15 @@ namespace Moonmail2
                 // Ordinary route: a tile from the saved spacing bank.
                 var bankNow = MM2Spacing.Bank(savedSpacing);
                 int ti = Array.IndexOf(bankNow, DefaultCell);
-                string tile = ti >= 0 ? DefaultCell : bankNow[0];
-                r.cell = tile;
-                Need(MM2ArenaSuiteProof.TrySplit(tile, out var tn, out _, out var tt), "bad cell");
+                string cell = ti >= 0 ? DefaultCell : bankNow[0];
+                r.cell = cell;
+                Need(MM2ArenaSuiteProof.TrySplit(cell, out var arena, out _, out var terrain), "bad cell");
                 menu.OpenOnePlayer();
                 var avail = new List<CarrierKind>();
                 foreach (var k in MM2Roster.All)
                     if (menu.CrewPicks.Available(k)) avail.Add(k);
                 Need(avail.Count >= 4 && menu.StartCrewMatch(
-                        new[] { avail[0], avail[1] }, new[] { avail[2], avail[3] }, tn, tt),
+                        new[] { avail[0], avail[1] }, new[] { avail[2], avail[3] }, arena, terrain),
                     "ordinary crew match refused");
             })) yield break;
             yield return Wait(() => scene.Suite != null && duel.TurnNumber > 0 && Idle, 60f);
@@ -1523,7 +1522,7 @@ namespace Moonmail2
                 // An online load never applies the lab scale; an offline
                 // load of the lab cell does.
                 var labCell = MM2LayoutLab.Cell;
-                float laid = MM2LayoutLab.ScaleOf(MM2LayoutLab.Option);
+                float labScale = MM2LayoutLab.ScaleOf(MM2LayoutLab.Option);
                 // The online probe must stay unscaled and request Uniform30. The offline probe of
                 // the lab cell must return the lab scale, showing the probe itself can see the
                 // lab.
@@ -1533,11 +1532,11 @@ namespace Moonmail2
                      "online load applied lab scale " + networkL);
                 Need(Api.RequestedAfterLoad(true, labCell) == MM2SpacingOption.Uniform30,
                      "online load did not request the shared geometry");
-                Need(Mathf.Abs(offlineL - laid) < 1e-3f,
+                Need(Mathf.Abs(offlineL - labScale) < 1e-3f,
                      "control: offline lab load did not apply +30 (" + offlineL + ")");
                 // After both probes the live match must still report the lab scale, proving the
                 // probes reverted their loads.
-                Need(Mathf.Abs(Api.CarrierScale - laid) < 1e-3f,
+                Need(Mathf.Abs(Api.CarrierScale - labScale) < 1e-3f,
                      "probe did not revert the loaded match scale");
                 Api.Exit(menu);
                 Need(!Api.Active && Mathf.Abs(Api.CarrierScale - 1f) < 1e-4f,
