@@ -195,7 +195,7 @@ namespace Moonmail2
             hit = -2;
             float best = float.PositiveInfinity;
             // An opponent hit outranks any near miss; a self hit never counts.
-            float truth = duel.CarrierPosition(target).x;
+            float targetX = duel.CarrierPosition(target).x;
             Vector3 carrier = duel.CarrierPosition(shooter);
             int signX = duel.CarrierPosition(target).x >= carrier.x ? 1 : -1;
             Func<float, float> height = scene.Terrain.HeightAt;
@@ -218,7 +218,7 @@ namespace Moonmail2
                     // least 0.5, so it can never beat an opponent hit.
                     float distance = victim == target
                         ? 0f
-                        : Mathf.Abs(point.x - truth) + 0.5f;
+                        : Mathf.Abs(point.x - targetX) + 0.5f;
                     if (distance < best)
                     {
                         best = distance;
@@ -244,25 +244,25 @@ namespace Moonmail2
             point = Vector2.zero;
             player = -1;
             const float step = 1f / 120f;
-            for (float time = 0f; time < 12f; time += step)
+            for (float time = 0f; time < MM2Ballistics.MaxFlightSeconds; time += step)
             {
                 Vector2 start = MM2Ballistics.Position(origin, velocity, time);
                 Vector2 end = MM2Ballistics.Position(origin, velocity, time + step);
                 // 2 is a sentinel beyond the segment parameter range [0,1]. Impacts are fractions
                 // along start to end.
                 float first = 2f;
-                if (MM2Ballistics.SweepTerrain(start, end, height, out float impact))
-                    first = impact;
+                if (MM2Ballistics.SweepTerrain(start, end, height, out float fraction))
+                    first = fraction;
                 int victim = -1;
                 for (int body = 0; body < 2; body++)
                 {
-                    if (!MM2BodyGeometry.Sweep(start, end, duel.CarrierPosition(body), out impact))
+                    if (!MM2BodyGeometry.Sweep(start, end, duel.CarrierPosition(body), out fraction))
                         continue;
                     // A body takes precedence over terrain only if it is struck earlier along the
                     // same segment.
-                    if (impact < first)
+                    if (fraction < first)
                     {
-                        first = impact;
+                        first = fraction;
                         victim = body;
                     }
                 }
@@ -274,7 +274,7 @@ namespace Moonmail2
                 }
                 // Leaving x -2 to 50 or dropping below y -8 counts as a miss. Otherwise the search
                 // gives up after 12 s, which is 1440 steps at 120 Hz.
-                if (end.x < -2f || end.x > 50f || end.y < -8f)
+                if (end.x < -MM2Ballistics.MissMargin || end.x > MM2Ballistics.LegacyMissMaxX || end.y < MM2Ballistics.LegacyMissMinY)
                     return false;
             }
             return false;
@@ -473,7 +473,7 @@ namespace Moonmail2
             var fwd = cam.transform.forward;
             // Extends from the bottom-centre viewport point to depth -1.2. The clamp avoids
             // dividing by zero and assumes the camera looks toward +z.
-            float lowestFaceY = bottom.y + (-1.2f - bottom.z) * fwd.y / Mathf.Max(0.0001f, fwd.z);
+            float lowestFaceY = bottom.y + (OraclePaintPlaneZ - bottom.z) * fwd.y / Mathf.Max(0.0001f, fwd.z);
             var presentation = scene.GetComponent<MM2Presentation>();
             bool pass = reasons.Count == 0;
             checks++;
@@ -506,7 +506,7 @@ namespace Moonmail2
         // lift of the base profile, is no longer negative.
         static float ProjectedFloorY(MM2Terrain terrain)
         {
-            var profile = new float[385];
+            var profile = new float[MM2LayoutStructure.Samples];
             for (int i = 0; i < profile.Length; i++) profile[i] = terrain.BaseHeightAt(i / 8f);
             float settled = MM2TurquoiseComposition.RestLift(profile);
             float low = OracleFloorBottom, high = OracleFloorBottom + OracleFloorSpan;
