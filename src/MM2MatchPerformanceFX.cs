@@ -129,7 +129,7 @@ namespace Moonmail2 {
 
     public static float RouteReveal(float t, bool reduced) {
       if (reduced) return t >= RouteStart ? 1f : 0f;
-      return Smooth(RouteStart, 1.05f, t);
+      return Smooth(RouteStart, RouteStart + RouteTravel, t);
     }
 
     public static float RouteAlpha(float t) {
