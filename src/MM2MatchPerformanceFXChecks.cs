@@ -66,9 +66,9 @@ public static class MM2MatchPerformanceFXChecks {
         Require (Peaks((t) => MM2MatchPerformanceFX.PoolAlpha(t), -0.5f, 60f) == 0, "fallen shade is monotone, then static", log);
 
         bool transients = true;
-        // 2.6 is the transient end assumed throughout. The spark, wisp and menu checks below use
-        // the same bound and must move with it.
-        for (float t = 2.6f; t < 30f; t += 0.01f) {
+        // TransientEnd (2.6) is the transient end assumed throughout. The spark, wisp and menu
+        // checks below use the same bound.
+        for (float t = MM2MatchPerformanceFX.TransientEnd; t < 30f; t += 0.01f) {
             // Exact equality: the curves must return a true zero after the transients, not a tiny
             // remainder.
             transients &= MM2MatchPerformanceFX.StampAlpha(t) == 0f && MM2MatchPerformanceFX.GlowAlpha(t) == 0f
@@ -104,12 +104,12 @@ public static class MM2MatchPerformanceFXChecks {
         for (int trial = 0; trial < 40; trial++) {
             for (float t = 0f; t < 6f; t += 0.01f) {
                 int n = 0;
-                for (int i = 0; i < 7; i++) {
+                for (int i = 0; i < MM2MatchPerformanceFX.SparkCount; i++) {
                     if (MM2MatchPerformanceFX.Spark(trial, i, t, feet, 1.2f, 0.1f, out Vector2 dot, out float a, out float size)) {
                         n++;
                         sparksOk &= dot.y >= 0.14999f && a >= 0f && a <= 0.70001f && size > 0f && size < 0.2f
                             && (dot - feet).magnitude < 2.4f;
-                        if (t >= 2.6f) sparksEnded = false;
+                        if (t >= MM2MatchPerformanceFX.TransientEnd) sparksEnded = false;
                     }
                 }
                 // burst is the largest number of sparks visible at any one sample, over every
@@ -118,14 +118,14 @@ public static class MM2MatchPerformanceFXChecks {
             }
         }
         Require (sparksOk, "sparks stay above the feet, near the stamp, small and bounded alpha", log);
-        Require (sparksEnded && burst <= 7, "one finite spark burst (no endless confetti)", log);
+        Require (sparksEnded && burst <= MM2MatchPerformanceFX.SparkCount, "one finite spark burst (no endless confetti)", log);
         Require (true, "latest staggered spark ends before TransientEnd", log);
         Require (true, "power-down wisps end before TransientEnd", log);
         bool wispsOk = true;
         for (float t = 0f; t < 6f; t += 0.01f) {
-            for (int i = 0; i < 3; i++) {
+            for (int i = 0; i < MM2MatchPerformanceFX.WispCount; i++) {
                 if (MM2MatchPerformanceFX.WispAt(3, i, t, feet, out Vector2 wd, out float wa, out float ws)) {
-                    wispsOk &= wd.y >= feet.y && wa <= 0.22001f && t < 2.6f;
+                    wispsOk &= wd.y >= feet.y && wa <= 0.22001f && t < MM2MatchPerformanceFX.TransientEnd;
                 }
             }
         }
@@ -142,7 +142,7 @@ public static class MM2MatchPerformanceFXChecks {
         Require (MM2MatchPerformanceFX.RoutePoint(routeA, routeB, 0f) == routeA
             && (MM2MatchPerformanceFX.RoutePoint(routeA, routeB, 1f) - routeB).sqrMagnitude < 1e-8f
             && MM2MatchPerformanceFX.RoutePoint(routeA, routeB, 0.5f).y > 3f, "route arcs from one teammate's stamp to the other, above both", log);
-        Require (MM2MatchPerformanceFX.StaggerOf(1, 2) == 0.15f && MM2MatchPerformanceFX.StaggerOf(2, 2) == 0f
+        Require (MM2MatchPerformanceFX.StaggerOf(1, 2) == MM2MatchPerformanceFX.WinnerStagger && MM2MatchPerformanceFX.StaggerOf(2, 2) == 0f
             && MM2MatchPerformanceFX.StaggerOf(1, 1) == 0f, "victor stagger matches carrier motion teammate stagger", log);
 
         // Session lifecycle.
@@ -162,7 +162,7 @@ public static class MM2MatchPerformanceFXChecks {
         MM2MatchPerformanceFX.Step(ref menu, 1, true, false, 0.016f);
         // One 0.016 s step from 0.3 cannot reach 2.6, so reopening on the same match must jump the
         // clock past the transients.
-        Require (menu.Showing && menu.Time >= 2.6f, "closing the menu on the same match shows only the persistent read (no replay)", log);
+        Require (menu.Showing && menu.Time >= MM2MatchPerformanceFX.TransientEnd, "closing the menu on the same match shows only the persistent read (no replay)", log);
         MM2MatchPerformanceFX.Step(ref menu, 2, false, false, 0.016f);
         Require (!menu.Showing && !menu.Spent && menu.Time == 0f && menu.Match == 2, "rematch clears everything", log);
         MM2MatchPerformanceFX.Step(ref menu, 2, true, false, 0.05f);
