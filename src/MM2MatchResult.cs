@@ -51,11 +51,11 @@ namespace Moonmail2 {
             r.Rematch = online ? MM2RematchMode.NewOnlineRoom : MM2RematchMode.SameArena;
             // The offline label is empty, which is why the offline draw line below is built
             // without the trailing space.
-            string labels = online ? "Any player can start a rematch." : "";
+            string rematchHint = online ? "Any player can start a rematch." : "";
             if (r.WinningSide < 0) {
                 r.Kind = MM2ResultKind.Draw;
                 r.Headline = "DRAW";
-                r.Detail = online ? "Both crews went down together. " + labels
+                r.Detail = online ? "Both crews went down together. " + rematchHint
                     : "Both crews went down together.";
                 // Online draws keep the network slot as given, even an invalid one. Solo is side
                 // 0, and a one-machine duel has no local side (-1).
@@ -70,7 +70,7 @@ namespace Moonmail2 {
                 bool mine = winner == networkLocalSide;
                 r.Kind = mine ? MM2ResultKind.Win : MM2ResultKind.Lose;
                 r.Headline = mine ? "YOU WIN!" : "YOU LOSE";
-                r.Detail = (mine ? "Your crew delivered the route. " : "Your opponent took the route. ") + labels;
+                r.Detail = (mine ? "Your crew delivered the route. " : "Your opponent took the route. ") + rematchHint;
                 return r;
             }
             if (r.Solo) {
@@ -86,7 +86,7 @@ namespace Moonmail2 {
             r.Headline = "PLAYER " + (winner + 1) + " WINS!";
             // winner + 1 names the winner and 2 - winner the loser. Winner 0 gives "PLAYER 1
             // WINS!" and "Well played, Player 2."
-            r.Detail = "Well played, Player " + (2 - winner) + "." + (online ? " " + labels : "");
+            r.Detail = "Well played, Player " + (2 - winner) + "." + (online ? " " + rematchHint : "");
             return r;
         }
 
@@ -186,13 +186,13 @@ namespace Moonmail2 {
                 Vector4 variant = Variants[v];
                 // A required detail line rules out the no-detail variants.
                 if (variant.w > 0f && detailRequired) continue;
-                MM2ResultLayout basedSized = Base(world, headline, measure100, variant.x, variant.y > 0f, variant.z > 0f, variant.w > 0f);
+                MM2ResultLayout sized = Base(world, headline, measure100, variant.x, variant.y > 0f, variant.z > 0f, variant.w > 0f);
                 // A measured headline width is scaled with the variant; 0 makes Score fall back to
                 // 80% of the band.
                 float lineWidth = headlineWidth > 0f ? headlineWidth * variant.x : 0f;
                 // neededDy is the shift that puts the block's top 4 units inside the world. It is
                 // negative when the block sits lower, so k = 0 can move it up.
-                float neededDy = world.yMin + 4f - basedSized.Block.yMin;
+                float neededDy = world.yMin + 4f - sized.Block.yMin;
                 float range = world.height * 0.1f;
                 // With height 600 the range is 60 and a step is 6. For neededDy = -100, maxPush is
                 // ceil(160 / 6) = 27, and the last shift is capped at 60.
@@ -200,13 +200,13 @@ namespace Moonmail2 {
                 for (int k = -1; k <= maxPush; k++) {
                     float dy = k < 0 ? 0f : Mathf.Min(range, neededDy + k * world.height * 0.01f);
                     MM2ResultLayout l;
-                    l = Shift(basedSized, dy, world, out float applied);
+                    l = Shift(sized, dy, world, out float applied);
                     // Dropping clamped shifts keeps the |dy| tie-break equal to the shift actually
                     // applied.
                     if (Mathf.Abs(applied - dy) > 0.5f) continue; // the shift was clamped at this size
-                    bool bottom = ButtonsClear(l, avoid, weight, avoidCount, clearance);
+                    bool buttonsClear = ButtonsClear(l, avoid, weight, avoidCount, clearance);
                     float score = Score(l, avoid, weight, avoidCount, lineWidth, world)
-                        + (bottom ? 0f : 1e7f) + v * VariantCost + Mathf.Abs(dy) * 0.01f;
+                        + (buttonsClear ? 0f : 1e7f) + v * VariantCost + Mathf.Abs(dy) * 0.01f;
                     // A strict comparison keeps the earlier variant or smaller shift on equal
                     // scores.
                     if (score < bestScore) { bestScore = score; best = l; }
@@ -278,13 +278,13 @@ namespace Moonmail2 {
                 hw, l.Headline.height * 0.8f);
             // The detail text is assumed to fill the central 60% of its band.
             Rect detailGlyphs = new Rect(l.Detail.center.x - l.Detail.width * 0.3f, l.Detail.y, l.Detail.width * 0.6f, l.Detail.height);
-            Rect buttonsClear = new Rect(l.Rematch.x, l.Rematch.y, l.Rematch.width, l.Rematch.height + 6f);
+            Rect rematchClear = new Rect(l.Rematch.x, l.Rematch.y, l.Rematch.width, l.Rematch.height + 6f);
             Rect menuClear = new Rect(l.Menu.x, l.Menu.y, l.Menu.width, l.Menu.height + 6f);
             float score = 0f;
             for (int i = 0; i < count && i < avoid.Length; i++) {
                 float w = weight != null && i < weight.Length ? weight[i] : 1f;
                 score += w * (Overlap(headlineGlyphs, avoid[i]) + Overlap(detailGlyphs, avoid[i])
-                    + 3f * (Overlap(buttonsClear, avoid[i]) + Overlap(menuClear, avoid[i])));
+                    + 3f * (Overlap(rematchClear, avoid[i]) + Overlap(menuClear, avoid[i])));
             }
             return score;
         }
@@ -341,16 +341,16 @@ namespace Moonmail2 {
             float gap = Mathf.Clamp(sw * 0.03f, 16f, 40f);
             float head = l.HeadlineSize * (l.HeadlineLines == 1 ? 1.08f : 2.02f);
             float detailH = noDetail ? 0f : l.DetailSize * 1.5f;
-            float detail = noDetail ? 0f : sh * 0.01f;
+            float detailGap = noDetail ? 0f : sh * 0.01f;
             float between = sh * (compact ? 0.03f : 0.06f);
             l.ShowDetail = !noDetail;
-            float block = head + detail + detailH + between + buttonH + 6f;
+            float block = head + detailGap + detailH + between + buttonH + 6f;
             // The block is centered, raised by 2% of the height, and kept 8 units inside the top.
             // That is stricter than the 4 units Shift allows.
             float by = world.center.y - block * 0.5f - sh * 0.02f;
             by = Mathf.Max(world.yMin + 8f, by);
             l.Headline = new Rect(world.xMin, by, sw, head);
-            l.Detail = new Rect(world.xMin + sw * 0.1f, l.Headline.yMax + detail, sw * 0.8f, detailH);
+            l.Detail = new Rect(world.xMin + sw * 0.1f, l.Headline.yMax + detailGap, sw * 0.8f, detailH);
             float row = l.Detail.yMax + between;
             float leftX = world.center.x - buttonW - gap * 0.5f;
             l.Rematch = new Rect(leftX, row, buttonW, buttonH);
