@@ -103,8 +103,7 @@ namespace Moonmail2
         public void OpenArenas()
         {
             for (int i = 0; i < MM2ArenaCatalog.PublicIds.Length; i++) {
-                MM2ArenaCatalog.Bundle bundle;
-                arenaAvailable[i] = MM2ArenaCatalog.TryLoad(MM2ArenaCatalog.PublicIds[i], out bundle, out arenaReasons[i]);
+                arenaAvailable[i] = MM2ArenaCatalog.TryLoad(MM2ArenaCatalog.PublicIds[i], out _, out arenaReasons[i]);
                 if (arenaAvailable[i] && !MM2TerrainSelection.Offered(MM2ArenaCatalog.PublicIds[i], SelectedTerrain)) {
                     arenaAvailable[i] = false;
                     // Terrain filtering can mark a loadable arena unavailable. The trailing period
@@ -519,8 +518,7 @@ namespace Moonmail2
                     var trials = MM2TerrainSelection.PublicKinds;
                     var visible = Array.FindAll(trials, k => MM2TerrainSelection.PairAllowed(arenaId, k));
                     var intro = new Rect(42, 108, w - 84, 66);
-                    var count = visible.Length;
-                    GUI.Label(intro, count + " approved layouts for "
+                    GUI.Label(intro, visible.Length + " approved layouts for "
                         + MM2ArenaCatalog.Label(arenaId) + ".\nChoose terrain, then teams.", body);
                     trials = visible;
                     terrainScroll = GUI.BeginScrollView(new Rect(30, 192, w - 60, h - 310), terrainScroll,
@@ -879,9 +877,9 @@ namespace Moonmail2
             var oldSolo = duel.Solo;
             var oldTeamSize = duel.TeamSize;
             var oldHumans = duel.HumanCount;
-            var oldPeople = Mode37 == PlayMode37.Solo ? 1 : 2;
+            var people = Mode37 == PlayMode37.Solo ? 1 : 2;
             // People comes from the mode: 1 for solo, 2 otherwise.
-            ConfigureMatch(2, oldPeople);
+            ConfigureMatch(2, people);
             scene.SelectedArenaId = arena;
             scene.SelectedTerrain = terrain;
             duel.SetSolo(SoloMode);
@@ -1403,7 +1401,7 @@ namespace Moonmail2
             {
                 var rect = new Rect(left, top + slot * (slotHeight + 20f), slotWidth, slotHeight);
                 var filled = slot < crew.Length;
-                MM2Menu56Art.Surface(rect, 22f, filled ? CrewAdvanceSeconds : .6f);
+                MM2Menu56Art.Surface(rect, 22f, filled ? .9f : .6f);
                 if (filled) MM2Menu37Art.Round(rect, MM2Menu37Art.Orange, 22f, 4f);
 
                 var circle = new Rect(rect.x + 16, rect.y + 16, 52, 52);
@@ -1439,9 +1437,9 @@ namespace Moonmail2
             foreach (var kind in MM2Roster.Selectable)
             {
                 var number = (int)kind;
-                var visible = shown++;
-                var rect = new Rect(rosterLeft + visible % 3 * (cellWidth + gutter),
-                    rosterTop + visible / 3 * (cellHeight + gutter), cellWidth, cellHeight);
+                var index = shown++;
+                var rect = new Rect(rosterLeft + index % 3 * (cellWidth + gutter),
+                    rosterTop + index / 3 * (cellHeight + gutter), cellWidth, cellHeight);
                 crewRects[number] = rect;
                 var slot = CrewPicks.SlotOf(CrewSide, kind);
                 var ready = available[number];
@@ -1525,7 +1523,7 @@ namespace Moonmail2
                         : "Sending your crew";
             var banner = new Rect(stage.x + 20, stage.center.y - 70,
                 stage.width - 40, 140);
-            MM2Menu56Art.Surface(banner, 26, CrewAdvanceSeconds);
+            MM2Menu56Art.Surface(banner, 26, .9f);
             MM2Menu37Art.Label(new Rect(banner.x, banner.y + 16, banner.width, 64),
                 "Crew ready", MM2Menu37Art.Text(50, TextAnchor.MiddleCenter, false), MM2Menu37Art.Cream);
             MM2Menu37Art.Label(new Rect(banner.x, banner.y + 80, banner.width, 40),
@@ -1894,48 +1892,48 @@ namespace Moonmail2
             var right = left + leftLabel;
             var width = Mathf.Min(1180f, w - right - 80f);
             var row = 90f;
-            var step = 160f;
+            var rowTop = 160f;
             var gap = 18f;
             var muted = new Color(MM2Menu37Art.Cream.r, MM2Menu37Art.Cream.g, MM2Menu37Art.Cream.b, .82f);
             // Row 1 — mode.
-            MM2Menu37Art.Label(new Rect(left, step, leftLabel, row), "Mode", MM2Menu37Art.Text(36, TextAnchor.MiddleLeft, false), MM2Menu37Art.Cream);
+            MM2Menu37Art.Label(new Rect(left, rowTop, leftLabel, row), "Mode", MM2Menu37Art.Text(36, TextAnchor.MiddleLeft, false), MM2Menu37Art.Cream);
             {
                 var halfWidth = Mathf.Min(360, (width - 20) * .5f);
-                if (MM2Menu56Art.Button(new Rect(right, step, halfWidth, row),
+                if (MM2Menu56Art.Button(new Rect(right, rowTop, halfWidth, row),
                     "Single Player", 32, MM2Menu56Art.Tone.Quiet, false, true, LayoutTestSolo))
                     LayoutTestSolo = true;
-                if (MM2Menu56Art.Button(new Rect(right + halfWidth + 20, step, halfWidth, row),
+                if (MM2Menu56Art.Button(new Rect(right + halfWidth + 20, rowTop, halfWidth, row),
                     "Pass and Play", 32, MM2Menu56Art.Tone.Quiet, false, true, !LayoutTestSolo))
                     LayoutTestSolo = false;
             }
-            step += row + gap;
+            rowTop += row + gap;
             // Row 2 — arena × terrain scenes.
-            MM2Menu37Art.Label(new Rect(left, step, leftLabel, row), "Scene", MM2Menu37Art.Text(36, TextAnchor.MiddleLeft, false), MM2Menu37Art.Cream);
+            MM2Menu37Art.Label(new Rect(left, rowTop, leftLabel, row), "Scene", MM2Menu37Art.Text(36, TextAnchor.MiddleLeft, false), MM2Menu37Art.Cream);
             var cellCount = MM2LayoutLab.Cells.Length;
             var margin = 16;
             var cellWidth = (width - (cellCount - 1) * margin) / cellCount;
             for (var i = 0; i < cellCount; i++)
             {
                 var cell = MM2LayoutLab.Cells[i];
-                if (MM2Menu56Art.Button(new Rect(right + i * (cellWidth + margin), step, cellWidth, row),
+                if (MM2Menu56Art.Button(new Rect(right + i * (cellWidth + margin), rowTop, cellWidth, row),
                     MM2LayoutLab.CellLabel(cell).Replace("Turquoise Quarry · ", "Turquoise · ").Replace("Silica Works · ", "Silica · "),
                     26, MM2Menu56Art.Tone.Quiet, false, true, cell == labCellPick))
                     labCellPick = cell;
             }
-            step += row + gap;
+            rowTop += row + gap;
             // Carrier spacing: Original beside two rows of three steps each.
             var leftWidth = Mathf.Min(210f, width * .23f);
             var optionLeft = right + leftWidth + 20;
             var optionWidth = width - leftWidth - 20;
-            MM2Menu37Art.Label(new Rect(left, step, leftLabel, row), "Carriers", MM2Menu37Art.Text(36, TextAnchor.MiddleLeft, false), MM2Menu37Art.Cream);
-            if (MM2Menu56Art.Button(new Rect(right, step, leftWidth, row * 2 + 12),
+            MM2Menu37Art.Label(new Rect(left, rowTop, leftLabel, row), "Carriers", MM2Menu37Art.Text(36, TextAnchor.MiddleLeft, false), MM2Menu37Art.Cream);
+            if (MM2Menu56Art.Button(new Rect(right, rowTop, leftWidth, row * 2 + 12),
                 "Original", 30, MM2Menu56Art.Tone.Quiet, false, true,
                 labPick == MM2LabOption.Baseline61)) labPick = MM2LabOption.Baseline61;
             const float labelWidth = 180;
             var optionWidthButton = (optionWidth - labelWidth - 24f) / 3f;
             for (var page = 0; page < 2; page++)
             {
-                var y = step + page * (row + 12f);
+                var y = rowTop + page * (row + 12f);
                 MM2Menu37Art.Label(new Rect(optionLeft, y, labelWidth, row),
                     page == 0 ? "10% closer" : "20% closer",
                     MM2Menu37Art.Text(26, TextAnchor.MiddleLeft, false), MM2Menu37Art.Cream);
@@ -1950,12 +1948,12 @@ namespace Moonmail2
                         option == labPick)) labPick = option;
                 }
             }
-            step += 2f * row + 12f;
-            MM2Menu37Art.Label(new Rect(right, step + 8, width, 34),
+            rowTop += 2f * row + 12f;
+            MM2Menu37Art.Label(new Rect(right, rowTop + 8, width, 34),
                 MM2LayoutLab.Label(labPick) + ": " + MM2LayoutLab.Meaning(labPick),
                 MM2Menu37Art.Text(22, TextAnchor.UpperLeft, true), muted);
             // Clamped so the Start button never sits below h - 112.
-            var start = new Rect(right, Mathf.Min(h - 112f, step + 52), Mathf.Min(420f, width), 92f);
+            var start = new Rect(right, Mathf.Min(h - 112f, rowTop + 52), Mathf.Min(420f, width), 92f);
             if (MM2Menu56Art.Button(start, "Start Layout Test", 36,
                 MM2Menu56Art.Tone.Cream)) StartLayoutTest();
             var hint = right + start.width + 24f;
