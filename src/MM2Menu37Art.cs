@@ -197,16 +197,16 @@ namespace Moonmail2 {
             // own entry.
             long key = ((long)width << 32) | (uint)height;
             if (stamps.TryGetValue(key, out Texture2D stamp) && stamp != null) return stamp;
-            // The bite radius is measured in supersampled pixels, so 9.2 is 4.6 output pixels, the
-            // same value as Bite. The pitch is applied to the output width.
+            // The bite radius is measured in supersampled pixels, so it is Bite times ss: 4.6
+            // output pixels become 9.2. The pitch is applied to the output width.
             const int ss = 2;
             int w = width * ss, h = height * ss;
-            const float pitch = 15f, bite = 9.2f;
+            const float bite = Bite * ss;
             // For example, width 100 gives round(6.67) = 7 bites across. The supersampled width is
             // 200, so cellX is about 28.57, and bite centres include both corners.
-            int dunes = Mathf.Max(2, Mathf.RoundToInt(width / pitch));
-            int duneRows = Mathf.Max(2, Mathf.RoundToInt(height / pitch));
-            float cellX = (float)w / dunes, cellY = (float)h / duneRows;
+            int bitesX = Mathf.Max(2, Mathf.RoundToInt(width / Pitch));
+            int bitesY = Mathf.Max(2, Mathf.RoundToInt(height / Pitch));
+            float cellX = (float)w / bitesX, cellY = (float)h / bitesY;
             Color32[] pixels = new Color32[w * h];
             for (int y = 0; y < h; y++) for (int x = 0; x < w; x++) {
                 float cx = x + .5f, cy = y + .5f;
