@@ -156,11 +156,11 @@ namespace Moonmail2
             // dividing by zero.
             clone.transform.localScale = prefab.transform.localScale * (carrierHeight / Mathf.Max(.01f, before.size.y));
             before = Encapsulate(cloneRenderers);
-            var local = turntable.transform.position;
+            var turntablePos = turntable.transform.position;
             // Bounds are measured again after scaling, then the clone is shifted so its bounds are
             // centred over the turntable axis and its lowest point rests at the turntable's
             // height.
-            clone.transform.position += new Vector3(local.x - before.center.x, local.y - before.min.y, local.z - before.center.z);
+            clone.transform.position += new Vector3(turntablePos.x - before.center.x, turntablePos.y - before.min.y, turntablePos.z - before.center.z);
             modelBounds = LocalBounds(cloneRenderers, turntable.transform);
             orbitRadius = MeshOrbitRadius(cloneRenderers, turntable.transform);
             // Renderers stay disabled except between BeginPreviewRender and EndPreviewRender, so
@@ -227,8 +227,8 @@ namespace Moonmail2
                     requestedWidth = Mathf.RoundToInt(rect.width * guiScale);
                     requestedHeight = Mathf.RoundToInt(rect.height * guiScale);
                     EnsureTarget(requestedWidth, requestedHeight);
-                    float objectView = rect.width / rect.height;
-                    if (Mathf.Abs(objectView - aspect) > .001f) { aspect = objectView; Frame(); }
+                    float viewAspect = rect.width / rect.height;
+                    if (Mathf.Abs(viewAspect - aspect) > .001f) { aspect = viewAspect; Frame(); }
                     if (target) GUI.DrawTexture(rect, target, ScaleMode.StretchToFill);
                     break;
             }
@@ -395,7 +395,7 @@ namespace Moonmail2
             float height = Mathf.Max(modelBounds.max.y, .1f) - low;
             // Adds 2·horizontal·sin 7° for the camera pitch, which brings the footprint's depth
             // into view; horizontal 1 adds about .24.
-            float distance = FitDistance(horizontal, height + horizontal * Mathf.Sin(7f * Mathf.Deg2Rad) * 2f, aspect, FieldOfView, FrameFill);
+            float distance = FitDistance(horizontal, height + horizontal * Mathf.Sin(CameraPitch * Mathf.Deg2Rad) * 2f, aspect, FieldOfView, FrameFill);
             var subject = Origin + Vector3.up * (low + height * .5f);
             var rotation = Quaternion.Euler(CameraPitch, 0f, 0f);
             previewCamera.transform.SetPositionAndRotation(subject - rotation * Vector3.forward * distance, rotation);
