@@ -80,10 +80,10 @@ namespace Moonmail2
         {
             started = Time.realtimeSinceStartup;
             var arguments = Environment.GetCommandLineArgs();
-            int proof = Array.IndexOf(arguments, "--proof-output");
+            int outputIndex = Array.IndexOf(arguments, "--proof-output");
             // When the flag is the last argument or is missing, output goes to MenuProof under
             // persistentDataPath.
-            folder = proof >= 0 && proof + 1 < arguments.Length ? arguments[proof + 1] : Path.Combine(Application.persistentDataPath, "MenuProof");
+            folder = outputIndex >= 0 && outputIndex + 1 < arguments.Length ? arguments[outputIndex + 1] : Path.Combine(Application.persistentDataPath, "MenuProof");
             Directory.CreateDirectory(folder);
             yield return null;
             yield return null;
@@ -268,11 +268,11 @@ namespace Moonmail2
                 Vector3 origin = duel.CarrierPosition(0); duel.MoveActive(.35f); evidence.moved = Vector3.Distance(origin, duel.CarrierPosition(0)) > .1f;
                 yield return Capture("carrier-" + kind); duel.SetAim(80f, 100f);
                 // Camera lift is measured from the position just before firing.
-                var base0 = scene.SceneCamera.transform.position; evidence.fired = duel.Fire();
+                var cameraStart = scene.SceneCamera.transform.position; evidence.fired = duel.Fire();
                 float deadline = Time.realtimeSinceStartup + 12f;
                 while ((duel.IsFlying || duel.Phase == "Settling") && Time.realtimeSinceStartup < deadline)
                 {
-                    evidence.maximumCameraLift = Mathf.Max(evidence.maximumCameraLift, scene.SceneCamera.transform.position.y - base0.y); yield return null;
+                    evidence.maximumCameraLift = Mathf.Max(evidence.maximumCameraLift, scene.SceneCamera.transform.position.y - cameraStart.y); yield return null;
                 }
                 // Settled is recomputed because the loop also ends at the 12-second deadline.
                 evidence.settled = !duel.IsFlying && duel.Phase != "Settling";
