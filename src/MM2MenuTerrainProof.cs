@@ -49,8 +49,8 @@ namespace Moonmail2
         private readonly HashSet<string> standardCpu = new HashSet<string>();
         private float started;
         private bool running;
-        private MM2TerrainKind saved;
-        private int size;
+        private MM2TerrainKind savedTerrain;
+        private int savedTeamSize;
         private int people;
         private string arena;
         private string observedPhase;
@@ -194,7 +194,7 @@ namespace Moonmail2
                 Debug.LogError("MM2_MENU_TERRAIN_PROOF completed=False refused: " + error); return false;
             }
             Directory.CreateDirectory(outputDirectory);
-            saved = menu.SelectedTerrain; size = menu.TeamSize; people = menu.People; arena = menu.SelectedArenaId;
+            savedTerrain = menu.SelectedTerrain; savedTeamSize = menu.TeamSize; people = menu.People; arena = menu.SelectedArenaId;
             started = Time.realtimeSinceStartup; running = true;
             StartCoroutine(Guard()); StartCoroutine(ObserveRenderedTurns());
             return true;
@@ -517,15 +517,15 @@ namespace Moonmail2
             try {
                 // Restores the saved terrain, arena and team settings. A failure here is appended
                 // to error, so the report shows completed=false.
-                scene.SelectedLayout=MM2TerrainSelection.LayoutFor(saved);
-                scene.SelectedLayeredPreset=MM2TerrainSelection.LayeredFor(saved);
-                scene.SelectedBoulder=saved==MM2TerrainKind.BreakableBoulder;
+                scene.SelectedLayout=MM2TerrainSelection.LayoutFor(savedTerrain);
+                scene.SelectedLayeredPreset=MM2TerrainSelection.LayeredFor(savedTerrain);
+                scene.SelectedBoulder=savedTerrain==MM2TerrainKind.BreakableBoulder;
                 scene.SelectedArenaId=arena;
                 MM2DragLaunch pointer=GetComponent<MM2DragLaunch>();
                 if(pointer!=null)pointer.ProbePointer(3,Vector2.zero,true);
-                duel.SetSolo(people==1); duel.ConfigureTeams(size,people);
+                duel.SetSolo(people==1); duel.ConfigureTeams(savedTeamSize,people);
                 menu.OpenMain(); menu.SelectArena(arena);
-                menu.SelectTerrain(saved); menu.ConfigureMatch(size,people);
+                menu.SelectTerrain(savedTerrain); menu.ConfigureMatch(savedTeamSize,people);
             } catch (Exception e) { error=error+" reset: "+e; }
             try {
                 Result result=new Result{completed=error.Length==0,failure=error,frames=frames,trials=trials,handoffs=handoffs,
