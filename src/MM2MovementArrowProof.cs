@@ -35,8 +35,7 @@ namespace Moonmail2
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
         private static void Attach()
         {
-            const string arrowFlag = "--" + "mm2-arrow-proof";
-            if (Array.IndexOf(Environment.GetCommandLineArgs(), arrowFlag) >= 0 && FindFirstObjectByType<MM2MovementArrowProof>() == null) new GameObject("MM2 Movement Arrow Proof").AddComponent<MM2MovementArrowProof>();
+            if (Array.IndexOf(Environment.GetCommandLineArgs(), Flag) >= 0 && FindFirstObjectByType<MM2MovementArrowProof>() == null) new GameObject("MM2 Movement Arrow Proof").AddComponent<MM2MovementArrowProof>();
         }
         /// <summary>
         /// Every check is counted, including the one that fails, so the report shows how far the
