@@ -82,7 +82,7 @@ namespace Moonmail2
                 State = Phase.Unavailable; LastReason = reason; nextAt = float.MaxValue; return;
             }
             // No cap: browse everything and let the directory decide who is joinable.
-            var uri = MM2OnlineConfig.OpenRooms(origin, MM2OnlineProtocol.Build, 3, null);
+            var uri = MM2OnlineConfig.OpenRooms(origin, MM2OnlineProtocol.Build, MM2OnlineProtocol.Version, null);
             // A refresh keeps Ready so the current list stays shown while loading.
             if (State != Phase.Ready) State = Phase.Loading;
             cancel = new CancellationTokenSource();
@@ -163,7 +163,7 @@ namespace Moonmail2
             // A 404 parks polling at float.MaxValue. CanRefreshNow then stays false, so Refresh
             // cannot restart it either.
             if (status != 200) { Unavailable(status == 404 ? "no_directory" : status == 503 ? "directory_unavailable" : "http_" + status); wait = status == 404 ? float.MaxValue : busy; return; }
-            if (list == null || !list.ok || list.protocol != 3)
+            if (list == null || !list.ok || list.protocol != MM2OnlineProtocol.Version)
             {
                 Unavailable(list != null && !string.IsNullOrEmpty(list.error) ? list.error : "bad_response");
                 wait = BusyBackoffSeconds; return;
@@ -259,17 +259,17 @@ namespace Moonmail2
             Color32[] pixels = image.GetPixels32(); int width = image.width, height = image.height;
             // The first pixel is the background reference. In Unity this is the bottom-left
             // corner.
-            Color32 start = pixels[0]; var bins = new HashSet<int>();
+            Color32 background = pixels[0]; var bins = new HashSet<int>();
             int foreground = 0, edgeCandidates = 0, edgeMatches = 0;
             int minLuma = 255, maxLuma = 0;
             // Roughly a 64×64 grid. A 256-wide image samples every 4th column, and anything under
             // 128 wide samples every column.
-            int step = Mathf.Max(1, width / 64), vertical = Mathf.Max(1, height / 64);
-            for (int y = 0; y < height; y += vertical) for (int x = 0; x < width; x += step)
+            int stepX = Mathf.Max(1, width / 64), stepY = Mathf.Max(1, height / 64);
+            for (int y = 0; y < height; y += stepY) for (int x = 0; x < width; x += stepX)
             {
                 Color32 c = pixels[y * width + x]; evidence.samples++;
-                int distance = Mathf.Abs(c.r - start.r) + Mathf.Abs(c.g - start.g) + Mathf.Abs(c.b - start.b);
-                if (c.a > 32 && (start.a <= 32 || distance > 48)) foreground++;
+                int distance = Mathf.Abs(c.r - background.r) + Mathf.Abs(c.g - background.g) + Mathf.Abs(c.b - background.b);
+                if (c.a > 32 && (background.a <= 32 || distance > 48)) foreground++;
                 if (c.a <= 32) continue;
                 // Weights sum to 256, so the shift keeps luma in 0–255.
                 int lum = (c.r * 54 + c.g * 183 + c.b * 19) >> 8;
@@ -278,7 +278,7 @@ namespace Moonmail2
                 bins.Add((c.r >> 5) * 64 + (c.g >> 5) * 8 + (c.b >> 5));
                 // Edges compare against the previous sample in the same row, only for opaque
                 // pixels.
-                if (x >= step) { var previous = pixels[y * width + x - step]; edgeCandidates++;
+                if (x >= stepX) { var previous = pixels[y * width + x - stepX]; edgeCandidates++;
                     if (previous.a > 32 && Mathf.Abs(c.r - previous.r) + Mathf.Abs(c.g - previous.g) + Mathf.Abs(c.b - previous.b) > 48) edgeMatches++; }
             }
             // With no opaque samples, min stays 255 and max 0, so the range clamps to 0.
