@@ -7,7 +7,7 @@ namespace Moonmail2 {
 public static class MM2OnlineProtocol {
 	public const int Version = 3;
 	public const int MaxMessageBytes = 4096;
-	public const int MaxArray = 64;
+	public const int MaxArenaNameLength = 64;
 /// <summary>
 /// Sent as the build in Hello; peers must match it exactly.
 /// </summary>
@@ -24,10 +24,10 @@ public const string PreviousWideCompatibilityId = "moonmail2/0.2.0/p1";
 	public static string Setup(string arena,MM2TerrainKind terrain,int seed){ return "{\"t\":\"setup\",\"arena\":"+Quote(arena)+",\"terrain\":"+(int)terrain+",\"seed\":"+seed+"}"; }
 	public static string StartMatch(int revision){ return "{\"t\":\"start\",\"revision\":"+revision+"}"; }
 	/// <summary>
-	/// An empty arena name, or one longer than MaxArray, drops the avoid fields and sends a plain
+	/// An empty arena name, or one longer than MaxArenaNameLength, drops the avoid fields and sends a plain
 	/// start.
 	/// </summary>
-	public static string StartMatch(int revision,string avoidArena,MM2TerrainKind avoidTerrain){ if(string.IsNullOrEmpty(avoidArena)||avoidArena.Length>MaxArray)return StartMatch(revision); return "{\"t\":\"start\",\"revision\":"+revision+",\"avoidArena\":"+Quote(avoidArena)+",\"avoidTerrain\":"+(int)avoidTerrain+"}"; }
+	public static string StartMatch(int revision,string avoidArena,MM2TerrainKind avoidTerrain){ if(string.IsNullOrEmpty(avoidArena)||avoidArena.Length>MaxArenaNameLength)return StartMatch(revision); return "{\"t\":\"start\",\"revision\":"+revision+",\"avoidArena\":"+Quote(avoidArena)+",\"avoidTerrain\":"+(int)avoidTerrain+"}"; }
 	public static string Teams(int[] owners){ var b=new StringBuilder("{\"t\":\"teams\""); Ints(b,"owners",owners); return b.Append('}').ToString(); }
 	public static string Ping(int n){ return "{\"t\":\"ping\",\"n\":"+n+"}"; }
 	public static string Done(int match){ return "{\"t\":\"done\",\"match\":"+match+"}"; }
