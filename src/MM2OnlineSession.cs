@@ -229,7 +229,7 @@ public sealed class MM2OnlineSession : MonoBehaviour {
             if (wire.t == "welcome") {
                 // A joiner can never receive seat 0, which belongs to the host. The room code must
                 // also match the one requested, or the service answered for a different room.
-                if (wire.protocol != 3 ||
+                if (wire.protocol != MM2OnlineProtocol.Version ||
                     wire.build != MM2OnlineProtocol.Build || wire.capacity != 4 ||
                     wire.seat < 1 || wire.seat > 3 ||
                     MM2OnlineCode.Normalize(wire.code) != pendingCode) {
@@ -290,29 +290,29 @@ public sealed class MM2OnlineSession : MonoBehaviour {
     private void Update() {
         PollJoin();
         // The loop runs at most once; break is its early exit. Handle, Lost or TryStartRematch can
-        // close or replace link, so each link != owner check stops the loop from using a transport
+        // close or replace link, so each link != current check stops the loop from using a transport
         // that is no longer current.
-        for (MM2OnlineTransport owner = link; owner != null;) {
-            while (owner.TryReceive(out string text)) {
+        for (MM2OnlineTransport current = link; current != null;) {
+            while (current.TryReceive(out string text)) {
                 MM2OnlineWire wire = MM2OnlineProtocol.Parse(text);
                 if (wire != null) Handle(wire);
-                if (link != owner) break;
+                if (link != current) break;
             }
-            if (link != owner) break;
+            if (link != current) break;
 
             float now = Time.realtimeSinceStartup;
-            if (owner.State == MM2OnlineTransport.Phase.Closed) { Lost(owner.CloseReason); break; }
+            if (current.State == MM2OnlineTransport.Phase.Closed) { Lost(current.CloseReason); break; }
             if (!welcomed && now - started > WelcomeTimeout + 8f) { Lost("The service did not answer."); break; }
             TryStartRematch();
-            if (link != owner) break;
-            if (owner.State == MM2OnlineTransport.Phase.Open) {
+            if (link != current) break;
+            if (current.State == MM2OnlineTransport.Phase.Open) {
                 if (now - lastPing > PingInterval) {
                     lastPing = now;
-                    owner.Send(MM2OnlineProtocol.Ping(++pingCounter));
+                    current.Send(MM2OnlineProtocol.Ping(++pingCounter));
                 }
                 // With pings every 5 seconds, 20 seconds of silence means about four unanswered
                 // intervals.
-                if ((DateTime.UtcNow - owner.LastReceiveUtc).TotalSeconds > SilenceTimeout) {
+                if ((DateTime.UtcNow - current.LastReceiveUtc).TotalSeconds > SilenceTimeout) {
                     Lost("The connection went quiet."); break;
                 }
             }
@@ -322,7 +322,7 @@ public sealed class MM2OnlineSession : MonoBehaviour {
     private void Handle(MM2OnlineWire w) {
         switch (w.t) {
             case "welcome":
-                if (w.protocol != 3 ||
+                if (w.protocol != MM2OnlineProtocol.Version ||
                     w.build != MM2OnlineProtocol.Build ||
                     w.capacity != 4 || w.seat < 0 || w.seat > 3 || MM2OnlineCode.Normalize(w.code) == null) {
                     EndWith("This room needs a compatible Moon Mail service."); break;
@@ -425,7 +425,7 @@ public sealed class MM2OnlineSession : MonoBehaviour {
             ? (w.rematch && w.match == MatchNumber + 1 && !Ended && doneMatch == MatchNumber)
             : (!w.rematch && w.match == 1);
         if (!valid ||
-            w.protocol != 3 || w.build != MM2OnlineProtocol.Build ||
+            w.protocol != MM2OnlineProtocol.Version || w.build != MM2OnlineProtocol.Build ||
             w.players != Players || Players < 2 || Players > 4 || w.seed < 0 ||
             w.first < 0 || w.first > 3 || w.turn != 1 || w.unit != w.first || w.side != w.first / 2 ||
             w.aliveMask != 15 || !ValidCrew(w.crewA) || !ValidCrew(w.crewB) || w.owners == null || w.owners.Length != 4) {
