@@ -95,17 +95,17 @@ namespace Moonmail2
             Vector3 to = ToWorld(cam, gesture.BandEnd);
             bool armed = gesture.Armed;
             // Example: power 20 gives 0, 60 gives 0.5, and 100 or more gives 1.
-            float strength = armed ? Mathf.InverseLerp(20f, 100f, gesture.Power) : 0f;       // 20 .. full pull
-            bool capped = armed && gesture.Power >= 100f;                                    // full pull
+            float strength = armed ? Mathf.InverseLerp(Moonmail2.Original.DragAim.MinPower, Moonmail2.Original.DragAim.MaxPower, gesture.Power) : 0f;       // 20 .. full pull
+            bool capped = armed && gesture.Power >= Moonmail2.Original.DragAim.MaxPower;                                                                    // full pull
             recedeCapped = capped;
-            // Inside this method, band names this colour and not the line renderer field.
-            Color band = capped ? Gold : (armed ? Color.Lerp(Ivory, Gold, strength) : Fade(Ivory, 0.5f));
+            // bandColor tints the end of the pull band and the grip ring.
+            Color bandColor = capped ? Gold : (armed ? Color.Lerp(Ivory, Gold, strength) : Fade(Ivory, 0.5f));
             DrawPull(from, to,
-                armed ? Fade(capped ? Gold : Ivory, 0.9f) : Fade(Ivory, 0.4f), band,
+                armed ? Fade(capped ? Gold : Ivory, 0.9f) : Fade(Ivory, 0.4f), bandColor,
                 armed ? 0.014f : 0.012f, armed ? Mathf.Lerp(0.022f, 0.04f, strength) : 0.016f,
                 armed ? 0.5f : 0.3f);
             // At full pull the grip ring shrinks and its stroke thickens.
-            DrawGrip(to, capped ? 0.045f : (armed ? 0.065f : 0.05f), capped ? 0.09f : (armed ? 0.016f : 0.012f), band);
+            DrawGrip(to, capped ? 0.045f : (armed ? 0.065f : 0.05f), capped ? 0.09f : (armed ? 0.016f : 0.012f), bandColor);
             if (!armed)
             {
                 arcCount = 0;
