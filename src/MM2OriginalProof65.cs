@@ -190,13 +190,13 @@ namespace Moonmail2 {
             int.TryParse(Arg("--mm2-height", "1206"), out height);
             if (Application.platform != RuntimePlatform.IPhonePlayer) {
                 // Simulated playable safe area and UI scale for each checked aspect.
-                float su = (width == 1210 || width == 1376) ? .5f : 1f;
+                float insetScale = (width == 1210 || width == 1376) ? .5f : 1f;
                 // Width 2622 uses a fixed safe rect and UI scale 3. Widths 1210 and 1376 halve
                 // both the top inset and the scale: inset 20, scale 1. Every other width gets
                 // inset 40 and scale 2.
                 MM2TouchProfile.Simulate(width, height,
-                    width == 2622 ? new Rect(186, 63, 2250, 1143) : new Rect(0, 40 * su, width, height - 40 * su),
-                    width == 2622 ? 3f : 2f * su);
+                    width == 2622 ? new Rect(186, 63, 2250, 1143) : new Rect(0, 40 * insetScale, width, height - 40 * insetScale),
+                    width == 2622 ? 3f : 2f * insetScale);
                 MM2IPadFraming.OverrideForChecks(width != 2622);
                 if (!Application.isEditor) Screen.SetResolution(width, height, FullScreenMode.Windowed);
             } else {
@@ -243,25 +243,25 @@ namespace Moonmail2 {
             // In capture-only mode just the canonical cell is captured;
             // otherwise the fixed crew proof runs on every enabled cell.
             string only = Arg("--mm2-proof65-cell");
-            foreach (var g in MM2Spacing.Bank(MM2SpacingOption.Uniform30)) {
-                if (only != null && g != only) continue;
+            foreach (var cell in MM2Spacing.Bank(MM2SpacingOption.Uniform30)) {
+                if (only != null && cell != only) continue;
                 MM2LayoutLab.Exit();
                 MM2Spacing.SetActiveForTest(MM2SpacingOption.Uniform30);
                 // Loaded after leaving the lab and forcing Uniform30, so it is the non-lab control
                 // that Job compares hashes against.
-                baselines[g] = MM2ArenaSuiteData.Load(g);
+                baselines[cell] = MM2ArenaSuiteData.Load(cell);
                 if (capturesOnly) {
                     // Capture-only mode plays just DefaultCell; other cells still get a baseline
                     // but no match.
-                    if (g != DefaultCell) continue;
+                    if (cell != DefaultCell) continue;
                     Api.Open(menu);
-                    Need(Api.Start(menu, MM2LabOption.Baseline61, g), "capture start");
+                    Need(Api.Start(menu, MM2LabOption.Baseline61, cell), "capture start");
                     yield return StableHuman(60f);
                     if (width != 2622)
                         Add("iPad framing and non-playable foreground active", MM2IPadFraming.IsIPad && scene.Suite.Apron != null, "");
                     yield return CaptureMenu("Ordinary Original gameplay", "gameplay");
                 } else {
-                    yield return Job(MM2LabOption.Baseline61, g, true);
+                    yield return Job(MM2LabOption.Baseline61, cell, true);
                 }
             }
 
@@ -302,7 +302,7 @@ namespace Moonmail2 {
                 // exact float equality allow no drift.
                 for (int i = 0; i < n; i++)
                     error = Mathf.Max(error, Vector2.Distance(predicted[i],
-                        (Vector2)MM2Ballistics.Position(duel.MuzzlePosition, duel.LaunchVelocity,
+                        MM2Ballistics.Position(duel.MuzzlePosition, duel.LaunchVelocity,
                             (i + 1) * (1f / 60f), 2f * 0.8f)));
                 Add("always-on wind aim agrees", n > 5 && error < 0.00001f, "");
                 duel.PointerAimArmed = false;
@@ -794,15 +794,15 @@ namespace Moonmail2 {
         IEnumerator StableHuman(float timeout) {
             // The last position starts at positive infinity, so the first ready frame never counts
             // as unchanged.
-            Vector3 lp = Vector3.positiveInfinity; float ls = -1f;
+            Vector3 lastPosition = Vector3.positiveInfinity; float lastSize = -1f;
             int stable = 0, frames = 0;
             yield return Wait(() => {
                 if (!HumanReady) { stable = 0; return false; }
                 var c = duel.ArenaCamera;
-                bool same = (c.transform.position - lp).sqrMagnitude < 1e-10f
-                    && Mathf.Abs(c.orthographicSize - ls) < 1e-5f;
+                bool same = (c.transform.position - lastPosition).sqrMagnitude < 1e-10f
+                    && Mathf.Abs(c.orthographicSize - lastSize) < 1e-5f;
                 stable = same ? stable + 1 : 0;
-                lp = c.transform.position; ls = c.orthographicSize; frames++;
+                lastPosition = c.transform.position; lastSize = c.orthographicSize; frames++;
                 // frames counts ready frames in total, while stable counts unchanged camera frames
                 // in a row and drops to zero whenever the turn is not human-ready. Passing takes
                 // at least 12 ready frames, the last 7 showing the same camera.
@@ -899,9 +899,9 @@ namespace Moonmail2 {
         /// </summary>
         static float CapsuleDist(Vector2 p, Vector2 feet, float s, out float radius) {
             // The kind-independent dimensions defined in MM2BodyGeometry.
-            radius = .7117647f * s + .19411765f;
-            return SegDist(p, feet + Vector2.up * .7117647f * s,
-                feet + Vector2.up * 1.4882352f * s);
+            radius = MM2BodyGeometry.BaseRadius * s + MM2BodyGeometry.ProjectilePadding;
+            return SegDist(p, feet + Vector2.up * MM2BodyGeometry.BaseRadius * s,
+                feet + Vector2.up * MM2BodyGeometry.BaseUpperY * s);
         }
 
         // Brute force over the same explicit roots/physics the game uses.
@@ -938,14 +938,14 @@ namespace Moonmail2 {
                             duel.SweepGround(prev, q, out _)) break;
                         for (int i = 0; i < n && hit < 0; i++) {
                             if (!ok[i]) continue;
-                            if (CapsuleDist(q, root[i], s, out var r3) <= r3) { hit = i; impact = q; }
+                            if (CapsuleDist(q, root[i], s, out var scaledRadius) <= scaledRadius) { hit = i; impact = q; }
                         }
                         prev = q;
                     }
                     if (hit < 0) continue;
                     // A contact more than .15 beyond the unscaled capsule is
                     // explained only by the scaled one.
-                    bool wide = s > 1.01f && CapsuleDist(impact, root[hit], 1f, out var r1) > r1 + .15f;
+                    bool wide = s > 1.01f && CapsuleDist(impact, root[hit], 1f, out var unitRadius) > unitRadius + .15f;
                     // At scale 1.01 or below, the first hit returns at once. Above it, only a hit
                     // that fits the scaled capsule alone returns early. Otherwise the first
                     // ordinary hit is kept as a fallback with band false.
