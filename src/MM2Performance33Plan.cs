@@ -333,7 +333,7 @@ namespace Moonmail2
             var teamSplash = MM2Performance33Aim.Predict(true, new Vector2(12f, 1.2f), 1, c, a, 0, 2);
             Check(teamSplash.Enemy == 0f && teamSplash.Self == 0f, "teammate splash is never counted as damage", log);
             var direct = MM2Performance33Aim.Predict(true, new Vector2(30f, 1.2f), 2, c, a, 0, 2);
-            Check(Mathf.Abs(direct.Enemy - 34f) < 0.001f, "direct enemy hit predicts 34", log);
+            Check(Mathf.Abs(direct.Enemy - MM2Ballistics.DirectDamage) < 0.001f, "direct enemy hit predicts 34", log);
             var selfSplash = MM2Performance33Aim.Predict(true, new Vector2(5.5f, 1.2f), -1, c, a, 0, 2);
             Check(selfSplash.Self > 0f, "self splash retained", log);
             Check(MM2Performance33Aim.AttackScore(true, direct) > MM2Performance33Aim.AttackScore(true, teamSplash), "attack prefers enemy over teammate", log);
