@@ -63,7 +63,7 @@ namespace Moonmail2
         private const float TurnLimit = 25f;
         private const float WatchdogSeconds = 2400f;
         private string arena;
-        private MM2TerrainKind layout;
+        private MM2TerrainKind terrain;
 
         private IEnumerator Start()
         {
@@ -167,7 +167,7 @@ namespace Moonmail2
             report.platform = Application.platform.ToString();
             report.graphicsDevice = SystemInfo.graphicsDeviceName;
             report.arena = arena;
-            report.layout = layout.ToString();
+            report.layout = terrain.ToString();
 
             bool includeMissing = Array.IndexOf(Environment.GetCommandLineArgs(), AllFlag) >= 0;
             List<CarrierKind> available = new List<CarrierKind>();
@@ -192,8 +192,8 @@ namespace Moonmail2
 
             // Every carrier in the run must appear at least once as winner and once as loser
             // across the whole schedule.
-            foreach (Coverage kind in report.coverage)
-                Require(kind.won && kind.lost, kind.kind + " recorded both a win and a loss");
+            foreach (Coverage entry in report.coverage)
+                Require(entry.won && entry.lost, entry.kind + " recorded both a win and a loss");
             report.passed = true;
         }
 
@@ -205,7 +205,7 @@ namespace Moonmail2
             menu.OpenMain();
             menu.SelectTerrain(MM2TerrainKind.Standard);
             Require(menu.SelectArena(arena), "select arena " + arena);
-            menu.SelectTerrain(layout);
+            menu.SelectTerrain(terrain);
             menu.SelectMode(false);
             menu.ConfigureMatch(2, 2);
             menu.OpenSelector(0);
@@ -297,14 +297,14 @@ namespace Moonmail2
                 Vector2[] feet = new Vector2[units];
                 Vector2[] centers = new Vector2[units];
                 bool[] alive = new bool[units];
-                for (int live = 0; live < units; live++)
+                for (int unit = 0; unit < units; unit++)
                 {
-                    alive[live] = duel.Living(live);
+                    alive[unit] = duel.Living(unit);
                     // Dead units are parked far off the field so the trace and the prediction can
                     // never count them as hit.
-                    feet[live] = alive[live] ? (Vector2)duel.CarrierPosition(live)
+                    feet[unit] = alive[unit] ? (Vector2)duel.CarrierPosition(unit)
                                              : new Vector2(-10000f, -10000f);
-                    centers[live] = MM2BodyGeometry.Center(feet[live]);
+                    centers[unit] = MM2BodyGeometry.Center(feet[unit]);
                 }
                 int nearest = duel.NearestOpponent(shooter);
                 // The shooter faces the nearest opponent, or +1 when none is found. A tie in x
@@ -313,16 +313,16 @@ namespace Moonmail2
                                 duel.CarrierPosition(nearest).x >= duel.CarrierPosition(shooter).x
                     ? 1 : -1;
                 // The search covers angles 10..80 step 2 (36 values) and powers 12..100 step 4 (23
-                // values), which is 828 traces per shot. Yielding at trial 16, 32, 48, 64 and 80
+                // values), which is 828 traces per shot. Yielding at trialAngle 16, 32, 48, 64 and 80
                 // spreads the search over five frames.
-                for (int trial = 10; trial <= 80; trial += 2)
+                for (int trialAngle = 10; trialAngle <= 80; trialAngle += 2)
                 {
                     for (int trialPower = 12; trialPower <= 100; trialPower += 4)
                     {
                         Vector2 muzzle = MM2LayeredFlight.Muzzle(duel.LayeredModel, feet[shooter],
-                                                                 trial, direction);
+                                                                 trialAngle, direction);
                         MM2LayeredFlight.Result result = MM2LayeredFlight.Trace(duel.LayeredModel, muzzle,
-                            MM2Ballistics.Launch(trial, trialPower, direction), duel.Wind, feet,
+                            MM2Ballistics.Launch(trialAngle, trialPower, direction), duel.Wind, feet,
                             shooter, duel.TeamSize);
                         MM2Performance33Aim.Prediction pred =
                             MM2Performance33Aim.Predict(result.Contact, result.Point, result.Unit,
@@ -335,11 +335,11 @@ namespace Moonmail2
                         if (score > best)
                         {
                             best = score;
-                            angle = trial;
+                            angle = trialAngle;
                             power = trialPower;
                         }
                     }
-                    if ((trial & 15) == 0) yield return null;
+                    if ((trialAngle & 15) == 0) yield return null;
                 }
                 ObserveFrame(rec, ledger, roots, shooter);
                 // Planning yielded frames, so turn readiness is checked again before aiming.
@@ -383,17 +383,17 @@ namespace Moonmail2
                             hpAfter = HP(),
                             impactFxLive = MM2Impact.LiveCount,
                         };
-                        for (int live = 0; live < units; live++)
+                        for (int unit = 0; unit < units; unit++)
                         {
-                            if (!alive[live]) continue;
-                            Vector2 center = MM2BodyGeometry.Center(duel.CarrierPosition(live));
+                            if (!alive[unit]) continue;
+                            Vector2 center = MM2BodyGeometry.Center(duel.CarrierPosition(unit));
                             // A direct hit is an impact within ExpandedRadius + 0.05 of the body
                             // centre that also took more than 30 HP. If several units qualify, the
                             // last index wins.
                             if (Vector2.Distance(pending.point, center) <
                                 MM2BodyGeometry.ExpandedRadius + 0.05f &&
-                                pending.hpAfter[live] < pending.hpBefore[live] - 30f)
-                                pending.directUnit = live;
+                                pending.hpAfter[unit] < pending.hpBefore[unit] - 30f)
+                                pending.directUnit = unit;
                         }
                         MM2ArenaSuiteDestruction destruction =
                             scene.Suite != null ? scene.Suite.Destruction : null;
@@ -446,8 +446,8 @@ namespace Moonmail2
                     duel.LivingOnSide(pair.WinnerSide) > 0,
                     "zero-HP side loses, winning side alive");
             // A finished duel rejects Fire and MoveActive: the attempts change nothing.
-            Vector3[] locked = new Vector3[units];
-            for (int unit = 0; unit < units; unit++) locked[unit] = duel.CarrierPosition(unit);
+            Vector3[] lockedPositions = new Vector3[units];
+            for (int unit = 0; unit < units; unit++) lockedPositions[unit] = duel.CarrierPosition(unit);
             int shotsBefore = duel.ShotsFired;
             float movesBefore = duel.MovesRemaining;
             // The finished duel must return false from Fire and leave shots, moves, positions and
@@ -455,23 +455,23 @@ namespace Moonmail2
             bool rejectedFire = duel.Fire();
             duel.MoveActive(1f);
             duel.MoveActive(-1f);
-            bool locked_ = true;
+            bool positionsUnchanged = true;
             for (int unit = 0; unit < units; unit++)
-                locked_ &= locked[unit] == duel.CarrierPosition(unit);
+                positionsUnchanged &= lockedPositions[unit] == duel.CarrierPosition(unit);
             rec.finishRejectsInput = !rejectedFire && shotsBefore == duel.ShotsFired &&
-                                     movesBefore == duel.MovesRemaining && locked_ && !duel.CanAct;
+                                     movesBefore == duel.MovesRemaining && positionsUnchanged && !duel.CanAct;
             Require(rec.finishRejectsInput, "finished duel rejects fire and movement");
 
             // ------------------------------------------------------------ ending
             Marker endMark = Mark();
-            UnitRecord[] urec = new UnitRecord[units];
+            UnitRecord[] unitRecords = new UnitRecord[units];
             Quaternion[][] startRot = new Quaternion[units][];
             Vector3[][] startPos = new Vector3[units][];
             MM2Performance33Hold[] holds = new MM2Performance33Hold[units];
             for (int unit = 0; unit < units; unit++)
             {
                 CarrierKind kind = duel.KindOf(unit);
-                urec[unit] = new UnitRecord
+                unitRecords[unit] = new UnitRecord
                 {
                     unit = unit,
                     side = duel.SideOf(unit),
@@ -479,14 +479,14 @@ namespace Moonmail2
                     rigged = motions[unit] != null,
                     alive = duel.Living(unit),
                 };
-                urec[unit].role = urec[unit].side == pair.WinnerSide
-                    ? (urec[unit].alive ? "winner" : "ko-on-winning-team")
+                unitRecords[unit].role = unitRecords[unit].side == pair.WinnerSide
+                    ? (unitRecords[unit].alive ? "winner" : "ko-on-winning-team")
                     : "loser";
                 Pose(unit, out startRot[unit], out startPos[unit]);
                 holds[unit] = new MM2Performance33Hold();
                 // For KO units the articulation check measures against the living pose from match
                 // start.
-                if (!urec[unit].alive)
+                if (!unitRecords[unit].alive)
                 {
                     startRot[unit] = livingRot[unit];
                     startPos[unit] = livingPos[unit];
@@ -500,7 +500,7 @@ namespace Moonmail2
                 rec.performanceSequence = folder + "/ending-%04d.jpg";
                 rec.performanceFps = Rate;
             }
-            for (int sampleAt = 0; sampleAt < EndingFrames; sampleAt++)
+            for (int frame = 0; frame < EndingFrames; frame++)
             {
                 yield return null;
                 ObserveFrame(rec, ledger, roots, -1);
@@ -508,22 +508,22 @@ namespace Moonmail2
                 {
                     bool complete = motions[unit] != null ? motions[unit].EndingComplete
                                                           : reads[unit].RigidComplete;
-                    if (complete && urec[unit].completeAfterFinishSim < 0f)
-                        urec[unit].completeAfterFinishSim = (sampleAt + 1) / (float)Rate;
+                    if (complete && unitRecords[unit].completeAfterFinishSim < 0f)
+                        unitRecords[unit].completeAfterFinishSim = (frame + 1) / (float)Rate;
                     Quaternion[] rot;
                     Vector3[] pos;
                     Pose(unit, out rot, out pos);
                     // With 240 ending frames and a 30-frame hold, the reference is frame 209.
                     // Frames 210..239 are compared against it.
-                    if (sampleAt == EndingFrames - HoldFrames - 1) holds[unit].Reference(rot, pos);
-                    else if (sampleAt >= EndingFrames - HoldFrames) holds[unit].Observe(rot, pos);
+                    if (frame == EndingFrames - HoldFrames - 1) holds[unit].Reference(rot, pos);
+                    else if (frame >= EndingFrames - HoldFrames) holds[unit].Observe(rot, pos);
                 }
                 // Frame 120 is 4 s sim into the ending window.
-                if (sampleAt == 120)
+                if (frame == 120)
                     Capture(rec, folder, "ending-mid");
                 if (Array.IndexOf(Environment.GetCommandLineArgs(),
                                   "--mm2-performance33-clips") >= 0)
-                    Capture(rec, folder, "ending-" + sampleAt.ToString("D4"), pair.WinnerSide);
+                    Capture(rec, folder, "ending-" + frame.ToString("D4"), pair.WinnerSide);
             }
             Capture(rec, folder, "final-held");
             Stop(rec.ending, endMark);
@@ -531,7 +531,7 @@ namespace Moonmail2
 
             for (int unit = 0; unit < units; unit++)
             {
-                UnitRecord row = urec[unit];
+                UnitRecord row = unitRecords[unit];
                 MM2CarrierMotion motion = motions[unit];
                 MM2CarrierReadability read = reads[unit];
                 row.hp = duel.Health(unit);
@@ -570,33 +570,33 @@ namespace Moonmail2
                                                                     out row.poseChangeMeters);
                 row.holdRotation = holds[unit].MaxRotation;
                 row.holdPosition = holds[unit].MaxPosition;
-                row.finalStable = holds[unit].Stable(30);
+                row.finalStable = holds[unit].Stable(HoldFrames);
                 // Rigged carriers need more than 3 degrees or 3 cm of change. Unrigged ones need
                 // more than 2 degrees or 2 cm.
                 row.articulated = row.rigged ? row.poseChangeDegrees > 3f || row.poseChangeMeters > .03f
                                              : row.poseChangeDegrees > 2f || row.poseChangeMeters > .02f;
-                List<string> ch = new List<string>();
-                if (!row.noGait) ch.Add("gait/horizontal root motion " + row.maxHorizontal +
+                List<string> problems = new List<string>();
+                if (!row.noGait) problems.Add("gait/horizontal root motion " + row.maxHorizontal +
                                         " rise " + row.maxRise + " steps " + row.steps);
-                if (!row.stillAfterFinish) ch.Add("root moved after finish " + row.afterFinish);
+                if (!row.stillAfterFinish) problems.Add("root moved after finish " + row.afterFinish);
                 if (!row.finalStable)
-                    ch.Add("final pose not held (" + row.holdRotation + " deg, " +
+                    problems.Add("final pose not held (" + row.holdRotation + " deg, " +
                            row.holdPosition + " m)");
                 if (row.alive)
                 {
-                    if (row.poweredDown) ch.Add("living unit powered down");
+                    if (row.poweredDown) problems.Add("living unit powered down");
                     if (row.endingPhase != "victorious" || !row.endingComplete || !row.endingHeld)
-                        ch.Add("winner not holding victorious (" + row.endingPhase + ")");
-                    if (!row.articulated) ch.Add("winner performance did not articulate");
+                        problems.Add("winner not holding victorious (" + row.endingPhase + ")");
+                    if (!row.articulated) problems.Add("winner performance did not articulate");
                 }
                 else
                 {
                     // A KO unit must be fully powered down, weight at least 0.999.
                     if (!row.poweredDown || row.powerDownWeight < 0.999f)
-                        ch.Add("KO power-down incomplete " + row.powerDownWeight);
+                        problems.Add("KO power-down incomplete " + row.powerDownWeight);
                     if (row.endingPhase != "defeated" || !row.endingComplete)
-                        ch.Add("loser not holding defeated (" + row.endingPhase + ")");
-                    if (!row.articulated) ch.Add("loser pose unchanged (" + row.poseChangeDegrees + " deg)");
+                        problems.Add("loser not holding defeated (" + row.endingPhase + ")");
+                    if (!row.articulated) problems.Add("loser pose unchanged (" + row.poseChangeDegrees + " deg)");
                     float gap;
                     bool fell;
                     float gapError;
@@ -608,19 +608,19 @@ namespace Moonmail2
                     // fell out is excused from the hover check.
                     row.onSupport &= Mathf.Abs(row.cosmeticDrop - row.supportGap) < 0.03f;
                     if (!row.onSupport && !row.fellOut)
-                        ch.Add("KO visual hovers: drop " + row.cosmeticDrop + " gap " + row.supportGap);
+                        problems.Add("KO visual hovers: drop " + row.cosmeticDrop + " gap " + row.supportGap);
                 }
                 // This catches both an ending that never completed (-1) and one that took longer
                 // than 7 s sim.
                 if (row.completeAfterFinishSim < 0f || row.completeAfterFinishSim > CompleteLimit)
-                    ch.Add("ending complete late " + row.completeAfterFinishSim);
+                    problems.Add("ending complete late " + row.completeAfterFinishSim);
                 // Only the first impact per shot is in the log, so this counts
                 // damaging-but-survived impacts at that granularity.
                 foreach (ImpactRecord impact in rec.impactLog)
                     if (impact.hpAfter[unit] < impact.hpBefore[unit] - 0.01f && impact.hpAfter[unit] > 0f)
                         row.survivingHits++;
-                row.passed = ch.Count == 0;
-                foreach (string item in ch) rec.violations.Add(row.kind + "#" + unit + ": " + item);
+                row.passed = problems.Count == 0;
+                foreach (string item in problems) rec.violations.Add(row.kind + "#" + unit + ": " + item);
                 rec.units.Add(row);
             }
             foreach (ImpactRecord impact in rec.impactLog)
@@ -668,10 +668,10 @@ namespace Moonmail2
             Stop(rec.cleanup, cleanMark);
             Stop(rec.total, total);
             // Coverage is marked before the pass check. A failing match stops the run anyway.
-            foreach (Coverage kind in report.coverage)
+            foreach (Coverage entry in report.coverage)
             {
-                if (kind.kind == pair.Winner.ToString()) kind.won = true;
-                if (kind.kind == pair.Loser.ToString()) kind.lost = true;
+                if (entry.kind == pair.Winner.ToString()) entry.won = true;
+                if (entry.kind == pair.Loser.ToString()) entry.lost = true;
             }
             rec.passed = rec.violations.Count == 0;
             // The match JSON is written before the Require, so a failing match still leaves its
@@ -738,17 +738,17 @@ namespace Moonmail2
 
         private float[] HP()
         {
-            float[] out_ = new float[duel.UnitCount];
-            for (int unit = 0; unit < out_.Length; unit++) out_[unit] = duel.Health(unit);
-            return out_;
+            float[] health = new float[duel.UnitCount];
+            for (int unit = 0; unit < health.Length; unit++) health[unit] = duel.Health(unit);
+            return health;
         }
 
         private static int[] HitCounts(MM2CarrierMotion[] motions)
         {
-            int[] out_ = new int[motions.Length];
+            int[] hitCounts = new int[motions.Length];
             for (int unit = 0; unit < motions.Length; unit++)
-                out_[unit] = motions[unit] != null ? motions[unit].HitCount : 0;
-            return out_;
+                hitCounts[unit] = motions[unit] != null ? motions[unit].HitCount : 0;
+            return hitCounts;
         }
 
         private int RootCount() => gameObject.scene.rootCount;
