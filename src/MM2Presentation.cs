@@ -175,7 +175,7 @@ namespace Moonmail2
 
             float h = MM2CameraFraming.CarrierHeightScale;
             r.shoe = Part("Flank mounting shoe", PrimitiveType.Cube, r.root, new Vector3(0.22f,0.91f,-0.43f)*h, new Vector3(0.42f,0.18f,0.16f), dark);
-            Transform support = Part("Enamel support arm", PrimitiveType.Cube, r.root, new Vector3(FeetStrip,1.0f,-0.18f), new Vector3(0.85f,0.13f,0.13f), orange);
+            Transform support = Part("Enamel support arm", PrimitiveType.Cube, r.root, new Vector3(0.65f,1.0f,-0.18f), new Vector3(0.85f,0.13f,0.13f), orange);
             support.localRotation = Quaternion.Euler(0,0,12); r.support = support;
             Transform joint = Part("Articulated mounting joint", PrimitiveType.Sphere, r.root, new Vector3(1.0f,1.1f,0), Vector3.one*0.32f, brass);
             Part("Joint axle cap", PrimitiveType.Sphere, joint, new Vector3(0,0,-0.43f), new Vector3(0.48f,0.48f,0.2f), dark);
@@ -299,15 +299,15 @@ namespace Moonmail2
             if ((wasFlying || newLaunch) && !duel.IsFlying && !reset)
             {
                 returnZoom = zoom; returnAge = 0;
-                bool terrainChanged = false;
+                bool impacted = false;
                 // The shot counts as an impact if any of the 97 terrain samples moved by more than
                 // 0.001 or any unit lost health since launch.
-                for (int i = 0; i < heights.Length; i++) if (Mathf.Abs(scene.Terrain.HeightAt(i*0.5f)-heights[i]) > 0.001f) { terrainChanged = true; break; }
-                for (int i = 0; i < duel.UnitCount; i++) terrainChanged |= duel.Health(i) < lastHealth[i];
+                for (int i = 0; i < heights.Length; i++) if (Mathf.Abs(scene.Terrain.HeightAt(i*0.5f)-heights[i]) > 0.001f) { impacted = true; break; }
+                for (int i = 0; i < duel.UnitCount; i++) impacted |= duel.Health(i) < lastHealth[i];
                 // These are exact string matches against duel.Status, so any change to those texts
                 // stops direct hits from sounding.
                 bool direct = duel.Status == "Signed, sealed. Direct delivery!" || duel.Status == "A little off the beaten path";
-                if (duel.Phase == "Settling" && (terrainChanged || direct)) { impactAge = 0; Play(impactClips[impactVoice++ % impactClips.Length], 1.0f); }
+                if (duel.Phase == "Settling" && (impacted || direct)) { impactAge = 0; Play(impactClips[impactVoice++ % impactClips.Length], 1.0f); }
                 trackedShot = null;
             }
             if (!reset && observedTurn != duel.TurnNumber && duel.CanAct) Play(chimeClip, 0.6f);
@@ -701,7 +701,7 @@ namespace Moonmail2
                 if (voice == 0)
                     value = 0.40f*Mathf.Sin(2f*Mathf.PI*(240f*t+180f*t*t))*Mathf.Exp(-8f*t) + smooth*0.24f*Mathf.Exp(-11f*t);
                 else if (voice == 1)
-                    value = (0.36f*Mathf.Sin(922.37164f*t)+0.16f*Mathf.Sin(1401.7787f*t) + smooth*SupportFloor)*Mathf.Exp(-10f*t);
+                    value = (0.36f*Mathf.Sin(922.37164f*t)+0.16f*Mathf.Sin(1401.7787f*t) + smooth*0.28f)*Mathf.Exp(-10f*t);
                 else if (voice == 2)
                 {
                     value = 0; for (int n2=0;n2<3;n2++){float lt=t-n2*0.115f; if(lt>=0) value+=0.22f*Mathf.Sin(2f*Mathf.PI*Notes[n2]*lt)*Mathf.Exp(-6f*lt)*Mathf.Clamp01(lt/0.009f);}
