@@ -379,7 +379,7 @@ namespace Moonmail2
             // loaded bundle within 0.001. The bundle is therefore expected to hold at least 385
             // heights. Any crater left over from the previous shots fails this check.
             for (int column = 0; column < 385; column++)
-                if (Mathf.Abs(scene.Terrain.HeightAt(column * 0.125f) - expected.heights[column]) > 0.001f) return false;
+                if (Mathf.Abs(scene.Terrain.HeightAt(column * MM2Terrain.Step) - expected.heights[column]) > 0.001f) return false;
             return true;
         }
         bool SingleArenaRoot()
@@ -533,19 +533,19 @@ namespace Moonmail2
             Rect held = camera.rect;
             Rect actual = camera.pixelRect;
             bool resolution4k = Arena4K;
-            int required = ArenaWidth;
+            int requiredWidth = ArenaWidth;
             int requiredHeight = ArenaHeight;
             // The arena stills are real window grabs, so the window must be exactly the required
             // size, rendered straight to screen by an orthographic camera. Otherwise this throws
             // before any file is written.
-            if (Screen.width != required || Screen.height != requiredHeight || camera.targetTexture != null || !camera.orthographic)
-                throw new InvalidOperationException("Arena proof requires an actual " + required + "x" + requiredHeight + " game window and orthographic screen camera" +
+            if (Screen.width != requiredWidth || Screen.height != requiredHeight || camera.targetTexture != null || !camera.orthographic)
+                throw new InvalidOperationException("Arena proof requires an actual " + requiredWidth + "x" + requiredHeight + " game window and orthographic screen camera" +
                     (resolution4k ? " (--mm2-arena-4k; actual Screen " + Screen.width + "x" + Screen.height + ", targetTexture " + (camera.targetTexture != null) + ", orthographic " + camera.orthographic + ")" : ""));
             var pipeline = GraphicsSettings.currentRenderPipeline as UniversalRenderPipelineAsset;
             float renderScale = pipeline ? pipeline.renderScale : 1f;
             if (resolution4k)
             {
-                if (Display.main.renderingWidth != required || Display.main.renderingHeight != requiredHeight)
+                if (Display.main.renderingWidth != requiredWidth || Display.main.renderingHeight != requiredHeight)
                     throw new InvalidOperationException("--mm2-arena-4k requires a real 3840x2160 backbuffer; Display.main renders " + Display.main.renderingWidth + "x" + Display.main.renderingHeight);
                 // In 4K mode any URP renderScale other than 1, or a scaled size that differs from
                 // the pixel size, would mean the 3840x2160 image was upscaled, so it is refused.
@@ -557,14 +557,14 @@ namespace Moonmail2
             // 1641.6). Each edge may be off by at most 1 px.
             if (Mathf.Abs(held.x) > 0.00001f || Mathf.Abs(held.y - 0.16f) > 0.00001f || Mathf.Abs(held.width - 1) > 0.00001f || Mathf.Abs(held.height - 0.76f) > 0.00001f)
                 throw new InvalidOperationException("Arena proof requires the unchanged ordinary Camera.rect (0,.16,1,.76)");
-            var expected = new Rect(held.x * required, held.y * requiredHeight, held.width * required, held.height * requiredHeight);
+            var expected = new Rect(held.x * requiredWidth, held.y * requiredHeight, held.width * requiredWidth, held.height * requiredHeight);
             if (Mathf.Abs(actual.x - expected.x) > 1f || Mathf.Abs(actual.y - expected.y) > 1f || Mathf.Abs(actual.width - expected.width) > 1f || Mathf.Abs(actual.height - expected.height) > 1f)
                 throw new InvalidOperationException("Arena proof camera pixelRect does not match the actual game window" + (resolution4k ? " (--mm2-arena-4k; expected " + expected + ", actual " + actual + ")" : ""));
             var state = new ArenaWindowEvidence
             {
                 arenaId = scene.ArenaId,
                 capture = name,
-                requiredWidth = required,
+                requiredWidth = requiredWidth,
                 requiredHeight = requiredHeight,
                 resolutionMode = resolution4k ? "3840x2160 --mm2-arena-4k" : "1920x1080 default",
                 displayRenderingWidth = Display.main.renderingWidth,
