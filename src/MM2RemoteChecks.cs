@@ -624,13 +624,13 @@ namespace Moonmail2
         void ApplyExitPolicy(bool force = false)
         {
             // With no menu, Back always leaves the app.
-            bool platform = menu == null ||
+            bool exitWanted = menu == null ||
                 menu.Current == MM2Menu.Page.Main && !menu.SettingsOpen && !menu.RemoteKeyboardOpen;
-            if (!force && platform == ExitToHome) return;
+            if (!force && exitWanted == ExitToHome) return;
             // Turning the exit on waits until Back is released, so a Back still held from
             // returning to Home does not also leave; turning it off applies at once.
-            if (platform && !force && Input.Back.Held) return; // wait for Back to be released
-            ExitToHome = platform;
+            if (exitWanted && !force && Input.Back.Held) return; // wait for Back to be released
+            ExitToHome = exitWanted;
         }
 
         void Update()
