@@ -85,19 +85,19 @@ public sealed class MM2RemoteGameplay
             if (!duel.CanAct || duel.PointerAimHeld) return;
             if (Charging && input.PlayPause.Pressed) Cancel(duel, "cancelled");
 
-            int angle = input.Up.Held ? 1 : input.Down.Held ? -1 : 0;
-            var held = angle > 0 ? input.Up : input.Down;
+            int angleDir = input.Up.Held ? 1 : input.Down.Held ? -1 : 0;
+            var held = angleDir > 0 ? input.Up : input.Down;
             // While charging, angle changes keep the charge power rather than the duel's power.
             float power = Charging ? ChargePower : duel.Power;
             // The press frame steps 1 degree. HeldFor resets on press, so the sweep (30 degrees
             // per second, e.g. 15 over 0.5 s) starts only after 0.28 s.
-            if (angle != 0 && held.Pressed)
-                duel.SetAim(duel.AimDegrees + angle * AngleStep, power);
-            else if (angle != 0 && held.HeldFor >= AngleSweepDelay)
-                duel.SetAim(duel.AimDegrees + angle * AngleRate * dt, power);
-            int x = input.Right.Held ? 1 : input.Left.Held ? -1 : 0;
+            if (angleDir != 0 && held.Pressed)
+                duel.SetAim(duel.AimDegrees + angleDir * AngleStep, power);
+            else if (angleDir != 0 && held.HeldFor >= AngleSweepDelay)
+                duel.SetAim(duel.AimDegrees + angleDir * AngleRate * dt, power);
+            int moveDir = input.Right.Held ? 1 : input.Left.Held ? -1 : 0;
             // The unit cannot move while charging.
-            if (x != 0 && !Charging) duel.MoveActive(x * MoveSpeed * dt);
+            if (moveDir != 0 && !Charging) duel.MoveActive(moveDir * MoveSpeed * dt);
 
             // Select is still held on the starting frame, so the same press cannot also release
             // the charge.
