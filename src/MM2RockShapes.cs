@@ -96,16 +96,15 @@ namespace Moonmail2
             for (int i = 0; i < tris.Count; i += 3)
             {
                 // Face normal from the final positions; unshared vertices keep facets hard.
-                var nrm = Vector3.Cross(sh.verts[i + 1] - sh.verts[i], sh.verts[i + 2] - sh.verts[i]);
-                var out_ = nrm.normalized;
+                var outward = Vector3.Cross(sh.verts[i + 1] - sh.verts[i], sh.verts[i + 2] - sh.verts[i]).normalized;
                 // The first vertex's position serves as the outward direction.
-                if (Vector3.Dot(out_, sh.verts[i]) < 0f)   // flip winding so the facet faces outward
+                if (Vector3.Dot(outward, sh.verts[i]) < 0f)   // flip winding so the facet faces outward
                 {
                     (sh.verts[i + 1], sh.verts[i + 2]) = (sh.verts[i + 2], sh.verts[i + 1]);
                     (sh.uvs[i + 1], sh.uvs[i + 2]) = (sh.uvs[i + 2], sh.uvs[i + 1]);
-                    out_ = -out_;
+                    outward = -outward;
                 }
-                sh.normals[i] = sh.normals[i + 1] = sh.normals[i + 2] = out_;
+                sh.normals[i] = sh.normals[i + 1] = sh.normals[i + 2] = outward;
                 // Triangles whose centroid sits above 0.18 after squashing go to the crust
                 // submesh.
                 sh.crust[i / 3] = (sh.verts[i].y + sh.verts[i + 1].y + sh.verts[i + 2].y) / 3f > 0.18f;
