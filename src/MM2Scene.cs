@@ -403,7 +403,7 @@ public sealed class MM2Scene : MonoBehaviour {
         // CentralRidge and value 0 otherwise.
         MM2TerrainKind publicTerrain = (MM2TerrainKind)PlayerPrefs.GetInt(
             "mm2.terrain.approved.v1",
-            SelectedLayout == MM2LayoutKind.CentralRidge ? 1 : 0);
+            SelectedLayout == MM2LayoutKind.CentralRidge ? (int)MM2TerrainKind.CentralRidge : (int)MM2TerrainKind.Standard);
         // Two fallbacks: a non-public or unoffered terrain becomes Standard, and if Standard is
         // not offered either, the arena's first offered terrain is used.
         if (!MM2TerrainSelection.Public(publicTerrain)
@@ -577,7 +577,7 @@ public sealed class MM2Scene : MonoBehaviour {
         RenderSettings.ambientIntensity = 1.0f;
         // Fog is kept off: the fixed camera's terrain reads as receding through
         // rude color bands when both fog and distant-layer saturation are active
-        // together (Codex-visible 099319e).
+        // together.
         RenderSettings.fog = false;
         var sun = new GameObject("Warm lunar sun").AddComponent<Light>();
         sun.type = LightType.Directional;
@@ -639,7 +639,7 @@ public sealed class MM2Scene : MonoBehaviour {
 
     // MM2Scene.Lighting from the start of this file, reproduced when the
     // per-frame volume is muted for a suite frame: BRDF-lit relief gets the
-    // boosted sky fill at the original's close framing.  Audit a3: with the
+    // boosted sky fill at the original's close framing.  With the
     // suite volume disabled the right half was sampled at mean 11/255, too dark
     // for a distinguishing read while the graded backgrounds sit in matched
     // background columns instead.
@@ -675,7 +675,7 @@ public sealed class MM2Scene : MonoBehaviour {
     // lifts the whole frame instead of the old automatic frame-edge cut, and the
     // right half gets a deterministic raise.  The first clearance only visibly
     // lifted the left component; the later centering reattached the right half
-    // to the border.  Measured with the semantic frame composition (audit #9):
+    // to the border.  Measured with the semantic frame composition:
     // the left half stayed at 550-651 physical pixels below the top (mean 599),
     // the right at 427-629 (mean 528), a 71-px median split, under the declared
     // 85-px acceptance.  The lift is stored in the frame registration
@@ -742,9 +742,8 @@ public sealed class MM2Scene : MonoBehaviour {
                 contentFit.widePlate);
         }
 
-        var root = backdrop;
-        var focus = root.AddComponent<MM2BackgroundFocus>();
-        focus.Initialize(root.GetComponent<Renderer>(), texture, backgroundMaterial);
+        var focus = backdrop.AddComponent<MM2BackgroundFocus>();
+        focus.Initialize(backdrop.GetComponent<Renderer>(), texture, backgroundMaterial);
     }
 
     readonly System.Collections.Generic.List<GameObject> carrierRoots = new();
