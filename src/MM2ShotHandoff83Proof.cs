@@ -51,14 +51,14 @@ namespace Moonmail2
             stack.Push(Run());
             while (stack.Count > 0)
             {
-                object current = null;
+                object yielded = null;
                 bool moved = false;
-                try { moved = stack.Peek().MoveNext(); if (moved) current = stack.Peek().Current; else stack.Pop(); }
+                try { moved = stack.Peek().MoveNext(); if (moved) yielded = stack.Peek().Current; else stack.Pop(); }
                 catch (Exception exception) { report.error = exception.ToString(); break; }
                 // A yielded IEnumerator is a nested step and is pushed. Any other value, such as
                 // null or a wait object, is passed up to Unity.
-                if (moved && current is IEnumerator child) stack.Push(child);
-                else if (moved) yield return current;
+                if (moved && yielded is IEnumerator child) stack.Push(child);
+                else if (moved) yield return yielded;
             }
             report.passed = report.error.Length == 0;
             report.complete = true;
@@ -162,17 +162,17 @@ namespace Moonmail2
                         Vector2 a = MM2Ballistics.Position(muzzle, velocity, time, 0f), b = MM2Ballistics.Position(muzzle, velocity, time + 1f / 120f, 0f);
                         // 2 lies past the segment's 0..1 range, so any contact at or below 1 falls
                         // within this segment.
-                        float hitTime = 2f;
-                        if (duel.SweepGround(a, b, out float groundTime)) hitTime = groundTime;
+                        float hitFraction = 2f;
+                        if (duel.SweepGround(a, b, out float groundFraction)) hitFraction = groundFraction;
                         for (int unit = 0; unit < duel.UnitCount; unit++)
                         {
                             // Keeps only the earliest contact, so a unit behind the ground or
                             // behind another unit is not chosen.
-                            if (!duel.CanShotAffect(duel.ActivePlayer, unit) || !MM2BodyGeometry.SweepShot(a, b, duel.CarrierPosition(unit), unit == duel.ActivePlayer, out float unitTime) || unitTime >= hitTime) continue;
-                            hitTime = unitTime; target = unit;
+                            if (!duel.CanShotAffect(duel.ActivePlayer, unit) || !MM2BodyGeometry.SweepShot(a, b, duel.CarrierPosition(unit), unit == duel.ActivePlayer, out float unitFraction) || unitFraction >= hitFraction) continue;
+                            hitFraction = unitFraction; target = unit;
                         }
                         time += 1f / 120f;
-                        if (hitTime <= 1f) { hit = true; break; }
+                        if (hitFraction <= 1f) { hit = true; break; }
                         if (MM2Ballistics.Missed(b, time)) { missed = true; break; }
                     }
                     // Returns -1 for a miss or a ground hit. A final shot only accepts a
