@@ -90,9 +90,8 @@ namespace Moonmail2
                 {
                     distSincePuff -= VapourSpacing;
                     float a = MM2TerrNoise.Hash(puffs.Count, puffSeed, 9);
-                    float b = distSincePuff;
                     Vector3 d = (position - pos).normalized;
-                    puffs.Add(new Puff { p = position - d * b, t = clock, size = 0.22f + a * 0.12f, ang = a * 6.28f, drift = new Vector3((a - 0.5f) * 0.3f, 0.25f + a * 0.15f, 0f) });
+                    puffs.Add(new Puff { p = position - d * distSincePuff, t = clock, size = 0.22f + a * 0.12f, ang = a * 6.28f, drift = new Vector3((a - 0.5f) * 0.3f, 0.25f + a * 0.15f, 0f) });
                 }
             }
             pos = position;
@@ -145,9 +144,9 @@ namespace Moonmail2
             {
                 float k = (clock - p.t) / VapourLife;
                 // Fades in over the first eighth of life, then falls off quadratically from a peak
-                // of VapourSpacing. Example: k = 0.125 gives 0.875² × 0.32 ≈ 0.245, and k = 0.5
+                // of 0.32. Example: k = 0.125 gives 0.875² × 0.32 ≈ 0.245, and k = 0.5
                 // gives 0.08.
-                float a = (1f - k) * (1f - k) * VapourSpacing * Mathf.Clamp01(k * 8f);
+                float a = (1f - k) * (1f - k) * 0.32f * Mathf.Clamp01(k * 8f);
                 Color c = Color.Lerp(new Color(1f, 0.95f, 0.88f), ribbonColor, 0.2f);
                 c.a = a;
                 // By the end of its life a puff has grown to 3.4 times its start size.
@@ -167,7 +166,7 @@ namespace Moonmail2
             {
                 float flicker = 0.9f + 0.1f * Mathf.Sin(clock * 30f);
                 fx.Sprite(pos, 0.75f * flicker, 0f, new Color(1f, 0.62f, 0.25f, 0.55f), true);
-                fx.Sprite(pos, VapourSpacing, 0f, new Color(1f, 0.95f, 0.8f, 0.8f), true);
+                fx.Sprite(pos, 0.32f, 0f, new Color(1f, 0.95f, 0.8f, 0.8f), true);
             }
             else if (finishTime >= 0f)
             {
