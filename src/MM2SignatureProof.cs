@@ -43,7 +43,7 @@ namespace Moonmail2
         /// </summary>
         public const long MaxPendingBytes = 256L * 1024 * 1024;
         private const float CarveRadius = 0.19411765f;
-        private const float HalfChinToCrown = 2.0463383f;
+        private const float CraterHalfWidth = 2.0463383f;
         public static readonly CarrierKind[] Core = { CarrierKind.Post, CarrierKind.Relay, CarrierKind.Cargo, CarrierKind.Zip };
         public static readonly string[] ConflictingFlags =
             { "--mm2-suite-proof", "--mm2-carrier-probe", "--mm2-layered-proof",
@@ -165,7 +165,7 @@ namespace Moonmail2
             public bool preferencesRestored, controlsRestored, terrainStateInterface;
             public string evidenceNote = "Native production-camera frames and runtime joint/physics samples. Controlled carve is labelled as proof-injected; normal shots are ordinary MM2Duel.Fire. Not visual acceptance.";
             public int stillWidth, stillHeight, clipWidth, clipHeight, clipFrames, stills, frames;
-            public int clipFps = 30, simFps = 60;
+            public int clipFps = ClipFps, simFps = SimFps;
             public float seconds, clipSeconds, timeout;
             public List<string> roster = new List<string>();
             public List<WalkRecord> walks = new List<WalkRecord>();
@@ -253,7 +253,7 @@ namespace Moonmail2
                     error = "choose one native proof per process (" + other + ")";
                     return false;
                 }
-            int output = 0;
+            int outputCount = 0;
             string outputText = null;
             foreach (string a in args)
             {
@@ -268,7 +268,7 @@ namespace Moonmail2
                 {
                     // Surrounding quotes are stripped. The flag may appear only once.
                     outputText = a.Substring(OutFlag.Length + 1).Trim('"');
-                    output++;
+                    outputCount++;
                 }
                 else if (a.StartsWith(CellFlag + "=", StringComparison.Ordinal)) o.cell = a.Substring(CellFlag.Length + 1).Trim();
                 else if (a.StartsWith(WidthFlag + "=", StringComparison.Ordinal))
@@ -303,7 +303,7 @@ namespace Moonmail2
                     }
                 }
             }
-            if (output != 1 || string.IsNullOrEmpty(outputText))
+            if (outputCount != 1 || string.IsNullOrEmpty(outputText))
             {
                 error = "Exactly one " + OutFlag + "=<fresh absolute path> is required";
                 return false;
@@ -536,9 +536,9 @@ namespace Moonmail2
                 yield return Ready();
                 int unit = duel.ActivePlayer;
                 yield return Walk(unit);
-                ShotRecord pause = new ShotRecord { shot = report.walkShots.Count, purpose = "turn pass after walk (harmless terrain shot)" };
-                report.walkShots.Add(pause);
-                yield return Shoot(pause, -1, "walk-shot-" + pass, true);
+                ShotRecord passShot = new ShotRecord { shot = report.walkShots.Count, purpose = "turn pass after walk (harmless terrain shot)" };
+                report.walkShots.Add(passShot);
+                yield return Shoot(passShot, -1, "walk-shot-" + pass, true);
             }
             yield return Ready();
             yield return SupportLoss();
@@ -671,8 +671,8 @@ namespace Moonmail2
             catch (Exception e) { restoreErrors += " prefs: " + e.Message; }
             // Queued PNG writes are awaited before the report is written, so signature.json
             // reflects finished or failed writes.
-            string writeError = DrainWrites();
-            if (writeError != null) restoreErrors += " frame write: " + writeError;
+            string drainError = DrainWrites();
+            if (drainError != null) restoreErrors += " frame write: " + drainError;
             if (restoreErrors.Length > 0)
             {
                 report.failure = report.failure + (report.failure.Length > 0 ? "\n" : "") + restoreErrors.Trim();
@@ -750,18 +750,18 @@ namespace Moonmail2
             lastUnityFrame = Time.frameCount;
             float delta = Time.deltaTime;
             bool clipFrame = clip && ClipFrame(segmentFrame);
-            FrameSample half = clip || frame % 6 == 0 ? new FrameSample() : null;
-            if (half != null)
+            FrameSample sample = clip || frame % 6 == 0 ? new FrameSample() : null;
+            if (sample != null)
             {
                 MM2LayeredTerrain model = duel.LayeredModel;
-                half.frame = frame; half.unityFrame = Time.frameCount; half.simTime = Time.time;
-                half.segment = segment; half.phase = duel.Phase; half.turn = duel.TurnNumber;
-                half.shots = duel.ShotsFired; half.impacts = duel.ImpactsResolved;
-                half.active = duel.ActivePlayer; half.aim = duel.AimDegrees; half.power = duel.Power;
-                half.muzzle = duel.MuzzlePosition; half.launchVelocity = duel.LaunchVelocity;
-                half.revision = model != null ? model.Revision : -1;
-                half.falling = model != null ? model.FallingCount : 0;
-                half.fracturePieces = scene.Suite != null ? scene.Suite.ActiveFracturePieces : 0;
+                sample.frame = frame; sample.unityFrame = Time.frameCount; sample.simTime = Time.time;
+                sample.segment = segment; sample.phase = duel.Phase; sample.turn = duel.TurnNumber;
+                sample.shots = duel.ShotsFired; sample.impacts = duel.ImpactsResolved;
+                sample.active = duel.ActivePlayer; sample.aim = duel.AimDegrees; sample.power = duel.Power;
+                sample.muzzle = duel.MuzzlePosition; sample.launchVelocity = duel.LaunchVelocity;
+                sample.revision = model != null ? model.Revision : -1;
+                sample.falling = model != null ? model.FallingCount : 0;
+                sample.fracturePieces = scene.Suite != null ? scene.Suite.ActiveFracturePieces : 0;
             }
             for (int unit = 0; unit < duel.UnitCount && unit < terrainStates.Length; unit++)
             {
@@ -776,7 +776,7 @@ namespace Moonmail2
                 // An invalid snapshot does not count as a disagreement with physics grounding.
                 bool agrees = !snap.Valid || snap.Grounded == grounded;
                 ObserveSupport(unit, snap, grounded, vy, agrees);
-                if (half != null)
+                if (sample != null)
                 {
                     MM2CarrierMotion motion = Motion(unit);
                     UnitSample u = new UnitSample
@@ -808,10 +808,10 @@ namespace Moonmail2
                     // Joint poses are stored only on clip frames, which keeps every joint at 60
                     // fps out of the JSON.
                     if (clipFrame && motion != null) u.joints.AddRange(motion.CaptureJointPoses());
-                    half.units.Add(u);
+                    sample.units.Add(u);
                 }
             }
-            if (half != null) report.samples.Add(half);
+            if (sample != null) report.samples.Add(sample);
             if (clipFrame)
             {
                 // The clip index runs across all segments, so file names sort in capture order;
@@ -823,7 +823,7 @@ namespace Moonmail2
                 report.clipFrames++;
                 // frames counts every image written, clip frames and stills together.
                 report.frames++;
-                if (half != null) half.clipFile = clipName;
+                if (sample != null) sample.clipFile = clipName;
             }
             frame++;
             segmentFrame++;
@@ -941,7 +941,7 @@ namespace Moonmail2
             // the first candidate: lowest angle, then lowest power.
             MM2LayeredTerrain model = duel.LayeredModel;
             int shooter = duel.ActivePlayer;
-            duel.TryDragAnchor(out Vector2 anchor, out float maximumPull, out int anchorUnit);
+            duel.TryDragAnchor(out Vector2 anchor, out float bodyPixels, out int facing);
             Vector2[] bodies = new Vector2[duel.UnitCount];
             for (int unit = 0; unit < bodies.Length; unit++)
                 bodies[unit] = duel.Living(unit) ? (Vector2)duel.CarrierPosition(unit) : new Vector2(-10000f, -10000f);
@@ -951,24 +951,24 @@ namespace Moonmail2
             {
                 for (int power = 20; power <= 100; power += 4)
                 {
-                    Vector2 muzzle = MM2LayeredFlight.Muzzle(model, feet, angle, anchorUnit);
-                    MM2LayeredFlight.Result hit = MM2LayeredFlight.Trace(model, muzzle, MM2Ballistics.Launch(angle, power, anchorUnit), duel.Wind, bodies, shooter, 0);
+                    Vector2 muzzle = MM2LayeredFlight.Muzzle(model, feet, angle, facing);
+                    MM2LayeredFlight.Result hit = MM2LayeredFlight.Trace(model, muzzle, MM2Ballistics.Launch(angle, power, facing), duel.Wind, bodies, shooter, 0);
                     // Traces with no contact, or contact in under 0.2 s, are dropped. If every
                     // trace is dropped, ok stays false and Shoot aborts.
                     if (!hit.Contact || hit.Time < .2f) continue;
                     float value = 0f;
-                    for (int target2 = 0; target2 < bodies.Length; target2++)
+                    for (int victim = 0; victim < bodies.Length; victim++)
                     {
-                        if (!duel.Living(target2)) continue;
-                        bool direct = hit.Unit == target2;
-                        float distanceToBody = Vector2.Distance(hit.Point, MM2BodyGeometry.Center(bodies[target2]));
+                        if (!duel.Living(victim)) continue;
+                        bool direct = hit.Unit == victim;
+                        float distanceToBody = Vector2.Distance(hit.Point, MM2BodyGeometry.Center(bodies[victim]));
                         float damage = MM2Ballistics.SplashDamage(distanceToBody, direct);
-                        bool friendly = duel.SideOf(target2) == duel.SideOf(shooter);
+                        bool friendly = duel.SideOf(victim) == duel.SideOf(shooter);
                         // Damage to a friendly carrier, or to anyone on a harmless shot, costs 50
                         // per point, or 10000 per point when it would kill. For example, 20 damage
                         // to a carrier at 15 health costs 200000.
-                        if (harmless || friendly) value -= damage * (damage >= duel.HealthOf(target2) ? 10000f : 50f);
-                        else if (target2 == target) value += damage * 10f + (direct ? 200f : 0f);
+                        if (harmless || friendly) value -= damage * (damage >= duel.HealthOf(victim) ? 10000f : 50f);
+                        else if (victim == target) value += damage * 10f + (direct ? 200f : 0f);
                     }
                     if (harmless)
                     {
@@ -978,7 +978,7 @@ namespace Moonmail2
                         // Costs 1000 when a preview says the impact would detach the support of a
                         // living carrier within this horizontal reach.
                         for (int unit = 0; unit < bodies.Length; unit++)
-                            if (duel.Living(unit) && Mathf.Abs(bodies[unit].x - hit.Point.x) < HalfChinToCrown + MM2LayeredBody.HalfWidth + 1f &&
+                            if (duel.Living(unit) && Mathf.Abs(bodies[unit].x - hit.Point.x) < CraterHalfWidth + MM2LayeredBody.HalfWidth + 1f &&
                                 model.PreviewSupportLoss(hit.TerrainHit, bodies[unit].x, bodies[unit].y, MM2LayeredBody.HalfWidth).Detached)
                                 value -= 1000f;
                     }
@@ -1157,10 +1157,10 @@ namespace Moonmail2
             // If the subject is the active carrier and still has movement left, it walks again.
             // That walk is also added to report.walks.
             if (subject == active && duel.CanAct && duel.MovesRemaining > .2f) yield return Walk(active);
-            ShotRecord pause = new ShotRecord { shot = report.walkShots.Count, purpose = "turn pass after controlled fall (harmless terrain shot)" };
-            report.walkShots.Add(pause);
+            ShotRecord passShot = new ShotRecord { shot = report.walkShots.Count, purpose = "turn pass after controlled fall (harmless terrain shot)" };
+            report.walkShots.Add(passShot);
             // The harmless shot hands the turn on, as in the walk passes.
-            yield return Shoot(pause, -1, "support-pass", true);
+            yield return Shoot(passShot, -1, "support-pass", true);
         }
 
         private void ObserveSupport(int unit, MM2CarrierTerrainState.Snapshot snap, bool grounded, float vy, bool agrees)
@@ -1449,8 +1449,8 @@ namespace Moonmail2
         private Texture2D RenderFixed(int width, Vector2? focus, float closeSize, int closeHeight = 0)
         {
             Camera camera = scene.SceneCamera;
-            Transform transform = camera.transform;
-            Vector3 originalPosition = transform.position;
+            Transform cameraTransform = camera.transform;
+            Vector3 originalPosition = cameraTransform.position;
             Rect originalRect = camera.rect;
             float originalSize = camera.orthographicSize, originalAspect = camera.aspect;
             RenderTexture originalTarget = camera.targetTexture;
@@ -1459,7 +1459,7 @@ namespace Moonmail2
             render.Create();
             try
             {
-                Vector3 forward = transform.forward;
+                Vector3 forward = cameraTransform.forward;
                 // This is the distance along the view direction to the z = 0 plane, so onPlane is
                 // the world point at the view center. With the camera at z = -10 looking along +z,
                 // plane = 10 and onPlane is the camera's own x, y at z = 0. If the camera has no z
@@ -1469,7 +1469,7 @@ namespace Moonmail2
                 Vector2 goal = focus ?? MM2ArenaSuiteProof.BaseCenter;
                 // Only x and y move, so the camera keeps its depth and rotation while the view
                 // center lands on the goal.
-                transform.position = originalPosition + new Vector3(goal.x - onPlane.x, goal.y - onPlane.y, 0f);
+                cameraTransform.position = originalPosition + new Vector3(goal.x - onPlane.x, goal.y - onPlane.y, 0f);
                 camera.rect = new Rect(0f, 0f, 1f, 1f);
                 // Orthographic size is half the view height, so a close look of 3.2 spans 6.4
                 // world units vertically.
@@ -1493,7 +1493,7 @@ namespace Moonmail2
             {
                 // Runs even if rendering throws, so the live SceneCamera never stays on a proof
                 // framing.
-                transform.position = originalPosition;
+                cameraTransform.position = originalPosition;
                 camera.rect = originalRect;
                 camera.orthographicSize = originalSize;
                 camera.aspect = originalAspect;
