@@ -296,7 +296,7 @@ namespace Moonmail2
         {
             // Both carriers act as blockers, centred 1.1 units above their positions.
             var blockers = new[] { (Vector2)(duel.CarrierPosition(0) + Vector3.up * 1.1f), (Vector2)(duel.CarrierPosition(1) + Vector3.up * 1.1f) };
-            return MM2Ballistics.Fly(duel.MuzzlePosition, duel.LaunchVelocity, duel.Wind, scene.Terrain.HeightAt, blockers, MM2Duel.HitRadius + 0.19411765f);
+            return MM2Ballistics.Fly(duel.MuzzlePosition, duel.LaunchVelocity, duel.Wind, scene.Terrain.HeightAt, blockers, MM2Duel.HitRadius + MM2Ballistics.ProjectileRadius);
         }
 
         public static float FlatEdgeFraction(Texture2D frame, Rect viewportPixels)
@@ -373,8 +373,8 @@ namespace Moonmail2
                 // Filters without a mesh or without a MeshRenderer are not rendered geometry and
                 // are skipped.
                 if (filter.sharedMesh == null || filter.GetComponent<MeshRenderer>() == null) continue;
-                Vector3[] v, n; Vector4[] t; Vector2[] u; int[][] s;
-                if (!MM2MeshReader.TryRead(filter.sharedMesh, out v, out n, out t, out u, out s)) continue;
+                Vector3[] v;
+                if (!MM2MeshReader.TryRead(filter.sharedMesh, out v, out _, out _, out _, out _)) continue;
                 foreach (var p in v)
                 {
                     // Vertices are converted to world space so parent scaling counts toward the
@@ -388,7 +388,7 @@ namespace Moonmail2
 
         public static List<string> FramingChecks(MM2Scene scene, MM2Duel duel, MM2Hud hud)
         {
-            var r = new List<string>();
+            var results = new List<string>();
             var camera = scene.SceneCamera;
             var presentation = scene.GetComponent<MM2Presentation>();
             var lift = presentation != null ? presentation.RestLift : 0f;
@@ -396,17 +396,17 @@ namespace Moonmail2
             // alone.
             var rest = MM2CameraFraming.RestSize(camera.aspect);
             var expected = MM2CameraFraming.ViewSize(rest, lift);
-            r.Add((Mathf.Abs(camera.orthographicSize - expected) < 0.01f ? "ok" : "FAIL")
+            results.Add((Mathf.Abs(camera.orthographicSize - expected) < 0.01f ? "ok" : "FAIL")
                 + " ortho=" + camera.orthographicSize.ToString("F4") + " expected=" + expected.ToString("F4")
                 + " rest=" + rest.ToString("F4"));
             // The view must be zoomed out by more than 8% beyond the rest size.
-            r.Add((camera.orthographicSize / rest > 1.08f ? "ok" : "FAIL")
+            results.Add((camera.orthographicSize / rest > 1.08f ? "ok" : "FAIL")
                 + " real zoom-out x" + (camera.orthographicSize / rest).ToString("F3"));
             var left = camera.ViewportToWorldPoint(new Vector3(0, 0.5f, 10)).x;
             var right = camera.ViewportToWorldPoint(new Vector3(1, 0.5f, 10)).x;
             // The left view edge must fall between -6 and -1 and the right edge between 49 and 54
             // in world x.
-            r.Add((left < -1f && right > 49f && left > -6f && right < 54f ? "ok" : "FAIL")
+            results.Add((left < -1f && right > 49f && left > -6f && right < 54f ? "ok" : "FAIL")
                 + " view x=" + left.ToString("F3") + ".." + right.ToString("F3"));
 
             var edge = UnityEngine.Object.FindFirstObjectByType<MM2WorldEdge>();
@@ -416,7 +416,7 @@ namespace Moonmail2
                 && edge.LeftRenderer.enabled && edge.RightRenderer.enabled
                 && edge.LeftRenderer.bounds.min.x <= left && edge.RightRenderer.bounds.max.x >= right
                 && edge.UsesEdgeExtrusion;
-            r.Add((edgesOk ? "ok" : "FAIL") + " world-edge un-mirrored extrusions "
+            results.Add((edgesOk ? "ok" : "FAIL") + " world-edge un-mirrored extrusions "
                 + (edge != null
                     ? edge.MirrorCount + " L" + (edge.LeftRenderer ? edge.LeftRenderer.bounds.min.x.ToString("F2") : "-")
                         + " R" + (edge.RightRenderer ? edge.RightRenderer.bounds.max.x.ToString("F2") : "-")
@@ -424,17 +424,17 @@ namespace Moonmail2
 
             var backdrop = UnityEngine.Object.FindFirstObjectByType<MM2Backdrop>();
             var covers = backdrop != null && backdrop.CoversViewport();
-            r.Add((covers ? "ok" : "FAIL") + " finite scenery plate covers the actual frustum without edge slices"
+            results.Add((covers ? "ok" : "FAIL") + " finite scenery plate covers the actual frustum without edge slices"
                 + (backdrop ? " plateW=" + backdrop.transform.lossyScale.x.ToString("F2") : " missing"));
 
             var faceY = MM2CameraFraming.BottomFaceY(camera.orthographicSize, lift);
-            r.Add((faceY >= -5f ? "ok" : "FAIL") + " bottom edge faceY=" + faceY.ToString("F3"));
+            results.Add((faceY >= -5f ? "ok" : "FAIL") + " bottom edge faceY=" + faceY.ToString("F3"));
             for (var p = 0; p < 2; p++)
             {
                 var y = camera.WorldToViewportPoint(duel.CarrierPosition(p)).y;
                 // Carrier feet must sit between 12% and 45% of the viewport height from the
                 // bottom.
-                r.Add((y > 0.12f && y < 0.45f ? "ok" : "FAIL") + " feet" + p + " viewportY=" + y.ToString("F3"));
+                results.Add((y > 0.12f && y < 0.45f ? "ok" : "FAIL") + " feet" + p + " viewportY=" + y.ToString("F3"));
             }
 
             foreach (var readability in UnityEngine.Object.FindObjectsByType<MM2CarrierReadability>(FindObjectsSortMode.None))
@@ -445,14 +445,14 @@ namespace Moonmail2
                 var height = CarrierMeshHeight(readability.gameObject);
                 if (height <= 0f)
                 {
-                    r.Add("FAIL " + kind + " no reference mesh vertices");
+                    results.Add("FAIL " + kind + " no reference mesh vertices");
                     continue;
                 }
                 // For example, a measured height of 1.8 against an expected 2.0 gives 0.9. At
                 // ortho/rest = 1.1 the apparent scale is 0.9 / 1.1 ≈ 0.818, and both values pass.
                 var modelScale = height / (MM2Roster.Height(kind) * MM2CarrierReadability.VisualScale);
                 var apparent = modelScale * rest / camera.orthographicSize;
-                r.Add((modelScale > 0.82f && modelScale < 0.98f && apparent > 0.76f && apparent < 0.88f ? "ok" : "FAIL")
+                results.Add((modelScale > 0.82f && modelScale < 0.98f && apparent > 0.76f && apparent < 0.88f ? "ok" : "FAIL")
                     + " " + kind + " modelScale=" + modelScale.ToString("F3") + " apparent=" + apparent.ToString("F3")
                     + " meshHeight=" + height.ToString("F4"));
             }
@@ -466,15 +466,15 @@ namespace Moonmail2
                 var side = Mathf.Min(270f, header.width * 0.25f);
                 var placed = header.width > 0f && wind.width > 0f && wind.yMin >= header.yMin && wind.yMax <= header.yMax
                     && wind.xMin > 22f + side && wind.xMax < header.width - 22f - side;
-                r.Add((placed ? "ok" : "FAIL") + " windHud=" + wind + " header=" + header);
-                r.Add((hud.DrawnWindLevel == duel.WindLevel ? "ok" : "FAIL")
+                results.Add((placed ? "ok" : "FAIL") + " windHud=" + wind + " header=" + header);
+                results.Add((hud.DrawnWindLevel == duel.WindLevel ? "ok" : "FAIL")
                     + " hudWind=" + hud.DrawnWindLevel + " duelWind=" + duel.WindLevel);
             }
             else
             {
-                r.Add("FAIL no HUD");
+                results.Add("FAIL no HUD");
             }
-            return r;
+            return results;
         }
     }
 }
