@@ -170,20 +170,20 @@ namespace Moonmail2
             /// Snapshots every unit. Dead units are parked at (-10000, -10000), and only living
             /// units on the other side count as enemies.
             /// </summary>
-            public Planner(MM2Duel value, MM2Terrain ground, int index)
-                : this(ground.HeightAt, value.CarrierPosition(index), value.CarrierPosition(value.NearestOpponent(index)), index, value.Wind)
+            public Planner(MM2Duel duel, MM2Terrain ground, int index)
+                : this(ground.HeightAt, duel.CarrierPosition(index), duel.CarrierPosition(duel.NearestOpponent(index)), index, duel.Wind)
             {
                 // A layered model switches ground sweeps, muzzle clamping and cover checks over to
                 // the duel.
-                layeredDuel = value.LayeredModel == null ? null : value;
-                bodies = new Vector2[value.UnitCount];
-                roots = new Vector2[value.UnitCount];
-                enemies = new bool[value.UnitCount];
+                layeredDuel = duel.LayeredModel == null ? null : duel;
+                bodies = new Vector2[duel.UnitCount];
+                roots = new Vector2[duel.UnitCount];
+                enemies = new bool[duel.UnitCount];
                 for (int id = 0; id < bodies.Length; id++)
                 {
-                    roots[id] = value.Living(id) ? (Vector2)value.CarrierPosition(id) : new Vector2(-10000, -10000);
+                    roots[id] = duel.Living(id) ? (Vector2)duel.CarrierPosition(id) : new Vector2(-10000, -10000);
                     bodies[id] = MM2BodyGeometry.Center(roots[id]);
-                    enemies[id] = value.Living(id) && value.SideOf(id) != value.SideOf(index);
+                    enemies[id] = duel.Living(id) && duel.SideOf(id) != duel.SideOf(index);
                 }
             }
 
@@ -223,15 +223,15 @@ namespace Moonmail2
                 if (layeredDuel != null)
                     origin = layeredDuel.ClampLayeredMuzzle(
                         MM2BodyGeometry.FeetFromCenter(body), origin);
-                float horizontal = Mathf.Abs(target.x - origin.x), height = target.y - origin.y;
+                float horizontal = Mathf.Abs(target.x - origin.x), rise = target.y - origin.y;
                 // Comes from y = x·tanθ − g·x²/(2v²cos²θ) solved for v². A denominator near or
                 // below zero means the target sits on or above the line of the barrel, so no speed
                 // reaches it and the candidate is skipped.
-                float denominator = 2 * Mathf.Cos(radians) * Mathf.Cos(radians) * (horizontal * Mathf.Tan(radians) - height);
+                float denominator = 2 * Mathf.Cos(radians) * Mathf.Cos(radians) * (horizontal * Mathf.Tan(radians) - rise);
                 if (denominator <= 0.001f) return;
                 // For example, at 45°, 100 across and level, the denominator is 100, v² = 980 and
                 // v ≈ 31.3.
-                float speed = Mathf.Sqrt(9.8f * horizontal * horizontal / denominator);
+                float speed = Mathf.Sqrt(MM2Ballistics.Gravity * horizontal * horizontal / denominator);
                 // This maps speed to power, and the simulation below judges the result. 31.3 gives
                 // 10 + 26.3·5 ≈ 141, which is clamped to 100.
                 float power = Mathf.Clamp(10 + (speed - 5) * 5 + ((index % 3) - 1) * 3, 10, 100);
@@ -256,8 +256,8 @@ namespace Moonmail2
                     // 0..1.
                     float fraction = 2;
                     if (layeredDuel != null
-                        ? layeredDuel.SweepGround(previous, current, out float ground)
-                        : MM2Ballistics.SweepTerrain(previous, current, height, out ground)) fraction = ground;
+                        ? layeredDuel.SweepGround(previous, current, out float groundFraction)
+                        : MM2Ballistics.SweepTerrain(previous, current, height, out groundFraction)) fraction = groundFraction;
                     int bodyId = -1;
                     for (int id = 0; id < (bodies == null ? 2 : bodies.Length); id++)
                     {
