@@ -287,7 +287,7 @@ namespace Moonmail2
         }
         private void Capture(string name)
         {
-            string fileName = name + ".png", file = Path.Combine(output, fileName);
+            string file = Path.Combine(output, name + ".png");
             var image = ScreenCapture.CaptureScreenshotAsTexture();
             try
             {
