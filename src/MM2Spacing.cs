@@ -211,8 +211,7 @@ namespace Moonmail2
         {
             string arena;
             MM2TerrainKind terrain;
-            string pack;
-            if (cellId == null || !MM2ArenaSuiteProof.TrySplit(cellId, out arena, out pack, out terrain)) return null;
+            if (cellId == null || !MM2ArenaSuiteProof.TrySplit(cellId, out arena, out _, out terrain)) return null;
             foreach (string name in SameWorldOrder)
             {
                 string candidate = arena + "--" + name;
@@ -231,8 +230,7 @@ namespace Moonmail2
         {
             string arena;
             MM2TerrainKind terrain;
-            string pack;
-            return MM2ArenaSuiteProof.TrySplit(cell, out arena, out pack, out terrain)
+            return MM2ArenaSuiteProof.TrySplit(cell, out arena, out _, out terrain)
                 && MM2TerrainSelection.Offered(arena, terrain);
         }
 
@@ -240,8 +238,7 @@ namespace Moonmail2
         {
             string arena;
             MM2TerrainKind terrain;
-            string pack;
-            if (!MM2ArenaSuiteProof.TrySplit(cell, out arena, out pack, out terrain)) return cell;
+            if (!MM2ArenaSuiteProof.TrySplit(cell, out arena, out _, out terrain)) return cell;
             return MM2ArenaCatalog.Label(arena) + " · " + MM2TerrainSelection.Label(terrain);
         }
 
@@ -252,8 +249,7 @@ namespace Moonmail2
         {
             string arena;
             MM2TerrainKind terrain;
-            string pack;
-            if (!MM2ArenaSuiteProof.TrySplit(AppliedCell, out arena, out pack, out terrain)) return AppliedCell;
+            if (!MM2ArenaSuiteProof.TrySplit(AppliedCell, out arena, out _, out terrain)) return AppliedCell;
             string name = MM2ArenaCatalog.Label(arena);
             int cut = name.IndexOf(" / ", StringComparison.Ordinal);
             return (cut >= 0 ? name.Substring(cut + 3) : name) + " · " + MM2TerrainSelection.Label(terrain);
@@ -262,8 +258,8 @@ namespace Moonmail2
         static string TerrainLabel(string cell)
         {
             MM2TerrainKind terrain;
-            string arena, pack;
-            if (!MM2ArenaSuiteProof.TrySplit(cell, out arena, out pack, out terrain)) return cell;
+            string arena;
+            if (!MM2ArenaSuiteProof.TrySplit(cell, out arena, out _, out terrain)) return cell;
             return MM2TerrainSelection.Label(terrain);
         }
 
@@ -353,7 +349,7 @@ namespace Moonmail2
                 float adapted = MM2ArenaSuiteData.CurrentScaleFor(cellId);
                 // The note appears only when this arena's adapted scale differs from the standard
                 // 0.8. For example, 0.78 reads "22% closer".
-                if (Mathf.Abs(adapted - 0.8f) > 0.0001f)
+                if (Mathf.Abs(adapted - MM2ArenaSuiteData.PlayScale) > 0.0001f)
                 {
                     return "This arena is " + (Mathf.RoundToInt((1f - adapted) * 1000f) / 10f)
                         + "% closer so its cover stays clear.";
