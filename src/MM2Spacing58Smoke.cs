@@ -37,7 +37,7 @@ namespace Moonmail2 {
         /// Runs as a coroutine while Update is paused by the capturing flag, so the match cannot
         /// move on between the frame being rendered and being saved.
         /// </summary>
-        IEnumerator Shot(Row row, string stage) {
+        IEnumerator Capture(Row row, string stage) {
             capturing = true;
             // The screen is captured only after the frame is fully rendered. Capturing earlier
             // could save a partial frame.
@@ -208,14 +208,14 @@ namespace Moonmail2 {
                     // Stability: at least 12 frames in, with the camera
                     // held still for six frames in a row.
                     wait++;
-                    Camera cam2 = duel.ArenaCamera;
+                    Camera sceneCamera = duel.ArenaCamera;
                     // A squared distance under 1e-10 means the camera moved less than 1e-5 units.
                     // Because lastSize starts at -1, the first frame never counts as still.
-                    bool still = (cam2.transform.position - lastPos).sqrMagnitude < 1e-10f
-                        && Mathf.Abs(cam2.orthographicSize - lastSize) < 1e-5f;
+                    bool still = (sceneCamera.transform.position - lastPos).sqrMagnitude < 1e-10f
+                        && Mathf.Abs(sceneCamera.orthographicSize - lastSize) < 1e-5f;
                     stable = still ? stable + 1 : 0;
-                    lastPos = cam2.transform.position;
-                    lastSize = cam2.orthographicSize;
+                    lastPos = sceneCamera.transform.position;
+                    lastSize = sceneCamera.orthographicSize;
                     if (wait < 12 || stable < 6)
                         return;
 
@@ -258,7 +258,7 @@ namespace Moonmail2 {
                     // capturing again, so that frame fires.
                     if (IsCaptureCase(option, cell) && !preTried) {
                         preTried = true;
-                        StartCoroutine(Shot(row, "preshot"));
+                        StartCoroutine(Capture(row, "preshot"));
                         return;
                     }
                     // Terrain, impact count and total health are sampled right before Fire so
@@ -292,7 +292,7 @@ namespace Moonmail2 {
                     // is already in the row.
                     if (IsCaptureCase(option, cell) && !postTried) {
                         postTried = true;
-                        StartCoroutine(Shot(row, "postdestruction"));
+                        StartCoroutine(Capture(row, "postdestruction"));
                         return;
                     }
                     row.pass = true;
@@ -334,11 +334,11 @@ namespace Moonmail2 {
             MM2LayeredTerrain m = s.Suite.Model;
             MM2ArenaSuiteData.Registration r = s.Suite.Data;
             int n = 0;
-            // c walks the rows and is passed as the second argument of Occupied, with col as the
-            // first.
-            for (int c = 0; c < r.rows; c++)
-                for (int col = 0; col < r.columns; col++)
-                    if (m.Occupied(col, c))
+            // row walks the rows and is passed as the second argument of Occupied, with column as
+            // the first.
+            for (int row = 0; row < r.rows; row++)
+                for (int column = 0; column < r.columns; column++)
+                    if (m.Occupied(column, row))
                         n++;
             return n;
         }
@@ -597,9 +597,9 @@ namespace Moonmail2 {
             public string build = "58";
             public string note = "device smoke (automated, shipping Solo entry + two-tap crew flow), not physical touch evidence";
             /// <summary>
-            /// Holds the same value as ExpectedJobs but is its own literal, written into the JSON.
+            /// Holds ExpectedJobs, written into the JSON.
             /// </summary>
-            public int expected = 48;
+            public int expected = ExpectedJobs;
             public List<Row> rows = new List<Row>();
             public List<CrewRow> crewRows = new List<CrewRow>();
         }
