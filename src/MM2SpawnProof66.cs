@@ -141,8 +141,8 @@ namespace Moonmail2 {
 			// every roster offset. Otherwise each cell is listed once, and the offset only
 			// advances for cells that are not skipped.
 			foreach (var cell in MM2Spacing.Bank(MM2SpacingOption.Uniform30)) {
-				for (int contrast = 0; contrast < (controlsOnly ? 9 : 1); contrast++)
-					entries.Add(cell + "|" + contrast);
+				for (int offset = 0; offset < (controlsOnly ? 9 : 1); offset++)
+					entries.Add(cell + "|" + offset);
 			}
 			foreach (string entry in entries) {
 				string cell = entry.Split('|')[0];
@@ -171,12 +171,12 @@ namespace Moonmail2 {
 					var b=ProjectedBounds(duel.CarrierObject(u),duel.ArenaCamera); row.bounds.Add(b);
 					Need(b.xMin>=0 && b.xMax<=1 && b.yMin>=0 && b.yMax<=1, $"offscreen carrier {u} {b}");
 				}
-				var camera=duel.ArenaCamera.transform.position; float ortho=duel.ArenaCamera.orthographicSize;
+				var cameraPos=duel.ArenaCamera.transform.position; float ortho=duel.ArenaCamera.orthographicSize;
 				// Sweeps the aim from 10 to 76.5 degrees at half strength. The camera position
 				// plus any change in orthographic size must stay under 0.001 throughout.
 				for(int k=0;k<20;k++) {
 					duel.SetDragAim(10+3.5f*k, .5f); yield return null;
-					row.aimDrift=Mathf.Max(row.aimDrift,Vector3.Distance(camera,duel.ArenaCamera.transform.position)+
+					row.aimDrift=Mathf.Max(row.aimDrift,Vector3.Distance(cameraPos,duel.ArenaCamera.transform.position)+
 						Mathf.Abs(ortho-duel.ArenaCamera.orthographicSize));
 				}
 				for(int u=0;u<4;u++) row.idleDrift=Mathf.Max(row.idleDrift,Vector3.Distance(row.spawn[u],duel.CarrierPosition(u)));
@@ -412,17 +412,17 @@ namespace Moonmail2 {
 			var hotColor=HotColor(side);
 			// The core sits over the bloom, and the bloom sits over the halo. The summed alpha
 			// equals Alpha(x, y), and colour is the alpha-weighted mix of the three layers.
-			float over=core;
-			float backHot=bloom*(1-core);
-			float backCore=halo*(1-core)*(1-bloom);
-			float alpha=over+backHot+backCore;
+			float coreWeight=core;
+			float bloomWeight=bloom*(1-core);
+			float haloWeight=halo*(1-core)*(1-bloom);
+			float alpha=coreWeight+bloomWeight+haloWeight;
 			if (alpha<=0) return coreColor;
 			var coreHot=Color.Lerp(coreColor,hotColor,hot);
-			var halationCore=Color.Lerp(coreColor,hotColor,HaloLift);
+			var haloColor=Color.Lerp(coreColor,hotColor,HaloLift);
 			return new Color(
-				(coreHot.r*over+coreColor.r*backHot+halationCore.r*backCore)/alpha,
-				(coreHot.g*over+coreColor.g*backHot+halationCore.g*backCore)/alpha,
-				(coreHot.b*over+coreColor.b*backHot+halationCore.b*backCore)/alpha,alpha);
+				(coreHot.r*coreWeight+coreColor.r*bloomWeight+haloColor.r*haloWeight)/alpha,
+				(coreHot.g*coreWeight+coreColor.g*bloomWeight+haloColor.g*haloWeight)/alpha,
+				(coreHot.b*coreWeight+coreColor.b*bloomWeight+haloColor.b*haloWeight)/alpha,alpha);
 		}
 		private static bool Sample(float x,float y,out float core,out float hot,out float bloom,
 			out float halo) {
@@ -447,10 +447,10 @@ namespace Moonmail2 {
 			// Each difference of two erf terms is a box blurred by a Gaussian of sigma BloomSigma.
 			// The box spans half-width 0.5 along and one core thickness in rise, starting
 			// BloomDrop up.
-			float bloomSigma=BloomSigma*1.41421356f;
+			float bloomErfScale=BloomSigma*1.41421356f;
 			bloom=BloomPeak*texelAA*.5f*
-				(Erf((along+.5f)/bloomSigma)-Erf((along-.5f)/bloomSigma))*
-				.5f*(Erf((rise-BloomDrop)/bloomSigma)-Erf((rise-BloomDrop-CoreThickness)/bloomSigma));
+				(Erf((along+.5f)/bloomErfScale)-Erf((along-.5f)/bloomErfScale))*
+				.5f*(Erf((rise-BloomDrop)/bloomErfScale)-Erf((rise-BloomDrop-CoreThickness)/bloomErfScale));
 			float sx=along/HaloRadiusX,sy=(rise-.0086159995f)/HaloRadiusY;
 			float d=Mathf.Sqrt(sx*sx+sy*sy);
 			// Falls from 0.62 at the centre to 0.25 at d = 0.39, then to 0 at d = 0.75. Lerp
