@@ -29,7 +29,7 @@ namespace Moonmail2 {
             public string world, jobId, sha256;
             public int width, height;
             public float keyOnlyTop, solidBy, seamFromTop;
-            public float maxOverlapPx = 64f;
+            public float maxOverlapPx = MaxOverlapPx;
             public float featherPx = 48f;
             public float keyLo = .1f, keyHi = .3f, keyGreenness = .98f;
             public float Aspect { get { return height > 0 ? width / (float)height : 0f; } }
@@ -220,8 +220,8 @@ namespace Moonmail2 {
             material = new Material(shader) { name = "Suite foreground apron / " + arenaId };
             material.SetTexture("_MainTex", texture);
             material.SetVector("_Layout", layout.ShaderRows);
-            // w reuses SideMargin as an offset, capped at keyHi: keyLo .1 and keyHi .3 give .2.
-            material.SetVector("_Key", new Vector4(layout.keyLo, layout.keyHi, .02f, Mathf.Min(layout.keyLo + SideMargin, layout.keyHi)));
+            // w is keyLo plus a .1 offset, capped at keyHi: keyLo .1 and keyHi .3 give .2.
+            material.SetVector("_Key", new Vector4(layout.keyLo, layout.keyHi, .02f, Mathf.Min(layout.keyLo + .1f, layout.keyHi)));
             MM2ArenaSuiteBlacksitePalette.Apply(material, arenaId);
             Tone tone = AppliedTone ?? new Tone();
             float height = Mathf.Max(1f, layout.HeightPx);
