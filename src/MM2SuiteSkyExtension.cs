@@ -78,7 +78,7 @@ public sealed class MM2SuiteSkyExtension : MonoBehaviour {
 		float cosine = Mathf.Max(0.0001f, cameraUp.y);
 		// Example: size 5 gives 5.35; at aspect 16/9 the horizontal margin is about 9.51.
 		float margin = (orthographicSize * 1.03f) + 0.2f;
-		float horizontalMargin = margin * Mathf.Max(NudgeAllowance, aspect);
+		float horizontalMargin = margin * Mathf.Max(0.1f, aspect);
 		float top = Vector3.Dot(cameraPosition, cameraUp) / cosine;
 		float centreX = Vector3.Dot(cameraPosition, cameraRight);
 		// Starts SeamOverlap (0.25) below the art top so the quad overlaps the seam instead of
@@ -86,12 +86,12 @@ public sealed class MM2SuiteSkyExtension : MonoBehaviour {
 		float visibleBottom = data.ImageTopY - SeamOverlap;
 		// Clamped so the rect is never inverted, even when the view top is below the seam.
 		float visibleTop = Mathf.Max(visibleBottom,
-			top + (margin / cosine) + 0.5f);
+			top + (margin / cosine) + Margin);
 		// The x range always spans at least -0.5 to WorldWidth + 0.5, whatever the camera
 		// position.
-		return new Vector4(Mathf.Min(-0.5f, centreX - horizontalMargin - 0.5f),
+		return new Vector4(Mathf.Min(-Margin, centreX - horizontalMargin - Margin),
 			visibleBottom,
-			Mathf.Max(data.WorldWidth + 0.5f, centreX + horizontalMargin + 0.5f),
+			Mathf.Max(data.WorldWidth + Margin, centreX + horizontalMargin + Margin),
 			visibleTop);
 	}
 
