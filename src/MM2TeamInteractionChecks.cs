@@ -46,10 +46,10 @@ namespace Moonmail2 {
             var allyWasFirst = MM2LayeredFlight.Trace(world, new Vector2(10f, 1.1f), new Vector2(23f, 2f), 0f,
                 carriers, 0, 0);
             Require(allyWasFirst.Contact && allyWasFirst.Unit == 1, "fixture would hit ally without filtering", log);
-            float returned;
+            float fraction;
             // A shot heading back from x 11 to x 8 ends on the shooter's own carrier, so the sweep
             // still reports self-contact.
-            Require(MM2BodyGeometry.SweepShot(new Vector2(11f, 1.1f), new Vector2(8f, 1.1f), carriers[0], true, out returned),
+            Require(MM2BodyGeometry.SweepShot(new Vector2(11f, 1.1f), new Vector2(8f, 1.1f), carriers[0], true, out fraction),
                 "returning shot can hit shooter", log);
             Require(MM2Ballistics.SplashDamage(0f, false) > 0f && MM2TeamInteraction.ShotAffects(0, 0, 2),
                 "self splash remains damageable", log);
