@@ -40,7 +40,7 @@ namespace Moonmail2 {
                    Missing one equal shelf is not an excuse for an unequal or
                    hidden spawn slot. */
                 for (float left = first; left <= 16f; left += 0.125f) {
-                    float right = 48f - left;
+                    float right = MM2Terrain.Width - left;
                     if (!Supported(left, height) || !Supported(right, height) ||
                         Math.Abs(height(left) - height(right)) > 1.5f) continue;
                     spawns[slot] = left;
