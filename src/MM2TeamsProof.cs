@@ -177,15 +177,15 @@ namespace Moonmail2 {
             // Private duel methods are called through reflection so hits land without aiming real
             // flights.
             MethodInfo resolve = typeof(MM2Duel).GetMethod("ResolveImpact", BindingFlags.Instance | BindingFlags.NonPublic);
-            MethodInfo complete = typeof(MM2Duel).GetMethod("CompleteTurn", BindingFlags.Instance | BindingFlags.NonPublic);
-            Check(resolve != null && complete != null, "injected-impact harness bound to actual duel");
+            MethodInfo completeTurn = typeof(MM2Duel).GetMethod("CompleteTurn", BindingFlags.Instance | BindingFlags.NonPublic);
+            Check(resolve != null && completeTurn != null, "injected-impact harness bound to actual duel");
             for (int target = 2; target < 4; target++) {
                 // A target takes at most three hits, stopping as soon as it is knocked out.
                 for (int hit = 0; hit < 3 && duel.Living(target); hit++) {
                     Check(duel.Fire(), "injected-impact test commits one real shot");
                     // The impact point is 1.1 above the target's carrier.
                     resolve.Invoke(duel, new object[] { (Vector2)duel.CarrierPosition(target) + Vector2.up * 1.1f, target });
-                    complete.Invoke(duel, null); result.injectedImpacts++;
+                    completeTurn.Invoke(duel, null); result.injectedImpacts++;
                 }
                 Check(duel.Health(target) == 0 && !duel.Living(target), "real HP produces stable KO");
                 // With one right-side unit down and one still alive, the match must keep running.
