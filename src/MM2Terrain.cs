@@ -383,22 +383,22 @@ namespace Moonmail2
         /// <summary>
         /// Slot 6 is the photo and slot 1 soil.
         /// </summary>
-        int LowerSlot { get { return facadeExtended ? 6 : 1; } }
+        int LowerSlot { get { return facadeExtended ? PhotoSlot : 1; } }
         Vector2 LowerUV(float x, float y)
         {
             if (plateProjected && facadeExtended)
                 return PhotoUV(new Vector3(x, 2f * facadeFloorY - y, FrontZ), 0f);
             if (facadeExtended)
-                return new Vector2(EdgeArtX(x) / Width, (2f * facadeFloorY - y - FloorY) / 18f);
+                return new Vector2(EdgeArtX(x) / Width, (2f * facadeFloorY - y - FloorY) / (TextureTopY - FloorY));
             return new Vector2(x / SoilTextureSpan, y / SoilTextureSpan);
         }
 
         internal Vector2 PhotoUV(Vector3 p, float wrap)
         { float x = EdgeArtX(p.x);
           if (plateProjected) return MM2TurquoiseComposition.ProjectedUV(new Vector3(x, p.y - wrap, p.z), plateLift);
-          // 18 is TextureTopY − FloorY, so v runs from 0 at y = −5 to 1 at y = 13; wrap samples
+          // TextureTopY − FloorY is 18, so v runs from 0 at y = −5 to 1 at y = 13; wrap samples
           // lower in the photo.
-          return new Vector2(x / Width, (p.y - FloorY - wrap) / 18f); }
+          return new Vector2(x / Width, (p.y - FloorY - wrap) / (TextureTopY - FloorY)); }
         internal float PhotoUAt(float x) { return PhotoUV(new Vector3(x, 0f, FrontZ), 0f).x; }
         internal float MarginPhotoUPerX { get { return (PhotoUAt(EdgeArtBand) - PhotoUAt(0f)) / EdgeArtBand; } }
         public static float EdgeArtStretch { get { return (EdgeArtBand + EdgeArtReach) / EdgeArtBand; } }
@@ -410,7 +410,7 @@ namespace Moonmail2
         /// </summary>
         public static float EdgeArtX(float x)
         { float v = x < EdgeArtBand ? EdgeArtBand * (x + EdgeArtReach) / (EdgeArtBand + EdgeArtReach)
-                : (x > 36f ? Width - EdgeArtBand * (50.6f - x) / (EdgeArtBand + EdgeArtReach) : x);
+                : (x > Width - EdgeArtBand ? Width - EdgeArtBand * (Width + EdgeArtReach - x) / (EdgeArtBand + EdgeArtReach) : x);
           return Mathf.Clamp(v, 0f, Width); }
         internal Vector2 ProjectedDeckUV(Vector3 p)
         { return PhotoUV(new Vector3(p.x, DeckBase(p.x, p.z), p.z), 0f); }
@@ -520,7 +520,7 @@ namespace Moonmail2
         void DeckTri(int material, int a, int b, int c)
         {
             if (material == 1) { Tri(1, SoilVertex(a), SoilVertex(b), SoilVertex(c)); return; }
-            Tri(6, a, b, c);
+            Tri(PhotoSlot, a, b, c);
         }
         void DeckTriangle(int a, int b, int c)
         {
@@ -528,14 +528,14 @@ namespace Moonmail2
             // takes the photo slot 6, below takes soil slot 1. Both swaps are cyclic rotations, so
             // winding is kept while the vertex whose sign differs moves into a.
             bool pa = fields[a] >= 0, pb = fields[b] >= 0, pc = fields[c] >= 0;
-            if (pa == pb && pb == pc) { DeckTri(pa ? 6 : 1, a, b, c); return; }
+            if (pa == pb && pb == pc) { DeckTri(pa ? PhotoSlot : 1, a, b, c); return; }
             if (pa == pb) { int t = a; a = c; c = b; b = t; }
             else if (pa == pc) { int t = a; a = b; b = c; c = t; }
             int ad = Crossing(a, b), ae = Crossing(a, c);
-            int soil = fields[a] >= 0 ? 6 : 1;
-            DeckTri(soil, a, ad, ae);
-            int cream = soil == 6 ? 1 : 6;
-            DeckTri(cream, ad, b, c); DeckTri(cream, ad, c, ae);
+            int slotA = fields[a] >= 0 ? PhotoSlot : 1;
+            DeckTri(slotA, a, ad, ae);
+            int otherSlot = slotA == PhotoSlot ? 1 : PhotoSlot;
+            DeckTri(otherSlot, ad, b, c); DeckTri(otherSlot, ad, c, ae);
         }
         Vector3 FloorCrossing(int i, float upperA, float upperB)
         { float t = Mathf.Clamp01((facadeFloorY - upperA) / (upperB - upperA));
@@ -616,8 +616,8 @@ namespace Moonmail2
             for (int i = a; i <= b; i++)
             {
                 for (int r = 0; r <= TopRows; r++)
-                { Vector3 p = DeckPoint(i, r / EdgeArtBand);
-                  float rim = Mathf.SmoothStep(0f, 1f, r / EdgeArtBand) * .12f;
+                { Vector3 p = DeckPoint(i, r / (float)TopRows);
+                  float rim = Mathf.SmoothStep(0f, 1f, r / (float)TopRows) * .12f;
                   float cut=DeckBase(p.x, p.z)-p.y;
                   float detail=.045f+.045f*MM2TerrNoise.Value(p.x*5.2f,p.z*4.7f,seed+139);
                   // The field is the detail margin minus how far the point lies below the
@@ -672,7 +672,7 @@ namespace Moonmail2
               // Guards ground at or below FloorY, where the ratio would divide by zero or flip.
               float t = upper > FloorY ? (y - FloorY) / (upper - FloorY) : 0f;
               for (int r = 0; r <= TopRows; r++)
-              { float s = r / EdgeArtBand;
+              { float s = r / (float)TopRows;
                 Vector3 deck = DeckPoint(i, s);
                 float h = Mathf.Lerp(FloorY, deck.y, t);
                 Vector3 p = new Vector3(i * Step, h, Mathf.Lerp(FaceZ(i * Step, h), BackZ, s));
@@ -681,7 +681,7 @@ namespace Moonmail2
                 Vertex(p, new Vector2(p.z / 4.5f, p.y / 4.5f)); } }
             for (int lx = 0; lx < FacadeRows + BandRows; lx++)
                 for (int r = 0; r < TopRows; r++)
-                { int a = first + lx * 13 + r, on = a+TopRows+1;
+                { int a = first + lx * (TopRows + 1) + r, on = a+TopRows+1;
                   if (right) Quad(1, a, on, on+1, a+1);
                   else Quad(1, a, a + 1, on+1, on); }
         }
