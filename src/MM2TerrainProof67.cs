@@ -310,13 +310,13 @@ namespace Moonmail2
             int target = hitUnit;
             // Units pair as 0-1 and 2-3. For example, target 3 has mate 2.
             int mate = target % 2 == 0 ? target + 1 : target - 1;
-            float tb = duel.Health(target), mb = duel.Health(mate);
+            float targetBefore = duel.Health(target), mateBefore = duel.Health(mate);
             impacts = duel.ImpactsResolved; turn = duel.TurnNumber;
             Need(duel.Fire(), "Fire refused (shot 2)");
             yield return Wait(() => duel.ImpactsResolved > impacts, 20f);
             row.shot2Impact = duel.LastImpact;
-            row.targetDamage = tb - duel.Health(target);
-            row.mateDamage = mb - duel.Health(mate);
+            row.targetDamage = targetBefore - duel.Health(target);
+            row.mateDamage = mateBefore - duel.Health(mate);
             row.directHit = row.targetDamage > 0f;
             Need(row.directHit, "direct hit dealt no damage");
             // Shot 2 may kill, so a dead active player also ends the wait.
