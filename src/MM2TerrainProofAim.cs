@@ -24,14 +24,14 @@ namespace Moonmail2
         /// <summary>
         /// Dead units are parked far off the field so traces cannot hit them. Side 0 faces +x.
         /// </summary>
-        public MM2TerrainProofAim(MM2Duel value, MM2Terrain ground, MM2TerrainKind selection)
+        public MM2TerrainProofAim(MM2Duel duel, MM2Terrain ground, MM2TerrainKind selection)
         {
-            duel = value; terrain = ground; kind = selection;
-            feet = (Vector2)value.CarrierPosition(value.ActivePlayer);
-            facing = value.ActiveSide == 0 ? 1 : -1;
-            bodies = new Vector2[value.UnitCount];
+            this.duel = duel; terrain = ground; kind = selection;
+            feet = (Vector2)duel.CarrierPosition(duel.ActivePlayer);
+            facing = duel.ActiveSide == 0 ? 1 : -1;
+            bodies = new Vector2[duel.UnitCount];
             for (int i = 0; i < bodies.Length; i++)
-                bodies[i] = value.Living(i) ? (Vector2)value.CarrierPosition(i) : new Vector2(-10000, -10000);
+                bodies[i] = duel.Living(i) ? (Vector2)duel.CarrierPosition(i) : new Vector2(-10000, -10000);
         }
 
         /// <summary>
@@ -44,33 +44,33 @@ namespace Moonmail2
             // Integer division sets the angle. For example, index 47 gives angle 35 and power 40.
             float angle = 10 + index / 9 * 5, power = 20 + index % 9 * 10;
             Vector2 direction = MM2Ballistics.Direction(angle, facing);
-            Vector2 feetPoint = (Vector2)duel.ClampLayeredMuzzle(feet,
+            Vector2 muzzle = (Vector2)duel.ClampLayeredMuzzle(feet,
                 (Vector3)(feet + new Vector2(facing, 1.1f) + direction * 1.25f));
             Vector2 velocity = MM2Ballistics.Launch(angle, power, facing);
-            Vector2 from = feetPoint;
+            Vector2 from = muzzle;
             float clock = 0f;
             // 1440 steps of 1/120 s cap each flight at 12 s.
             for (int step = 0; step < 1440; step++)
             {
                 // Each point is computed from the launch point at the running clock, not by
                 // stepping from the previous point.
-                Vector2 to = MM2Ballistics.Position(feetPoint, velocity, clock + 1f / 120f, duel.Wind);
+                Vector2 to = MM2Ballistics.Position(muzzle, velocity, clock + 1f / 120f, duel.Wind);
                 clock += 1f / 120f;
                 // A value of 2 means no contact, and fractions up to 1 lie on this segment. A unit
                 // replaces the terrain hit only when it is strictly nearer.
                 float closest = 2f; int hitUnit = -1;
                 MM2LayeredTerrain.Hit layered = default;
-                float plainDistance;
+                float fraction;
                 if (duel.LayeredModel != null)
                 {
                     if (duel.LayeredModel.Sweep(from.x, from.y, to.x, to.y,
-                        0.19411765f, out layered)) closest = layered.Fraction;
+                        MM2Ballistics.ProjectileRadius, out layered)) closest = layered.Fraction;
                 }
-                else if (duel.SweepGround(from, to, out plainDistance)) closest = plainDistance;
+                else if (duel.SweepGround(from, to, out fraction)) closest = fraction;
                 for (int i = 0; i < bodies.Length; i++)
-                    if (MM2BodyGeometry.Sweep(from, to, bodies[i], out plainDistance) &&
-                        plainDistance < closest)
-                    { closest = plainDistance; hitUnit = i; }
+                    if (MM2BodyGeometry.Sweep(from, to, bodies[i], out fraction) &&
+                        fraction < closest)
+                    { closest = fraction; hitUnit = i; }
                 if (closest <= 1f)
                 {
                     Vector2 hit = Vector2.Lerp(from, to, closest);
@@ -94,7 +94,7 @@ namespace Moonmail2
                     return;
                 }
                 // A flight that leaves these bounds is dropped without a score.
-                if (to.x < -2f || to.x > 50f || to.y < -8f) return;
+                if (to.x < -MM2Ballistics.MissMargin || to.x > MM2Ballistics.LegacyMissMaxX || to.y < MM2Ballistics.LegacyMissMinY) return;
                 from = to;
             }
         }
