@@ -36,11 +36,11 @@ public static class MM2TerrainRemnantChecks {
 	public static bool Run(System.Action<string> logger) {
 		log = logger ?? (_ => { }); passed = failed = 0;
 		// A single flat crater keeps the exact 33%-reduced volume.
-		float rField = 0.19411765f;
-		MM2LayeredTerrain m0 = Ground();
-		int one = m0.Carve(new MM2LayeredTerrain.Hit{ X = 24, Y = rField, NormalY = 1 });
-		Check(one == 840, "single flat crater keeps the 33%-reduced volume (removed "
-			+ one + ", expected 840)");
+		float rField = MM2Ballistics.ProjectileRadius;
+		MM2LayeredTerrain ground = Ground();
+		int removed = ground.Carve(new MM2LayeredTerrain.Hit{ X = 24, Y = rField, NormalY = 1 });
+		Check(removed == 840, "single flat crater keeps the 33%-reduced volume (removed "
+			+ removed + ", expected 840)");
 		Scenario("repeated overlapping", Ground(), new[]{
 			(20f, 0f), (21.30f, 0f), (22.50f, -0.4f), (21.90f, 0.5f),
 			(20.70f, -0.6f), (23.40f, 0.7f), (21.60f, 0f)});
@@ -261,7 +261,7 @@ public static class MM2TerrainRemnantChecks {
 	static int Blast(MM2LayeredTerrain m, float x, float lean) {
 		MM2LayeredTerrain.Hit h;
 		// Example: lean 0.5 sweeps from (x-6, 12) to (x+4, -8). A miss removes nothing.
-		if (!m.Sweep(x - lean * 12, 12f, x + lean * 8, -8, 0.19411765f, out h)) return 0;
+		if (!m.Sweep(x - lean * 12, 12f, x + lean * 8, -8, MM2Ballistics.ProjectileRadius, out h)) return 0;
 		return m.Carve(h);
 	}
 
