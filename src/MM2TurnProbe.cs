@@ -46,28 +46,28 @@ public sealed class MM2TurnProbe : MonoBehaviour {
         // Lets the sibling components run their first frame before the probe reads them.
         yield return null;
         started = Time.realtimeSinceStartup;
-        Stack<IEnumerator> frames = new Stack<IEnumerator>();
-        frames.Push(Run());
-        while (frames.Count > 0 && !completed) {
+        Stack<IEnumerator> routines = new Stack<IEnumerator>();
+        routines.Push(Run());
+        while (routines.Count > 0 && !completed) {
             object step = null;
             var advanced = false;
             var failed = false;
             try {
                 // A single 180 s budget across every step, counted from after the first frame.
                 if (Time.realtimeSinceStartup - started > 180f) throw new TimeoutException("turn probe exceeded 180 seconds");
-                advanced = frames.Peek().MoveNext();
-                if (advanced) step = frames.Peek().Current;
+                advanced = routines.Peek().MoveNext();
+                if (advanced) step = routines.Peek().Current;
             } catch (Exception exception) {
                 // Disposing the iterators runs their finally blocks, so Run still restores the
                 // saved arena.
-                foreach (IEnumerator nested in frames) (nested as IDisposable)?.Dispose();
+                foreach (IEnumerator nested in routines) (nested as IDisposable)?.Dispose();
                 Complete(false, exception.Message);
                 failed = true;
             }
             if (failed) break;
             // A finished child is popped and its parent resumes in the same frame.
-            if (!advanced) { frames.Pop(); continue; }
-            if (step is IEnumerator nestedFrame) frames.Push(nestedFrame);
+            if (!advanced) { routines.Pop(); continue; }
+            if (step is IEnumerator nestedFrame) routines.Push(nestedFrame);
             else yield return step;
         }
         // After a failure this does nothing, because Complete already ran.
@@ -170,9 +170,9 @@ public sealed class MM2TurnProbe : MonoBehaviour {
         yield return new WaitForEndOfFrame();
         Check(duel.GuideVisibleDashes == 0, "original-slack-hides-guide " + label);
         // 0.7 of a full pull back and 0.4 down stays inside full pull, so power stays below 100.
-        float full = MM2PullGesture.FullPull(body); Vector2 drag1 = anchor + new Vector2(-facing * full * 0.7f, -full * 0.4f);
-        drag.ProbePointer(1, drag1, true);
-        Moonmail2.Original.DragAim.Solve(anchor, drag1, facing, body, out float expectedAngle, out float expectedPower, out _);
+        float full = MM2PullGesture.FullPull(body); Vector2 pullPoint = anchor + new Vector2(-facing * full * 0.7f, -full * 0.4f);
+        drag.ProbePointer(1, pullPoint, true);
+        Moonmail2.Original.DragAim.Solve(anchor, pullPoint, facing, body, out float expectedAngle, out float expectedPower, out _);
         // Speed is linear in power: 23 at 100, 11.5 at 50.
         Check(drag.Gesture.Armed && duel.AimDegrees == expectedAngle && duel.Power == expectedPower
             && Mathf.Abs(duel.LaunchVelocity.magnitude - 23f * expectedPower / 100f) < 0.001f,
@@ -196,16 +196,16 @@ public sealed class MM2TurnProbe : MonoBehaviour {
         drag.ProbePointer(0, anchor, true);
         // Three full pulls past the screen edge behind the carrier, so the power must clamp to 100
         // and the speed to 23.
-        Vector2 drag2 = new Vector2(facing > 0 ? -3f * full : Screen.width + 3f * full, anchor.y - full * 0.8f);
-        drag.ProbePointer(1, drag2, true);
+        Vector2 outsidePoint = new Vector2(facing > 0 ? -3f * full : Screen.width + 3f * full, anchor.y - full * 0.8f);
+        drag.ProbePointer(1, outsidePoint, true);
         preview = duel.LaunchVelocity;
         Check(drag.Gesture.Armed && drag.Gesture.Power == 100f && Mathf.Abs(preview.magnitude - 23f) < 0.001f,
             "outside-full-power " + label);
-        drag.ProbePointer(2, drag2, true);
+        drag.ProbePointer(2, outsidePoint, true);
         Check(duel.ShotsFired == oldShots + 1 && duel.IsFlying && drag.Gesture.Fires == oldFires + 1 && duel.LastLaunchVelocity == preview,
             "outside-release-one-shot-at-preview-velocity " + label);
         // A second release while the shot flies must not fire again.
-        drag.ProbePointer(2, drag2, true);
+        drag.ProbePointer(2, outsidePoint, true);
         Check(duel.ShotsFired == oldShots + 1 && !duel.Fire(), "duplicate-release-no-double-fire " + label);
         yield return Frames(2);
     }
