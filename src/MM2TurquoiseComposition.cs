@@ -45,8 +45,8 @@ namespace Moonmail2
             // Width is 2*ortho*max(cameraAspect, PlateAspect) and height follows the plate aspect.
             // At aspect 2.85 and ortho 8.383 that is 47.8 by 20.43, taller than the 16.77 view;
             // below PlateAspect the height equals the view.
-            float height = 2 * orthoSize * Mathf.Max(cameraAspect, PlateAspect) * WideOverscan;
-            return new Vector3(height, height / PlateAspect, 1);
+            float width = 2 * orthoSize * Mathf.Max(cameraAspect, PlateAspect) * WideOverscan;
+            return new Vector3(width, width / PlateAspect, 1);
         }
         private static float ViewUp(Vector3 world) { return Vector3.Dot(world - CameraPosition, CameraUp); }
         /// <summary>
@@ -71,9 +71,9 @@ namespace Moonmail2
         /// <summary>
         /// The -0.5 moves to pixel-center coordinates, as in FacadeRowForHeight.
         /// </summary>
-        public static float FacadeColumnForX(float x, int columns) { return x / 48f * columns - .5f; }
-        public static float FacadeRowForHeight(float y, int rows) { return (13f - y) / FacadeSpan * rows - .5f; }
-        public static float HeightForFacadeRow(float row, int rows) { return 13f - (row + .5f) * FacadeSpan / rows; }
+        public static float FacadeColumnForX(float x, int columns) { return x / MM2Terrain.Width * columns - .5f; }
+        public static float FacadeRowForHeight(float y, int rows) { return (MM2Terrain.TextureTopY - y) / FacadeSpan * rows - .5f; }
+        public static float HeightForFacadeRow(float row, int rows) { return MM2Terrain.TextureTopY - (row + .5f) * FacadeSpan / rows; }
         public static Vector2 PlatePixel(Camera camera, Vector3 backdropScale, Vector3 world) {
             Vector3 view = camera.WorldToViewportPoint(world);
             // upp is screen pixels per world unit, so backdropScale*upp is the plate size on
