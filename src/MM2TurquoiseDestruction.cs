@@ -94,7 +94,7 @@ namespace Moonmail2
         public static void Shell(Vector3[] c,out Vector3[] vertices,out int[] top,out int[] sides){
             // Each face gets its own four vertices (6*4=24), so the recalculated normals stay flat
             // per face.
-            vertices=new Vector3[MaxChunks];top=new int[6];sides=new int[30];int n=0;
+            vertices=new Vector3[24];top=new int[6];sides=new int[30];int n=0;
             for(int f=0;f<6;f++){
                 var q=Faces[f]; Vector3 ctr=Vector3.zero; for(int i=0;i<4;i++){vertices[f*4+i]=c[q[i]];ctr+=c[q[i]];} ctr*=.25f;
                 // The face center is measured from the piece origin, which lies inside the box.
@@ -109,7 +109,7 @@ namespace Moonmail2
         private static void Build(Piece p,Vector3 half,int seed,float taper,bool crustTop){
             p.half=half; var c=Corners(half,seed,taper);c.CopyTo(p.corners,0);p.thickness=VerticalSpan(c);
             Vector3[] v;int[]top,sides;Shell(c,out v,out top,out sides);
-            var uv=new Vector2[MaxChunks];for(int i=0;i<MaxChunks;i++)uv[i]=new Vector2(v[i].x+v[i].y*.5f,v[i].z+v[i].y*.5f)*.6f;
+            var uv=new Vector2[24];for(int i=0;i<24;i++)uv[i]=new Vector2(v[i].x+v[i].y*.5f,v[i].z+v[i].y*.5f)*.6f;
             p.mesh.Clear();p.mesh.vertices=v;p.mesh.uv=uv;p.mesh.subMeshCount=2;
             // With a crust top, the +y face draws with the first material and the rest with the
             // second. Without it, submesh 0 stays empty and all 36 indices use the second
@@ -130,7 +130,7 @@ namespace Moonmail2
         /// <summary>
         /// Area 4 gives round(6+4*2.4)=16 grains, held to 6..18.
         /// </summary>
-        public static int GrainCountFor(float removedArea)=>Mathf.Clamp(Mathf.RoundToInt(6f+removedArea*GrainLifetime),6,GrainsPerHit);
+        public static int GrainCountFor(float removedArea)=>Mathf.Clamp(Mathf.RoundToInt(6f+removedArea*2.4f),6,GrainsPerHit);
         public static float SlabZ(float z)=>Mathf.Clamp(z,-1.08f,.68f);
         public int OnImpact(MM2CarveResult cut,int seed){
             Impacts++; LastCut=cut;
@@ -152,11 +152,11 @@ namespace Moonmail2
             // maxRemoval 0.625 gives depth 0.5; ReferenceDepth or deeper gives 1.
             float depth=Mathf.Clamp01(cut.maxRemoval/ReferenceDepth),size=cut.radius;
             for(int i=0;i<chunkCount;i++){
-                int h=seed*131+i;float azimuth=Hash(h,1),radius=Hash(h,2),thickS=Hash(h,3),widthS=Hash(h,4);
+                int h=seed*131+i;float azimuth=Hash(h,1),radialS=Hash(h,2),thickS=Hash(h,3),widthS=Hash(h,4);
                 // Chunks are spread evenly around the circle with up to ±0.35 rad jitter, and the
                 // golden-angle offset per seed turns the pattern between hits.
                 float angle=seed*2.39996f+i*(Mathf.PI*2f/chunkCount)+(azimuth-.5f)*.7f;
-                float r=size*(.12f+.42f*radius);
+                float r=size*(.12f+.42f*radialS);
                 var dir=new Vector3(Mathf.Cos(angle),0f,Mathf.Sin(angle)*.45f);
                 // At depth 0 every chunk is MinThickness; deeper cuts raise the upper bound toward
                 // MaxThickness.
@@ -164,10 +164,10 @@ namespace Moonmail2
                 float width=Mathf.Lerp(MinWidth,Mathf.Lerp(MinWidth,MaxWidth,depth),widthS);
                 var half=new Vector3(width*.5f,HalfHeightFor(thick),width*Mathf.Lerp(.36f,.55f,azimuth));
                 var p=Acquire(chunks);
-                Build(p,half,h,.1f+.15f*radius,true);
+                Build(p,half,h,.1f+.15f*radialS,true);
                 Launch(p,Kind.Chunk,cut.point+dir*r,
-                    dir*(1.1f+2.1f*azimuth)*(1f-.35f*radius)+Vector3.up*(3f+2.2f*widthS),
-                    new Vector3(radius-.5f,thickS-.5f,widthS-.5f).normalized*(90f+170f*azimuth),
+                    dir*(1.1f+2.1f*azimuth)*(1f-.35f*radialS)+Vector3.up*(3f+2.2f*widthS),
+                    new Vector3(radialS-.5f,thickS-.5f,widthS-.5f).normalized*(90f+170f*azimuth),
                     float.PositiveInfinity);
             }
             for(int i=0;i<grainCount;i++){
@@ -183,7 +183,7 @@ namespace Moonmail2
             TotalEmitted+=chunkCount+grainCount;return chunkCount+grainCount;
         }
         private void Launch(Piece p,Kind kind,Vector3 at,Vector3 velocity,Vector3 spin,float life){
-            at.x=Mathf.Clamp(at.x,0f,48f);at.z=SlabZ(at.z);
+            at.x=Mathf.Clamp(at.x,0f,MM2Terrain.Width);at.z=SlabZ(at.z);
             float ground=terrain.VisibleSurfaceY(at.x,at.z);
             if(!Finite(ground)) ground=terrain.HeightAt(at.x);
             // serial+1 is the serial this launch is about to assign, so each launch gets its own
@@ -205,7 +205,7 @@ namespace Moonmail2
                 // kicked away: at the point itself, 1.4 sideways and 3.0 up. With radius zero
                 // nothing is kicked, so closeness never divides by zero.
                 if(d<radius){float closeness=1f-d/radius;float sign=at.x>=point.x?1f:-1f;
-                    p.velocity=new Vector3(sign*1.4f*closeness,.6f+GrainLifetime*closeness,0);
+                    p.velocity=new Vector3(sign*1.4f*closeness,.6f+2.4f*closeness,0);
                     p.spin=new Vector3(60f,110f,40f)*closeness;
                     // Capping age keeps a kicked piece under MaxSimSeconds so it is simulated
                     // again. It also gives a settled grain more time before its shortened life
