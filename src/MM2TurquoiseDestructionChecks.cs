@@ -59,13 +59,12 @@ namespace Moonmail2
                 (MM2TurquoiseDestruction.ControlOriginal ? "original-effects-control" : "new-debris"));
 
             // Realtime proof validation and current clock settings.
-            bool proofOk = MM2TurquoiseDestructionProof.ValidateRealtime(3840, 2160, 0, out string _);
-            Check(proofOk, "realtime accepts actual 4K with captureFramerate 0");
+            Check(MM2TurquoiseDestructionProof.ValidateRealtime(3840, 2160, 0, out string _), "realtime accepts actual 4K with captureFramerate 0");
             bool rejected = !MM2TurquoiseDestructionProof.ValidateRealtime(1920, 1080, 0, out string reason);
             // The reason must name the actual framebuffer size, not only a refusal.
             Check(rejected && reason.Contains("1920x1080"), "realtime rejects non-4K framebuffer precisely");
-            bool fps = !MM2TurquoiseDestructionProof.ValidateRealtime(3840, 2160, 60, out string reason2);
-            Check(fps && reason2.Contains("captureFramerate"), "realtime rejects fixed captureFramerate");
+            bool rejectsFixedRate = !MM2TurquoiseDestructionProof.ValidateRealtime(3840, 2160, 60, out string reason2);
+            Check(rejectsFixedRate && reason2.Contains("captureFramerate"), "realtime rejects fixed captureFramerate");
             Debug.Log("MM2_TURQUOISE_DESTRUCTION_CHECK clocks screen=" + Screen.width + "x" + Screen.height
                 + " captureFramerate=" + Time.captureFramerate + " timeScale=" + Time.timeScale
                 + " vSync=" + QualitySettings.vSyncCount + " targetFrameRate=" + Application.targetFrameRate);
@@ -84,18 +83,18 @@ namespace Moonmail2
                 terrain.Initialize(bundle, 20261101);
                 var fx = MM2TurquoiseDestruction.Attach(terrain);
                 // Intact span: visible lane surface equals the collision profile.
-                float col = 12f;
-                float baseY = terrain.HeightAt(col);
-                Check(Mathf.Abs(terrain.HeightAt(col) - bundle.heights[3 * 32]) < 1e-4f,
+                float x = 12f;
+                float baseY = terrain.HeightAt(x);
+                Check(Mathf.Abs(terrain.HeightAt(x) - bundle.heights[3 * 32]) < 1e-4f,
                     "initial collision is the unchanged profile");
-                Check(Mathf.Abs(terrain.VisibleSurfaceY(col, 0f) - terrain.HeightAt(col)) < 1e-4f, "visible lane surface equals collision (intact)");
-                Check(float.IsNaN(terrain.VisibleSurfaceY(col, -1.7f)), "no support in front of the facade");
-                var cut = terrain.CarveMeasured(new Vector3(col, baseY, 0f), 2.5f, 1.25f);
+                Check(Mathf.Abs(terrain.VisibleSurfaceY(x, 0f) - terrain.HeightAt(x)) < 1e-4f, "visible lane surface equals collision (intact)");
+                Check(float.IsNaN(terrain.VisibleSurfaceY(x, -1.7f)), "no support in front of the facade");
+                var cut = terrain.CarveMeasured(new Vector3(x, baseY, 0f), 2.5f, 1.25f);
                 // Removal may not exceed the requested 1.25 depth beyond a 1e-4 tolerance.
                 Check(cut.maxRemoval > 0f && cut.maxRemoval <= 1.25f + 1e-4f && cut.removedArea > 0f && cut.chunksRebuilt >= 1,
                     "cut measured, no extra removal");
-                Check(Mathf.Abs(baseY - terrain.HeightAt(col) - cut.maxRemoval) < 0.02f, "collision lowered by the measured removal");
-                Check(Mathf.Abs(terrain.VisibleSurfaceY(col, 0f) - terrain.HeightAt(col)) < 1e-4f, "visible lane surface equals collision (damaged)");
+                Check(Mathf.Abs(baseY - terrain.HeightAt(x) - cut.maxRemoval) < 0.02f, "collision lowered by the measured removal");
+                Check(Mathf.Abs(terrain.VisibleSurfaceY(x, 0f) - terrain.HeightAt(x)) < 1e-4f, "visible lane surface equals collision (damaged)");
                 int expected = fx.OnImpact(cut, 4242);
                 Check(expected == fx.LastChunks + fx.LastGrains && fx.LastChunks >= 3, "ordinary impact emits bounded debris");
                 Check(fx.PoolObjects == 64, "finite pool");
@@ -110,17 +109,17 @@ namespace Moonmail2
                 // Recorded now because the second cut and simulation continue moving the pieces.
                 float maxTravel = fx.MaxTravel;
                 // A later cut re-supports the pieces and they settle again.
-                terrain.CarveMeasured(new Vector3(col, terrain.HeightAt(col), 0f), 2.5f, 1.25f);
+                terrain.CarveMeasured(new Vector3(x, terrain.HeightAt(x), 0f), 2.5f, 1.25f);
                 // The floor is sampled after the second carve so the pieces see the lowered height
                 // and wake.
-                Check(fx.Disturb(new Vector3(col, terrain.HeightAt(col), 0f), 2.5f) > 0 && !fx.AllSettled, "later cut re-supports settled debris");
+                Check(fx.Disturb(new Vector3(x, terrain.HeightAt(x), 0f), 2.5f) > 0 && !fx.AllSettled, "later cut re-supports settled debris");
                 for (int i = 0; i < 480; i++) fx.Simulate(step);
                 Check(fx.MaxSettledContactError <= 0.02f, "re-settled on lowered floor");
                 // Deterministic reset restores original collision and clears debris.
                 terrain.ResetTerrain();
                 // Exactly one reset, so the counter shows this reset alone cleared the pieces.
                 Check(fx.Count == 0 && fx.Resets == 1, "terrain reset clears every piece");
-                Check(Mathf.Abs(terrain.HeightAt(col) - baseY) < 1e-4f, "reset restores the unchanged profile");
+                Check(Mathf.Abs(terrain.HeightAt(x) - baseY) < 1e-4f, "reset restores the unchanged profile");
                 Debug.Log("MM2_TURQUOISE_DESTRUCTION_CHECK cut maxRemoval=" + cut.maxRemoval + " area=" + cut.removedArea
                     + " chunksRebuilt=" + cut.chunksRebuilt + " travel=" + maxTravel);
             }
