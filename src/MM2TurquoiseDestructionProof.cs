@@ -116,8 +116,8 @@ namespace Moonmail2
             /// These defaults mirror RequiredWidth/RequiredHeight so the report states the target
             /// alongside the real size.
             /// </summary>
-            public int requiredWidth = 3840;
-            public int requiredHeight = 2160;
+            public int requiredWidth = RequiredWidth;
+            public int requiredHeight = RequiredHeight;
             public string os;
             public string device;
             public string deviceModel;
@@ -201,7 +201,7 @@ namespace Moonmail2
             public string directory = "sequence";
             public string pattern = "frame_%06d.png";
             public string provenance = "ScreenCapture.CaptureScreenshotAsTexture after WaitForEndOfFrame: completed native main-window framebuffer with the ordinary camera and HUD; no offscreen rerender, crop or interpolation";
-            public int captureFps = 30;
+            public int captureFps = SequenceFps;
             public int screenWidth;
             public int screenHeight;
             public int previousCaptureFramerate;
@@ -540,9 +540,9 @@ namespace Moonmail2
             System.Func<float, float> surface = scene.Terrain.HeightAt;
             int player = duel.ActivePlayer;
             Vector3 from = duel.CarrierPosition(player);
-            Vector3 toCarrier = duel.CarrierPosition(1 - player);
+            Vector3 otherCarrier = duel.CarrierPosition(1 - player);
             // Always fires toward the other carrier, whichever side the active player is on.
-            int dir = toCarrier.x >= from.x ? 1 : -1;
+            int dir = otherCarrier.x >= from.x ? 1 : -1;
             float targetX = (regionMin + regionMax) * 0.5f;
             float best = float.PositiveInfinity;
             Camera cam = scene.SceneCamera;
@@ -559,13 +559,13 @@ namespace Moonmail2
                 Vector2 start = (Vector2)(from + new Vector3(dir, 1.1f, 0)) + v.normalized * 1.25f;
                 bool impact = false, onBody = false;
                 Vector2 hit = Vector2.zero;
-                for (float t = 0; t < 12f; t += SearchDt)
+                for (float t = 0; t < MM2Ballistics.MaxFlightSeconds; t += SearchDt)
                 {
                     Vector2 a0 = MM2Ballistics.Position(start, v, t, wind);
                     Vector2 a1 = MM2Ballistics.Position(start, v, t + SearchDt, wind);
                     // The shooter's own body is ignored for the first 0.3 s because the shell
                     // starts next to it. The opposing carrier is checked from the very first step.
-                    if (Vector2.Distance(a1, (Vector2)(toCarrier + Vector3.up * 1.1f)) < BodyClearance ||
+                    if (Vector2.Distance(a1, (Vector2)(otherCarrier + Vector3.up * 1.1f)) < BodyClearance ||
                         (t > 0.3f && Vector2.Distance(a1, (Vector2)(from + Vector3.up * 1.1f)) < BodyClearance))
                     {
                         onBody = true;
@@ -579,10 +579,10 @@ namespace Moonmail2
                     }
                     // Gives up once the shell leaves x in [-2, 50] or falls below y = -8; such a
                     // candidate counts as no impact.
-                    if (a1.x < -2f || a1.x > 50f || a1.y < -8f) break;
+                    if (a1.x < -MM2Ballistics.MissMargin || a1.x > MM2Ballistics.LegacyMissMaxX || a1.y < MM2Ballistics.LegacyMissMinY) break;
                 }
                 if (!impact || onBody || hit.x < regionMin || hit.x > regionMax ||
-                    Mathf.Abs(hit.x - from.x) < CarrierClearance || Mathf.Abs(hit.x - toCarrier.x) < CarrierClearance)
+                    Mathf.Abs(hit.x - from.x) < CarrierClearance || Mathf.Abs(hit.x - otherCarrier.x) < CarrierClearance)
                     continue;
                 // Reject where the crater floor (surface - 1.25) drops below the scene band:
                 // a visibly-clipped cut is not the proven crater shape.
@@ -746,7 +746,7 @@ namespace Moonmail2
                 shot.predictionError = Vector2.Distance(impact, predicted);
                 shot.collisionAfter = terrain.HeightAt(impact.x);
                 shot.laneSurfaceError = Mathf.Abs(
-                    terrain.VisibleSurfaceY(Mathf.Clamp(impact.x, 0f, 48f), 0f) - shot.collisionAfter);
+                    terrain.VisibleSurfaceY(Mathf.Clamp(impact.x, 0f, MM2Terrain.Width), 0f) - shot.collisionAfter);
                 shot.craterViewportY = cam.WorldToViewportPoint(new Vector3(impact.x, shot.collisionAfter, -1.2f)).y;
                 if (s == 0) firstX = impact.x;
                 MM2TurquoiseDestruction debris = scene.Destruction;
