@@ -30,11 +30,11 @@ namespace Moonmail2
             logged = true;
             Camera camera = scene.SceneCamera;
             Vector3 backdropScale = transform.localScale;
-            float faceZ = -1.2f;
+            float faceZ = MM2Terrain.FrontZ;
             Vector2 leftTop = MM2TurquoiseComposition.PlatePixel(
                 camera, backdropScale, new Vector3(0, 7, faceZ));
             Vector2 rightTop = MM2TurquoiseComposition.PlatePixel(
-                camera, backdropScale, new Vector3(48, 7, faceZ));
+                camera, backdropScale, new Vector3(MM2Terrain.Width, 7, faceZ));
             // top samples y 0 and bottom y 10, so the logged slope is plate rows per world unit
             // and v(y) = top.y - slope*y.
             Vector2 top = MM2TurquoiseComposition.PlatePixel(
@@ -43,12 +43,12 @@ namespace Moonmail2
                 camera, backdropScale, new Vector3(24, 10, faceZ));
             Vector2 supportedPost = MM2TurquoiseComposition.PlatePixel(
                 camera, backdropScale, duel.CarrierPosition(0));
-            Vector2 supportedFlyer = MM2TurquoiseComposition.PlatePixel(
+            Vector2 supportedCargo = MM2TurquoiseComposition.PlatePixel(
                 camera, backdropScale, duel.CarrierPosition(1));
             // Carries the ray through the bottom center of the viewport to the plane z = faceZ;
             // forward.z is floored at 0.0001 to avoid dividing by zero.
-            Vector3 faceCenter = camera.ViewportToWorldPoint(new Vector3(.5f, 0, 0));
-            float horizontalSlope = (top.y - bottom.y) / 10f;
+            Vector3 viewBottom = camera.ViewportToWorldPoint(new Vector3(.5f, 0, 0));
+            float verticalSlope = (top.y - bottom.y) / 10f;
             Debug.Log("MM2_TURQUOISE_REGISTRATION arena=" + scene.ArenaId +
                 " widePlate=" + wide + " plateTexture=" +
                 (texture ? texture.width + "x" + texture.height : "none") +
@@ -57,11 +57,11 @@ namespace Moonmail2
                 presentation.RestLift.ToString("0.####") + " backdropScale=" +
                 backdropScale.ToString("F4") + " faceZ=" + faceZ +
                 " u(x)=" + leftTop.x.ToString("0.##") + "+" +
-                ((rightTop.x - leftTop.x) / 48f).ToString("0.####") + "*x v(y)=" +
-                top.y.ToString("0.##") + "-" + horizontalSlope.ToString("0.####") + "*y postSupport=" +
-                supportedPost.ToString("F1") + " cargoSupport=" + supportedFlyer.ToString("F1") +
+                ((rightTop.x - leftTop.x) / MM2Terrain.Width).ToString("0.####") + "*x v(y)=" +
+                top.y.ToString("0.##") + "-" + verticalSlope.ToString("0.####") + "*y postSupport=" +
+                supportedPost.ToString("F1") + " cargoSupport=" + supportedCargo.ToString("F1") +
                 " lowestVisibleFaceY~" +
-                (faceCenter.y + (faceZ - faceCenter.z) * camera.transform.forward.y / Mathf.Max(.0001f, camera.transform.forward.z)).ToString("0.##"), this);
+                (viewBottom.y + (faceZ - viewBottom.z) * camera.transform.forward.y / Mathf.Max(.0001f, camera.transform.forward.z)).ToString("0.##"), this);
         }
     }
 }
