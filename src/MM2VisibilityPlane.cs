@@ -130,7 +130,7 @@ namespace Moonmail2
 		/// Half-depth of the box along forward. Extents (1,2,3) with forward (0.6,0,0.8) give 0.6 +
 		/// 2.4 = 3.
 		/// </summary>
-		static float Radius(Bounds bounds, Vector3 forward)
+		static float HalfDepth(Bounds bounds, Vector3 forward)
 		{
 			Vector3 extents = bounds.extents;
 			return Mathf.Abs(forward.x) * extents.x + Mathf.Abs(forward.y) * extents.y + Mathf.Abs(forward.z) * extents.z;
@@ -164,7 +164,7 @@ namespace Moonmail2
 				foreach (Renderer source in terrainRenderers)
 				{
 					if (!Visible(source, camera)) continue;
-					closest = Mathf.Min(closest, Vector3.Dot(source.bounds.center - eye, forward) - Radius(source.bounds, forward));
+					closest = Mathf.Min(closest, Vector3.Dot(source.bounds.center - eye, forward) - HalfDepth(source.bounds, forward));
 				}
 				// Runs backward so RemoveAt keeps indices valid; copies of destroyed sources are
 				// released here.
@@ -178,7 +178,7 @@ namespace Moonmail2
 						continue;
 					}
 					if (!Visible(copy.source, camera)) continue;
-					farthest = Mathf.Max(farthest, Vector3.Dot(copy.source.bounds.center - eye, forward) + Radius(copy.source.bounds, forward));
+					farthest = Mathf.Max(farthest, Vector3.Dot(copy.source.bounds.center - eye, forward) + HalfDepth(copy.source.bounds, forward));
 				}
 				// With no visible terrain or no visible unit, nothing is moved.
 				if (float.IsInfinity(closest) || float.IsInfinity(farthest)) return;
@@ -192,7 +192,7 @@ namespace Moonmail2
 					Bounds sourceBounds = source.bounds;
 					// A copy pushed past the near plane would be clipped; the throw lands in the
 					// catch, which restores every source already swapped.
-					if (Vector3.Dot(sourceBounds.center + shift - eye, forward) - Radius(sourceBounds, forward) <=
+					if (Vector3.Dot(sourceBounds.center + shift - eye, forward) - HalfDepth(sourceBounds, forward) <=
 						camera.nearClipPlane + Clearance)
 					{
 						throw new InvalidOperationException("Carrier cutaway plane would cross the near clip plane");
