@@ -203,7 +203,7 @@ namespace Moonmail2
         {
             // Samples 385 heights, x = 0, 0.125, ... 48, so terrain changes can be compared column
             // by column.
-            int count = Mathf.RoundToInt(384f) + 1;
+            int count = 385;
             float[] result = new float[count];
             for (int i = 0; i < count; i++) result[i] = scene.Terrain.HeightAt(i * 0.125f);
             return result;
