@@ -56,10 +56,10 @@ namespace Moonmail2
             int height = Mathf.Max(1, workHeight - 96);
             // Worked example for a 1920x1080 work area: 1856x984 usable, width stays 1856 because
             // 984 × 2.1666667 ≈ 2132, and the height rounds to 857.
-            int resetWidth = Mathf.Max(1, Mathf.FloorToInt(Mathf.Min(width, height * DefaultAspect)));
+            int startWidth = Mathf.Max(1, Mathf.FloorToInt(Mathf.Min(width, height * DefaultAspect)));
             // The height is capped again so rounding can never exceed the usable height.
-            int resetHeight = Mathf.Min(height, Mathf.Max(1, Mathf.RoundToInt(resetWidth / DefaultAspect)));
-            return new Vector2Int(resetWidth, resetHeight);
+            int startHeight = Mathf.Min(height, Mathf.Max(1, Mathf.RoundToInt(startWidth / DefaultAspect)));
+            return new Vector2Int(startWidth, startHeight);
         }
 
         public void Initialize(Camera camera)
