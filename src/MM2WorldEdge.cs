@@ -157,10 +157,10 @@ namespace Moonmail2
                     // cap; only edges of the open boundary strip are extruded.
                     if (IsEndCap(srcV[srcT[tt]], srcV[srcT[tt+1]], srcV[srcT[tt+2]], plane)) continue;
                     for (int e = 0; e < 3; e++) {
-                        int a = srcT[tt + e], b2 = srcT[tt + (e + 1) % 3];
+                        int a = srcT[tt + e], b = srcT[tt + (e + 1) % 3];
                         // Only edges with both ends within 0.001 of the plane lie on the open
                         // boundary.
-                        if (Mathf.Abs(srcV[a].x - plane) > 0.001f || Mathf.Abs(srcV[b2].x - plane) > 0.001f) continue;
+                        if (Mathf.Abs(srcV[a].x - plane) > 0.001f || Mathf.Abs(srcV[b].x - plane) > 0.001f) continue;
                         // Four corners: the two boundary points and the same
                         // two pushed out to the extrusion edge.
                         int o = dstV.Count;
@@ -172,8 +172,8 @@ namespace Moonmail2
                         float du = terrainSubmesh ? photoUMargin : (a < srcUV.Count && c < srcUV.Count ? (srcUV[c].x - srcUV[a].x) / (srcV[c].x - plane) : 0f);
                         // Order is a and b at the plane, then a and b at the edge, as indices o to
                         // o+3. The index list below depends on this.
-                        AddVertex(a, plane, plane, du); AddVertex(b2, plane, plane, du);
-                        AddVertex(a, edgeX, plane, du); AddVertex(b2, edgeX, plane, du);
+                        AddVertex(a, plane, plane, du); AddVertex(b, plane, plane, du);
+                        AddVertex(a, edgeX, plane, du); AddVertex(b, edgeX, plane, du);
                         // Keep both orientations so the strip is visible from
                         // either side.
                         dstT[s].AddRange(new int[] { o, o+1, o+3, o, o+3, o+2,
@@ -238,21 +238,20 @@ namespace Moonmail2
             // 0.3 gives 0.1 for U. Fewer than two points, or all points at one x, give zero.
             int n = Mathf.Min(v.Count, uv.Count);
             if (n < 2) return Vector2.zero;
-            double mean = 0, mUx = 0, mUy = 0;
-            for (int i = 0; i < n; i++) { mean += v[i].x; mUx += uv[i].x; mUy += uv[i].y; }
-            mean /= n; mUx /= n; mUy /= n;
-            double den = 0, km = 0, yyu = 0;
-            for (int i = 0; i < n; i++) { double d = v[i].x - mean; den += d*d; km += d*(uv[i].x-mUx); yyu += d*(uv[i].y-mUy); }
+            double meanX = 0, meanU = 0, meanV = 0;
+            for (int i = 0; i < n; i++) { meanX += v[i].x; meanU += uv[i].x; meanV += uv[i].y; }
+            meanX /= n; meanU /= n; meanV /= n;
+            double den = 0, covU = 0, covV = 0;
+            for (int i = 0; i < n; i++) { double d = v[i].x - meanX; den += d*d; covU += d*(uv[i].x-meanU); covV += d*(uv[i].y-meanV); }
             if (den < 1e-6) return Vector2.zero;
-            var k = new Vector2((float)(km / den), (float)(yyu / den));
-            return k;
+            return new Vector2((float)(covU / den), (float)(covV / den));
         }
         public static Vector2 ContinueUV(Vector2 boundary, Vector2 slope, float dx)
         {
             Vector2 uv = boundary + slope * dx;
             // The upper bound is 1 minus EdgeUvInset, so both ends are inset equally. For example,
             // 0.9 + 0.1 × 6 = 1.5 clamps to 0.99975586.
-            return new Vector2(Mathf.Clamp(uv.x, EdgeUvInset, 0.99975586f), Mathf.Clamp(uv.y, EdgeUvInset, 0.99975586f));
+            return new Vector2(Mathf.Clamp(uv.x, EdgeUvInset, 1f - EdgeUvInset), Mathf.Clamp(uv.y, EdgeUvInset, 1f - EdgeUvInset));
         }
         public static Vector2 MarginUV(Vector2 boundary, float plane, float photoUAtPlane, float photoUPerX, float dx) {
             // V is kept; U advances by the terrain margin when the boundary
