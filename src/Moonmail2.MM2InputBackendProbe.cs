@@ -174,7 +174,7 @@ namespace Moonmail2 {
                 DragAim.Solve(drag.Gesture.Original.Anchor, outside, facing, body, out var angle, out var power, out _);
                 // Speed scales linearly with power, up to 23 at power 100; for example, power 50
                 // gives 11.5. The x sign follows facing.
-                var releaseSpeed = 23f * power / 100f;
+                var releaseSpeed = MM2Duel.MaxLaunchSpeed * power / 100f;
                 var releaseVelocity = new Vector2(facing * Mathf.Cos(angle * Mathf.Deg2Rad), Mathf.Sin(angle * Mathf.Deg2Rad)) * releaseSpeed;
                 Check(!drag.Gesture.Held && duel.ShotsFired == shots + 1 && (duel.LastLaunchVelocity - releaseVelocity).magnitude < .001f,
                       "outside-final-position-release-one-shot " + id);
