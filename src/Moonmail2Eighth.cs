@@ -148,7 +148,7 @@ namespace Moonmail2
                 // the wall and floor cases stay comparable.
                 var hit = wall
                     ? new MM2LayeredTerrain.Hit { X = 23.805882f, Y = 5f, NormalX = -1f }
-                    : new MM2LayeredTerrain.Hit { X = 24f, Y = 0.19411765f, NormalY = 1f };
+                    : new MM2LayeredTerrain.Hit { X = 24f, Y = MM2Ballistics.ProjectileRadius, NormalY = 1f };
 
                 int removed = layer.Carve(hit);
                 double relative = removed * 0.0625f * 0.0625f / disc;
@@ -173,8 +173,8 @@ namespace Moonmail2
                     + " removed=" + removed + " relativeArea=" + relative.ToString("F4"));
             }
 
-            var terrain3 = new MM2LayeredTerrain(768, 416, 0.0625f, -8f);
-            terrain3.Fill(0f, -8f, 48f, 0f);
+            var stackTerrain = new MM2LayeredTerrain(768, 416, 0.0625f, -8f);
+            stackTerrain.Fill(0f, -8f, 48f, 0f);
             var lower = new MM2LayeredBody(new MM2LayeredSpawn { UnitId = 0, X = 24f, Y = 0f });
             var upper = new MM2LayeredBody(new MM2LayeredSpawn
             {
@@ -186,12 +186,12 @@ namespace Moonmail2
             var grounded = new[] { true, true };
             // The carve happens before any step, so the lower carrier starts over the crater it
             // must fall into.
-            terrain3.Carve(new MM2LayeredTerrain.Hit { X = 24f, Y = 0.19411765f, NormalY = 1f });
+            stackTerrain.Carve(new MM2LayeredTerrain.Hit { X = 24f, Y = MM2Ballistics.ProjectileRadius, NormalY = 1f });
             // 1200 steps of 1/120 s simulate 10 seconds, and the stack is checked after every
             // step.
             for (int i = 0; i < 20 * 60; i++)
             {
-                MM2LayeredWorld.Step(terrain3, bodies, grounded,
+                MM2LayeredWorld.Step(stackTerrain, bodies, grounded,
                     1f / 120f, 0);
                 Require(!lower.Crushed && !upper.Crushed
                     && !lower.Invalid && !upper.Invalid, "stack survives support loss");
@@ -203,9 +203,9 @@ namespace Moonmail2
             // floor at 0.
             Require(lower.Grounded && upper.Grounded && lower.Y < -0.5f,
                 "both carriers descend to real surviving floor");
-            float foot, lowest;
-            Require(terrain3.FootContacts(lower.X, lower.Y, MM2LayeredBody.HalfWidth,
-                    out foot, out lowest),
+            float left, right;
+            Require(stackTerrain.FootContacts(lower.X, lower.Y, MM2LayeredBody.HalfWidth,
+                    out left, out right),
                 "bottom carrier has actual terrain contact");
             if (log != null)
                 log("MM2_BREAKAGE_CHECKS pass=3 fail=0 (floor, wall, stack support loss)");
