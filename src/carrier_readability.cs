@@ -269,7 +269,7 @@ namespace Moonmail2
                 flinchAge = 0f;
                 // Drops of .01 or less are ignored. A drop of 34 or more gives full strength, and
                 // smaller drops are clamped to at least .5; for example, 25.5 damage gives .75.
-                flinchK = Mathf.Clamp((lastHp - hp) / 34f, .5f, 1f);
+                flinchK = Mathf.Clamp((lastHp - hp) / MM2Ballistics.DirectDamage, .5f, 1f);
             }
             lastHp = hp;
             // After 1.2 s the flinch stops writing the transform.
