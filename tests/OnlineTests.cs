@@ -366,11 +366,21 @@ namespace Moonmail2.Tests
             Assert.True(Until(() => { Poll(); return duel.AimDegrees == 50f && duel.Power == 75f; }, 10), duel.AimDegrees + " " + duel.Power);
 
             // A walk out and back, replayed here: the walker ends where the sender says, with the sender's allowance.
-            Vector3 from = duel.CarrierPosition(unit);
-            int corrections = duel.NetworkCorrections, s = from.x > 24 ? -1 : 1;
-            peer.Send(Act("move", new[] { Bits(.1f * s), Bits(.1f * s), Bits(-.1f * s), Bits(-.1f * s), Bits(from.x), Bits(from.y), Bits(2.6f) }, new[] { unit, 4 }));
+            // On layered ground the sender's game walks the same body over the same terrain, so it says where a
+            // copy of the body ends: the first of these walks that keeps it on a floor (a ledge can make it fall).
+            Vector3 from = duel.CarrierPosition(unit), end = from;
+            int corrections = duel.NetworkCorrections;
+            float step = from.x > 24 ? -.1f : .1f;
+            if (duel.LayeredModel != null)
+                foreach (float size in new[] { step, -step, step / 5, -step / 5 })
+                {
+                    var copy = new MM2LayeredBody(new MM2LayeredSpawn { UnitId = unit, X = from.x, Y = from.y });
+                    foreach (float d in new[] { size, size, -size, -size }) copy.Move(duel.LayeredModel, d);
+                    if (copy.Grounded) { step = size; end = new Vector3(copy.X, copy.Y, 0f); break; }
+                }
+            peer.Send(Act("move", new[] { Bits(step), Bits(step), Bits(-step), Bits(-step), Bits(end.x), Bits(end.y), Bits(2.6f) }, new[] { unit, 4 }));
             Assert.True(Until(() => { Poll(); return duel.MovesRemaining == 2.6f; }, 10), duel.MovesRemaining + " " + duel.Status + duel.NetworkEndReason);
-            Assert.Equal(from, duel.CarrierPosition(unit));
+            Assert.Equal(end, duel.CarrierPosition(unit));
             Assert.Equal(corrections, duel.NetworkCorrections);
 
             var shot = new List<int> { Bits(50f), Bits(75f), Bits(-1f) };
