@@ -465,13 +465,12 @@ namespace Moonmail2
 
         public static Rect HeadColumn(Rect face, int direction, int column)
         {
-            const int columns = HeadColumns;
             const float span = 14f;
             float left = face.center.x - span * 0.5f;
             float centreY = face.center.y;
             // Columns grow toward the base of the arrowhead. Column 0 is max(1, 7/9) = 1 high, and
             // column 8 is 7 high (HeadHalf), spread both ways from the centre.
-            float height = Mathf.Max(1f, HeadHalf * (column + 1f) / columns);
+            float height = Mathf.Max(1f, HeadHalf * (column + 1f) / HeadColumns);
             // For left the tip column sits at the left edge of the 14-wide span; for right it sits
             // at the right edge.
             return new Rect(direction < 0 ? left + column : left + span - column - 1f,
@@ -480,13 +479,12 @@ namespace Moonmail2
 
         public static Rect Shaft(Rect face, int direction)
         {
-            const float length = ShaftLength, half = ShaftHalf;
             const float span = 14f;
             float left = face.center.x - span * 0.5f;
             // The shaft sits at the edge opposite the tip. The extra 0.5 overlaps the head so no
             // gap shows.
-            return new Rect(direction < 0 ? left + span - length - 0.5f : left,
-                face.center.y - half, length + 0.5f, half * 2f);
+            return new Rect(direction < 0 ? left + span - ShaftLength - 0.5f : left,
+                face.center.y - ShaftHalf, ShaftLength + 0.5f, ShaftHalf * 2f);
         }
     }
 }
