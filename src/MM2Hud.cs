@@ -173,7 +173,7 @@ namespace Moonmail2
                     bool grounded = this.duel.UnitGrounded(unit);
                     if (!MM2TeamGroundLight.Visible(side, engineExists, true, this.duel.Health(unit), grounded)) continue;
 
-                    UnityEngine.Vector2 screen = cam.WorldToScreenPoint(this.duel.CarrierPosition(unit));
+                    UnityEngine.Vector3 screen = cam.WorldToScreenPoint(this.duel.CarrierPosition(unit));
                     if (!MM2TeamGroundLight.TryLayout(
                         screen, this.bodies[unit].width, this.bodies[unit].height,
                         UnityEngine.Screen.height, scale, clip,
@@ -1147,7 +1147,7 @@ namespace Moonmail2
             UnityEngine.GUI.enabled = true;
             string status = MM2LayoutLab.ActiveForMatch
                 ? "Layout Test · " + MM2LayoutLab.CellLabel(MM2LayoutLab.AppliedCell)
-                : "Original · " + MM2Spacing.PlayedArenaShort() + (MM2Spacing.AppliedReason.Length > 0 ? " · " + MM2Spacing.PlayedArenaShort() : "");
+                : "Original · " + MM2Spacing.PlayedArenaShort() + (MM2Spacing.AppliedReason.Length > 0 ? " · " + MM2Spacing.AppliedChip : "");
             UnityEngine.Rect note = new UnityEngine.Rect(sheet.x + 12f, sheet.yMax - 34f, sheet.width - 24f, 26f);
             var noteStyle = new UnityEngine.GUIStyle(this.sheetNote) { wordWrap = false, clipping = UnityEngine.TextClipping.Clip };
             // Shrinks one point at a time down to 10 to keep the note on one line.
