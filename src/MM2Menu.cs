@@ -1021,7 +1021,7 @@ namespace Moonmail2
             if (joinCode.Length == 0) { error = "Type your friend's code first."; return; }
             // Both sides are compared after sanitising, so a case or spacing difference still
             // counts as the player's own code.
-            if (joinCode == online.YourCode) { error = "That is your own code. Enter your friend's code."; return; }
+            if (joinCode == Sanitize(online.YourCode)) { error = "That is your own code. Enter your friend's code."; return; }
             error = "";
             online.JoinRoom(joinCode);
         }

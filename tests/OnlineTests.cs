@@ -262,6 +262,11 @@ namespace Moonmail2.Tests
             Assert.True(Until(() => online.Connected && online.IsHost, 20), online.Error);
             Func<bool> joined = () => Code(online.YourCode) == code && online.LocalSeat == 1 && online.Players == 2 && other.Players == 2;
 
+            // This game's own code, as shown (with its hyphen), is refused with a message.
+            menu.SetJoinCode(online.YourCode);
+            menu.JoinOnline();
+            Assert.Equal("That is your own code. Enter your friend's code.", typeof(MM2Menu).GetField("error", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(menu));
+
             string unknown = "00000000" + "0" + MM2OnlineCode.Check("000000000");
             menu.SetJoinCode(unknown);
             menu.JoinOnline();
