@@ -935,9 +935,9 @@ namespace Moonmail2
             DebrisVertex(p, q, zs, fade, new Vector3(0, 0, -half), front, p.Inner, 0, Vector2.zero);
             for (int i = 0; i < n; i++)
                 DebrisVertex(p, q, zs, fade, new Vector3(outline[i].x, outline[i].y, -half), front, 0, 0, outline[i]);
-            // The front fan winds centre, i, i+1 and the back cap winds centre, i+1, i, so each
-            // faces away from the other.
-            for (int i = 0; i < n; i++) { trisA.Add(fan); trisA.Add(fan + 1 + i); trisA.Add(fan + 1 + (i + 1) % n); }
+            // The outline runs counter-clockwise, so the front fan winds centre, i+1, i to face -z
+            // and the back cap winds centre, i, i+1 to face +z, each away from the slab.
+            for (int i = 0; i < n; i++) { trisA.Add(fan); trisA.Add(fan + 1 + (i + 1) % n); trisA.Add(fan + 1 + i); }
             int cap = vertices.Count;
             DebrisVertex(p, q, zs, fade, new Vector3(p.BackShift.x, p.BackShift.y, half), back, 1, 1, p.BackShift);
             for (int i = 0; i < n; i++)
@@ -947,7 +947,7 @@ namespace Moonmail2
                 Vector2 o = outline[i] * p.BackScale + p.BackShift;
                 DebrisVertex(p, q, zs, fade, new Vector3(o.x, o.y, half), back, 1, 1, o);
             }
-            for (int i = 0; i < n; i++) { trisA.Add(cap); trisA.Add(cap + 1 + (i + 1) % n); trisA.Add(cap + 1 + i); }
+            for (int i = 0; i < n; i++) { trisA.Add(cap); trisA.Add(cap + 1 + i); trisA.Add(cap + 1 + (i + 1) % n); }
 
             for (int i = 0; i < n; i++)
             {

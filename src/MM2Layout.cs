@@ -442,8 +442,8 @@ namespace Moonmail2
                 // 0.80 is the back depth row.
                 int ec = m.V(new Vector3(x, deck(x, .80f) + b, .80f), new Vector2(1f, b / MM2Terrain.SoilTextureSpan));
                 int ed = m.V(new Vector3(x, deck(x, .80f) - FootSink, .80f), new Vector2(1f, 0f));
-                if (side == 0) m.Quad(SubSoil, ea, eb, ec, ed);
-                else m.Quad(SubSoil, ea, ed, ec, eb);
+                if (side == 0) m.Quad(SubSoil, ea, ed, ec, eb);
+                else m.Quad(SubSoil, ea, eb, ec, ed);
             }
         }
 

@@ -106,7 +106,8 @@ namespace Moonmail2.Tests
 
         // Built meshes face out (Unity draws the side a triangle's winding normal points to): the menu
         // preview platform's deck, rim top, skirt and inner wall agree with the normals it gives them, and
-        // every face of a box from the shot envelope's builder points away from the box's centre.
+        // every face of a box from the shot envelope's builder points away from the box's centre, and a
+        // layout structure's end caps face out of the world (-x at the left end, +x at the right).
         [Fact]
         public void BuiltMeshesFaceOutward()
         {
@@ -128,6 +129,24 @@ namespace Moonmail2.Tests
             {
                 Vector3 a = bv[bt[i]], b = bv[bt[i + 1]], c = bv[bt[i + 2]];
                 Assert.True(Vector3.Dot(Vector3.Cross(b - a, c - a), (a + b + c) / 3f - centre) > 0f, "box triangle " + i / 3);
+            }
+            // Sloped ground: the structure's earth stands at the low end only, so each slope draws one cap.
+            foreach (float slope in new[] { 0.01f, -0.01f })
+            {
+                float[] ground = new float[MM2LayoutStructure.Samples];
+                for (int i = 0; i < ground.Length; i++) ground[i] = 4f + slope * i;
+                var data = new MM2LayoutStructure.MeshData();
+                MM2LayoutStructure.Build(MM2LayoutKind.CentralRidge, ground).BuildMesh((x, z) => 4f, data);
+                int caps = 0;
+                foreach (var t in data.triangles)
+                    for (int i = 0; i < t.Count; i += 3)
+                    {
+                        Vector3 a = data.vertices[t[i]], b = data.vertices[t[i + 1]], c = data.vertices[t[i + 2]];
+                        if (a.x != b.x || a.x != c.x) continue;
+                        caps++;
+                        Assert.True(Vector3.Cross(b - a, c - a).x * (a.x < 1f ? -1f : 1f) > 0f, "layout cap at x " + a.x);
+                    }
+                Assert.Equal(2, caps);
             }
         }
     }

@@ -143,6 +143,15 @@ namespace Moonmail2.Tests
                 .Min(k => Vector2.Distance(duel.LastImpact, new Vector2(d.Contour[6 * k], d.Contour[6 * k + 1])));
             Assert.True(nearest < 2f, "crater contour nearest " + nearest);
             Assert.NotEqual(0, seed);
+            // The broken rock's fragments face out: each triangle of the debris pieces winds to the side its
+            // normal points to, the front and back caps included.
+            Game.Frames(2);
+            Mesh debris = scene.Suite.transform.Find("Debris").GetComponent<MeshFilter>().sharedMesh;
+            Vector3[] v = debris.vertices, n = debris.normals;
+            int[] t = debris.GetTriangles(0);
+            Assert.NotEmpty(t);
+            for (int i = 0; i < t.Length; i += 3)
+                Assert.True(Vector3.Dot(Vector3.Cross(v[t[i + 1]] - v[t[i]], v[t[i + 2]] - v[t[i]]), n[t[i]]) > 0f, "debris triangle " + i / 3);
 
             Rematch(menu, duel);
             d = scene.Suite.Destruction;
