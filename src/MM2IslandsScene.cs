@@ -222,6 +222,6 @@ namespace Moonmail2
         /// first ninth of the clip, then decays.
         /// </summary>
         private static AudioClip Tone(string name, float seconds, bool impact)
-        { int n = (int)(44100 * seconds); var data = new float[n]; var r = new System.Random(72); for (int i = 0; i < n; i++) { float t = i / 44100f, u = t / seconds, envelope = Mathf.Sin(Mathf.PI * Mathf.Min(1f, u * 9f)) * Mathf.Exp(-u * 4f); data[i] = impact ? (float)(r.NextDouble() * 2 - 1) * Mathf.Exp(-u * 8f) * .55f + Mathf.Sin(t * 280f) * Mathf.Exp(-u * 9f) * .25f : Mathf.Sin(2 * Mathf.PI * (350 * t + 140 * t * t)) * envelope * .45f; } var clip = AudioClip.Create(name, n, 1, 44100, false); clip.SetData(data, 0); return clip; }
+        { int n = (int)(44100 * seconds); var data = new float[n]; var r = new System.Random(72); for (int i = 0; i < n; i++) { float t = i / 44100f, u = t / seconds, envelope = Mathf.Sin(Mathf.PI * .5f * Mathf.Min(1f, u * 9f)) * Mathf.Exp(-u * 4f); data[i] = impact ? (float)(r.NextDouble() * 2 - 1) * Mathf.Exp(-u * 8f) * .55f + Mathf.Sin(t * 280f) * Mathf.Exp(-u * 9f) * .25f : Mathf.Sin(2 * Mathf.PI * (350 * t + 140 * t * t)) * envelope * .45f; } var clip = AudioClip.Create(name, n, 1, 44100, false); clip.SetData(data, 0); return clip; }
     }
 }
