@@ -246,9 +246,10 @@ namespace Moonmail2
             float lo = Mathf.Min(gam.x, Mathf.Min(gam.y, gam.z));
             float chroma = hi - lo;
 
-            // Chroma is ramped over RedKey z..w, but only where green leads red by up to 0.04.
+            // Chroma is ramped over RedKey z..w, but only where red leads green or green leads
+            // red by less than 0.04; the test fades out as green's lead grows to 0.04.
             float rust = Smooth(s.RedKey.z, s.RedKey.w, chroma)
-                * Smooth(0.0f, 0.04f, gam.y - gam.x);
+                * Smooth(0.04f, 0.0f, gam.y - gam.x);
 
             float redKey = Mathf.Max(red, rust);
 
