@@ -112,13 +112,7 @@ namespace Moonmail2.Tests
         public void BuiltMeshesFaceOutward()
         {
             Mesh platform = MM2MenuCarrierPreview.BuildPlatformMesh(MM2MenuCarrierPreview.PlatformRadius, MM2MenuCarrierPreview.PlatformHeight, 24);
-            Vector3[] v = platform.vertices, n = platform.normals;
-            for (int s = 0; s < 2; s++)
-            {
-                int[] t = platform.GetTriangles(s);
-                for (int i = 0; i < t.Length; i += 3)
-                    Assert.True(Vector3.Dot(Vector3.Cross(v[t[i + 1]] - v[t[i]], v[t[i + 2]] - v[t[i]]), n[t[i]]) > 0f, "platform submesh " + s + " triangle " + i / 3);
-            }
+            for (int s = 0; s < 2; s++) WindsWithItsNormals(platform, s, "platform submesh " + s);
             var builder = new MM2BoxBuilder(1);
             Vector3 centre = new Vector3(0.2f, 0.1f, -0.3f);
             builder.Box(centre, new Vector3(0.08f, 0.36f, 0.56f), Quaternion.Euler(30f, 0f, 0f), 0);
@@ -148,6 +142,15 @@ namespace Moonmail2.Tests
                     }
                 Assert.Equal(2, caps);
             }
+        }
+
+        // Each triangle of the submesh winds to the side its first vertex's normal points to.
+        internal static void WindsWithItsNormals(Mesh mesh, int submesh, string what)
+        {
+            Vector3[] v = mesh.vertices, n = mesh.normals;
+            int[] t = mesh.GetTriangles(submesh);
+            for (int i = 0; i < t.Length; i += 3)
+                Assert.True(Vector3.Dot(Vector3.Cross(v[t[i + 1]] - v[t[i]], v[t[i + 2]] - v[t[i]]), n[t[i]]) > 0f, what + " triangle " + i / 3);
         }
     }
 }

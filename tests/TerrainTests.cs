@@ -147,11 +147,8 @@ namespace Moonmail2.Tests
             // normal points to, the front and back caps included.
             Game.Frames(2);
             Mesh debris = scene.Suite.transform.Find("Debris").GetComponent<MeshFilter>().sharedMesh;
-            Vector3[] v = debris.vertices, n = debris.normals;
-            int[] t = debris.GetTriangles(0);
-            Assert.NotEmpty(t);
-            for (int i = 0; i < t.Length; i += 3)
-                Assert.True(Vector3.Dot(Vector3.Cross(v[t[i + 1]] - v[t[i]], v[t[i + 2]] - v[t[i]]), n[t[i]]) > 0f, "debris triangle " + i / 3);
+            Assert.NotEmpty(debris.GetTriangles(0));
+            RulesTests.WindsWithItsNormals(debris, 0, "debris");
 
             Rematch(menu, duel);
             d = scene.Suite.Destruction;
