@@ -76,6 +76,17 @@ namespace Moonmail2.Tests
         }
 
         [Fact]
+        public void BlacksiteGradeKeepsRustAndNeutralisesGreens()
+        {
+            var s = MM2ArenaSuiteBlacksitePalette.Default;
+            // A rust pixel whose red barely leads green keeps its hue; a green-led one of the same chroma goes grey.
+            Color rust = MM2ArenaSuiteBlacksitePalette.Grade(new Color(0.36f, 0.3364f, 0.1225f), s);
+            Assert.InRange(rust.b, 0.11f, 0.14f);
+            Color green = MM2ArenaSuiteBlacksitePalette.Grade(new Color(0.3025f, 0.36f, 0.1225f), s);
+            Assert.InRange(green.g - green.b, 0f, 0.05f);
+        }
+
+        [Fact]
         public void DragBackFromTheCarrierAimsAndFires()
         {
             var session = new DragAimSession();
